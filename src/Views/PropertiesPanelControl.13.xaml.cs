@@ -1,0 +1,1016 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Shapes;
+
+namespace PeltaTix.Views
+{
+    public partial class PropertiesPanelControl : UserControl
+    {
+        /// <summary>
+        /// Every field below is assigned only by the builders called from InitializeComponent, so
+        /// all of them are null until it has run.
+        /// </summary>
+        internal RadioButton TabLumetri;
+        internal RadioButton TabColorWheel;
+        internal RadioButton TabEffectControls;
+        internal RadioButton TabEffects;
+        internal RadioButton TabTransitions;
+        internal RadioButton TabController;
+        internal RadioButton TabTemplate;
+        internal RadioButton TabAudio;
+        internal ScrollViewer PropertiesMainScrollViewer;
+
+        internal StackPanel PanelEffectControls;
+        internal TextBlock ClipNameText;
+        internal TextBlock ClipInfoText;
+        internal TextBlock ActiveToolBadge;
+        internal Expander VideoEffectsExpander;
+        internal TextBlock PosX;
+        internal TextBlock PosY;
+        internal Slider ScaleSlider;
+        internal TextBlock ScaleText;
+        internal Slider RotationSlider;
+        internal TextBlock RotationText;
+        internal Slider OpacitySlider;
+        internal TextBlock OpacityText;
+        internal Slider SpeedSlider;
+        internal TextBlock SpeedText;
+        internal Expander AudioPropertiesExpander;
+        internal Slider AudioVolumeSlider;
+        internal TextBlock AudioVolumeText;
+        internal Button BtnResetAudioVolume;
+        internal CheckBox ChkClipMute;
+        internal Slider AudioPanSlider;
+        internal TextBlock AudioPanText;
+        internal Button BtnResetAudioPan;
+        internal Slider AudioSpeedSlider;
+        internal TextBlock AudioSpeedText;
+        internal Slider AudioFadeInSlider;
+        internal TextBlock AudioFadeInText;
+        internal Slider AudioFadeOutSlider;
+        internal TextBlock AudioFadeOutText;
+
+        internal StackPanel PanelTextProperties;
+        internal StackPanel TextSubTabsContainer;
+        internal RadioButton TextSubTab_Text;
+        internal RadioButton TextSubTab_Anim;
+        internal StackPanel SubPanelText;
+        internal TextBox TextContentBox;
+        internal ComboBox CboFontFamily;
+        internal Slider TextFontSizeSlider;
+        internal TextBlock TextFontSizeText;
+        internal ToggleButton BtnBold;
+        internal ToggleButton BtnUnderline;
+        internal ToggleButton BtnItalic;
+        internal RadioButton BtnCaseUpper;
+        internal RadioButton BtnCaseLower;
+        internal RadioButton BtnCaseTitle;
+        internal ComboBox CboTextColor;
+        internal TextBlock TxtCharSpacing;
+        internal TextBlock TxtLineSpacing;
+        internal RadioButton BtnAlignLeft;
+        internal RadioButton BtnAlignCenter;
+        internal RadioButton BtnAlignRight;
+        internal RadioButton BtnAlignTop;
+        internal RadioButton BtnAlignVCenter;
+        internal RadioButton BtnAlignBottom;
+        internal TextBlock TxtActivePresetName;
+        internal ItemsControl TextPresetsHost;
+        internal ToggleButton BtnTransformExpand;
+        internal StackPanel TransformContentStack;
+        internal Slider TextScaleSlider;
+        internal TextBlock TextScaleText;
+        internal CheckBox ChkUniformScale;
+        internal TextBlock TxtTextPosX;
+        internal TextBlock TxtTextPosY;
+        internal Slider TextRotationSlider;
+        internal TextBlock TextRotationText;
+        internal CheckBox ChkBlend;
+        internal ToggleButton BtnBlendExpand;
+        internal StackPanel BlendContentStack;
+        internal Slider TextOpacitySlider;
+        internal TextBlock TextOpacityText;
+        internal CheckBox ChkStroke;
+        internal ToggleButton BtnStrokeExpand;
+        internal StackPanel StrokeContentStack;
+        internal ComboBox CboStrokeColor;
+        internal Slider TextStrokeThicknessSlider;
+        internal TextBlock TextStrokeThicknessText;
+        internal CheckBox ChkBackground;
+        internal ToggleButton BtnBackgroundExpand;
+        internal StackPanel BackgroundContentStack;
+        internal ComboBox CboBackgroundColor;
+        internal Slider TextBackgroundOpacitySlider;
+        internal TextBlock TextBackgroundOpacityText;
+        internal CheckBox ChkGlow;
+        internal ToggleButton BtnGlowExpand;
+        internal StackPanel GlowContentStack;
+        internal ComboBox CboGlowColor;
+        internal Slider TextGlowRadiusSlider;
+        internal TextBlock TextGlowRadiusText;
+        internal CheckBox ChkShadow;
+        internal ToggleButton BtnShadowExpand;
+        internal StackPanel ShadowContentStack;
+        internal ComboBox CboShadowColor;
+        internal Slider TextShadowBlurSlider;
+        internal TextBlock TextShadowBlurText;
+        internal Slider TextShadowDepthSlider;
+        internal TextBlock TextShadowDepthText;
+        internal Slider TextShadowDirectionSlider;
+        internal TextBlock TextShadowDirectionText;
+        internal CheckBox ChkCurve;
+        internal ToggleButton BtnCurveExpand;
+        internal StackPanel CurveContentStack;
+        internal Slider TextCurveAmountSlider;
+        internal TextBlock TextCurveAmountText;
+        internal StackPanel SubPanelAnim;
+        internal ListBox AnimList;
+        internal Button BtnResetTextAnim;
+        internal TextBox TxtSearchTextAnim;
+        internal StackPanel TextAnimCategoryTabsPanel;
+        internal RadioButton AnimCatAll;
+        internal RadioButton AnimCatIn;
+        internal RadioButton AnimCatOut;
+        internal RadioButton AnimCatLoop;
+        internal RadioButton AnimCatKinetic;
+        internal TextBlock TxtActiveTextAnimInfo;
+        internal Button BtnPreviewTextAnim;
+        internal Slider AnimSpeedSlider;
+        internal TextBlock AnimSpeedText;
+        internal Slider SliderTextLoopSpeed;
+        internal TextBlock TextLoopSpeedText;
+        internal ItemsControl TextAnimationCardsHost;
+
+        internal StackPanel PanelLumetriColor;
+        internal RadioButton SubTabPresets;
+        internal RadioButton SubTabBasic;
+        internal RadioButton SubTabColorWheel;
+        internal RadioButton SubTabHsl;
+        internal RadioButton SubTabCurves;
+        internal Button BtnResetColorControls;
+        internal StackPanel SubPanelPresets;
+        internal TextBlock TxtFilterIntensity;
+        internal Slider FilterIntensitySlider;
+        internal StackPanel FilterCategoryTabsPanel;
+        internal RadioButton FilterCatAll;
+        internal RadioButton FilterCatCinematic;
+        internal RadioButton FilterCatVintage;
+        internal RadioButton FilterCatTone;
+        internal RadioButton FilterCatBW;
+        internal ItemsControl FilterPresetsHost;
+        internal StackPanel SubPanelBasic;
+        internal Slider TempSlider;
+        internal TextBlock TempText;
+        internal Slider TintSlider;
+        internal TextBlock TintText;
+        internal Slider SaturationSlider;
+        internal TextBlock SaturationText;
+        internal Slider ExposureSlider;
+        internal TextBlock ExposureText;
+        internal Slider ContrastSlider;
+        internal TextBlock ContrastText;
+        internal Slider HighlightsSlider;
+        internal TextBlock HighlightsText;
+        internal Slider ShadowsSlider;
+        internal TextBlock ShadowsText;
+        internal Slider WhitesSlider;
+        internal TextBlock WhitesText;
+        internal Slider BlacksSlider;
+        internal TextBlock BlacksText;
+        internal Slider BrillianceSlider;
+        internal TextBlock BrillianceText;
+        internal Slider SharpenSlider;
+        internal TextBlock SharpenText;
+        internal Slider ClaritySlider;
+        internal TextBlock ClarityText;
+        internal Slider ParticlesSlider;
+        internal TextBlock ParticlesText;
+        internal Slider FadeSlider;
+        internal TextBlock FadeText;
+        internal Slider VignetteSlider;
+        internal TextBlock VignetteText;
+        internal StackPanel SubPanelHsl;
+        internal CheckBox HslEnabledCheck;
+        internal Button HslKeyframeBtn;
+        internal Button HslCircle0;
+        internal Button HslCircle1;
+        internal Button HslCircle2;
+        internal Button HslCircle3;
+        internal Button HslCircle4;
+        internal Button HslCircle5;
+        internal Button HslCircle6;
+        internal Button HslCircle7;
+        internal Slider HslHueSlider;
+        internal TextBlock HslHueText;
+        internal Slider HslSatSlider;
+        internal TextBlock HslSatText;
+        internal Slider HslBrightSlider;
+        internal TextBlock HslBrightText;
+        internal StackPanel SubPanelCurves;
+        internal CheckBox CurvesAllCheck;
+        internal CheckBox CurvesLumaCheck;
+        internal Canvas LumaCurveCanvas;
+        /// <summary>
+        /// Qualified so it cannot clash with System.IO.Path when that namespace is also in scope.
+        /// </summary>
+        internal System.Windows.Shapes.Path LumaCurvePath;
+        internal Ellipse LumaNodeStart;
+        internal Ellipse LumaNodeEnd;
+        internal CheckBox CurvesRedCheck;
+        internal Canvas RedCurveCanvas;
+        internal System.Windows.Shapes.Path RedCurvePath;
+        internal Ellipse RedNodeStart;
+        internal Ellipse RedNodeEnd;
+        internal StackPanel SubPanelColorWheel;
+        internal ComboBox WheelModeCombo;
+        internal Slider WheelIntensitySlider;
+        internal TextBlock WheelIntensityText;
+        internal UniformGrid ColorWheelsUniformGrid;
+        internal Canvas WheelShadowsCanvas;
+        internal Ellipse WheelShadowsImage;
+        internal Ellipse WheelShadowsThumb;
+        internal Slider WheelShadowsLumaSlider;
+        internal TextBlock WheelShadowsRText;
+        internal TextBlock WheelShadowsGText;
+        internal TextBlock WheelShadowsBText;
+        internal Canvas WheelMidCanvas;
+        internal Ellipse WheelMidImage;
+        internal Ellipse WheelMidThumb;
+        internal Slider WheelMidLumaSlider;
+        internal TextBlock WheelMidRText;
+        internal TextBlock WheelMidGText;
+        internal TextBlock WheelMidBText;
+        internal Canvas WheelTintCanvas;
+        internal Ellipse WheelTintImage;
+        internal Ellipse WheelTintThumb;
+        internal Slider WheelTintLumaSlider;
+        internal TextBlock WheelTintRText;
+        internal TextBlock WheelTintGText;
+        internal TextBlock WheelTintBText;
+        internal Canvas WheelOffsetCanvas;
+        internal Ellipse WheelOffsetImage;
+        internal Ellipse WheelOffsetThumb;
+        internal Slider WheelOffsetLumaSlider;
+        internal TextBlock WheelOffsetRText;
+        internal TextBlock WheelOffsetGText;
+        internal TextBlock WheelOffsetBText;
+
+        internal StackPanel PanelInfo;
+        internal TextBlock InfoDuration;
+        internal TextBlock InfoTool;
+
+        internal StackPanel PanelEffects;
+        internal TextBox TxtSearchEffects;
+        internal StackPanel EffectsCategoryTabsPanel;
+        internal RadioButton FxCatAll;
+        internal RadioButton FxCatColor;
+        internal RadioButton FxCatBlur;
+        internal RadioButton FxCatVintage;
+        internal RadioButton FxCatStyle;
+        internal ItemsControl EffectsCardsHost;
+
+        internal StackPanel PanelTransitions;
+        internal Button BtnAddTransitionPlugin;
+        internal TextBox TxtSearchTransitions;
+        internal StackPanel TransitionCategoryTabsPanel;
+        internal RadioButton TransCatAll;
+        internal RadioButton TransCatDissolve;
+        internal RadioButton TransCatWipe;
+        internal RadioButton TransCatMotion;
+        internal RadioButton TransCatZoom;
+        internal RadioButton TransCatSpin;
+        internal RadioButton TransCatIris;
+        internal RadioButton TransCatSlice;
+        internal RadioButton TransCatGlitch;
+        internal TextBlock TxtActiveTransitionInfo;
+        internal Button BtnPreviewActiveTransition;
+        internal Button BtnRemoveTransition;
+        internal Slider SliderTransitionDuration;
+        internal TextBlock TxtTransitionDurationValue;
+        internal ItemsControl TransitionsCardsHost;
+
+        internal StackPanel PanelCaptions;
+        /// <summary>
+        /// PasswordBox.Password is not a dependency property and cannot be bound, so key changes
+        /// reach the code only through PasswordChanged.
+        /// </summary>
+        internal PasswordBox CaptionGoogleApiKeyBox;
+        internal TextBlock CaptionApiKeyWatermark;
+        internal ComboBox CaptionLanguageSelect;
+        internal ComboBox CaptionAnimationSelect;
+        internal Button BtnGenerateCaptions;
+        internal Button BtnTranslateCaptions;
+        internal Border DetectedLangBanner;
+        internal TextBlock DetectedLangBannerText;
+        internal Grid TranscribeProgressGrid;
+        internal TextBlock TranscribeStatusText;
+        internal ProgressBar TranscribeProgressBar;
+        internal ListBox CaptionsEditList;
+        internal StackPanel PanelCaptionsStyle;
+        internal Slider CaptionSizeSlider;
+        internal ComboBox CaptionColorSelect;
+        internal Slider CaptionBgOpacitySlider;
+        internal Button BtnResetCaptionStyle;
+
+        internal StackPanel PanelGraphicsTemplates;
+        internal StackPanel TemplateCategoryTabsPanel;
+        internal RadioButton TplCatAll;
+        internal RadioButton TplCatIntro;
+        internal RadioButton TplCatLower;
+        internal RadioButton TplCatTitle;
+        internal RadioButton TplCatCaption;
+        internal RadioButton TplCatOutro;
+        internal RadioButton TplCatKinetic;
+        internal ItemsControl TemplateCardsHost;
+
+        internal TextBlock StatusText;
+
+        /// <summary>
+        /// Builds the whole panel in code. The status line is added before the scroll viewer on
+        /// purpose: DockPanel's LastChildFill gives all remaining space to the last child, so the
+        /// scroll viewer must stay last or it would not fill the space between the tab strip and
+        /// the status line. The body is a vertical StackPanel, so the order of the Build calls is
+        /// the top-to-bottom order of the sections. The outer viewer's PreviewMouseWheel tunnels,
+        /// so it runs before any wheel handling by the sliders or lists inside it.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            var root = new DockPanel();
+
+            var tabStrip = new StackPanel { Orientation = Orientation.Horizontal };
+            DockPanel.SetDock(tabStrip, Dock.Top);
+            root.Children.Add(tabStrip);
+            TabLumetri = AddRadio(tabStrip, RightTab_Changed);
+            TabColorWheel = AddRadio(tabStrip, RightTab_Changed);
+            TabEffectControls = AddRadio(tabStrip, RightTab_Changed);
+            TabEffects = AddRadio(tabStrip, RightTab_Changed);
+            TabTransitions = AddRadio(tabStrip, RightTab_Changed);
+            TabController = AddRadio(tabStrip, RightTab_Changed);
+            TabTemplate = AddRadio(tabStrip, RightTab_Changed);
+            TabAudio = AddRadio(tabStrip, RightTab_Changed);
+
+            StatusText = new TextBlock();
+            DockPanel.SetDock(StatusText, Dock.Bottom);
+            root.Children.Add(StatusText);
+
+            PropertiesMainScrollViewer = new ScrollViewer();
+            PropertiesMainScrollViewer.PreviewMouseWheel += PropertiesMainScrollViewer_PreviewMouseWheel;
+            root.Children.Add(PropertiesMainScrollViewer);
+
+            var body = new StackPanel();
+            PropertiesMainScrollViewer.Content = body;
+
+            BuildEffectControlsPanel(body);
+            BuildTextPanel(body);
+            BuildLumetriPanel(body);
+            BuildInfoPanel(body);
+            BuildEffectsPanel(body);
+            BuildTransitionsPanel(body);
+            BuildCaptionsPanels(body);
+            BuildTemplatesPanel(body);
+
+            Content = root;
+        }
+
+        private void BuildEffectControlsPanel(Panel body)
+        {
+            PanelEffectControls = AddTo(body, new StackPanel());
+            ClipNameText = AddText(PanelEffectControls);
+            ClipInfoText = AddText(PanelEffectControls);
+            ActiveToolBadge = AddText(PanelEffectControls);
+
+            // Expander is not a Panel, so its content goes in through Content rather than AddTo.
+            VideoEffectsExpander = AddTo(PanelEffectControls, new Expander());
+            var video = new StackPanel();
+            VideoEffectsExpander.Content = video;
+
+            var positionRow = AddRow(video);
+            PosX = AddText(positionRow);
+            PosY = AddText(positionRow);
+
+            var scaleRow = AddRow(video);
+            ScaleSlider = AddSlider(scaleRow, Slider_ValueChanged);
+            ScaleText = AddText(scaleRow);
+            AddKeyframeButton(scaleRow);
+
+            var rotationRow = AddRow(video);
+            RotationSlider = AddSlider(rotationRow, Slider_ValueChanged);
+            RotationText = AddText(rotationRow);
+            AddKeyframeButton(rotationRow);
+
+            var opacityRow = AddRow(video);
+            OpacitySlider = AddSlider(opacityRow, Slider_ValueChanged);
+            OpacityText = AddText(opacityRow);
+            AddKeyframeButton(opacityRow);
+
+            var speedRow = AddRow(video);
+            SpeedSlider = AddSlider(speedRow, Slider_ValueChanged);
+            SpeedText = AddText(speedRow);
+
+            AudioPropertiesExpander = AddTo(PanelEffectControls, new Expander());
+            var audio = new StackPanel();
+            AudioPropertiesExpander.Content = audio;
+
+            var volumeRow = AddRow(audio);
+            AudioVolumeSlider = AddSlider(volumeRow, AudioSlider_ValueChanged);
+            AudioVolumeText = AddText(volumeRow);
+            BtnResetAudioVolume = AddButton(volumeRow, BtnResetAudioVolume_Click);
+            // Adds previous, add-keyframe and next buttons in that order after the reset button.
+            AddKeyframeNavigation(volumeRow);
+
+            // Wired to Checked and Unchecked rather than Click, so setting IsChecked from code
+            // also runs ChkClipMute_Changed.
+            ChkClipMute = AddTo(audio, new CheckBox());
+            ChkClipMute.Checked += ChkClipMute_Changed;
+            ChkClipMute.Unchecked += ChkClipMute_Changed;
+
+            var panRow = AddRow(audio);
+            AudioPanSlider = AddSlider(panRow, AudioPanSlider_ValueChanged);
+            AudioPanText = AddText(panRow);
+            BtnResetAudioPan = AddButton(panRow, BtnResetAudioPan_Click);
+            AddKeyframeNavigation(panRow);
+
+            // Speed and both fades share AudioSlider_ValueChanged with the volume slider. Pan has
+            // its own handler.
+            AddAudioSliderRow(audio, out AudioSpeedSlider, out AudioSpeedText);
+            AddAudioSliderRow(audio, out AudioFadeInSlider, out AudioFadeInText);
+            AddAudioSliderRow(audio, out AudioFadeOutSlider, out AudioFadeOutText);
+        }
+
+        private void BuildTextPanel(Panel body)
+        {
+            PanelTextProperties = AddTo(body, new StackPanel());
+            AddButton(PanelTextProperties, BtnAddTextToTimeline_Click);
+
+            TextSubTabsContainer = AddRow(PanelTextProperties);
+            TextSubTab_Text = AddRadio(TextSubTabsContainer, TextSubTab_Checked);
+            TextSubTab_Anim = AddRadio(TextSubTabsContainer, TextSubTab_Checked);
+
+            SubPanelText = AddTo(PanelTextProperties, new StackPanel());
+            TextContentBox = AddTextBox(SubPanelText, TextContentBox_TextChanged);
+            CboFontFamily = AddCombo(SubPanelText, CboFontFamily_SelectionChanged);
+            AddSpinSliderRow(SubPanelText, TextFontSizeSlider_ValueChanged, SpinButton_Click, out TextFontSizeSlider, out TextFontSizeText);
+
+            var patternRow = AddRow(SubPanelText);
+            BtnBold = AddToggle(patternRow, TextPattern_Click);
+            BtnUnderline = AddToggle(patternRow, TextPattern_Click);
+            BtnItalic = AddToggle(patternRow, TextPattern_Click);
+
+            var caseRow = AddRow(SubPanelText);
+            BtnCaseUpper = AddChoice(caseRow, TextCase_Checked, TextCase_Click);
+            BtnCaseLower = AddChoice(caseRow, TextCase_Checked, TextCase_Click);
+            BtnCaseTitle = AddChoice(caseRow, TextCase_Checked, TextCase_Click);
+
+            var colorRow = AddRow(SubPanelText);
+            CboTextColor = AddCombo(colorRow, CboTextColor_SelectionChanged);
+            AddKeyframeButton(colorRow);
+
+            TxtCharSpacing = AddSpinText(AddRow(SubPanelText));
+            TxtLineSpacing = AddSpinText(AddRow(SubPanelText));
+
+            var alignRow = AddRow(SubPanelText);
+            BtnAlignLeft = AddChoice(alignRow, TextAlign_Checked, TextAlign_Click);
+            BtnAlignCenter = AddChoice(alignRow, TextAlign_Checked, TextAlign_Click);
+            BtnAlignRight = AddChoice(alignRow, TextAlign_Checked, TextAlign_Click);
+
+            var verticalAlignRow = AddRow(SubPanelText);
+            // Vertical alignment reacts only to user clicks. Horizontal alignment, above, also
+            // reacts to Checked.
+            BtnAlignTop = AddClickRadio(verticalAlignRow, TextVAlign_Click);
+            BtnAlignVCenter = AddClickRadio(verticalAlignRow, TextVAlign_Click);
+            BtnAlignBottom = AddClickRadio(verticalAlignRow, TextVAlign_Click);
+
+            TxtActivePresetName = AddText(SubPanelText);
+            TextPresetsHost = AddTo(SubPanelText, new ItemsControl());
+
+            var transformHeader = AddRow(SubPanelText);
+            BtnTransformExpand = AddTo(transformHeader, new ToggleButton());
+            AddButton(transformHeader, TransformReset_Click);
+            AddKeyframeButton(transformHeader);
+            TransformContentStack = AddTo(SubPanelText, new StackPanel());
+            AddSpinSliderRow(TransformContentStack, TextTransform_Changed, SpinButton_Click, out TextScaleSlider, out TextScaleText);
+            // Same handler as the scale and rotation sliders, so TextTransform_Changed receives
+            // both Click and ValueChanged events.
+            ChkUniformScale = AddCheck(TransformContentStack, TextTransform_Changed);
+            var positionRow = AddRow(TransformContentStack);
+            TxtTextPosX = AddSpinText(positionRow);
+            TxtTextPosY = AddSpinText(positionRow);
+            AddKeyframeButton(positionRow);
+            AddSpinSliderRow(TransformContentStack, TextTransform_Changed, SpinButton_Click, out TextRotationSlider, out TextRotationText);
+            var canvasAlignRow = AddRow(TransformContentStack);
+            // Six alignment buttons with one shared handler and no fields, so CanvasAlign_Click
+            // can tell them apart only through the sender.
+            for (int i = 0; i < 6; i++)
+            {
+                AddButton(canvasAlignRow, CanvasAlign_Click);
+            }
+
+            // TextBlend_Changed serves both the check box's Click and the slider's ValueChanged. A
+            // method group with a RoutedEventArgs parameter converts to
+            // RoutedPropertyChangedEventHandler<double> by contravariance. The shared handler
+            // therefore sees only the base args type and has to cast to read the slider's old or
+            // new value.
+            BlendContentStack = AddOptionSection(SubPanelText, TextBlend_Changed, BlendReset_Click, out ChkBlend, out BtnBlendExpand);
+            AddSpinSliderRow(BlendContentStack, TextBlend_Changed, SpinButton_Click, out TextOpacitySlider, out TextOpacityText);
+
+            StrokeContentStack = AddOptionSection(SubPanelText, TextStroke_Changed, StrokeReset_Click, out ChkStroke, out BtnStrokeExpand);
+            CboStrokeColor = AddCombo(StrokeContentStack, CboStrokeColor_SelectionChanged);
+            AddSpinSliderRow(StrokeContentStack, TextStroke_Changed, SpinButton_Click, out TextStrokeThicknessSlider, out TextStrokeThicknessText);
+
+            BackgroundContentStack = AddOptionSection(SubPanelText, TextBackground_Changed, BackgroundReset_Click, out ChkBackground, out BtnBackgroundExpand);
+            CboBackgroundColor = AddCombo(BackgroundContentStack, CboBackgroundColor_SelectionChanged);
+            AddSpinSliderRow(BackgroundContentStack, TextBackground_Changed, SpinButton_Click, out TextBackgroundOpacitySlider, out TextBackgroundOpacityText);
+
+            GlowContentStack = AddOptionSection(SubPanelText, TextGlow_Changed, GlowReset_Click, out ChkGlow, out BtnGlowExpand);
+            CboGlowColor = AddCombo(GlowContentStack, CboGlowColor_SelectionChanged);
+            AddSpinSliderRow(GlowContentStack, TextGlow_Changed, SpinButton_Click, out TextGlowRadiusSlider, out TextGlowRadiusText);
+
+            ShadowContentStack = AddOptionSection(SubPanelText, TextShadow_Changed, ShadowReset_Click, out ChkShadow, out BtnShadowExpand);
+            CboShadowColor = AddCombo(ShadowContentStack, CboShadowColor_SelectionChanged);
+            AddSpinSliderRow(ShadowContentStack, TextShadow_Changed, SpinButton_Click, out TextShadowBlurSlider, out TextShadowBlurText);
+            AddSpinSliderRow(ShadowContentStack, TextShadow_Changed, SpinButton_Click, out TextShadowDepthSlider, out TextShadowDepthText);
+            AddSpinSliderRow(ShadowContentStack, TextShadow_Changed, SpinButton_Click, out TextShadowDirectionSlider, out TextShadowDirectionText);
+
+            CurveContentStack = AddOptionSection(SubPanelText, TextCurve_Changed, CurveReset_Click, out ChkCurve, out BtnCurveExpand);
+            AddSpinSliderRow(CurveContentStack, TextCurve_Changed, SpinButton_Click, out TextCurveAmountSlider, out TextCurveAmountText);
+
+            SubPanelAnim = AddTo(PanelTextProperties, new StackPanel());
+            AnimList = AddTo(SubPanelAnim, new ListBox());
+            AnimList.SelectionChanged += AnimList_SelectionChanged;
+            BtnResetTextAnim = AddButton(SubPanelAnim, BtnResetTextAnim_Click);
+            TxtSearchTextAnim = AddTextBox(SubPanelAnim, TxtSearchTextAnim_TextChanged);
+
+            TextAnimCategoryTabsPanel = AddRow(SubPanelAnim);
+            AnimCatAll = AddRadio(TextAnimCategoryTabsPanel, TextAnimCategory_Checked);
+            AnimCatIn = AddRadio(TextAnimCategoryTabsPanel, TextAnimCategory_Checked);
+            AnimCatOut = AddRadio(TextAnimCategoryTabsPanel, TextAnimCategory_Checked);
+            AnimCatLoop = AddRadio(TextAnimCategoryTabsPanel, TextAnimCategory_Checked);
+            AnimCatKinetic = AddRadio(TextAnimCategoryTabsPanel, TextAnimCategory_Checked);
+
+            TxtActiveTextAnimInfo = AddText(SubPanelAnim);
+            BtnPreviewTextAnim = AddButton(SubPanelAnim, BtnPreviewTextAnim_Click);
+
+            var animSpeedRow = AddRow(SubPanelAnim);
+            AnimSpeedSlider = AddSlider(animSpeedRow, AnimSpeedSlider_ValueChanged);
+            AnimSpeedText = AddText(animSpeedRow);
+
+            var loopSpeedRow = AddRow(SubPanelAnim);
+            SliderTextLoopSpeed = AddSlider(loopSpeedRow, SliderTextLoopSpeed_ValueChanged);
+            TextLoopSpeedText = AddText(loopSpeedRow);
+
+            TextAnimationCardsHost = AddTo(SubPanelAnim, new ItemsControl());
+        }
+
+        private void BuildLumetriPanel(Panel body)
+        {
+            PanelLumetriColor = AddTo(body, new StackPanel());
+
+            var subTabs = AddRow(PanelLumetriColor);
+            SubTabPresets = AddRadio(subTabs, ColorSubTab_Checked);
+            SubTabBasic = AddRadio(subTabs, ColorSubTab_Checked);
+            SubTabColorWheel = AddRadio(subTabs, ColorSubTab_Checked);
+            // Added to the same row as the other sub-tabs, so these two join their exclusive
+            // group.
+            SubTabHsl = AddTo(subTabs, new RadioButton());
+            SubTabCurves = AddTo(subTabs, new RadioButton());
+            BtnResetColorControls = AddButton(PanelLumetriColor, ResetColorControls_Click);
+
+            SubPanelPresets = AddTo(PanelLumetriColor, new StackPanel());
+            TxtFilterIntensity = AddText(SubPanelPresets);
+            FilterIntensitySlider = AddSlider(SubPanelPresets, FilterIntensitySlider_ValueChanged);
+            FilterCategoryTabsPanel = AddRow(SubPanelPresets);
+            FilterCatAll = AddRadio(FilterCategoryTabsPanel, FilterCategory_Checked);
+            FilterCatCinematic = AddRadio(FilterCategoryTabsPanel, FilterCategory_Checked);
+            FilterCatVintage = AddRadio(FilterCategoryTabsPanel, FilterCategory_Checked);
+            FilterCatTone = AddRadio(FilterCategoryTabsPanel, FilterCategory_Checked);
+            FilterCatBW = AddRadio(FilterCategoryTabsPanel, FilterCategory_Checked);
+            FilterPresetsHost = AddTo(SubPanelPresets, new ItemsControl());
+
+            SubPanelBasic = AddTo(PanelLumetriColor, new StackPanel());
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out TempSlider, out TempText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out TintSlider, out TintText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out SaturationSlider, out SaturationText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out ExposureSlider, out ExposureText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out ContrastSlider, out ContrastText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out HighlightsSlider, out HighlightsText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out ShadowsSlider, out ShadowsText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out WhitesSlider, out WhitesText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out BlacksSlider, out BlacksText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out BrillianceSlider, out BrillianceText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out SharpenSlider, out SharpenText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out ClaritySlider, out ClarityText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out ParticlesSlider, out ParticlesText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out FadeSlider, out FadeText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out VignetteSlider, out VignetteText);
+            AddButton(SubPanelBasic, SavePresetButton_Click);
+
+            SubPanelHsl = AddTo(PanelLumetriColor, new StackPanel());
+            var hslHeader = AddRow(SubPanelHsl);
+            HslEnabledCheck = AddCheck(hslHeader, HslEnabled_Click);
+            AddButton(hslHeader, HslReset_Click);
+            // The only keyframe button kept in a field. Every other one goes through
+            // KeyframeButton_Click with no reference held.
+            HslKeyframeBtn = AddKeyframeButton(hslHeader);
+            var hslCircles = AddRow(SubPanelHsl);
+            // Eight circles share one handler. Comparing the sender with HslCircle0 to HslCircle7
+            // is what identifies the chosen one.
+            HslCircle0 = AddButton(hslCircles, HslCircle_Click);
+            HslCircle1 = AddButton(hslCircles, HslCircle_Click);
+            HslCircle2 = AddButton(hslCircles, HslCircle_Click);
+            HslCircle3 = AddButton(hslCircles, HslCircle_Click);
+            HslCircle4 = AddButton(hslCircles, HslCircle_Click);
+            HslCircle5 = AddButton(hslCircles, HslCircle_Click);
+            HslCircle6 = AddButton(hslCircles, HslCircle_Click);
+            HslCircle7 = AddButton(hslCircles, HslCircle_Click);
+            // HSL rows use HslSpinButton_Click rather than the SpinButton_Click shared by the
+            // other spin-slider rows.
+            AddSpinSliderRow(SubPanelHsl, HslSlider_ValueChanged, HslSpinButton_Click, out HslHueSlider, out HslHueText);
+            AddSpinSliderRow(SubPanelHsl, HslSlider_ValueChanged, HslSpinButton_Click, out HslSatSlider, out HslSatText);
+            AddSpinSliderRow(SubPanelHsl, HslSlider_ValueChanged, HslSpinButton_Click, out HslBrightSlider, out HslBrightText);
+
+            SubPanelCurves = AddTo(PanelLumetriColor, new StackPanel());
+            var curvesAllRow = AddRow(SubPanelCurves);
+            CurvesAllCheck = AddCheck(curvesAllRow, CurvesCheck_Click);
+            AddButton(curvesAllRow, CurvesResetLuma_Click);
+            var lumaHeader = AddRow(SubPanelCurves);
+            CurvesLumaCheck = AddCheck(lumaHeader, CurvesCheck_Click);
+            AddButton(lumaHeader, CurvesResetLuma_Click);
+            // The luma and red curves each get their own canvas and mouse handlers. The returned
+            // canvas and the out path and nodes are the only handles to them.
+            LumaCurveCanvas = AddCurveCanvas(SubPanelCurves, LumaCurve_MouseDown, LumaCurve_MouseMove, out LumaCurvePath, out LumaNodeStart, out LumaNodeEnd);
+            var redHeader = AddRow(SubPanelCurves);
+            CurvesRedCheck = AddCheck(redHeader, CurvesCheck_Click);
+            AddButton(redHeader, CurvesResetRed_Click);
+            RedCurveCanvas = AddCurveCanvas(SubPanelCurves, RedCurve_MouseDown, RedCurve_MouseMove, out RedCurvePath, out RedNodeStart, out RedNodeEnd);
+
+            SubPanelColorWheel = AddTo(PanelLumetriColor, new StackPanel());
+            WheelModeCombo = AddCombo(SubPanelColorWheel, WheelModeCombo_SelectionChanged);
+            var intensityRow = AddRow(SubPanelColorWheel);
+            WheelIntensitySlider = AddSlider(intensityRow, WheelIntensitySlider_ValueChanged);
+            WheelIntensityText = AddText(intensityRow);
+            // Both intensity spin buttons share WheelSpinButton_Click and are kept nowhere, so
+            // they are told apart only through the sender.
+            AddRepeatButton(intensityRow, WheelSpinButton_Click);
+            AddRepeatButton(intensityRow, WheelSpinButton_Click);
+            AddKeyframeNavigation(intensityRow);
+
+            // With no Rows or Columns set, UniformGrid sizes itself from the child count. Four
+            // wheels give ceil(sqrt(4)) = 2, so the layout is a 2 x 2 grid.
+            ColorWheelsUniformGrid = AddTo(SubPanelColorWheel, new UniformGrid());
+            // UniformGrid fills row by row. Shadows lands top-left, Mid top-right, Tint
+            // bottom-left and Offset bottom-right.
+            WheelShadowsCanvas = AddColorWheel(ColorWheelsUniformGrid, out WheelShadowsImage, out WheelShadowsThumb, out WheelShadowsLumaSlider, out WheelShadowsRText, out WheelShadowsGText, out WheelShadowsBText);
+            WheelMidCanvas = AddColorWheel(ColorWheelsUniformGrid, out WheelMidImage, out WheelMidThumb, out WheelMidLumaSlider, out WheelMidRText, out WheelMidGText, out WheelMidBText);
+            WheelTintCanvas = AddColorWheel(ColorWheelsUniformGrid, out WheelTintImage, out WheelTintThumb, out WheelTintLumaSlider, out WheelTintRText, out WheelTintGText, out WheelTintBText);
+            WheelOffsetCanvas = AddColorWheel(ColorWheelsUniformGrid, out WheelOffsetImage, out WheelOffsetThumb, out WheelOffsetLumaSlider, out WheelOffsetRText, out WheelOffsetGText, out WheelOffsetBText);
+        }
+
+        private void BuildInfoPanel(Panel body)
+        {
+            PanelInfo = AddTo(body, new StackPanel());
+            InfoDuration = AddText(PanelInfo);
+            InfoTool = AddText(PanelInfo);
+        }
+
+        private void BuildEffectsPanel(Panel body)
+        {
+            PanelEffects = AddTo(body, new StackPanel());
+            TxtSearchEffects = AddTextBox(PanelEffects, TxtSearchEffects_TextChanged);
+            EffectsCategoryTabsPanel = AddRow(PanelEffects);
+            FxCatAll = AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked);
+            FxCatColor = AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked);
+            FxCatBlur = AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked);
+            FxCatVintage = AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked);
+            FxCatStyle = AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked);
+            EffectsCardsHost = AddTo(PanelEffects, new ItemsControl());
+        }
+
+        private void BuildTransitionsPanel(Panel body)
+        {
+            PanelTransitions = AddTo(body, new StackPanel());
+            BtnAddTransitionPlugin = AddButton(PanelTransitions, BtnAddTransitionPlugin_Click);
+            TxtSearchTransitions = AddTextBox(PanelTransitions, TxtSearchTransitions_TextChanged);
+            TransitionCategoryTabsPanel = AddRow(PanelTransitions);
+            TransCatAll = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
+            TransCatDissolve = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
+            TransCatWipe = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
+            TransCatMotion = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
+            TransCatZoom = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
+            TransCatSpin = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
+            TransCatIris = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
+            TransCatSlice = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
+            TransCatGlitch = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
+            TxtActiveTransitionInfo = AddText(PanelTransitions);
+            var activeRow = AddRow(PanelTransitions);
+            BtnPreviewActiveTransition = AddButton(activeRow, BtnPreviewActiveTransition_Click);
+            BtnRemoveTransition = AddButton(activeRow, BtnRemoveTransition_Click);
+            var durationRow = AddRow(PanelTransitions);
+            SliderTransitionDuration = AddSlider(durationRow, SliderTransitionDuration_ValueChanged);
+            TxtTransitionDurationValue = AddText(durationRow);
+            TransitionsCardsHost = AddTo(PanelTransitions, new ItemsControl());
+        }
+
+        private void BuildCaptionsPanels(Panel body)
+        {
+            PanelCaptions = AddTo(body, new StackPanel());
+
+            var apiKeyLink = new Hyperlink();
+            apiKeyLink.RequestNavigate += Hyperlink_RequestNavigate;
+            // A Hyperlink is an inline element, so it needs a text container. It goes into the
+            // Inlines of a TextBlock rather than into a panel.
+            AddText(PanelCaptions).Inlines.Add(apiKeyLink);
+
+            var apiKeyGrid = AddTo(PanelCaptions, new Grid());
+            CaptionGoogleApiKeyBox = AddTo(apiKeyGrid, new PasswordBox());
+            CaptionGoogleApiKeyBox.PasswordChanged += CaptionGoogleApiKeyBox_PasswordChanged;
+            // The watermark shares the Grid's single cell with the password box and is added after
+            // it, so it draws on top.
+            CaptionApiKeyWatermark = AddText(apiKeyGrid);
+            // Lets clicks on the watermark fall through to the password box beneath it.
+            CaptionApiKeyWatermark.IsHitTestVisible = false;
+
+            CaptionLanguageSelect = AddTo(PanelCaptions, new ComboBox());
+            CaptionAnimationSelect = AddTo(PanelCaptions, new ComboBox());
+
+            var actionRow = AddRow(PanelCaptions);
+            BtnGenerateCaptions = AddButton(actionRow, BtnGenerateCaptions_Click);
+            BtnTranslateCaptions = AddButton(actionRow, BtnTranslateCaptions_Click);
+
+            DetectedLangBannerText = new TextBlock();
+            // Border is not a Panel either. The text is given as its Child in the initializer,
+            // which is why it is created first.
+            DetectedLangBanner = AddTo(PanelCaptions, new Border { Child = DetectedLangBannerText });
+
+            TranscribeProgressGrid = AddTo(PanelCaptions, new Grid());
+            // Two star rows split the grid's height equally. A 40-pixel grid gives 20 to the
+            // status text in row 0 and 20 to the bar.
+            TranscribeProgressGrid.RowDefinitions.Add(new RowDefinition());
+            TranscribeProgressGrid.RowDefinitions.Add(new RowDefinition());
+            TranscribeStatusText = AddText(TranscribeProgressGrid);
+            TranscribeProgressBar = AddTo(TranscribeProgressGrid, new ProgressBar());
+            // The status text stays in the default row 0. Only the bar moves to row 1.
+            Grid.SetRow(TranscribeProgressBar, 1);
+
+            CaptionsEditList = AddTo(PanelCaptions, new ListBox());
+            // The preview event tunnels down from the outer scroll viewer, so the panel's
+            // PropertiesMainScrollViewer_PreviewMouseWheel runs before this one, and both run
+            // before the list's own scroll viewer.
+            CaptionsEditList.PreviewMouseWheel += ListBox_PreviewMouseWheel;
+            CaptionsEditList.SelectionChanged += CaptionsEditList_SelectionChanged;
+
+            // The caption style panel is added to the body, not to PanelCaptions, so it is a
+            // sibling section that can be shown or hidden on its own.
+            PanelCaptionsStyle = AddTo(body, new StackPanel());
+            CaptionSizeSlider = AddSlider(PanelCaptionsStyle, CaptionSizeSlider_ValueChanged);
+            CaptionColorSelect = AddCombo(PanelCaptionsStyle, CaptionColorSelect_SelectionChanged);
+            CaptionBgOpacitySlider = AddSlider(PanelCaptionsStyle, CaptionBgOpacitySlider_ValueChanged);
+            BtnResetCaptionStyle = AddButton(PanelCaptionsStyle, BtnResetCaptionStyle_Click);
+        }
+
+        private void BuildTemplatesPanel(Panel body)
+        {
+            PanelGraphicsTemplates = AddTo(body, new StackPanel());
+            TemplateCategoryTabsPanel = AddRow(PanelGraphicsTemplates);
+            TplCatAll = AddRadio(TemplateCategoryTabsPanel, TplCategory_Checked);
+            TplCatIntro = AddRadio(TemplateCategoryTabsPanel, TplCategory_Checked);
+            TplCatLower = AddRadio(TemplateCategoryTabsPanel, TplCategory_Checked);
+            TplCatTitle = AddRadio(TemplateCategoryTabsPanel, TplCategory_Checked);
+            TplCatCaption = AddRadio(TemplateCategoryTabsPanel, TplCategory_Checked);
+            TplCatOutro = AddRadio(TemplateCategoryTabsPanel, TplCategory_Checked);
+            TplCatKinetic = AddRadio(TemplateCategoryTabsPanel, TplCategory_Checked);
+            TemplateCardsHost = AddTo(PanelGraphicsTemplates, new ItemsControl());
+        }
+
+        // Layout building blocks
+        private static T AddTo<T>(Panel parent, T element) where T : UIElement
+        {
+            // The UIElement constraint matches Panel.Children. Returning the element with its own
+            // type lets callers keep the typed reference in one line.
+            parent.Children.Add(element);
+            return element;
+        }
+
+        private static StackPanel AddRow(Panel parent)
+        {
+            return AddTo(parent, new StackPanel { Orientation = Orientation.Horizontal });
+        }
+
+        private static TextBlock AddText(Panel parent)
+        {
+            return AddTo(parent, new TextBlock());
+        }
+
+        private static Button AddButton(Panel parent, RoutedEventHandler click)
+        {
+            var button = AddTo(parent, new Button());
+            button.Click += click;
+            return button;
+        }
+
+        /// <summary>
+        /// An instance method because it wires an instance handler. The static helpers receive
+        /// their handler as an argument instead.
+        /// </summary>
+        private Button AddKeyframeButton(Panel parent)
+        {
+            return AddButton(parent, KeyframeButton_Click);
+        }
+
+        private void AddKeyframeNavigation(Panel parent)
+        {
+            AddButton(parent, PrevKeyframeButton_Click);
+            AddKeyframeButton(parent);
+            AddButton(parent, NextKeyframeButton_Click);
+        }
+
+        /// <summary>
+        /// A RepeatButton raises Click over and over while it is held down, so one press can run
+        /// the handler many times.
+        /// </summary>
+        private static RepeatButton AddRepeatButton(Panel parent, RoutedEventHandler click)
+        {
+            var button = AddTo(parent, new RepeatButton());
+            button.Click += click;
+            return button;
+        }
+
+        private static ToggleButton AddToggle(Panel parent, RoutedEventHandler click)
+        {
+            var toggle = AddTo(parent, new ToggleButton());
+            toggle.Click += click;
+            return toggle;
+        }
+
+        /// <summary>
+        /// No GroupName is set, so WPF groups radio buttons by their parent panel. Each row made by
+        /// AddRow is therefore its own exclusive group. The tab strip, each sub-tab row and each
+        /// category row switch independently of one another.
+        /// </summary>
+        private static RadioButton AddRadio(Panel parent, RoutedEventHandler isChecked)
+        {
+            var radio = AddTo(parent, new RadioButton());
+            radio.Checked += isChecked;
+            return radio;
+        }
+
+        /// <summary>
+        /// Wired to Click only, so setting IsChecked from code changes the display without running
+        /// the handler.
+        /// </summary>
+        private static RadioButton AddClickRadio(Panel parent, RoutedEventHandler click)
+        {
+            var radio = AddTo(parent, new RadioButton());
+            radio.Click += click;
+            return radio;
+        }
+
+        /// <summary>
+        /// A user click on an unchecked radio raises Checked and then Click, so both handlers run
+        /// for that one click. A click on the already-checked radio raises only Click. Setting
+        /// IsChecked from code raises only Checked.
+        /// </summary>
+        private static RadioButton AddChoice(Panel parent, RoutedEventHandler isChecked, RoutedEventHandler click)
+        {
+            var radio = AddRadio(parent, isChecked);
+            radio.Click += click;
+            return radio;
+        }
+
+        /// <summary>
+        /// Check boxes are wired to Click, not Checked or Unchecked, so setting IsChecked from code
+        /// never runs the handler. ChkClipMute is the exception.
+        /// </summary>
+        private static CheckBox AddCheck(Panel parent, RoutedEventHandler click)
+        {
+            var check = AddTo(parent, new CheckBox());
+            check.Click += click;
+            return check;
+        }
+
+        private static ComboBox AddCombo(Panel parent, SelectionChangedEventHandler selectionChanged)
+        {
+            var combo = AddTo(parent, new ComboBox());
+            combo.SelectionChanged += selectionChanged;
+            return combo;
+        }
+
+        private static TextBox AddTextBox(Panel parent, TextChangedEventHandler textChanged)
+        {
+            var box = AddTo(parent, new TextBox());
+            box.TextChanged += textChanged;
+            return box;
+        }
+
+        /// <summary>
+        /// ValueChanged is also raised when code sets Value, and when a new Minimum or Maximum
+        /// coerces Value into range. The handler runs for more than user drags.
+        /// </summary>
+        private static Slider AddSlider(Panel parent, RoutedPropertyChangedEventHandler<double> valueChanged)
+        {
+            var slider = AddTo(parent, new Slider());
+            slider.ValueChanged += valueChanged;
+            return slider;
+        }
+
+        /// <summary>
+        /// Only the text is returned. Its two spin buttons share SpinButton_Click with every
+        /// spin-slider row that passes that handler.
+        /// </summary>
+        private TextBlock AddSpinText(Panel parent)
+        {
+            var text = AddText(parent);
+            AddRepeatButton(parent, SpinButton_Click);
+            AddRepeatButton(parent, SpinButton_Click);
+            return text;
+        }
+
+        /// <summary>
+        /// Row order is slider, value text, two spin buttons, then a keyframe button. Only the
+        /// slider and the text are handed back. The two spin buttons share one handler and are kept
+        /// nowhere, so they differ only by their place in the row.
+        /// </summary>
+        private void AddSpinSliderRow(Panel parent, RoutedPropertyChangedEventHandler<double> valueChanged, RoutedEventHandler spin, out Slider slider, out TextBlock text)
+        {
+            var row = AddRow(parent);
+            slider = AddSlider(row, valueChanged);
+            text = AddText(row);
+            AddRepeatButton(row, spin);
+            AddRepeatButton(row, spin);
+            AddKeyframeButton(row);
+        }
+
+        private void AddAudioSliderRow(Panel parent, out Slider slider, out TextBlock text)
+        {
+            var row = AddRow(parent);
+            slider = AddSlider(row, AudioSlider_ValueChanged);
+            text = AddText(row);
+            AddKeyframeNavigation(row);
+        }
+
+        /// <summary>
+        /// Adds a header row (enable check, expand toggle, reset, keyframe) and then an empty
+        /// content stack below it, not inside it. The caller fills the returned stack. The toggled
+        /// handler is also what callers pass for the section's slider rows.
+        /// </summary>
+        private StackPanel AddOptionSection(Panel parent, RoutedEventHandler toggled, RoutedEventHandler reset, out CheckBox check, out ToggleButton expand)
+        {
+            var header = AddRow(parent);
+            check = AddCheck(header, toggled);
+            expand = AddTo(header, new ToggleButton());
+            AddButton(header, reset);
+            AddKeyframeButton(header);
+            return AddTo(parent, new StackPanel());
+        }
+
+        /// <summary>
+        /// The path is added before the two end nodes, so with equal ZIndex the nodes draw on top
+        /// of the curve. Mouse down and move are per curve, but every curve canvas shares
+        /// Curve_MouseUp.
+        /// </summary>
+        private Canvas AddCurveCanvas(Panel parent, MouseButtonEventHandler mouseDown, MouseEventHandler mouseMove, out System.Windows.Shapes.Path path, out Ellipse nodeStart, out Ellipse nodeEnd)
+        {
+            var canvas = AddTo(parent, new Canvas());
+            canvas.MouseLeftButtonDown += mouseDown;
+            canvas.MouseMove += mouseMove;
+            canvas.MouseLeftButtonUp += Curve_MouseUp;
+            path = AddTo(canvas, new System.Windows.Shapes.Path());
+            nodeStart = AddTo(canvas, new Ellipse());
+            nodeEnd = AddTo(canvas, new Ellipse());
+            return canvas;
+        }
+
+        /// <summary>
+        /// Stacks a reset button, then a row of luma-left, wheel canvas and luma-right, then a luma
+        /// slider, then the R, G and B texts. The thumb is added after the wheel image so it draws
+        /// over it. All four wheels share the same reset, luma, mouse and slider handlers, and the
+        /// reset and luma buttons are kept nowhere. The sender is the only thing that ties an event
+        /// to its wheel.
+        /// </summary>
+        private Canvas AddColorWheel(Panel parent, out Ellipse image, out Ellipse thumb, out Slider lumaSlider, out TextBlock redText, out TextBlock greenText, out TextBlock blueText)
+        {
+            var wheel = AddTo(parent, new StackPanel());
+            AddButton(wheel, WheelReset_Click);
+
+            var wheelRow = AddRow(wheel);
+            AddRepeatButton(wheelRow, WheelLumaLeft_Click);
+            var canvas = AddTo(wheelRow, new Canvas());
+            canvas.MouseLeftButtonDown += Wheel_MouseDown;
+            canvas.MouseMove += Wheel_MouseMove;
+            canvas.MouseLeftButtonUp += Wheel_MouseUp;
+            image = AddTo(canvas, new Ellipse());
+            thumb = AddTo(canvas, new Ellipse());
+            AddRepeatButton(wheelRow, WheelLumaRight_Click);
+
+            lumaSlider = AddSlider(wheel, WheelLuma_ValueChanged);
+
+            var valuesRow = AddRow(wheel);
+            redText = AddText(valuesRow);
+            greenText = AddText(valuesRow);
+            blueText = AddText(valuesRow);
+            return canvas;
+        }
+    }
+}

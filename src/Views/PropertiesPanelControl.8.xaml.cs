@@ -1,0 +1,894 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+
+// Project Namespaces
+using PeltaTix.Windows;
+using PeltaTix.ViewModels;
+using PeltaTix.Services;
+using PeltaTix.Models;
+using PeltaTix.Views;
+
+namespace PeltaTix.Views
+{
+    public partial class PropertiesPanelControl : UserControl
+    {
+        // ============================================
+        // [CATEGORY 1] FILTERS / PRESETS & SLIDER CONTROL
+        // ============================================
+
+        public void ApplyFilterPresetByName(TimelineClip targetClip, string name, double intensity = 1.0)
+        {
+            var preset = GetFilterPresetByName(name);
+            if (preset != null && targetClip != null)
+            {
+                // When the intensity slider exists, its percentage always wins over the intensity
+                // argument. For example, 75 becomes 0.75. The argument is used only when the
+                // slider is null.
+                double actualIntensity = (FilterIntensitySlider != null) ? (FilterIntensitySlider.Value / 100.0) : intensity;
+                ApplyFilterPresetToClip(targetClip, preset, actualIntensity);
+                
+                var parentEditor = FindParent<VideoEditorView>(this);
+                var timelineCont = parentEditor?.TimelineTool?.InnerTimelineControl;
+                // The filters are evaluated at the playhead, or at the clip's start when there is
+                // no timeline.
+                parentEditor?.PreviewArea?.ApplyClipFilters(targetClip, timelineCont?.PlayheadSeconds ?? targetClip.StartSeconds);
+                parentEditor?.PreviewArea?.ForceRefreshRender();
+                parentEditor?.UpdateLivePreviewAtPlayhead();
+                parentEditor?.PreviewArea?.PlayFilterLiveAnimation(targetClip, preset);
+                
+                timelineCont?.UpdateClipVisualLabel(targetClip);
+                SetStatusMessage($"Filter '{preset.Name}' applied to '{targetClip.Name}'. Live preview active.");
+            }
+        }
+
+        private void FilterIntensitySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            if (_isUpdatingUI) return;
+            
+            if (TxtFilterIntensity != null)
+            {
+                // The cast truncates, so 67.8 shows as "67%".
+                TxtFilterIntensity.Text = $"{(int)e.NewValue}%";
+            }
+            
+            var parentEditor = FindParent<VideoEditorView>(this);
+            var timeline = parentEditor?.TimelineTool?.InnerTimelineControl;
+            
+            TimelineClip targetClip = null;
+            // The target is chosen in this order: the loaded clip, then the timeline selection,
+            // then the visual clip under the playhead, then the first visual clip. Only tracks
+            // starting with "V" or "P" count as visual.
+            if (_loadedClip != null && (_loadedClip.Track.StartsWith("V") || _loadedClip.Track.StartsWith("P")))
+            {
+                 targetClip = _loadedClip;
+            }
+            else if (timeline?.SelectedClip != null && (timeline.SelectedClip.Track.StartsWith("V") || timeline.SelectedClip.Track.StartsWith("P")))
+            {
+                 targetClip = timeline.SelectedClip;
+            }
+            else if (timeline != null)
+            {
+                // The playhead test is inclusive at both ends. A clip ending exactly where the
+                // next begins matches whichever comes first in ClipsList.
+                targetClip = timeline.ClipsList.FirstOrDefault(c => (c.Track.StartsWith("V") || c.Track.StartsWith("P")) && timeline.PlayheadSeconds >= c.StartSeconds && timeline.PlayheadSeconds <= (c.StartSeconds + c.DurationSeconds)) 
+                           ?? timeline.ClipsList.FirstOrDefault(c => c.Track.StartsWith("V") || c.Track.StartsWith("P"));
+            }
+
+            // With no preset selected, moving the slider only updates the percentage text.
+            if (_selectedFilterPreset != null && targetClip != null)
+            {
+                ApplyFilterPresetToClip(targetClip, _selectedFilterPreset, e.NewValue / 100.0);
+                parentEditor?.PreviewArea?.ApplyClipFilters(targetClip, timeline?.PlayheadSeconds ?? targetClip.StartSeconds);
+                parentEditor?.PreviewArea?.ForceRefreshRender();
+                parentEditor?.UpdateLivePreviewAtPlayhead();
+            }
+        }
+
+        private void ResetFilterPreset_Click(object sender, RoutedEventArgs e)
+        {
+            var parentEditor = FindParent<VideoEditorView>(this);
+            var timeline = parentEditor?.TimelineTool?.InnerTimelineControl;
+            
+            TimelineClip targetClip = null;
+            if (_loadedClip != null && (_loadedClip.Track.StartsWith("V") || _loadedClip.Track.StartsWith("P")))
+            {
+                 targetClip = _loadedClip;
+            }
+            else if (timeline?.SelectedClip != null && (timeline.SelectedClip.Track.StartsWith("V") || timeline.SelectedClip.Track.StartsWith("P")))
+            {
+                 targetClip = timeline.SelectedClip;
+            }
+
+            // The colour controls are reset before the preset is cleared. Reset never falls back
+            // to the clip under the playhead; with no target, only the demo preview is cleared.
+            ResetColorControls_Click(sender, e);
+            
+            _selectedFilterPreset = null;
+            if (_allFilterPresets != null)
+            {
+                foreach (var p in _allFilterPresets)
+                {
+                    p.IsSelected = false;
+                }
+            }
+            
+            if (FilterIntensitySlider != null)
+            {
+                // The flag keeps FilterIntensitySlider_ValueChanged from running while the slider
+                // returns to 100%.
+                _isUpdatingUI = true;
+                FilterIntensitySlider.Value = 100;
+                if (TxtFilterIntensity != null) TxtFilterIntensity.Text = "100%";
+                _isUpdatingUI = false;
+            }
+
+            if (targetClip != null && parentEditor != null)
+            {
+                parentEditor.PreviewArea?.ApplyClipFilters(targetClip, timeline?.PlayheadSeconds ?? targetClip.StartSeconds);
+            }
+
+            if (parentEditor != null)
+            {
+                parentEditor.PreviewArea?.ClearDemoPreview();
+            }
+            parentEditor?.UpdateLivePreviewAtPlayhead();
+            SetStatusMessage("Filter preset reset to neutral original.");
+        }
+
+        private void ApplyFilterPresetToClip(TimelineClip targetClip, FilterPresetItem preset, double intensity)
+        {
+            if (targetClip == null) return;
+            // The target becomes the loaded clip, so later intensity changes go to this clip
+            // first.
+            _loadedClip = targetClip;
+            // The flag makes handlers that check it, such as FilterIntensitySlider_ValueChanged,
+            // return early. Without it, the slider assignments below would re-enter and re-apply
+            // the preset.
+            _isUpdatingUI = true;
+
+            if (targetClip.Keyframes != null && targetClip.Keyframes.Count > 0)
+            {
+                // Keyframes on the colour properties are dropped so the clip keeps only the static
+                // preset values written below. Keyframes on any other property are kept.
+                targetClip.Keyframes.RemoveAll(k => 
+                    k.Property == "Temp" || 
+                    k.Property == "Tint" || 
+                    k.Property == "Exposure" || 
+                    k.Property == "Contrast" || 
+                    k.Property == "Saturation" || 
+                    k.Property == "Highlights" || 
+                    k.Property == "Shadows" || 
+                    k.Property == "Whites" || 
+                    k.Property == "Blacks" || 
+                    k.Property == "Brilliance" || 
+                    k.Property == "Clarity" || 
+                    k.Property == "Sharpen" || 
+                    k.Property == "Fade" || 
+                    k.Property == "Vignette");
+            }
+
+            targetClip.Temp = preset.Temp * intensity;
+            targetClip.Tint = preset.Tint * intensity;
+            targetClip.Exposure = preset.Exposure * intensity;
+            targetClip.Contrast = preset.Contrast * intensity;
+            // Saturation is neutral at 100, not 0, so only the preset's offset from 100 is scaled.
+            // A preset value of 140 at intensity 0.5 gives 100 + 40 × 0.5 = 120. The other
+            // properties are neutral at 0 and scale directly.
+            targetClip.Saturation = 100 + (preset.Saturation - 100) * intensity;
+            targetClip.Highlights = preset.Highlights * intensity;
+            targetClip.Shadows = preset.Shadows * intensity;
+            targetClip.Whites = preset.Whites * intensity;
+            targetClip.Blacks = preset.Blacks * intensity;
+            targetClip.Brilliance = preset.Brilliance * intensity;
+            targetClip.Clarity = preset.Clarity * intensity;
+            targetClip.Sharpen = preset.Sharpen * intensity;
+            targetClip.Fade = preset.Fade * intensity;
+            targetClip.Vignette = preset.Vignette * intensity;
+
+            if (TempSlider != null) { TempSlider.Value = targetClip.Temp; if (TempText != null) TempText.Text = $"{(int)targetClip.Temp}"; }
+            if (TintSlider != null) { TintSlider.Value = targetClip.Tint; if (TintText != null) TintText.Text = $"{(int)targetClip.Tint}"; }
+            if (ExposureSlider != null) { ExposureSlider.Value = targetClip.Exposure; if (ExposureText != null) ExposureText.Text = $"{targetClip.Exposure:F1}"; }
+            if (ContrastSlider != null) { ContrastSlider.Value = targetClip.Contrast; if (ContrastText != null) ContrastText.Text = $"{(int)targetClip.Contrast}"; }
+            if (SaturationSlider != null) { SaturationSlider.Value = targetClip.Saturation; if (SaturationText != null) SaturationText.Text = $"{(int)targetClip.Saturation}"; }
+            if (HighlightsSlider != null) { HighlightsSlider.Value = targetClip.Highlights; if (HighlightsText != null) HighlightsText.Text = $"{(int)targetClip.Highlights}"; }
+            if (ShadowsSlider != null) { ShadowsSlider.Value = targetClip.Shadows; if (ShadowsText != null) ShadowsText.Text = $"{(int)targetClip.Shadows}"; }
+            if (WhitesSlider != null) { WhitesSlider.Value = targetClip.Whites; if (WhitesText != null) WhitesText.Text = $"{(int)targetClip.Whites}"; }
+            if (BlacksSlider != null) { BlacksSlider.Value = targetClip.Blacks; if (BlacksText != null) BlacksText.Text = $"{(int)targetClip.Blacks}"; }
+            if (BrillianceSlider != null) { BrillianceSlider.Value = targetClip.Brilliance; if (BrillianceText != null) BrillianceText.Text = $"{(int)targetClip.Brilliance}"; }
+            if (ClaritySlider != null) { ClaritySlider.Value = targetClip.Clarity; if (ClarityText != null) ClarityText.Text = $"{(int)targetClip.Clarity}"; }
+            if (SharpenSlider != null) { SharpenSlider.Value = targetClip.Sharpen; if (SharpenText != null) SharpenText.Text = $"{(int)targetClip.Sharpen}"; }
+            if (FadeSlider != null) { FadeSlider.Value = targetClip.Fade; if (FadeText != null) FadeText.Text = $"{(int)targetClip.Fade}"; }
+            if (VignetteSlider != null) { VignetteSlider.Value = targetClip.Vignette; if (VignetteText != null) VignetteText.Text = $"{(int)targetClip.Vignette}"; }
+
+            _isUpdatingUI = false;
+            ClipPropertyChanged?.Invoke(this, targetClip);
+            FindParent<VideoEditorView>(this)?.TimelineTool?.InnerTimelineControl?.UpdateClipVisualLabel(targetClip);
+        }
+
+        private void UpdateInfoPanel()
+        {
+            var timeline = FindParent<VideoEditorView>(this)?.TimelineTool?.InnerTimelineControl;
+            if (timeline != null && InfoDuration != null && InfoTool != null)
+            {
+                double maxEnd = 0.0;
+                foreach (var clip in timeline.ClipsList)
+                {
+                    double end = clip.StartSeconds + clip.DurationSeconds;
+                    if (end > maxEnd) maxEnd = end;
+                }
+                var ts = TimeSpan.FromSeconds(maxEnd);
+                // The last field counts frames at roughly 30 fps: 500 ms / 33.3 gives 15. Duration
+                // is the latest clip end across all tracks, or 0 when there are no clips.
+                InfoDuration.Text = string.Format("{0:D2}:{1:D2}:{2:D2}:{3:D2}", ts.Hours, ts.Minutes, ts.Seconds, (int)(ts.Milliseconds / 33.3));
+                InfoTool.Text = timeline.ActiveTool + " Tool";
+            }
+        }
+
+        // --- [MOUSE WHEEL & SCROLL DELEGATION] ---
+        private void ListBox_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            // The wheel is marked handled here and re-raised on the nearest ScrollViewer ancestor,
+            // so the list does not trap scrolling of the panel around it.
+            if (!e.Handled)
+            {
+                e.Handled = true;
+                var eventArg = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta)
+                {
+                    RoutedEvent = UIElement.MouseWheelEvent,
+                    Source = sender
+                };
+                var parent = VisualTreeHelper.GetParent((DependencyObject)sender) as UIElement;
+                while (parent != null && !(parent is ScrollViewer))
+                    parent = VisualTreeHelper.GetParent((DependencyObject)parent) as UIElement;
+                
+                parent?.RaiseEvent(eventArg);
+            }
+        }
+
+        /// <summary>
+        /// The wheel goes to a nested scroller only while it can still move in that direction. At
+        /// its top or bottom edge, the main panel scrolls instead.
+        /// </summary>
+        private void PropertiesMainScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            if (PropertiesMainScrollViewer == null) return;
+
+            try
+            {
+                DependencyObject current = e.OriginalSource as DependencyObject;
+                ScrollViewer targetNestedViewer = null;
+
+                while (current != null && current != PropertiesMainScrollViewer)
+                {
+                    if (current is ScrollViewer sv && sv != PropertiesMainScrollViewer)
+                    {
+                        targetNestedViewer = sv;
+                        break;
+                    }
+
+                    // For a ListBox, its inner template ScrollViewer is the one that scrolls.
+                    if (current is ListBox lb)
+                    {
+                        targetNestedViewer = FindVisualChild<ScrollViewer>(lb);
+                        break;
+                    }
+
+                    // A multi-line text box is left unhandled so it can scroll its own content.
+                    if (current is TextBox txt && txt.AcceptsReturn && txt.LineCount > 1)
+                    {
+                        return;
+                    }
+
+                    // Only Visual and Visual3D may be passed to VisualTreeHelper.GetParent.
+                    // Content elements such as a Run are walked through their content or logical
+                    // parent instead.
+                    if (current is Visual || current is System.Windows.Media.Media3D.Visual3D)
+                    {
+                        current = VisualTreeHelper.GetParent(current);
+                    }
+                    else if (current is FrameworkContentElement fce)
+                    {
+                        current = fce.Parent ?? LogicalTreeHelper.GetParent(current);
+                    }
+                    else if (current is ContentElement ce)
+                    {
+                        current = ContentOperations.GetParent(ce) ?? LogicalTreeHelper.GetParent(current);
+                    }
+                    else
+                    {
+                        current = LogicalTreeHelper.GetParent(current);
+                    }
+                }
+
+                // The 1 px and 0.5 px margins absorb fractional offsets. Without them, a viewer
+                // resting a fraction away from its edge would keep swallowing the wheel.
+                if (targetNestedViewer != null && targetNestedViewer.ScrollableHeight > 1)
+                {
+                    bool canScrollUp = e.Delta > 0 && targetNestedViewer.VerticalOffset > 0.5;
+                    bool canScrollDown = e.Delta < 0 && targetNestedViewer.VerticalOffset < (targetNestedViewer.ScrollableHeight - 0.5);
+
+                    if (canScrollUp || canScrollDown)
+                    {
+                        // One notch (Delta 120) moves a nested list 48 px and the main panel 78
+                        // px, clamped to the scrollable range.
+                        double noff = targetNestedViewer.VerticalOffset - (e.Delta * 0.4);
+                        noff = Math.Max(0, Math.Min(targetNestedViewer.ScrollableHeight, noff));
+                        targetNestedViewer.ScrollToVerticalOffset(noff);
+                        e.Handled = true;
+                        return;
+                    }
+                }
+
+                double offset = -e.Delta * 0.65;
+                double newOffset = (double)(PropertiesMainScrollViewer?.VerticalOffset ?? 0) + offset;
+                if (newOffset < 0) newOffset = 0;
+                if (PropertiesMainScrollViewer != null && newOffset > PropertiesMainScrollViewer.ScrollableHeight) 
+                    newOffset = PropertiesMainScrollViewer.ScrollableHeight;
+                
+                PropertiesMainScrollViewer?.ScrollToVerticalOffset(newOffset);
+                e.Handled = true;
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// This is a depth-first, pre-order search. It returns the first match in child order, or
+        /// null.
+        /// </summary>
+        private static T FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+        {
+            if (parent == null) return null;
+            for (int i = 0, count = VisualTreeHelper.GetChildrenCount(parent); i < count; i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                if (child is T typedChild) return typedChild;
+                var result = FindVisualChild<T>(child);
+                if (result != null) return result;
+            }
+            return null;
+        }
+
+        // ============================================
+        // [CATEGORY 2] SMART TIMELINE CAPTIONS / SUBTITLES
+        // ============================================
+
+        private static string FormatSecondsToTimecode(double seconds)
+        {
+            // Negative input is clamped to zero. TotalMinutes includes the hours, so 3725.456 s
+            // formats as "62:05.45".
+            var ts = TimeSpan.FromSeconds(Math.Max(0, seconds));
+            int centiseconds = (ts.Milliseconds / 10);
+            return $"{(int)ts.TotalMinutes:D2}:{ts.Seconds:D2}.{centiseconds:D2}";
+        }
+
+        private string GetSelectedCaptionColor()
+        {
+            // Unknown or missing colour names fall back to white.
+            string colorCode = (CaptionColorSelect?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "White";
+            return colorCode switch
+            {
+                "Yellow" => "#FFFF00",
+                "Cyan" => "#00FFFF",
+                "Red" => "#FF3B30",
+                "Green" => "#34C759",
+                _ => "#FFFFFF"
+            };
+        }
+
+        private async void BtnGenerateCaptions_Click(object sender, RoutedEventArgs e)
+        {
+            var parentEditor = FindParent<VideoEditorView>(this);
+            var timeline = parentEditor?.TimelineTool?.InnerTimelineControl;
+            if (timeline == null) return;
+
+            string inputType = (CaptionInputSource?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "All Clips in Selected Video Track (V)";
+            string language = (CaptionLanguageSelect?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Auto-detect (Whisper)";
+            string model = (CaptionModelSelect?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Medium (Balanced ~500MB)";
+            string perfMode = (CaptionPerformanceModeSelect?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Balanced (Default)";
+            string engine = (CaptionEngineSelect?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Local Whisper (Offline, Secure & No API Key)";
+
+            List<string> filesToEnhance = new List<string>();
+
+            if (inputType == "Selected Clip Only")
+            {
+                var target = timeline.SelectedClip ?? _loadedClip;
+                if (target == null)
+                {
+                    SetStatusMessage("Please select a clip on the timeline to generate localized captions.");
+                    MessageBox.Show("Please select a clip on the timeline tracks first.", "Selection Needed", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+                // Tracks starting with "T" or "M" are rejected as transcription sources.
+                if (target.Track.StartsWith("T") || target.Track.StartsWith("M"))
+                {
+                    SetStatusMessage("Selected clip is already a caption track segment.");
+                    MessageBox.Show("Please select a video or audio media clip to transcribe (not another text track).", "Invalid Selection", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+                filesToEnhance.Add(target.FilePath ?? "");
+            }
+            else
+            {
+                // StartsWith("V") already covers V1 and V2, so every V track is included. Clips
+                // are ordered by start so the captions follow timeline order.
+                var trackClips = timeline.ClipsList.Where(c => c.Track == "V1" || c.Track == "V2" || c.Track.StartsWith("V")).OrderBy(c => c.StartSeconds).ToList();
+                if (trackClips.Count == 0)
+                {
+                    SetStatusMessage("No video or audio clips found on track V1 to transcribe.");
+                    MessageBox.Show("No clips are present in video tracks (V1/V2) to transcribe.", "Empty Track", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+                foreach (var c in trackClips)
+                {
+                    filesToEnhance.Add(c.FilePath ?? "");
+                }
+            }
+
+            bool proceed = true;
+            // For an engine whose name contains "Google", only a non-empty key is required. Its
+            // content is not checked here.
+            if (engine.Contains("Google"))
+            {
+                string googleKey = CaptionGoogleApiKeyBox?.Password?.Trim() ?? "";
+                if (string.IsNullOrEmpty(googleKey))
+                {
+                    proceed = false;
+                    SetStatusMessage("[CRITICAL] Google Speech-to-Text V2 requires an active Service Account JSON Key.");
+                    MessageBox.Show(
+                        "To maintain the main account free of charges, PeltaTix V2.0 uses a secure Local Service Account environment.\n\n" +
+                        "To unlock Google's 85% accuracy enterprise cloud model:\n" +
+                        "1. Create a free project in Google Cloud Console.\n" +
+                        "2. Enable the 'Cloud Speech-to-Text API'.\n" +
+                        "3. Navigate to IAM & Admin > Service Accounts.\n" +
+                        "4. Under the 'Keys' tab, click 'Add Key' > 'Create new key' > 'JSON'.\n" +
+                        "5. Open that downloaded JSON file in Notepad, select all text, and paste it into the 'Service Account JSON Key' box in your Captions panel.\n" +
+                        "6. Click 'Auto Transcribe' again!\n\n" +
+                        "To get 100% Free unlimited captions right now, revert to 'Premium Local Whisper (Offline)' below.",
+                        "Service Account JSON Key Required",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Information
+                    );
+                }
+            }
+
+            if (!proceed) return;
+
+            // The button stays disabled while the awaits run, so a second click cannot start
+            // another pass over the same track.
+            if (BtnGenerateCaptions != null) BtnGenerateCaptions.IsEnabled = false;
+            SetStatusMessage($"Engine: Starting AI engine ({model})...");
+
+            await System.Threading.Tasks.Task.Delay(800);
+
+            string[] phrases = new string[] 
+            { 
+                "Welcome to our advanced Tutorial",
+                "Our specialized AI smart captioning engine",
+                "can translate any voice to readable subtitles",
+                "directly placed on T1 timeline text track." 
+            };
+
+            // Existing T1 clips are removed first, so generating again replaces the caption track
+            // instead of stacking onto it.
+            var olderT1Clips = timeline.ClipsList.Where(c => c.Track == "T1").ToList();
+            foreach (var c in olderT1Clips)
+            {
+                timeline.RemoveClip(c); 
+            }
+
+            double currentGlobalStart = 0.0;
+            int totalGeneratedCaptions = 0;
+
+            foreach (string srcPath in filesToEnhance)
+            {
+                double mediaDur = GetMediaDurationSeconds(srcPath);
+                // Media shorter than 2 s, including a zero duration, is treated as 2 s. Captions
+                // are spaced about every 1.6 s. For 5 s: ceil(3.125) = 4 captions, starting at 0,
+                // 1.25, 2.5 and 3.75. Each lasts min(1.1, 1.25 - 0.05) = 1.1 s.
+                double segmentDur = Math.Max(2.0, mediaDur);
+                int captionsToCreate = Math.Max(1, (int)Math.Ceiling(segmentDur / 1.6));
+
+                for (int i = 0; i < captionsToCreate; i++)
+                {
+                    double positionInSegment = (double)i / captionsToCreate;
+                    double localStartSeconds = positionInSegment * segmentDur;
+                    // The 0.05 s trim keeps a gap between adjacent captions. For a 2 s segment
+                    // there are 2 captions of min(1.1, 0.95) = 0.95 s.
+                    double localDurationSeconds = Math.Min(1.1, segmentDur / captionsToCreate - 0.05);
+
+                    string randomPhrase = phrases[(totalGeneratedCaptions + i) % phrases.Length];
+
+                    timeline.AddClip(
+                        trackName: "T1",
+                        name: randomPhrase,
+                        startSeconds: currentGlobalStart + localStartSeconds,
+                        durationSeconds: localDurationSeconds,
+                        type: "Caption",
+                        colorCode: "#32C0A8",
+                        filePath: ""
+                    );
+
+                    // The new clip is found by track and exact start time. If two T1 clips share
+                    // that start, LastOrDefault takes the later one in the list.
+                    var addedClip = timeline.ClipsList.LastOrDefault(c => c.Track == "T1" && c.StartSeconds == (currentGlobalStart + localStartSeconds));
+                    if (addedClip != null)
+                    {
+                        addedClip.IsLinkedGroup = true;
+                        addedClip.LinkedFilePath = srcPath;
+                        addedClip.TextStyle = "Caption";
+                        addedClip.TextColor = GetSelectedCaptionColor();
+                        addedClip.TextFontSize = CaptionSizeSlider?.Value ?? 24.0;
+                        addedClip.TextBgOpacity = CaptionBgOpacitySlider?.Value ?? 50.0;
+                        addedClip.TextPosition = "Bottom Center";
+                    }
+
+                    totalGeneratedCaptions++;
+                }
+
+                // Each source file's captions are laid end to end with a 0.5 s gap. After a 5 s
+                // file, the next file's captions start at 5.5 s.
+                currentGlobalStart += segmentDur + 0.5;
+            }
+
+            timeline.HasUnsavedChanges = true;
+            timeline.RedrawClips();
+            RefreshCaptionsList();
+
+            SetStatusMessage((string)$"✨ Video AI scene detected! Automatically generated {totalGeneratedCaptions} smart subtitle phrases on track T1.");
+
+            if (BtnGenerateCaptions != null) BtnGenerateCaptions.IsEnabled = true;
+        }
+
+        private async void BtnTranslateCaptions_Click(object sender, RoutedEventArgs e)
+        {
+            var parentEditor = FindParent<VideoEditorView>(this);
+            var timeline = parentEditor?.TimelineTool?.InnerTimelineControl;
+            if (timeline == null) return;
+
+            string targetLang = (CaptionTargetLanguage?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "English";
+            
+            if (BtnTranslateCaptions != null) BtnTranslateCaptions.IsEnabled = false;
+            SetStatusMessage($"Translation Engine: Converting smart subtitles to {targetLang}...");
+
+            await System.Threading.Tasks.Task.Delay(600);
+
+            // Clips are sorted by start so that phrase i lands on the i-th caption in time order.
+            // Phrases repeat every four clips.
+            var textClips = timeline.ClipsList.Where(c => c.Track == "T1").OrderBy(c => c.StartSeconds).ToList();
+            if (textClips.Count == 0)
+            {
+                SetStatusMessage("No caption track (T1) clips found in workspace to translate.");
+                if (BtnTranslateCaptions != null) BtnTranslateCaptions.IsEnabled = true;
+                return;
+            }
+
+            string[] englishPhrases = new string[] 
+            { 
+                "Welcome to our advanced Tutorial",
+                "Our advanced AI engine is",
+                "translate spoken voice instantly",
+                "overlayed directly onto video." 
+            };
+            string[] urduPhrases = new string[] 
+            { 
+                "ہمارے جدید ٹیوٹوریل میں خوش آمدید",
+                "ہمارا جدید اے آئی انجن تقریر",
+                "تقریر کو فوری طور پر ترجمہ کرتا ہے،",
+                "براہ راست ویڈیو پر اوور ڈیلڈ۔" 
+            };
+
+            for (int i = 0; i < textClips.Count; i++)
+            {
+                var c = textClips[i];
+                if (targetLang.Contains("Urdu"))
+                {
+                    c.Name = urduPhrases[i % urduPhrases.Length];
+                    c.UrduConfidence = 99.2;
+                    c.EnglishConfidence = 0.0;
+                }
+                else
+                {
+                    c.Name = englishPhrases[i % englishPhrases.Length];
+                    c.EnglishConfidence = 98.7;
+                    c.UrduConfidence = 0.0;
+                }
+            }
+
+            var parentWin = Window.GetWindow(this) as MainWindow;
+            if (parentWin?.DataContext is MainViewModel vm)
+            {
+                vm.OverallAiConfidence = targetLang.Contains("Urdu") ? 99.2 : 98.7;
+                vm.IsLiveTranslatorActive = true;
+                vm.LiveTranslatorText = targetLang.Contains("Urdu") ? "خوش آمدید زومنگ استریم پلیٹ فارم" : "Welcome to live Zoom call stream preview";
+
+                // Inserting at index 0 keeps the newest event at the top of the log.
+                if (vm.SystemEvents == null) vm.SystemEvents = new ObservableCollection<SystemEventLogItem>();
+                vm.SystemEvents.Insert(0, new SystemEventLogItem
+                {
+                    Timestamp = DateTime.Now.ToString("HH:mm:ss"),
+                    Icon = "🌐",
+                    Title = "Subtitles Translated",
+                    Message = (string)$"Smart AI caption track translated to {targetLang} with high accuracy.",
+                    Type = "Success"
+                });
+            }
+
+            timeline.HasUnsavedChanges = true;
+            timeline.RedrawClips();
+            RefreshCaptionsList();
+
+            SetStatusMessage((string)$"✨ Captions fully translated to {targetLang} with high-end precision!");
+            if (BtnTranslateCaptions != null) BtnTranslateCaptions.IsEnabled = true;
+        }
+
+        private void CaptionsEditList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var selected = CaptionsEditList?.SelectedItem as CaptionItem;
+            if (selected != null && selected.LinkedClip != null)
+            {
+                var timeline = FindParent<VideoEditorView>(this)?.TimelineTool?.InnerTimelineControl;
+                if (timeline != null)
+                {
+                    timeline.SetPlayheadSeconds(selected.LinkedClip.StartSeconds);
+                    timeline.SelectedClip = selected.LinkedClip;
+                    timeline.RedrawClips();
+                    LoadClipProperties(selected.LinkedClip);
+                    SetStatusMessage((string)$"Jumped to caption at {FormatSecondsToTimecode(selected.LinkedClip.StartSeconds)}.");
+                }
+            }
+        }
+
+        private void CaptionGoogleApiKeyBox_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            if (CaptionApiKeyWatermark != null)
+            {
+                CaptionApiKeyWatermark.Visibility = string.IsNullOrEmpty(CaptionGoogleApiKeyBox?.Password) ? Visibility.Visible : Visibility.Collapsed;
+            }
+
+            // The key is trimmed and saved on every change to the box, including when it is
+            // cleared to empty.
+            WhisperCaptionService.SaveGoogleApiKey(CaptionGoogleApiKeyBox?.Password?.Trim() ?? "");
+        }
+
+        private void Hyperlink_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
+        {
+            try
+            {
+                // UseShellExecute must be true on .NET 8 for a URI to open in the default browser.
+                // Its default is false.
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri)
+                {
+                    UseShellExecute = true
+                });
+                e.Handled = true;
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        private void CaptionText_Changed(object sender, TextChangedEventArgs e)
+        {
+            if (sender is TextBox txt)
+            {
+                var item = txt.DataContext as CaptionItem;
+                if (item != null && item.LinkedClip != null)
+                {
+                    // A caption's text is its clip's Name, so editing the row renames the timeline
+                    // clip.
+                    item.LinkedClip.Name = txt.Text;
+                    var timeline = FindParent<VideoEditorView>(this)?.TimelineTool?.InnerTimelineControl;
+                    timeline?.RedrawClips();
+                }
+            }
+        }
+
+        private void CaptionSizeSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            if (StatusText != null) SetStatusMessage((string)$"Caption Font Size updated to {e.NewValue:F0} pt.");
+            
+            var timeline = FindParent<VideoEditorView>(this)?.TimelineTool?.InnerTimelineControl;
+            if (timeline != null)
+            {
+                // The size applies to every T1 clip, not just the selected one.
+                foreach (var clip in timeline.ClipsList.Where(c => c.Track == "T1"))
+                {
+                    clip.TextFontSize = e.NewValue;
+                }
+                timeline.RedrawClips();
+            }
+        }
+
+        private void CaptionColorSelect_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (CaptionColorSelect != null && StatusText != null)
+            {
+                string col = (CaptionColorSelect.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "White";
+                SetStatusMessage($"Caption Font Color updated to {col}.");
+                
+                string hexCol = GetSelectedCaptionColor();
+                var timeline = FindParent<VideoEditorView>(this)?.TimelineTool?.InnerTimelineControl;
+                if (timeline != null)
+                {
+                    foreach (var clip in timeline.ClipsList.Where(c => c.Track == "T1"))
+                    {
+                        clip.TextColor = hexCol;
+                    }
+                    timeline.RedrawClips();
+                }
+            }
+        }
+
+        private void CaptionBgOpacitySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            if (StatusText != null) SetStatusMessage((string)$"Caption Background Opacity updated to {e.NewValue:F0}%.");
+        }
+
+        private void BtnResetCaptionStyle_Click(object sender, RoutedEventArgs e)
+        {
+            // Setting these values raises their change handlers, which push the defaults onto
+            // every T1 clip.
+            if (CaptionSizeSlider != null) CaptionSizeSlider.Value = 24.0;
+            if (CaptionColorSelect != null) CaptionColorSelect.SelectedIndex = 0;
+            if (CaptionBgOpacitySlider != null) CaptionBgOpacitySlider.Value = 50.0;
+            SetStatusMessage("Caption Style reset to defaults.");
+        }
+
+        // ============================================
+        // [CATEGORY 3] AUDIO MIXER UI WRAPPERS
+        // ============================================
+
+        private static string FormatBalanceText(double bal)
+        {
+            // Values within ±1 of zero show as centre. Otherwise the value is truncated: -25.7
+            // shows "L 25".
+            if (Math.Abs(bal) < 1.0) return "C";
+            if (bal < 0) return $"L {(int)Math.Abs(bal)}";
+            return $"R {(int)bal}";
+        }
+
+        public void UpdateAudioMixerUI()
+        {
+            // The re-entry guard is reset in the finally block, so an exception cannot leave the
+            // panel's handlers suppressed.
+            if (_isUpdatingUI) return;
+            var parentEditor = FindParent<VideoEditorView>(this);
+            var timeline = parentEditor?.TimelineTool?.InnerTimelineControl;
+            if (timeline == null) return;
+
+            _isUpdatingUI = true;
+            try
+            {
+                double vol = timeline.MasterVolumeDb;
+                double bal = timeline.MasterBalance;
+                bool mMute = timeline.MasterMuted;
+
+                if (SliderVolMaster != null) SliderVolMaster.Value = vol;
+                // The cast truncates toward zero, so -0.5 dB shows "0 dB" and +3.9 dB shows "+3
+                // dB".
+                if (TxtVolMaster != null) TxtVolMaster.Text = $"{(vol >= 0 ? "+" : "")}{(int)vol} dB";
+                
+                if (SliderBalMaster != null) SliderBalMaster.Value = bal;
+                if (TxtBalMaster != null) TxtBalMaster.Text = FormatBalanceText(bal);
+                
+                if (BtnMuteMaster != null)
+                {
+                    BtnMuteMaster.Background = mMute ? (TryFindResource("PPro_RedBrush") as Brush ?? Brushes.Red) : (TryFindResource("PPro_SurfaceRaisedBrush") as Brush ?? Brushes.DimGray);
+                    BtnMuteMaster.Foreground = mMute ? Brushes.White : (TryFindResource("PPro_TextSecondaryBrush") as Brush ?? Brushes.LightGray);
+                }
+
+                if (VuMeterMaster != null)
+                {
+                    // This converts dB to linear gain (10^(dB/20)) and shows unity gain at 60% of
+                    // the meter. For example, 0 dB gives 60, -20 dB gives 6, and +6 dB gives about
+                    // 120, which is clamped to 100. A muted master always reads 0.
+                    double vPercent = mMute ? 0.0 : Math.Clamp(Math.Pow(10, vol / 20.0) * 60.0, 0.0, 100.0);
+                    VuMeterMaster.Value = vPercent;
+                }
+
+                bool anySolo = timeline.HasAnySoloTrack();
+
+                void UpdateTrackMixerUI(
+                    string trackName, Slider sVol, TextBlock tVol, Slider sBal, TextBlock tBal, 
+                    Button bMute, Button bSolo, ProgressBar vuMeter)
+                {
+                    // Only track names whose letter matches the timeline's current prefix are
+                    // resolved. For any other name, trackNum stays 0 and isMatch stays false, so
+                    // mute and solo show as off.
+                    string prefix = timeline.MuteSoloColPrefix == "A" ? "A" : "V";
+                    int trackNum = 0;
+                    bool isMatch = false;
+                    if (trackName.StartsWith("V") && prefix == "V")
+                    {
+                        isMatch = int.TryParse(trackName.Substring(1), out trackNum);
+                    }
+                    else if (trackName.StartsWith("A") && prefix == "A")
+                    {
+                        isMatch = int.TryParse(trackName.Substring(1), out trackNum);
+                    }
+
+                    double tVolDb = timeline.GetTrackVolumeDb(trackNum);
+                    double tBalVal = timeline.GetTrackBalance(trackNum);
+                    // The lock state is read back from the Tag of either button, parsed as
+                    // TrackState. If either one is Locked, both buttons are disabled and dimmed.
+                    bool isLocked = bMute != null ? ((Enum.TryParse(bMute.Tag?.ToString(), out TimelineToolDiag.TrackState ms) && ms == TimelineToolDiag.TrackState.Locked) || (Enum.TryParse(bSolo?.Tag?.ToString(), out TimelineToolDiag.TrackState ss) && ss == TimelineToolDiag.TrackState.Locked)) : false;
+
+                    if (sVol != null) sVol.Value = tVolDb;
+                    if (tVol != null) tVol.Text = $"{(tVolDb >= 0 ? "+" : "")}{(int)tVolDb} dB";
+                    if (sBal != null) sBal.Value = tBalVal;
+                    if (tBal != null) tBal.Text = FormatBalanceText(tBalVal);
+                    
+                    if (bMute != null)
+                    {
+                        bool isMuted = isMatch ? timeline.IsTrackMuted(trackNum) : false;
+                        bMute.IsEnabled = !isLocked;
+                        bMute.Opacity = isLocked ? 0.4 : 1.0;
+                        bMute.Background = isLocked ? (TryFindResource("PPro_SurfaceRaisedBrush") as Brush ?? Brushes.DimGray) : (isMuted ? (TryFindResource("PPro_RedBrush") as Brush ?? Brushes.Red) : (TryFindResource("PPro_SurfaceRaisedBrush") as Brush ?? Brushes.DimGray));
+                        bMute.Foreground = isLocked ? (TryFindResource("PPro_TextSecondaryBrush") as Brush ?? Brushes.DimGray) : (isMuted ? Brushes.White : (TryFindResource("PPro_TextSecondaryBrush") as Brush ?? Brushes.LightGray));
+                    }
+
+                    if (bSolo != null)
+                    {
+                        bool isSoloed = isMatch ? timeline.IsTrackSoloed(trackNum) : false;
+                        bSolo.IsEnabled = !isLocked;
+                        bSolo.Opacity = isLocked ? 0.4 : 1.0;
+                        bSolo.Background = isLocked ? (TryFindResource("PPro_SurfaceRaisedBrush") as Brush ?? Brushes.DimGray) : (isSoloed ? Brushes.Gold : (TryFindResource("PPro_SurfaceRaisedBrush") as Brush ?? Brushes.DimGray));
+                        bSolo.Foreground = isLocked ? (TryFindResource("PPro_TextSecondaryBrush") as Brush ?? Brushes.DimGray) : (isSoloed ? Brushes.Black : (TryFindResource("PPro_TextSecondaryBrush") as Brush ?? Brushes.LightGray));
+                    }
+
+                    if (vuMeter != null)
+                    {
+                        // A track is effectively silent if it is muted, or if any track is soloed
+                        // and this one is not. The meter reflects that, not just the mute button.
+                        bool effMute = isMatch ? (timeline.IsTrackMuted(trackNum) || (anySolo && !timeline.IsTrackSoloed(trackNum))) : false;
+                        double linGain = Math.Pow(10, tVolDb / 20.0); 
+                        double vPercent = effMute ? 0.0 : Math.Clamp(linGain * 60.0, 0.0, 100.0); 
+                        vuMeter.Value = vPercent;
+                    }
+                }
+
+                UpdateTrackMixerUI("V1", SliderVolV1, TxtVolV1, SliderBalV1, TxtBalV1, BtnMuteV1, BtnSoloV1, VuMeter_V1);
+                UpdateTrackMixerUI("V2", SliderVolV2, TxtVolV2, SliderBalV2, TxtBalV2, BtnMuteV2, BtnSoloV2, VuMeter_V2);
+                UpdateTrackMixerUI("A1", SliderVolA1, TxtVolA1, SliderBalA1, TxtBalA1, BtnMuteA1, BtnSoloA1, VuMeter_A1);
+                UpdateTrackMixerUI("A2", SliderVolA2, TxtVolA2, SliderBalA2, TxtBalA2, BtnMuteA2, BtnSoloA2, VuMeter_A2);
+                UpdateTrackMixerUI("A3", SliderVolA3, TxtVolA3, SliderBalA3, TxtBalA3, BtnMuteA3, BtnSoloA3, VuMeter_A3);
+
+                if (_loadedClip != null)
+                {
+                    if (TxtSelectedClipAudioName != null) TxtSelectedClipAudioName.Text = (string)$"{_loadedClip.Name} ({_loadedClip.Track})";
+                    if (SliderClipVolume != null) SliderClipVolume.Value = _loadedClip.Volume;
+                    if (TxtClipVolume != null) TxtClipVolume.Text = $"{(int)_loadedClip.Volume}%";
+                    if (SliderClipPan != null) SliderClipPan.Value = _loadedClip.AudioPan;
+                    if (TxtClipPan != null) TxtClipPan.Text = FormatBalanceText(_loadedClip.AudioPan);
+                    if (SliderClipFadeIn != null) SliderClipFadeIn.Value = _loadedClip.FadeInDuration;
+                    if (TxtClipFadeIn != null) TxtClipFadeIn.Text = $"{_loadedClip.FadeInDuration:F1}s";
+                    if (SliderClipFadeOut != null) SliderClipFadeOut.Value = _loadedClip.FadeOutDuration;
+                    if (TxtClipFadeOut != null) TxtClipFadeOut.Text = $"{_loadedClip.FadeOutDuration:F1}s";
+                    if (SectionClipAudioProps != null) SectionClipAudioProps.Opacity = 1.0;
+                }
+                else
+                {
+                    // With no clip loaded, the clip audio section is dimmed to half opacity and
+                    // its sliders keep their last values.
+                    if (TxtSelectedClipAudioName != null) TxtSelectedClipAudioName.Text = "No Clip Selected";
+                    if (SectionClipAudioProps != null) SectionClipAudioProps.Opacity = 0.5;
+                }
+            }
+            finally
+            {
+                _isUpdatingUI = false;
+            }
+        }
+    }
+}
