@@ -1,0 +1,8 @@
+namespace PeltaTix.Models
+{
+    public enum BadgeAnimation
+    {
+        Pulse,
+        FadeInOut
+    }
+}

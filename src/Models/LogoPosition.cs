@@ -1,0 +1,11 @@
+namespace PeltaTix.Models
+{
+    public enum LogoPosition
+    {
+        TopRight,
+        TopLeft,
+        BottomLeft,
+        BottomRight,
+        Custom
+    }
+}

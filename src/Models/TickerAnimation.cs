@@ -1,0 +1,12 @@
+namespace PeltaTix.Models
+{
+    public enum TickerAnimation
+    {
+        Fade,
+        Elastic,
+        Pulse,
+        Glitch,
+        Matrix,
+        Scanline
+    }
+}

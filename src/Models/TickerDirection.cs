@@ -1,0 +1,8 @@
+namespace PeltaTix.Models
+{
+    public enum TickerDirection
+    {
+        RTL,
+        LTR
+    }
+}

@@ -1,0 +1,11 @@
+namespace PeltaTix.Models
+{
+    public enum TickerPosition
+    {
+        Bottom,
+        Top,
+        Left,
+        Right,
+        Custom
+    }
+}

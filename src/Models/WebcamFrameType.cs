@@ -1,0 +1,41 @@
+namespace PeltaTix.Models
+{
+    public enum WebcamFrameType
+    {
+        Circle,
+        RoundedRectangle,
+        Square,
+        None,
+        NeonGlow,
+        Cinematic,
+        Diamond,
+        Heart,
+        Shield,
+        Octagon,
+        ChamferCorner,
+        CatEars,
+        ArchPortal,
+        Starlight,
+        SlantedEsports,
+        OrnateMirror,
+        CyberVisor,
+        CyberShield,
+        StreamerCrest,
+        DreamCloud,
+        SoftCloud,
+        Cloverleaf,
+        Hexagon,
+        DeltaTriangle,
+        Teardrop,
+        BadgeCrest,
+        Cyberpunk,
+        GoldFrame,
+        EmeraldMatrix,
+        SunsetAmber,
+        CosmicViolet,
+        StadiumPill,
+        RetroTV,
+        GamingHolo,
+        Custom
+    }
+}
