@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using System.IO;
 using System.Text.Json;
 using System.Net.Sockets;
-using AForge.Video;
 using AForge.Video.DirectShow;
 using Microsoft.Win32;
 using NAudio.CoreAudioApi;

@@ -18,7 +18,6 @@ using Microsoft.Win32;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 using PeltaTix.Helpers;
-using PeltaTix.WhisperBridge;
 
 
 namespace PeltaTix.ViewModels

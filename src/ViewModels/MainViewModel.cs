@@ -6,7 +6,6 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ScreenRecorderLib;
 using PeltaTix.Models;
 using PeltaTix.Helpers;
 using PeltaTix.Services;

@@ -6,12 +6,10 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
-using PeltaTix.AI;
 using System.Linq;
 using PeltaTix.Models;
 using PeltaTix.Services;
 using System.Security.Cryptography;
-using PeltaTix.Editing;
 using System.Windows.Media.Effects;
 
 namespace PeltaTix.Views;

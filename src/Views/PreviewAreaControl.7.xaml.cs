@@ -10,7 +10,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.IO;
 using System.Windows.Threading;
-using AForge.Video;
 using AForge.Video.DirectShow;
 using NAudio.Wave;
 using PeltaTix.Models;

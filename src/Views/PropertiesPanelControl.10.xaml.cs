@@ -8,7 +8,6 @@ using System.Windows.Input;
 using ImagingPixelFormat = System.Windows.Media.PixelFormat;
 using Microsoft.Win32;
 using PeltaTix.Helpers;
-using PeltaTix.Views.Rendering;
 
 namespace PeltaTix.Views
 {

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using PeltaTix.Core.Theme;
 using PeltaTix.Models;
 
 namespace PeltaTix.Views

@@ -13,7 +13,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 
 // Project Namespaces
-using PeltaTix.Windows;
 using PeltaTix.ViewModels;
 using PeltaTix.Services;
 using PeltaTix.Models;

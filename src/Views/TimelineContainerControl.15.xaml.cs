@@ -6,10 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using PeltaTix.Audio;
-using PeltaTix.CloudDev;
 using PeltaTix.Helpers;
-using ScreenRecorderLib;
 
 namespace PeltaTix.Views;
 

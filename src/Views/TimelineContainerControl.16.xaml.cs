@@ -1,5 +1,4 @@
 using PeltaTix.Models;
-using Simple_Video_Editor.Services;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;

@@ -9,7 +9,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using NAudio.Wave;
-using PeltaTix.Helper;
 using PeltaTix.Core;
 using System.Windows.Shell;
 using Microsoft.VisualBasic;

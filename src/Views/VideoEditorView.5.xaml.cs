@@ -14,7 +14,6 @@ using PeltaTix.Models;
 using CommunityToolkit.Mvvm.Messaging;
 using NAudio.Wave;
 using PeltaTix;
-using PeltaTix.Messages;
 
 namespace PeltaTix.Views
 {

@@ -14,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using PeltaTix.Controls;
 using PeltaTix.Helpers;
-using PeltaTix.Views.Controls;
 
 namespace PeltaTix.Views
 {

@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Threading;
 using System.Windows.Controls;
-using PeltaTix.Editor;
 using Microsoft.Win32;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using PeltaTix.Views.Editors;
-using PeltaTix.Editor.Engine;
-using PeltaTix.Editor.Rendering;
 
 namespace PeltaTix.Views
 {

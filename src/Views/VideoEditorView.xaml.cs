@@ -10,11 +10,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using ScreenRecorderLib;
 using System.Net.Http;
 using System.Text.Json;
 using NAudio.Wave;
-using PeltaTix.Services.ExportQueen;
 using PeltaTix.Controls;
 
 namespace PeltaTix.Views
