@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using PeltaTix.Helpers;
@@ -8,6 +9,9 @@ namespace PeltaTix
 {
     public partial class App : Application
     {
+        /// <summary>A project file given on the command line (the file association's "%1"), opened in the editor at start.</summary>
+        public static string? StartupProjectPath { get; private set; }
+
         public App()
         {
             // Three separate try blocks, so a failure in one step still lets the later steps run.
@@ -64,6 +68,7 @@ namespace PeltaTix
             // Attached before base.OnStartup so errors from the rest of startup reach this
             // handler.
             DispatcherUnhandledException += App_DispatcherUnhandledException;
+            StartupProjectPath = e.Args.FirstOrDefault(a => a.EndsWith(Core.RecorderSettings.ProjectFileExtension, StringComparison.OrdinalIgnoreCase) && File.Exists(a));
             base.OnStartup(e);
             try
             {
