@@ -33,6 +33,12 @@ namespace PeltaTix
                     _viewModel.InitializeHotkeys(this);
                     // Perform license verification in background on startup
                     _viewModel.CheckLicenseOnlineAsync(false);
+                    // A project file given on the command line opens in the editor.
+                    if (App.StartupProjectPath != null)
+                    {
+                        _viewModel.IsVideoEditorVisible = true;
+                        VideoEditor.OpenProjectFile(App.StartupProjectPath);
+                    }
                 }
                 // Perform update check in background on startup
                 CheckForAppUpdatesAsync();

@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows;
 
@@ -53,6 +54,7 @@ namespace PeltaTix.Helpers
             }
             set
             {
+                EnsureConfigLoaded();
                 if (!string.IsNullOrWhiteSpace(value))
                 {
                     _apiBase = value.TrimEnd('/');
@@ -206,8 +208,7 @@ namespace PeltaTix.Helpers
 
             try
             {
-                double w = SystemParameters.PrimaryScreenWidth;
-                double h = SystemParameters.PrimaryScreenHeight;
+                var (w, h) = GetPrimaryScreenSize();
                 if (w > 0 && h > 0)
                 {
                     display = $"{(int)w}x{(int)h}";
@@ -229,6 +230,10 @@ namespace PeltaTix.Helpers
 
             return (cpu, ram, display, drive);
         }
+
+        // Apart from GetSystemHardwareSpecs so that a missing WPF runtime fails inside its try.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static (double, double) GetPrimaryScreenSize() => (SystemParameters.PrimaryScreenWidth, SystemParameters.PrimaryScreenHeight);
 
         /// <summary>
         /// Sends a lightweight heartbeat containing hardware specifications, OS info, and installation date

@@ -175,20 +175,6 @@ namespace PeltaTix.ViewModels
         [RelayCommand]
         private void MoveTemplateRight() => TemplatePositionX = Math.Min(1.0, TemplatePositionX + 0.02);
 
-        [RelayCommand]
-        private void ApplyTickerPreset(string? preset)
-        {
-            if (string.IsNullOrWhiteSpace(preset))
-            {
-                return;
-            }
-
-            // Each closing bracket becomes a separator, so "[A][B]" becomes "A + B + ".
-            var normalized = preset.Replace("[", string.Empty).Replace("]", " + ");
-            TickerText = normalized;
-            StatusMessage = $"Ticker preset applied: {preset}";
-        }
-
 
         /// <summary>
         /// These are static, so the driver load state is shared by every instance, and the lock

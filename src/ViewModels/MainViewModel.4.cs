@@ -301,10 +301,6 @@ namespace PeltaTix.ViewModels
         private double _recordingAreaHeight = 1080;
        [ObservableProperty]
     private string _templateTextAlignment = "Center";
-       [ObservableProperty]
-    private int _templateShadowBlur = 15;
-   [ObservableProperty]
-    private int _templateShadowDepth = 5;
         public ObservableCollection<string> TextAlignmentOptions { get; } = new ObservableCollection<string>
         {
             "Left",

@@ -21,10 +21,6 @@ namespace PeltaTix.Views
         private double _loadedTextOpacity = -1;
 
         // --- Parallel multi-track layer system ---
-        // Track which MediaElements currently have a source loaded (by track ID)
-        private readonly Dictionary<string, string> _trackLoadedPaths = new();
-        // Track whether a given track is currently playing (prevents Play() spam on every tick)
-        private readonly Dictionary<string, bool> _trackPlayingStates = new();
         // Track last executed seek time to prevent micro-seeking stutter in video
         private readonly Dictionary<string, DateTime> _lastTrackSeekTime = new();
         // Track last requested manual seek position across tracks
@@ -32,17 +28,6 @@ namespace PeltaTix.Views
         // Bindable total time string
         public string TotalTime { get; set; } = "00:00:00:00";
 
-        // --- Dynamic per-track player pool ---
-        // Supports unlimited video tracks by creating MediaElements on demand.
-        // Each player/image is keyed by trackId for O(1) lookup.
-        private readonly Dictionary<string, MediaElement> _dynamicPlayers = new();
-        private readonly Dictionary<string, System.Windows.Controls.Image> _dynamicImages = new();
-        private readonly Dictionary<string, ScaleTransform> _dynamicScales = new();
-        private readonly Dictionary<string, RotateTransform> _dynamicRotations = new();
-        private readonly Dictionary<string, TranslateTransform> _dynamicTranslates = new();
-        private readonly Dictionary<string, ScaleTransform> _dynamicImgScales = new();
-        private readonly Dictionary<string, RotateTransform> _dynamicImgRotations = new();
-        private readonly Dictionary<string, TranslateTransform> _dynamicImgTranslates = new();
         private double _masterVolume = 1.0;
         private double _timecodeFps = 30.0;
         private string _currentPlaybackQuality = "Full";
@@ -67,7 +52,7 @@ namespace PeltaTix.Views
         /// <summary>
         /// Keys are file paths compared without case.
         /// </summary>
-        private readonly Dictionary<string, ValueTuple<double, double>> _mediaDimensionsCache = new Dictionary<string, ValueTuple<double, double>>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, (double Width, double Height)> _mediaDimensionsCache = new Dictionary<string, (double Width, double Height)>(StringComparer.OrdinalIgnoreCase);
 
         private double _demoDurationSeconds = 1.6;
 

@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace PeltaTix.Views
 {
-    public partial class PropertiesPanelControl : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class PropertiesPanelControl : System.Windows.Controls.UserControl
     {
         /// <summary>
         /// Names are matched case-insensitively, and subTabName must not be null. An unknown name

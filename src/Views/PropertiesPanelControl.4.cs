@@ -1,6 +1,6 @@
 namespace PeltaTix.Views
 {
-    public partial class PropertiesPanelControl : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector 
+    public partial class PropertiesPanelControl : System.Windows.Controls.UserControl
     {
         /// <summary>
         /// These static collections are shared by every instance of the panel.

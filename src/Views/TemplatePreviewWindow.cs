@@ -5,7 +5,7 @@ namespace PeltaTix.Views
 {
     public partial class TemplatePreviewWindow : Window
     {
-        public TemplatePreviewWindow(AppViewModel viewModel)
+        public TemplatePreviewWindow(MainViewModel viewModel)
         {
             // Set before InitializeComponent so bindings created there resolve against the view
             // model immediately.

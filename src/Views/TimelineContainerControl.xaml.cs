@@ -233,6 +233,9 @@ namespace PeltaTix.Views
         private readonly List<string> _audioTracks = new() { "A1", "A2" };
         public event Action? TrackAudioChanged;
 
+        public HashSet<string> SoloTracks => new(_soloTracks.Where(kv => kv.Value).Select(kv => kv.Key));
+        public HashSet<string> MutedTracks => new(_mutedTracks.Where(kv => kv.Value).Select(kv => kv.Key));
+
         /// <summary>Returns true if any track has Solo enabled.</summary>
         public bool HasAnySoloTrack() => _soloTracks.Values.Any(v => v);
         public bool IsTrackSolo(string trackName) => _soloTracks.TryGetValue(trackName, out var v) && v;

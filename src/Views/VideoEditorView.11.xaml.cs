@@ -12,7 +12,6 @@ using NAudio.Wave;
 using PeltaTix.Core;
 using System.Windows.Shell;
 using Microsoft.VisualBasic;
-using static PeltaTix.Views.UI;
 using System.Net.Http;
 using System.Windows.Media.Effects;
 using NAudio.Dsp;

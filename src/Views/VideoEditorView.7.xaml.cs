@@ -17,7 +17,7 @@ using PeltaTix.Helpers;
 
 namespace PeltaTix.Views
 {
-    public partial class VideoEditorView : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector
+    public partial class VideoEditorView : System.Windows.Controls.UserControl
     {
         private static bool IsVideoFile(string filePath) => SupportedVideoFormats.IsVideoFile(filePath);
         private static bool IsImageFile(string filePath) => SupportedVideoFormats.IsImageFile(filePath);
@@ -194,6 +194,84 @@ namespace PeltaTix.Views
             catch { }
 
             return File.Exists(outMovPath) ? outMovPath : null;
+        }
+
+        /// <summary>
+        /// Draws one text element centred on (cx, cy) at clip-local time t with the clip's text
+        /// animation. It pushes one transform, which the caller pops after the call.
+        /// </summary>
+        private void ApplyTextAnimEffects(DrawingContext dc, TimelineClip clip, string anim, double t, string ch, double cx, double cy, double charSize, double scaleFactor)
+        {
+            var spec = PeltaTix.Services.TextAnimationEngine.Resolve(anim);
+            double duration = clip.DurationSeconds > 0 ? clip.DurationSeconds : 1.0;
+            double animDur = Math.Min(0.8, duration / 3.0);
+            // p runs from 0 to 1 over an in animation and from 1 to 0 over an out one; 1 is at rest.
+            double p = 1.0;
+            if (!spec.IsLoop && spec.Kind != PeltaTix.Services.TextAnimKind.None)
+                p = spec.IsOut ? Math.Clamp((duration - t) / animDur, 0.0, 1.0) : Math.Clamp(t / animDur, 0.0, 1.0);
+
+            double opacity = 1.0, dx = 0.0, dy = 0.0, sx = 1.0, sy = 1.0;
+            switch (spec.Kind)
+            {
+                case PeltaTix.Services.TextAnimKind.Typewriter:
+                    // Elements appear left to right as the reveal sweeps across the frame.
+                    double typeDur = clip.TransitionInDuration > 0 ? clip.TransitionInDuration : Math.Max(0.6, duration * 0.85);
+                    opacity = cx <= Math.Clamp(t / typeDur, 0.0, 1.0) * 800.0 * scaleFactor ? 1.0 : 0.0;
+                    break;
+                case PeltaTix.Services.TextAnimKind.Fade:
+                    opacity = p;
+                    break;
+                case PeltaTix.Services.TextAnimKind.Slide:
+                    dx = spec.DirX * (1.0 - p) * 300.0 * scaleFactor;
+                    dy = spec.DirY * (1.0 - p) * 150.0 * scaleFactor;
+                    opacity = Math.Clamp(p * 1.5, 0.0, 1.0);
+                    break;
+                case PeltaTix.Services.TextAnimKind.Zoom:
+                    sx = sy = 0.1 + 0.9 * Math.Sin(p * Math.PI * 0.5);
+                    opacity = p;
+                    break;
+                case PeltaTix.Services.TextAnimKind.Flip:
+                    sx = Math.Max(0.01, Math.Sin(p * Math.PI * 0.5));
+                    opacity = p;
+                    break;
+                case PeltaTix.Services.TextAnimKind.Bounce:
+                    if (spec.IsLoop)
+                        dy = -Math.Abs(Math.Sin(t * Math.PI * 2.0)) * 20.0 * scaleFactor;
+                    else
+                    {
+                        dy = spec.DirY * (1.0 - Math.Sin(p * Math.PI * 0.5)) * 140.0 * scaleFactor * Math.Cos(p * Math.PI * 2.5);
+                        opacity = Math.Clamp(p * 2.0, 0.0, 1.0);
+                    }
+                    break;
+                case PeltaTix.Services.TextAnimKind.Shake:
+                    double amp = (spec.IsLoop ? 4.0 : 12.0 * (1.0 - p)) * scaleFactor;
+                    dx = Math.Sin(t * 60.0 + cx) * amp;
+                    dy = Math.Cos(t * 47.0 + cx) * amp * 0.5;
+                    break;
+                case PeltaTix.Services.TextAnimKind.Wave:
+                    dy = Math.Sin(t * Math.PI * 2.0 + cx / (40.0 * scaleFactor)) * 8.0 * scaleFactor;
+                    break;
+                case PeltaTix.Services.TextAnimKind.Pulse:
+                    sx = sy = 1.0 + 0.08 * Math.Sin(t * Math.PI * 3.0);
+                    break;
+                case PeltaTix.Services.TextAnimKind.Blink:
+                    opacity = ((int)(t * 4.0)) % 2 == 0 ? 1.0 : 0.2;
+                    break;
+            }
+
+            var transform = new TransformGroup();
+            transform.Children.Add(new ScaleTransform(sx, sy, cx, cy));
+            transform.Children.Add(new TranslateTransform(dx, dy));
+            dc.PushTransform(transform);
+
+            if (opacity <= 0.001 || string.IsNullOrWhiteSpace(ch)) return;
+            var brush = GetBrushFromColorName(clip.TextColor, Brushes.White).Clone();
+            brush.Opacity = opacity * clip.TextOpacity / 100.0;
+            var typeface = new Typeface(new FontFamily(clip.TextFontFamily), clip.TextItalic ? FontStyles.Italic : FontStyles.Normal,
+                clip.TextBold ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal);
+            // charSize is the element advance, 0.65 of the em size (see charHalf in the caller).
+            var text = new FormattedText(ch, System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, charSize / 0.65, brush, 1.0);
+            dc.DrawText(text, new Point(cx - text.Width / 2.0, cy - text.Height / 2.0));
         }
 
         /// <summary>

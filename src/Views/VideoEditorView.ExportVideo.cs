@@ -203,9 +203,9 @@ namespace PeltaTix.Views
                                 var baseResult = await FFmpegHelper.RenderColorSegmentAsync(
                                     baseVideoPath, totalTimelineDuration, "black", null, 0.0,
                                     selectedWidth, selectedHeight, null, null,
-                                    progress, finalCrf: remainingClips.Count == 0 ? selectedCrf : 6, finalPreset: selectedPreset,
-                                    fps: selectedFps, audioBitrateKbps: selectedAudioBitrate, frameTransform: null,
-                                    speedMultiplier: 1.0);
+                                    progress, crf: remainingClips.Count == 0 ? selectedCrf : 6, preset: selectedPreset,
+                                    fps: selectedFps, audioBitrateKbps: selectedAudioBitrate,
+                                    speed: 1.0);
 
                                 if (!baseResult.Success)
                                     throw new InvalidOperationException("Failed to render base video background: " + baseResult.Details);
@@ -221,9 +221,9 @@ namespace PeltaTix.Views
                                     selectedHeight,
                                     progress,
                                     selectedFps,
-                                    finalCrf: remainingClips.Count == 0 && baseClips.Count == 1 ? selectedCrf : 6,
-                                    audioBitrateKbps: selectedAudioBitrate,
-                                    audioSnapshot: audioSnapshot);
+                                    intermediateCrf: remainingClips.Count == 0 && baseClips.Count == 1 ? selectedCrf : 6,
+                                    audioBitrate: selectedAudioBitrate,
+                                    audioContext: audioSnapshot);
 
                                 // A single segment is copied instead of running concat.
                                 if (segmentPaths.Count == 1)
@@ -316,7 +316,7 @@ namespace PeltaTix.Views
 
                             // Overlay ordering by track, then by start time.
                             overlayClips = overlayClips
-                                .OrderBy(c => TrackOrder(c.Track))
+                                .OrderBy(c => TrackPriority(c.Track))
                                 .ThenBy(c => c.StartSeconds)
                                 .ToList();
 
@@ -606,7 +606,7 @@ namespace PeltaTix.Views
                                     // under 0.1 ms add no delay.
                                     double offsetMs = Math.Max(0, clip.StartSeconds - exportLeft) * 1000;
                                     string delayStr = offsetMs > 0.1 ? $",adelay={(int)offsetMs}|{(int)offsetMs}" : "";
-                                    string audioGrading = BuildAudioClipFilters(clip, audioSnapshot, allowLegacyAudioFade: false);
+                                    string audioGrading = BuildAudioClipFilters(clip, audioSnapshot, isPrimarySegment: false);
                                     string gradingStr = string.IsNullOrEmpty(audioGrading) ? "" : "," + audioGrading;
                                     string speedStr = BuildAtempoChain(clip.Speed);
                                     string speedFilterStr = string.IsNullOrEmpty(speedStr) ? "" : "," + speedStr;
