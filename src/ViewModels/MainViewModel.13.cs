@@ -75,16 +75,16 @@ namespace PeltaTix.ViewModels
         [RelayCommand]
         private void IncrementCricketRuns()
         {
-            CricketRuns++;
+            CricketRuns = (ParseScore(CricketRuns) + 1).ToString();
             UpdateActiveTemplates();
         }
 
         [RelayCommand]
         private void DecrementCricketRuns()
         {
-            if (CricketRuns > 0)
+            if (ParseScore(CricketRuns) > 0)
             {
-                CricketRuns--;
+                CricketRuns = (ParseScore(CricketRuns) - 1).ToString();
                 UpdateActiveTemplates();
             }
         }
@@ -92,16 +92,16 @@ namespace PeltaTix.ViewModels
         [RelayCommand]
         private void IncrementCricketWickets()
         {
-            CricketWickets++;
+            CricketWickets = (ParseScore(CricketWickets) + 1).ToString();
             UpdateActiveTemplates();
         }
 
         [RelayCommand]
         private void DecrementCricketWickets()
         {
-            if (CricketWickets > 0)
+            if (ParseScore(CricketWickets) > 0)
             {
-                CricketWickets--;
+                CricketWickets = (ParseScore(CricketWickets) - 1).ToString();
                 UpdateActiveTemplates();
             }
         }
@@ -109,8 +109,8 @@ namespace PeltaTix.ViewModels
         [RelayCommand]
         private void IncrementCricketOvers()
         {
-            // Overs are a double, so repeated 0.1 steps can carry a small rounding residue.
-            CricketOvers += 0.1;
+            // Overs are kept as text with one decimal, so repeated 0.1 steps leave no residue.
+            CricketOvers = FormatOvers(ParseOvers(CricketOvers) + 0.1);
             UpdateActiveTemplates();
         }
 
@@ -118,12 +118,21 @@ namespace PeltaTix.ViewModels
         private void DecrementCricketOvers()
         {
             // The guard allows a full 0.1 step only, so the value never drops below zero.
-            if (CricketOvers >= 0.1)
+            if (ParseOvers(CricketOvers) >= 0.1)
             {
-                CricketOvers -= 0.1;
+                CricketOvers = FormatOvers(ParseOvers(CricketOvers) - 0.1);
                 UpdateActiveTemplates();
             }
         }
+
+        // The cricket values are text (they are typed in and saved as text); anything that is
+        // not a number counts as zero.
+        private static int ParseScore(string value) => int.TryParse(value, out int n) ? n : 0;
+
+        private static double ParseOvers(string value) =>
+            double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double n) ? n : 0;
+
+        private static string FormatOvers(double value) => value.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
 
         [RelayCommand]
         private void IncrementGamingScoreA()

@@ -69,7 +69,7 @@ namespace PeltaTix.ViewModels
                 // without a chosen window.
                 if (!selectionMade)
                 {
-                    CaptureMode.Value = RecordingMode.Fullscreen;
+                    CaptureMode = RecordingMode.Fullscreen;
                     return;
                 }
                 double toolbarX = App.Current.MainWindow.Left;
@@ -80,7 +80,7 @@ namespace PeltaTix.ViewModels
                     this._windowHighlightWindow = new PeltaTix.Views.WindowHighlightWindow();
                 }
                 this._windowHighlightWindow.Show(selectedRegion);
-                CaptureMode.Value = targetMode.Value;
+                CaptureMode = targetMode.Value;
                 if (this._toolbarWindow == null)
                 {
                     this._toolbarWindow = new RecordingToolbar();

@@ -303,7 +303,7 @@ namespace PeltaTix.ViewModels
                 var info = await FFmpegHelper.GetVideoInfoAsync(file.FilePath);
                 file.Duration = info.Duration;
                 file.Resolution = info.Resolution;
-                file.FrameRate = info.FrameRate;
+                file.FrameRate = info.FPS;
                 file.Codec = info.Codec;
                 file.Bitrate = info.Bitrate;
 

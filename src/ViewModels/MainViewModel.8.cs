@@ -85,7 +85,7 @@ namespace PeltaTix.ViewModels
                                 t.Stop();
                                 // A user stop that arrives during the backoff wait cancels the
                                 // pending restart.
-                                if (_isForceStopping) return;
+                                if (_isStoppingStream) return;
                                 try {
                                     // This replays the exact arguments and log path saved at the
                                     // top of the last call, so a reconnect always reuses the
@@ -127,6 +127,8 @@ namespace PeltaTix.ViewModels
                     {
                         LogService.LogInfo("FFmpeg Stream: " + ev.Data);
                     }
+                    // The stream log and the live telemetry (fps, bitrate, dropped frames).
+                    OnStreamProcessDataReceived(logPath, ev);
                 };
 
                 _ffmpegProcess.Start();
@@ -1052,23 +1054,7 @@ namespace PeltaTix.ViewModels
         /// </summary>
         private void OnHotkeyPressed(object? sender, int id)
         {
-            Application.Current.Dispatcher.Invoke(() =>
-            {
-                switch (id)
-                {
-                    case 1: ExecuteStartStopPreview(); break;
-                    case 2: ExecutePauseResume(); break;
-                    case 3: ExecuteDrawingCanvas(); break;
-                    case 4: ExecuteScreenshot(); break;
-                    case 5: ExecuteTakeCameraShot(); break;
-                    case 6: IsMicEnabled = !IsMicEnabled; break;
-                    case 7: ExecuteStopRecording(); break;
-                    case 8: ExecuteTakeRegionScreenshot(); break;
-                    case 9: IsAudioEnabled = !IsAudioEnabled; break;
-                    case 10: ExecuteToggleStreaming(); break;
-                    case 11: IsMouseHighlightEnabled = !IsMouseHighlightEnabled; break;
-                }
-            });
+            Application.Current.Dispatcher.Invoke(() => ExecuteHotkeyAction(id));
         }
 
         /// <summary>

@@ -80,7 +80,8 @@ namespace PeltaTix.Views
         {
             try
             {
-                if (hsl == null)
+                // A null PixelShader means the shader could not be compiled on this machine.
+                if (hsl == null || hsl.PixelShader == null)
                 {
                     SetPlayerEffectSafely(null);
                     return;

@@ -211,66 +211,72 @@ namespace PeltaTix.Views
             };
             if (openDialog.ShowDialog() == true)
             {
-                try
+                OpenProjectFile(openDialog.FileName);
+            }
+        }
+
+        /// <summary>Loads a .pxproj file into the editor, as File > Open does.</summary>
+        public void OpenProjectFile(string fileName)
+        {
+            try
+            {
+                string json = File.ReadAllText(fileName);
+                var data = JsonSerializer.Deserialize<ProjectData>(json);
+                // When the file holds JSON null, the current project is left as it was and no
+                // message is shown.
+                if (data != null)
                 {
-                    string json = File.ReadAllText(openDialog.FileName);
-                    var data = JsonSerializer.Deserialize<ProjectData>(json);
-                    // When the file holds JSON null, the current project is left as it was and no
-                    // message is shown.
-                    if (data != null)
+                    // Runs before MediaPaths is copied below, so whatever it changes on data
+                    // is what gets loaded.
+                    ResolveAllMediaPaths(data, fileName, true);
+                    // Nothing is cleared until the file has been read and parsed, so a read or
+                    // parse error keeps the open project intact.
+                    _undoStack.Clear();
+                    _redoStack.Clear();
+                    _mediaPaths.Clear();
+                    if (data.MediaPaths != null)
                     {
-                        // Runs before MediaPaths is copied below, so whatever it changes on data
-                        // is what gets loaded.
-                        ResolveAllMediaPaths(data, openDialog.FileName, true);
-                        // Nothing is cleared until the file has been read and parsed, so a read or
-                        // parse error keeps the open project intact.
-                        _undoStack.Clear();
-                        _redoStack.Clear();
-                        _mediaPaths.Clear();
-                        if (data.MediaPaths != null)
-                        {
-                            _mediaPaths.AddRange(data.MediaPaths);
-                        }
-                        RefreshMediaLibrary();
-                        if (TimelineTool?.InnerTimelineControl != null)
-                        {
-                            // A file with no Timelines list is loaded from its top-level Clips and
-                            // Markers as a single "Timeline 01".
-                            if (data.Timelines != null && data.Timelines.Count > 0)
-                            {
-                                TimelineTool.InnerTimelineControl.LoadTimelines(data.Timelines, data.ActiveTimelineName ?? "Timeline 01");
-                            }
-                            else
-                            {
-                                var tline = new TimelineSaveData
-                                {
-                                    Name = "Timeline 01",
-                                    Clips = data.Clips ?? new List<TimelineClipData>(),
-                                    Markers = data.Markers ?? new List<double>(),
-                                    PlayheadSeconds = 0
-                                };
-                                TimelineTool.InnerTimelineControl.LoadTimelines(new List<TimelineSaveData> { tline }, "Timeline 01");
-                            }
-                        }
-                        _currentProjectPath = openDialog.FileName;
-                        // The project name comes from the file name, not from anything stored in
-                        // the file.
-                        string loadedName = Path.GetFileNameWithoutExtension(openDialog.FileName);
-                        _lastProjectName = loadedName;
-                        ProjectNameText.Text = loadedName;
-                        if (PreviewArea != null)
-                        {
-                            PreviewArea.PlayerTitleText.Text = loadedName;
-                        }
-                        PropertiesPanel?.SetStatusMessage("Project loaded: " + Path.GetFileName(openDialog.FileName));
-                        // After a load, the loaded project is the only undo state.
-                        PushUndoState();
+                        _mediaPaths.AddRange(data.MediaPaths);
                     }
+                    RefreshMediaLibrary();
+                    if (TimelineTool?.InnerTimelineControl != null)
+                    {
+                        // A file with no Timelines list is loaded from its top-level Clips and
+                        // Markers as a single "Timeline 01".
+                        if (data.Timelines != null && data.Timelines.Count > 0)
+                        {
+                            TimelineTool.InnerTimelineControl.LoadTimelines(data.Timelines, data.ActiveTimelineName ?? "Timeline 01");
+                        }
+                        else
+                        {
+                            var tline = new TimelineSaveData
+                            {
+                                Name = "Timeline 01",
+                                Clips = data.Clips ?? new List<TimelineClipData>(),
+                                Markers = data.Markers ?? new List<double>(),
+                                PlayheadSeconds = 0
+                            };
+                            TimelineTool.InnerTimelineControl.LoadTimelines(new List<TimelineSaveData> { tline }, "Timeline 01");
+                        }
+                    }
+                    _currentProjectPath = fileName;
+                    // The project name comes from the file name, not from anything stored in
+                    // the file.
+                    string loadedName = Path.GetFileNameWithoutExtension(fileName);
+                    _lastProjectName = loadedName;
+                    ProjectNameText.Text = loadedName;
+                    if (PreviewArea != null)
+                    {
+                        PreviewArea.PlayerTitleText.Text = loadedName;
+                    }
+                    PropertiesPanel?.SetStatusMessage("Project loaded: " + Path.GetFileName(fileName));
+                    // After a load, the loaded project is the only undo state.
+                    PushUndoState();
                 }
-                catch (Exception ex)
-                {
-                    PXMessageBox.Show("Failed to load project: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                }
+            }
+            catch (Exception ex)
+            {
+                PXMessageBox.Show("Failed to load project: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -421,12 +427,7 @@ namespace PeltaTix.Views
                         // still points to the old file and false is returned.
                         File.Move(_currentProjectPath, potentialNewPath);
                         _currentProjectPath = potentialNewPath;
-                        var data = new ProjectData
-                        {
-                            MediaPaths = _mediaPaths,
-                            Clips = TimelineTool?.InnerTimelineControl?.GetClips() ?? new List<TimelineClipData>(),
-                            Markers = TimelineTool?.InnerTimelineControl?.GetMarkers() ?? new List<double>()
-                        };
+                        var data = BuildProjectDataForSave(_currentProjectPath);
                         string json = JsonSerializer.Serialize(data);
                         File.WriteAllText(_currentProjectPath, json);
                         PropertiesPanel?.SetStatusMessage("Project renamed and saved to: " + newName + ".pxproj");
