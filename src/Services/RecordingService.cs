@@ -313,17 +313,16 @@ namespace PeltaTix.Services
                 systemIdx = input++;
                 args.Append($"-thread_queue_size 1024 {systemAudioInput} ");
             }
+            // afftdn takes the reduction in dB: level 50 gives 20 dB.
+            string micFilter = micIdx >= 0 && config.IsNoiseReductionEnabled
+                ? $"afftdn=nr={Math.Clamp(config.NoiseReductionLevel * 0.4, 1, 97).ToString(System.Globalization.CultureInfo.InvariantCulture)},"
+                : "";
             if (micIdx < 0 && systemIdx < 0)
             {
                 // Every part needs an audio track to be joined, so a silent one stands in.
                 args.Append("-f lavfi -i anullsrc=channel_layout=stereo:sample_rate=48000 ");
                 micIdx = input++;
             }
-
-            // afftdn takes the reduction in dB: level 50 gives 20 dB.
-            string micFilter = config.RecordMicrophone && config.IsNoiseReductionEnabled && micIdx >= 0
-                ? $"afftdn=nr={Math.Clamp(config.NoiseReductionLevel * 0.4, 1, 97).ToString(System.Globalization.CultureInfo.InvariantCulture)},"
-                : "";
             string audioGraph;
             if (micIdx >= 0 && systemIdx >= 0)
                 audioGraph = $"[{micIdx}:a]{micFilter}aresample=48000[am];[{systemIdx}:a]aresample=48000[as];[am][as]amix=inputs=2:duration=longest:dropout_transition=2,aresample=async=1000[aout]";

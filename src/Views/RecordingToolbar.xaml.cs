@@ -170,6 +170,15 @@ namespace PeltaTix.Views
         }
 
         /// <summary>
+        /// Names the capture mode the toolbar serves in its title, which shows while it is
+        /// minimized to the taskbar.
+        /// </summary>
+        public void SetMode(PeltaTix.Models.RecordingMode mode)
+        {
+            Title = "Recording - " + mode;
+        }
+
+        /// <summary>
         /// Callable from any thread. Off the UI thread the call re-posts itself to the dispatcher
         /// and returns at once. The other Set methods follow the same pattern.
         /// </summary>
