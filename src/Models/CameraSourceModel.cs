@@ -11,8 +11,9 @@ namespace PeltaTix.Models;
 
 /// <summary>
 /// One camera of the multi-camera list: a PC camera, the virtual driver or a phone. While
-/// IsStreamEnabled is on, a PC camera is captured through ffmpeg's dshow input and each frame is
-/// raised through RawFrameCaptured; phone frames arrive through the bridge server instead.
+/// IsStreamEnabled is on, a PC camera (Local) is captured through ffmpeg's dshow input and each frame
+/// is raised through RawFrameCaptured; phone frames, which the driver also shows, arrive through the
+/// bridge server instead.
 /// </summary>
 public class CameraSourceModel : ObservableObject
 {
@@ -27,6 +28,9 @@ public class CameraSourceModel : ObservableObject
     private ImageSource _liveFrame;
     private CameraSourceType _type;
     private Process _captureProcess;
+    // A device opens once: a camera that starts capturing takes it from an older model of the same
+    // device (the camera list builds new models on every refresh).
+    private static readonly System.Collections.Generic.Dictionary<string, CameraSourceModel> Capturing = new System.Collections.Generic.Dictionary<string, CameraSourceModel>(StringComparer.OrdinalIgnoreCase);
 
     public string Id { get; set; } = string.Empty;
     public string SourceType { get; set; } = string.Empty;
@@ -54,11 +58,18 @@ public class CameraSourceModel : ObservableObject
         }
     }
 
-    private bool IsDirectShowDevice => Type != CameraSourceType.Mobile && Type != CameraSourceType.Virtual;
+    private bool IsPcCamera => Type == CameraSourceType.Local;
 
     private void StartCapture()
     {
-        if (!IsDirectShowDevice || string.IsNullOrEmpty(Name) || _captureProcess != null) return;
+        if (!IsPcCamera || string.IsNullOrEmpty(Name) || _captureProcess != null) return;
+        CameraSourceModel previous;
+        lock (Capturing)
+        {
+            Capturing.TryGetValue(Name, out previous);
+            Capturing[Name] = this;
+        }
+        if (previous != null && previous != this) previous.IsStreamEnabled = false;
         string ffmpeg = FFmpegHelper.GetFFmpegPath();
         if (string.IsNullOrEmpty(ffmpeg)) return;
         try
@@ -86,7 +97,12 @@ public class CameraSourceModel : ObservableObject
         var proc = _captureProcess;
         _captureProcess = null;
         if (proc == null) return;
-        try { if (!proc.HasExited) proc.Kill(); } catch { }
+        lock (Capturing)
+        {
+            if (Capturing.TryGetValue(Name, out var holder) && holder == this) Capturing.Remove(Name);
+        }
+        // Waiting for the exit frees the device before another capture opens it.
+        try { if (!proc.HasExited) { proc.Kill(); proc.WaitForExit(2000); } } catch { }
         proc.Dispose();
     }
 

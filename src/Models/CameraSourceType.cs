@@ -1,17 +1,17 @@
 namespace PeltaTix.Models;
 
 /// <summary>
-/// Where a camera's frames come from. Local, LocalWebcam and System are PC cameras opened by name
-/// through DirectShow; VirtualDriver and Preset are the "PX Studio Camera" driver; Mobile is a phone
-/// posting to the bridge server; Virtual mirrors the latest phone frame.
+/// Where a camera's frames come from. The callers name a PC camera Local, LocalWebcam or System, and
+/// the "PX Studio Camera" driver VirtualDriver, Preset or Virtual (it shows the phone's frames), so
+/// those names are one value each.
 /// </summary>
 public enum CameraSourceType
 {
     Local,
-    LocalWebcam,
-    System,
+    LocalWebcam = Local,
+    System = Local,
     VirtualDriver,
-    Preset,
-    Mobile,
-    Virtual
+    Preset = VirtualDriver,
+    Virtual = VirtualDriver,
+    Mobile
 }

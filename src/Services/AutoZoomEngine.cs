@@ -100,7 +100,7 @@ namespace PeltaTix.Services
                 _idleResetSeconds = Math.Max(0.1, idleResetSeconds);
                 _followCursor = followCursor;
                 _effect = effect;
-                if (_targetZoom > 1.0) _targetZoom = _factor;
+                if (_targetZoom > 1.0 && _targetZoom != _factor) SetTarget(_factor, _lastTime);
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -9,8 +10,8 @@ using System.Threading.Tasks;
 namespace PeltaTix.Services
 {
     /// <summary>
-    /// The program's HTTP server for the PX Studio phone app (port 8090). A phone is known by its
-    /// address:
+    /// The program's HTTP server for the PX Studio phone app, on port 8090 of every interface (a plain
+    /// socket server, so Windows needs no URL reservation). A phone is known by its address:
     ///   POST /pair?code=CODE   pairs the phone when CODE is the pairing code (200), else 403.
     ///   POST /frame            a paired phone posts one JPEG camera frame (200); unpaired: 401.
     ///   GET  /video            the posted frames as MJPEG (multipart/x-mixed-replace), for the stream pipeline.
@@ -19,7 +20,7 @@ namespace PeltaTix.Services
     {
         private const string Boundary = "pxframe";
         private readonly object _sync = new object();
-        private HttpListener _listener;
+        private TcpListener _listener;
         private byte[] _latestFrame;
         private TaskCompletionSource<byte[]> _nextFrame = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
 
@@ -32,34 +33,20 @@ namespace PeltaTix.Services
         public string PairingCode { get; set; } = string.Empty;
         /// <summary>Addresses of the paired phones; kept in the settings. Lock on the set to change it while running.</summary>
         public HashSet<string> AuthorizedDevices { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        public bool IsRunning => _listener?.IsListening == true;
+        public bool IsRunning => _listener != null;
 
         /// <summary>A phone paired (its address).</summary>
         public event Action<string> DevicePaired;
         /// <summary>A paired phone posted a frame (its address, the JPEG bytes). Raised on a server thread.</summary>
         public event Action<string, byte[]> FrameReceived;
 
-        /// <summary>
-        /// Listens on every interface, or on localhost alone where that is refused (Windows without a
-        /// URL reservation for the port); USB forwarding and the tunnel still reach it there.
-        /// </summary>
         public void Start()
         {
             lock (_sync)
             {
                 if (IsRunning) return;
-                var listener = new HttpListener();
-                listener.Prefixes.Add($"http://+:{Port}/");
-                try
-                {
-                    listener.Start();
-                }
-                catch (HttpListenerException)
-                {
-                    listener = new HttpListener();
-                    listener.Prefixes.Add($"http://localhost:{Port}/");
-                    listener.Start();
-                }
+                var listener = new TcpListener(IPAddress.Any, Port);
+                listener.Start();
                 _listener = listener;
                 _ = Task.Run(() => AcceptLoopAsync(listener));
             }
@@ -71,117 +58,174 @@ namespace PeltaTix.Services
             {
                 var listener = _listener;
                 _listener = null;
-                try { listener?.Close(); } catch { }
+                try { listener?.Stop(); } catch { }
                 Interlocked.Exchange(ref _nextFrame, new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously)).TrySetResult(null);
             }
         }
 
-        private bool IsAuthorized(string deviceId)
+        private async Task AcceptLoopAsync(TcpListener listener)
         {
-            lock (AuthorizedDevices) return AuthorizedDevices.Contains(deviceId);
-        }
-
-        private async Task AcceptLoopAsync(HttpListener listener)
-        {
-            while (listener.IsListening)
+            while (true)
             {
-                HttpListenerContext context;
+                TcpClient client;
                 try
                 {
-                    context = await listener.GetContextAsync();
+                    client = await listener.AcceptTcpClientAsync();
                 }
                 catch
                 {
                     break;
                 }
-                _ = Task.Run(() => HandleAsync(context));
+                _ = Task.Run(() => ServeClientAsync(client));
             }
         }
 
-        private async Task HandleAsync(HttpListenerContext context)
+        /// <summary>Answers the requests of one connection in turn until it closes.</summary>
+        private async Task ServeClientAsync(TcpClient client)
         {
-            var request = context.Request;
-            var response = context.Response;
-            string deviceId = request.RemoteEndPoint?.Address.ToString() ?? string.Empty;
-            string path = request.Url?.AbsolutePath.TrimEnd('/').ToLowerInvariant() ?? string.Empty;
-            try
+            using (client)
             {
-                if (path == "/pair" && request.HttpMethod == "POST")
+                try
                 {
-                    string code = request.QueryString["code"];
-                    if (string.IsNullOrEmpty(PairingCode) || !string.Equals(code?.Trim(), PairingCode, StringComparison.Ordinal))
+                    var network = client.GetStream();
+                    var input = new BufferedStream(network);
+                    string deviceId = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString();
+                    while (IsRunning)
                     {
-                        await WriteTextAsync(response, 403, "Wrong pairing code");
-                        return;
+                        string requestLine = await ReadLineAsync(input);
+                        if (string.IsNullOrEmpty(requestLine)) break;
+                        var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                        string line;
+                        while (!string.IsNullOrEmpty(line = await ReadLineAsync(input)))
+                        {
+                            int colon = line.IndexOf(':');
+                            if (colon > 0) headers[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim();
+                        }
+                        byte[] body = Array.Empty<byte>();
+                        if (headers.TryGetValue("Content-Length", out var lengthText) && int.TryParse(lengthText, out int length) && length > 0)
+                        {
+                            body = new byte[length];
+                            await input.ReadExactlyAsync(body);
+                        }
+
+                        string[] parts = requestLine.Split(' ');
+                        string method = parts[0].ToUpperInvariant();
+                        string target = parts.Length > 1 ? parts[1] : "/";
+                        int query = target.IndexOf('?');
+                        string path = (query >= 0 ? target.Substring(0, query) : target).TrimEnd('/').ToLowerInvariant();
+                        var queryValues = ParseQuery(query >= 0 ? target.Substring(query + 1) : string.Empty);
+
+                        if (method == "GET" && path == "/video")
+                        {
+                            await ServeVideoAsync(network);
+                            break;
+                        }
+                        await HandleRequestAsync(network, method, path, queryValues, body, deviceId);
+                        if (headers.TryGetValue("Connection", out var connection) && connection.Equals("close", StringComparison.OrdinalIgnoreCase)) break;
                     }
-                    bool added;
-                    lock (AuthorizedDevices) added = AuthorizedDevices.Add(deviceId);
-                    if (added) DevicePaired?.Invoke(deviceId);
-                    await WriteTextAsync(response, 200, "Paired " + deviceId);
                 }
-                else if (path == "/frame" && request.HttpMethod == "POST")
+                catch
                 {
-                    if (!IsAuthorized(deviceId))
-                    {
-                        await WriteTextAsync(response, 401, "Pair first");
-                        return;
-                    }
-                    using var body = new MemoryStream();
-                    await request.InputStream.CopyToAsync(body);
-                    byte[] jpeg = body.ToArray();
-                    if (jpeg.Length < 4 || jpeg[0] != 0xFF || jpeg[1] != 0xD8)
-                    {
-                        await WriteTextAsync(response, 400, "Expected a JPEG image");
-                        return;
-                    }
-                    _latestFrame = jpeg;
-                    Interlocked.Exchange(ref _nextFrame, new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously)).TrySetResult(jpeg);
-                    FrameReceived?.Invoke(deviceId, jpeg);
-                    await WriteTextAsync(response, 200, "OK");
                 }
-                else if (path == "/video" && request.HttpMethod == "GET")
-                {
-                    await ServeVideoAsync(response);
-                }
-                else
-                {
-                    await WriteTextAsync(response, 404, "Not found");
-                }
-            }
-            catch
-            {
-                try { response.Abort(); } catch { }
             }
         }
 
-        private async Task ServeVideoAsync(HttpListenerResponse response)
+        private async Task HandleRequestAsync(Stream output, string method, string path, Dictionary<string, string> query, byte[] body, string deviceId)
         {
-            response.StatusCode = 200;
-            response.ContentType = "multipart/x-mixed-replace; boundary=" + Boundary;
-            response.SendChunked = true;
-            var output = response.OutputStream;
+            if (method == "POST" && path == "/pair")
+            {
+                query.TryGetValue("code", out var code);
+                if (string.IsNullOrEmpty(PairingCode) || !string.Equals(code?.Trim(), PairingCode, StringComparison.Ordinal))
+                {
+                    await WriteTextAsync(output, 403, "Wrong pairing code");
+                    return;
+                }
+                bool added;
+                lock (AuthorizedDevices) added = AuthorizedDevices.Add(deviceId);
+                if (added) DevicePaired?.Invoke(deviceId);
+                await WriteTextAsync(output, 200, "Paired " + deviceId);
+            }
+            else if (method == "POST" && path == "/frame")
+            {
+                bool paired;
+                lock (AuthorizedDevices) paired = AuthorizedDevices.Contains(deviceId);
+                if (!paired)
+                {
+                    await WriteTextAsync(output, 401, "Pair first");
+                    return;
+                }
+                if (body.Length < 4 || body[0] != 0xFF || body[1] != 0xD8)
+                {
+                    await WriteTextAsync(output, 400, "Expected a JPEG image");
+                    return;
+                }
+                _latestFrame = body;
+                Interlocked.Exchange(ref _nextFrame, new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously)).TrySetResult(body);
+                FrameReceived?.Invoke(deviceId, body);
+                await WriteTextAsync(output, 200, "OK");
+            }
+            else
+            {
+                await WriteTextAsync(output, 404, "Not found");
+            }
+        }
+
+        private async Task ServeVideoAsync(Stream output)
+        {
+            await output.WriteAsync(Encoding.ASCII.GetBytes(
+                $"HTTP/1.1 200 OK\r\nContent-Type: multipart/x-mixed-replace; boundary={Boundary}\r\nCache-Control: no-cache\r\nConnection: close\r\n\r\n"));
             // The latest frame goes out at once, then each new one as it is posted.
             byte[] frame = _latestFrame ?? await _nextFrame.Task;
             while (frame != null && IsRunning)
             {
-                byte[] header = Encoding.ASCII.GetBytes($"--{Boundary}\r\nContent-Type: image/jpeg\r\nContent-Length: {frame.Length}\r\n\r\n");
-                await output.WriteAsync(header);
+                await output.WriteAsync(Encoding.ASCII.GetBytes($"--{Boundary}\r\nContent-Type: image/jpeg\r\nContent-Length: {frame.Length}\r\n\r\n"));
                 await output.WriteAsync(frame);
                 await output.WriteAsync(Encoding.ASCII.GetBytes("\r\n"));
                 await output.FlushAsync();
                 frame = await _nextFrame.Task;
             }
-            response.Close();
         }
 
-        private static async Task WriteTextAsync(HttpListenerResponse response, int status, string text)
+        private static async Task WriteTextAsync(Stream output, int status, string text)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(text);
-            response.StatusCode = status;
-            response.ContentType = "text/plain; charset=utf-8";
-            response.ContentLength64 = bytes.Length;
-            await response.OutputStream.WriteAsync(bytes);
-            response.Close();
+            string reason = status switch
+            {
+                200 => "OK",
+                400 => "Bad Request",
+                401 => "Unauthorized",
+                403 => "Forbidden",
+                _ => "Not Found"
+            };
+            byte[] body = Encoding.UTF8.GetBytes(text);
+            await output.WriteAsync(Encoding.ASCII.GetBytes(
+                $"HTTP/1.1 {status} {reason}\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Length: {body.Length}\r\n\r\n"));
+            await output.WriteAsync(body);
+            await output.FlushAsync();
+        }
+
+        /// <summary>One header line without its CRLF; null when the connection closed first.</summary>
+        private static async Task<string> ReadLineAsync(Stream input)
+        {
+            var bytes = new List<byte>();
+            var one = new byte[1];
+            while (await input.ReadAsync(one) == 1)
+            {
+                if (one[0] == (byte)'\n') return Encoding.ASCII.GetString(bytes.ToArray()).TrimEnd('\r');
+                bytes.Add(one[0]);
+            }
+            return null;
+        }
+
+        private static Dictionary<string, string> ParseQuery(string query)
+        {
+            var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var pair in query.Split('&', StringSplitOptions.RemoveEmptyEntries))
+            {
+                int eq = pair.IndexOf('=');
+                string key = Uri.UnescapeDataString((eq >= 0 ? pair.Substring(0, eq) : pair).Replace('+', ' '));
+                values[key] = eq >= 0 ? Uri.UnescapeDataString(pair.Substring(eq + 1).Replace('+', ' ')) : string.Empty;
+            }
+            return values;
         }
     }
 }

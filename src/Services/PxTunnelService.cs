@@ -9,11 +9,11 @@ namespace PeltaTix.Services
     /// <summary>
     /// Opens a public tunnel to a local port through the tunnel client "cloudflared" (beside the
     /// program or on PATH): it runs "cloudflared tunnel --url http://localhost:PORT" and waits for
-    /// the public address the client prints.
+    /// the public address, which the client prints framed in a box ("|  https://...  |").
     /// </summary>
     public class PxTunnelService
     {
-        private static readonly Regex UrlPattern = new Regex(@"https?://[^\s|""']+", RegexOptions.Compiled);
+        private static readonly Regex UrlPattern = new Regex(@"\|\s*(https?://[^\s|]+)\s*\|", RegexOptions.Compiled);
         private Process _process;
 
         public string LastError { get; private set; }
@@ -41,12 +41,10 @@ namespace PeltaTix.Services
                 DataReceivedEventHandler onLine = (s, e) =>
                 {
                     if (e.Data == null) return;
-                    foreach (Match match in UrlPattern.Matches(e.Data))
+                    var match = UrlPattern.Match(e.Data);
+                    if (match.Success)
                     {
-                        if (!match.Value.StartsWith(target, StringComparison.OrdinalIgnoreCase))
-                        {
-                            found.TrySetResult(match.Value.TrimEnd('/'));
-                        }
+                        found.TrySetResult(match.Groups[1].Value.TrimEnd('/'));
                     }
                 };
                 proc.OutputDataReceived += onLine;

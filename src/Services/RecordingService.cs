@@ -75,6 +75,7 @@ namespace PeltaTix.Services
 
             _videoCodec = config.IsHardwareEncodingEnabled ? await Task.Run(PickHardwareEncoder) : "libx264";
 
+            _recordedTime.Reset();
             string? error = await StartSegmentAsync();
             if (error != null)
             {
@@ -82,7 +83,6 @@ namespace PeltaTix.Services
                 return;
             }
 
-            _recordedTime.Restart();
             IsRecording = true;
             IsPaused = false;
 
@@ -111,12 +111,10 @@ namespace PeltaTix.Services
             if (error != null)
             {
                 // What was recorded before the pause is still saved.
-                Debug.WriteLine("Resume failed: " + error);
                 await StopRecordingAsync();
                 return;
             }
             IsPaused = false;
-            _recordedTime.Start();
         }
 
         public async Task StopRecordingAsync()
@@ -141,7 +139,7 @@ namespace PeltaTix.Services
             var result = await FFmpegHelper.ConcatSegmentsAsync(segments, joined, fps: _config?.FrameRate ?? 60);
             if (!result.Success)
             {
-                Fail("Joining the recorded parts failed: " + result.Details);
+                Fail("Joining the recorded parts failed; they are kept in " + _segmentDir + ". " + result.Details, keepSegments: true);
                 return;
             }
 
@@ -276,11 +274,14 @@ namespace PeltaTix.Services
             };
             process.BeginErrorReadLine();
             _systemAudio?.Start();
+            // The recorded-time clock runs with the segment, so auto-zoom times match the video.
+            _recordedTime.Start();
 
             // Bad devices or arguments end ffmpeg within a moment.
             await Task.WhenAny(process.WaitForExitAsync(), Task.Delay(1500));
             if (process.HasExited)
             {
+                _recordedTime.Stop();
                 process.Dispose();
                 ReleaseSystemAudio();
                 return "FFmpeg could not start recording. " + StderrSummary();
@@ -379,7 +380,7 @@ namespace PeltaTix.Services
 
         private string StderrSummary() => string.Join(" ", _stderrTail.ToArray().TakeLast(3));
 
-        private void Fail(string reason)
+        private void Fail(string reason, bool keepSegments = false)
         {
             var process = _ffmpeg;
             _ffmpeg = null;
@@ -395,7 +396,7 @@ namespace PeltaTix.Services
             _recordedTime.Reset();
             IsRecording = false;
             IsPaused = false;
-            CleanupSegments();
+            if (!keepSegments) CleanupSegments();
             RecordingFailed?.Invoke(this, reason);
         }
 

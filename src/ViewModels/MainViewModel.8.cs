@@ -1075,7 +1075,7 @@ namespace PeltaTix.ViewModels
                     _hotkeyHelper.Unregister(i);
                 }
 
-                // These ids must match the cases in OnHotkeyPressed. If any call throws, the catch
+                // These ids must match the cases in ExecuteHotkeyAction. If any call throws, the catch
                 // skips the rest of the list without reporting it.
                 _hotkeyHelper.Register(1, StartStopKey, StartStopModifiers);
                 _hotkeyHelper.Register(2, PauseResumeKey, PauseResumeModifiers);

@@ -285,6 +285,12 @@ StreamResolutionIndex = settings.StreamResolutionIndex;
                         WebcamY = settings.WebcamY;
                         WebcamScale = settings.WebcamScale > 0.5 ? settings.WebcamScale : 1.5;
                          
+                         // Set Defaults if null
+                         if (!InstallDate.HasValue)
+                         {
+                             InstallDate = DateTime.Now;
+                             LastKnownTime = DateTime.Now;
+                         }
 
                         if (LicenseExpiryDate.HasValue)
                         {
@@ -319,11 +325,9 @@ StreamResolutionIndex = settings.StreamResolutionIndex;
 
 
                 }
-
-                // Set Defaults if null: also on a first run, with no settings file, the trial
-                // starts now.
-                if (!InstallDate.HasValue)
+                else
                 {
+                    // A first run, with no settings file: the trial starts now.
                     InstallDate = DateTime.Now;
                     LastKnownTime = DateTime.Now;
                 }

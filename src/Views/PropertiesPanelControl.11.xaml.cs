@@ -662,5 +662,125 @@ namespace PeltaTix.Views
                 SetStatusMessage($"Reset parameters for {_activeEditingSlot.PluginName}.");
             }
         }
+
+        /// <summary>
+        /// After a rack edit: live playback picks up the channel's chain, and the loaded clip's
+        /// processed audio is rendered again (AudioEffectsEngine reads the chain through
+        /// GetTrackPluginSlots).
+        /// </summary>
+        private void ApplyRackSoundChanges()
+        {
+            if (_isUpdatingUI) return;
+            FindParent<VideoEditorView>(this)?.UpdateLivePlaybackAudio();
+            ScheduleAudioFxRender(_loadedClip);
+            UpdateActiveFXTabBadge();
+            if (TabActiveFX?.IsChecked == true) UpdateActiveFXListUI();
+        }
+
+        /// <summary>
+        /// Lets the user pick a VST 2 plug-in, reads its parameter names, adds it to the installed
+        /// list (InstalledAudioPlugins.txt) and loads it into the slot.
+        /// </summary>
+        private void PromptLoadVstForSlot(AudioPluginSlotItem slot)
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog
+            {
+                Title = "Load VST Plugin",
+                Filter = "VST Plugins (*.dll;*.vst3)|*.dll;*.vst3"
+            };
+            // On cancel or failure the rack is redrawn, so the picker shows the slot's own plug-in
+            // again instead of the browse entry.
+            if (dialog.ShowDialog() != true)
+            {
+                RenderPluginSlotsRack();
+                return;
+            }
+
+            List<string> parameterNames;
+            try
+            {
+                parameterNames = ReadVstParameterNames(dialog.FileName);
+            }
+            catch (Exception ex)
+            {
+                SetStatusMessage($"Could not load '{Path.GetFileName(dialog.FileName)}': {ex.Message}");
+                RenderPluginSlotsRack();
+                return;
+            }
+
+            var plugin = new DynamicPluginInfo
+            {
+                Filename = Path.GetFileNameWithoutExtension(dialog.FileName),
+                FullPath = dialog.FileName,
+                PluginType = Path.GetExtension(dialog.FileName).Equals(".vst3", StringComparison.OrdinalIgnoreCase) ? "VST3" : "VST2",
+                ParameterNames = parameterNames
+            };
+            _installedAudioPlugins.RemoveAll(p => p.FullPath.Equals(plugin.FullPath, StringComparison.OrdinalIgnoreCase));
+            _installedAudioPlugins.Add(plugin);
+            SaveInstalledAudioPlugins();
+
+            // Like a plug-in chosen from the picker, every parameter starts at 50.
+            slot.PluginName = plugin.Filename;
+            slot.PluginType = plugin.PluginType;
+            slot.FilePath = plugin.FullPath;
+            slot.Parameters = parameterNames.ToDictionary(n => n, n => 50.0);
+
+            InspectPluginSlot(slot);
+            ApplyRackSoundChanges();
+            RenderPluginSlotsRack();
+            SetStatusMessage($"Loaded {plugin.PluginType} plug-in '{plugin.Filename}' ({parameterNames.Count} parameters) into slot {slot.SlotNumber}.");
+        }
+
+        /// <summary>
+        /// Opens the plug-in through its VST 2 entry point (VSTPluginMain, or main in older
+        /// plug-ins), asks it for each parameter's name and closes it again.
+        /// </summary>
+        private static List<string> ReadVstParameterNames(string path)
+        {
+            IntPtr module = LoadLibrary(path);
+            if (module == IntPtr.Zero)
+                throw new InvalidOperationException($"Windows could not load it (error {System.Runtime.InteropServices.Marshal.GetLastWin32Error()}); it must be a 64-bit plug-in.");
+            try
+            {
+                IntPtr entry = GetProcAddress(module, "VSTPluginMain");
+                if (entry == IntPtr.Zero) entry = GetProcAddress(module, "main");
+                if (entry == IntPtr.Zero) throw new InvalidOperationException("it has no VST 2 entry point (VSTPluginMain).");
+
+                // The host answers only audioMasterVersion (opcode 1), with 2400 for VST 2.4.
+                VstDispatcherDelegate hostCallback = (effect, opcode, index, value, ptr, opt) => opcode == 1 ? (IntPtr)2400 : IntPtr.Zero;
+                var main = System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer<VstPluginMainDelegate>(entry);
+                IntPtr effectPtr = main(System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(hostCallback));
+                if (effectPtr == IntPtr.Zero) throw new InvalidOperationException("the plug-in did not start.");
+
+                var aEffect = System.Runtime.InteropServices.Marshal.PtrToStructure<AEffect>(effectPtr);
+                if (aEffect.magic != 0x56737450) throw new InvalidOperationException("it is not a VST 2 plug-in.");
+                var dispatcher = System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer<VstDispatcherDelegate>(aEffect.dispatcher);
+
+                var names = new List<string>();
+                IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(256);
+                try
+                {
+                    dispatcher(effectPtr, 0, 0, IntPtr.Zero, IntPtr.Zero, 0); // effOpen
+                    for (int i = 0; i < aEffect.numParams; i++)
+                    {
+                        System.Runtime.InteropServices.Marshal.Copy(new byte[256], 0, buffer, 256);
+                        dispatcher(effectPtr, 8, i, IntPtr.Zero, buffer, 0); // effGetParamName
+                        string name = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(buffer)?.Trim();
+                        names.Add(string.IsNullOrEmpty(name) || names.Contains(name) ? $"Param {i + 1}" : name);
+                    }
+                    dispatcher(effectPtr, 1, 0, IntPtr.Zero, IntPtr.Zero, 0); // effClose
+                }
+                finally
+                {
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+                }
+                GC.KeepAlive(hostCallback);
+                return names;
+            }
+            finally
+            {
+                FreeLibrary(module);
+            }
+        }
     }
 }

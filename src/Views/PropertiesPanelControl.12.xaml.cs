@@ -14,6 +14,11 @@ namespace PeltaTix.Views;
 
 public partial class PropertiesPanelControl : UserControl
 {
+    private List<AnimatedTextTemplate> _allAnimTemplates = new List<AnimatedTextTemplate>();
+    private List<AnimatedTextTemplate> _filteredAnimatedTemplates = new List<AnimatedTextTemplate>();
+    private string _templateSearchText = "";
+    private string _templateActiveCategory = "All";
+
     // ---- Animated Template Library Methods ----
 
     private void RefreshTemplateCards()

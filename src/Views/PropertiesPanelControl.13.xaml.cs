@@ -662,10 +662,10 @@ namespace PeltaTix.Views
             ColorWheelsUniformGrid = AddTo(SubPanelColorWheel, new UniformGrid());
             // UniformGrid fills row by row. Shadows lands top-left, Mid top-right, Tint
             // bottom-left and Offset bottom-right.
-            WheelShadowsCanvas = AddColorWheel(ColorWheelsUniformGrid, out WheelShadowsImage, out WheelShadowsThumb, out WheelShadowsLumaSlider, out WheelShadowsRText, out WheelShadowsGText, out WheelShadowsBText);
-            WheelMidCanvas = AddColorWheel(ColorWheelsUniformGrid, out WheelMidImage, out WheelMidThumb, out WheelMidLumaSlider, out WheelMidRText, out WheelMidGText, out WheelMidBText);
-            WheelTintCanvas = AddColorWheel(ColorWheelsUniformGrid, out WheelTintImage, out WheelTintThumb, out WheelTintLumaSlider, out WheelTintRText, out WheelTintGText, out WheelTintBText);
-            WheelOffsetCanvas = AddColorWheel(ColorWheelsUniformGrid, out WheelOffsetImage, out WheelOffsetThumb, out WheelOffsetLumaSlider, out WheelOffsetRText, out WheelOffsetGText, out WheelOffsetBText);
+            WheelShadowsCanvas = AddColorWheel(ColorWheelsUniformGrid, "Shadows", out WheelShadowsImage, out WheelShadowsThumb, out WheelShadowsLumaSlider, out WheelShadowsRText, out WheelShadowsGText, out WheelShadowsBText);
+            WheelMidCanvas = AddColorWheel(ColorWheelsUniformGrid, "Mid", out WheelMidImage, out WheelMidThumb, out WheelMidLumaSlider, out WheelMidRText, out WheelMidGText, out WheelMidBText);
+            WheelTintCanvas = AddColorWheel(ColorWheelsUniformGrid, "Tint", out WheelTintImage, out WheelTintThumb, out WheelTintLumaSlider, out WheelTintRText, out WheelTintGText, out WheelTintBText);
+            WheelOffsetCanvas = AddColorWheel(ColorWheelsUniformGrid, "Offset", out WheelOffsetImage, out WheelOffsetThumb, out WheelOffsetLumaSlider, out WheelOffsetRText, out WheelOffsetGText, out WheelOffsetBText);
         }
 
         private void BuildInfoPanel(Panel body)
@@ -986,25 +986,29 @@ namespace PeltaTix.Views
         /// Stacks a reset button, then a row of luma-left, wheel canvas and luma-right, then a luma
         /// slider, then the R, G and B texts. The thumb is added after the wheel image so it draws
         /// over it. All four wheels share the same reset, luma, mouse and slider handlers, and the
-        /// reset and luma buttons are kept nowhere. The sender is the only thing that ties an event
-        /// to its wheel.
+        /// reset and luma buttons are kept nowhere. The tag (Shadows, Mid, Tint or Offset) on the
+        /// reset button, canvas and slider ties an event to its wheel.
         /// </summary>
-        private Canvas AddColorWheel(Panel parent, out Ellipse image, out Ellipse thumb, out Slider lumaSlider, out TextBlock redText, out TextBlock greenText, out TextBlock blueText)
+        private Canvas AddColorWheel(Panel parent, string tag, out Ellipse image, out Ellipse thumb, out Slider lumaSlider, out TextBlock redText, out TextBlock greenText, out TextBlock blueText)
         {
             var wheel = AddTo(parent, new StackPanel());
-            AddButton(wheel, WheelReset_Click);
+            AddButton(wheel, WheelReset_Click).Tag = tag;
 
             var wheelRow = AddRow(wheel);
             AddRepeatButton(wheelRow, WheelLumaLeft_Click);
-            var canvas = AddTo(wheelRow, new Canvas());
+            // The wheel handlers work in an 86 px square: centre (43,43), radius 38, 8 px thumb.
+            var canvas = AddTo(wheelRow, new Canvas { Width = 86, Height = 86, Tag = tag });
             canvas.MouseLeftButtonDown += Wheel_MouseDown;
             canvas.MouseMove += Wheel_MouseMove;
             canvas.MouseLeftButtonUp += Wheel_MouseUp;
-            image = AddTo(canvas, new Ellipse());
-            thumb = AddTo(canvas, new Ellipse());
+            image = AddTo(canvas, new Ellipse { Width = 76, Height = 76 });
+            Canvas.SetLeft(image, 5);
+            Canvas.SetTop(image, 5);
+            thumb = AddTo(canvas, new Ellipse { Width = 8, Height = 8, Fill = System.Windows.Media.Brushes.White, Stroke = System.Windows.Media.Brushes.Black, IsHitTestVisible = false });
             AddRepeatButton(wheelRow, WheelLumaRight_Click);
 
             lumaSlider = AddSlider(wheel, WheelLuma_ValueChanged);
+            lumaSlider.Tag = tag;
 
             var valuesRow = AddRow(wheel);
             redText = AddText(valuesRow);

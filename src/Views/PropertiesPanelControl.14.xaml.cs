@@ -171,7 +171,7 @@ namespace PeltaTix.Views
                 }
 
                 string prepareWavPath = await WhisperCaptionService.PrepareTimelineAudioWavAsync(
-                    audioClips,
+                    audioClips.Select(c => new CaptionAudioClip { FilePath = c.FilePath, StartSeconds = c.StartSeconds, DurationSeconds = c.DurationSeconds, SourceStartSeconds = c.SourceStartSeconds, Speed = c.Speed }),
                     exportDir,
                     new Progress<string>(s => TranscribeStatusText.Text = s),
                     useCloud ? 24000 : 16000
@@ -339,7 +339,7 @@ namespace PeltaTix.Views
                 {
                     Text = c.Name,
                     StartSeconds = c.StartSeconds,
-                    DurationSeconds = c.DurationSeconds
+                    EndSeconds = c.StartSeconds + c.DurationSeconds
                 }).ToList();
 
                 var progress = new Progress<(double Percentage, string StatusText)>(p =>

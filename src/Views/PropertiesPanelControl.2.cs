@@ -6,6 +6,12 @@ namespace PeltaTix.Views
     public partial class PropertiesPanelControl : System.Windows.Controls.UserControl
     {
         /// <summary>
+        /// The editor workspace the panel is showing (Filters, Graphics, Text, Captions, Effects,
+        /// Transitions, Audio). The editor opens on Filters.
+        /// </summary>
+        private string _currentWorkspace = "Filters";
+
+        /// <summary>
         /// Names are matched case-insensitively, and subTabName must not be null. An unknown name
         /// changes no tab but still refreshes the panels.
         /// </summary>
@@ -66,6 +72,31 @@ namespace PeltaTix.Views
             // fallback.
             base.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, new System.Action(() => { UpdateResponsiveCardWidth(base.ActualWidth > 0 ? base.ActualWidth : 320); }));
         }
+
+        /// <summary>
+        /// Called by the editor when its workspace changes: remembers the workspace and opens the tab
+        /// that workspace works in.
+        /// </summary>
+        public void SwitchWorkspace(string workspace)
+        {
+            _currentWorkspace = workspace;
+            switch (workspace)
+            {
+                case "Filters": SelectSubTab("lumetri"); break;
+                case "Graphics": SelectSubTab("template"); break;
+                case "Text": case "Captions": SelectSubTab("controller"); break;
+                case "Effects": SelectSubTab("effects"); break;
+                case "Transitions": SelectSubTab("transitions"); break;
+                case "Audio": SelectSubTab("audio"); break;
+                default: RefreshPanelVisibilities(); break;
+            }
+        }
+
+        private void RightTab_Changed(object sender, System.Windows.RoutedEventArgs e)
+        {
+            RefreshPanelVisibilities();
+        }
+
         /// <summary>
         /// Collapses every panel, picks one active tab, then shows only that tab's panels. The core
         /// panels below are required; optional panels are null-checked one by one.

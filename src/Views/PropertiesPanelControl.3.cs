@@ -12,6 +12,11 @@ namespace PeltaTix.Views
 {
     public partial class PropertiesPanelControl : UserControl
     {
+        private List<TextAnimationCardItem> _allTextAnimations = new List<TextAnimationCardItem>();
+        private List<TextAnimationCardItem> _filteredTextAnimations = new List<TextAnimationCardItem>();
+        private string _textAnimSearchText = "";
+        private string _textAnimActiveCategory = "All";
+
         /// <summary>
         /// Builds the fixed card catalogue once and shows it through the current filter.
         /// </summary>

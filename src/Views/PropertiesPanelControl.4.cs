@@ -40,6 +40,23 @@ namespace PeltaTix.Views
         public static readonly System.Windows.DependencyProperty ResponsiveCardWidthProperty =
             System.Windows.DependencyProperty.Register(nameof(ResponsiveCardWidth), typeof(double), typeof(PropertiesPanelControl), new System.Windows.PropertyMetadata(135.0));
 
+        public double ResponsiveCardWidth
+        {
+            get => (double)GetValue(ResponsiveCardWidthProperty);
+            set => SetValue(ResponsiveCardWidthProperty, value);
+        }
+
+        /// <summary>
+        /// Fits the catalogue cards to the panel: two or more to a row, each row filling the width
+        /// left after 40 px of padding and scroll bar, with 5 px between cards. 320 px gives 135.
+        /// </summary>
+        private void UpdateResponsiveCardWidth(double panelWidth)
+        {
+            double usable = System.Math.Max(0, panelWidth - 40);
+            int columns = System.Math.Max(2, (int)(usable / 140));
+            ResponsiveCardWidth = System.Math.Max(60, usable / columns - 5);
+        }
+
         private static System.Collections.Generic.List<PropertiesPanelControl.DynamicPluginInfo> _installedAudioPlugins = new System.Collections.Generic.List<PropertiesPanelControl.DynamicPluginInfo>();
         /// <summary>
         /// One plugin list per string key, shared across all panel instances.

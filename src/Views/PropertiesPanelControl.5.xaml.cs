@@ -12,6 +12,8 @@ namespace PeltaTix.Views
 {
     public partial class PropertiesPanelControl : System.Windows.Controls.UserControl
     {
+        private readonly List<TextPresetStyleItem> _allTextPresets = new List<TextPresetStyleItem>();
+
         #region Text Custom Styling & Presets (Integrated)
 
         /// <summary>

@@ -13,6 +13,11 @@ namespace PeltaTix.Views
 {
     public partial class PropertiesPanelControl : UserControl
     {
+        private System.Collections.Generic.List<FilterPresetItem> _allFilterPresets = new System.Collections.Generic.List<FilterPresetItem>();
+        private System.Collections.Generic.List<FilterPresetItem> _filteredFilterPresets = new System.Collections.Generic.List<FilterPresetItem>();
+        private string _filterSearchText = "";
+        private string _filterActiveCategory = "All";
+
         private void ApplyTransitionToSelectedClip(string transName)
         {
             VideoEditorView videoEditor = FindParent<VideoEditorView>(this);

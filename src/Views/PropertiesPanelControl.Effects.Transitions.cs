@@ -9,6 +9,15 @@ namespace PeltaTix.Views;
 
 public partial class PropertiesPanelControl
 {
+    private List<EffectCardItem> _allEffects = new List<EffectCardItem>();
+    private List<EffectCardItem> _filteredEffects = new List<EffectCardItem>();
+    private string _fxSearchText = "";
+    private string _fxActiveCategory = "All";
+    private List<TransitionCardItem> _allTransitions = new List<TransitionCardItem>();
+    private List<TransitionCardItem> _filteredTransitions = new List<TransitionCardItem>();
+    private string _transSearchText = "";
+    private string _transActiveCategory = "All";
+
     /// <summary>
     /// Builds the fixed effect list. Every effect carries the category "All", which the category
     /// filter treats as no filter.

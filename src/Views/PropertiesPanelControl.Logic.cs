@@ -78,6 +78,40 @@ namespace PeltaTix.Views
             Canvas.SetTop(thumb, py - 4);
         }
 
+        /// <summary>
+        /// Paints the four wheels with the colour each point pushes, the same mapping as
+        /// UpdateWheelFromMouse: red at 0°, green at 120°, blue at 240°, grey at the centre.
+        /// </summary>
+        private void RenderColorWheelBitmaps()
+        {
+            const int size = 76;
+            var pixels = new byte[size * size * 4];
+            for (int py = 0; py < size; py++)
+            {
+                for (int px = 0; px < size; px++)
+                {
+                    double x = px + 0.5 - size / 2.0;
+                    double y = py + 0.5 - size / 2.0;
+                    double strength = Math.Min(1.0, Math.Sqrt(x * x + y * y) / (size / 2.0));
+                    double angle = Math.Atan2(-y, x);
+                    int i = (py * size + px) * 4;
+                    pixels[i] = WheelChannel(strength * Math.Cos(angle + Math.PI * 2.0 / 3.0));
+                    pixels[i + 1] = WheelChannel(strength * Math.Cos(angle - Math.PI * 2.0 / 3.0));
+                    pixels[i + 2] = WheelChannel(strength * Math.Cos(angle));
+                    pixels[i + 3] = 255;
+                }
+            }
+            var bitmap = System.Windows.Media.Imaging.BitmapSource.Create(size, size, 96, 96, PixelFormats.Bgra32, null, pixels, size * 4);
+            var brush = new ImageBrush(bitmap);
+            brush.Freeze();
+            foreach (var wheel in new[] { WheelShadowsImage, WheelMidImage, WheelTintImage, WheelOffsetImage })
+            {
+                if (wheel != null) wheel.Fill = brush;
+            }
+        }
+
+        private static byte WheelChannel(double value) => (byte)Math.Round(Math.Clamp(0.5 + 0.5 * value, 0.0, 1.0) * 255);
+
         private void UpdateWheelTexts(TimelineClip clip)
         {
             // Invariant culture keeps the decimal separator as '.' whatever the user's locale is.

@@ -352,6 +352,23 @@ namespace PeltaTix.Views
             }
         }
 
+        // The luma arrows sit in the wheel's row; the wheel's luma slider is the Slider below that row.
+        private void WheelLumaLeft_Click(object sender, RoutedEventArgs e)
+        {
+            if (GetWheelLumaSlider(sender) is Slider slider) slider.Value -= slider.SmallChange;
+        }
+
+        private void WheelLumaRight_Click(object sender, RoutedEventArgs e)
+        {
+            if (GetWheelLumaSlider(sender) is Slider slider) slider.Value += slider.SmallChange;
+        }
+
+        private static Slider GetWheelLumaSlider(object sender)
+        {
+            var wheel = ((sender as FrameworkElement)?.Parent as FrameworkElement)?.Parent as Panel;
+            return wheel?.Children.OfType<Slider>().FirstOrDefault();
+        }
+
         private void WheelReset_Click(object sender, RoutedEventArgs e)
         {
             if (_loadedClip == null) return;

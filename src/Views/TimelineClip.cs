@@ -19,6 +19,7 @@ public class TimelineClip
     public string Track { get; set; } = "V1";
     public double StartSeconds { get; set; }
     public double DurationSeconds { get; set; }
+    public double EndSeconds => StartSeconds + DurationSeconds;
     public double OriginalDuration { get; set; }
     public double SourceStartSeconds { get; set; }
     public Border VisualBorder { get; set; }

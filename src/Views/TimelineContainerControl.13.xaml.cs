@@ -613,6 +613,86 @@ namespace PeltaTix.Views
                     effBar.ContextMenu = effContextMenu;
 
                     kfsCanvas.Children.Add(effBar);
+
+                    void EffBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+                    {
+                        isDraggingEffBar = true;
+                        effDragStart = e.GetPosition(kfsCanvas);
+                        origEffStart = clip.AudioEffectStartOffset;
+                        effBar.CaptureMouse();
+                        e.Handled = true;
+                    }
+                    void EffBar_MouseMove(object sender, MouseEventArgs e)
+                    {
+                        if (!isDraggingEffBar) return;
+                        double dx = (e.GetPosition(kfsCanvas).X - effDragStart.X) / Math.Max(1, effectivePPS);
+                        clip.AudioEffectStartOffset = Math.Clamp(origEffStart + dx, 0, Math.Max(0, clip.DurationSeconds - clip.AudioEffectDuration));
+                        Canvas.SetLeft(effBar, clip.AudioEffectStartOffset * effectivePPS);
+                        e.Handled = true;
+                    }
+                    void EffBar_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+                    {
+                        if (!isDraggingEffBar) return;
+                        isDraggingEffBar = false;
+                        effBar.ReleaseMouseCapture();
+                        RedrawKeyframeDots(clip, clipGrid, width, height, effectivePPS);
+                        ProjectDirty?.Invoke();
+                        e.Handled = true;
+                    }
+                    void LeftHandle_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+                    {
+                        isDraggingLeft = true;
+                        leftDragStart = e.GetPosition(kfsCanvas);
+                        origLeftStart = clip.AudioEffectStartOffset;
+                        origLeftDur = clip.AudioEffectDuration;
+                        leftHandle.CaptureMouse();
+                        e.Handled = true;
+                    }
+                    void LeftHandle_MouseMove(object sender, MouseEventArgs e)
+                    {
+                        if (!isDraggingLeft) return;
+                        double dx = (e.GetPosition(kfsCanvas).X - leftDragStart.X) / Math.Max(1, effectivePPS);
+                        double newStart = Math.Clamp(origLeftStart + dx, 0, origLeftStart + origLeftDur - 0.1);
+                        clip.AudioEffectDuration = origLeftDur - (newStart - origLeftStart);
+                        clip.AudioEffectStartOffset = newStart;
+                        Canvas.SetLeft(effBar, newStart * effectivePPS);
+                        effBar.Width = Math.Max(32, clip.AudioEffectDuration * effectivePPS);
+                        e.Handled = true;
+                    }
+                    void LeftHandle_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+                    {
+                        if (!isDraggingLeft) return;
+                        isDraggingLeft = false;
+                        leftHandle.ReleaseMouseCapture();
+                        RedrawKeyframeDots(clip, clipGrid, width, height, effectivePPS);
+                        ProjectDirty?.Invoke();
+                        e.Handled = true;
+                    }
+                    void RightHandle_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+                    {
+                        isDraggingRight = true;
+                        rightDragStart = e.GetPosition(kfsCanvas);
+                        origRightDur = clip.AudioEffectDuration;
+                        rightHandle.CaptureMouse();
+                        e.Handled = true;
+                    }
+                    void RightHandle_MouseMove(object sender, MouseEventArgs e)
+                    {
+                        if (!isDraggingRight) return;
+                        double dx = (e.GetPosition(kfsCanvas).X - rightDragStart.X) / Math.Max(1, effectivePPS);
+                        clip.AudioEffectDuration = Math.Clamp(origRightDur + dx, 0.1, clip.DurationSeconds - clip.AudioEffectStartOffset);
+                        effBar.Width = Math.Max(32, clip.AudioEffectDuration * effectivePPS);
+                        e.Handled = true;
+                    }
+                    void RightHandle_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+                    {
+                        if (!isDraggingRight) return;
+                        isDraggingRight = false;
+                        rightHandle.ReleaseMouseCapture();
+                        RedrawKeyframeDots(clip, clipGrid, width, height, effectivePPS);
+                        ProjectDirty?.Invoke();
+                        e.Handled = true;
+                    }
                 }
                 else
                 {
@@ -867,6 +947,60 @@ namespace PeltaTix.Views
                     kfsCanvas.Children.Add(dot);
                 }
             }
+
+            void UpdateNativeVolPolyline()
+            {
+                if (volPolyline == null) return;
+                double Y(double v) => chartBottom - Math.Clamp(v / 200.0, 0, 1) * availH;
+                var pts = new PointCollection { new Point(0, Y(clip.GetInterpolatedValue(0, "Volume", clip.Volume))) };
+                foreach (var k in clip.Keyframes.Where(k => k.Property == "Volume").OrderBy(k => k.TimeOffset))
+                    pts.Add(new Point(Math.Clamp(k.TimeOffset * effectivePPS, 0, width), Y(k.Value)));
+                pts.Add(new Point(width, Y(clip.GetInterpolatedValue(clip.DurationSeconds, "Volume", clip.Volume))));
+                volPolyline.Points = pts;
+                if (hitPolyline != null) hitPolyline.Points = pts;
+                if (envPolygon != null)
+                {
+                    var area = new PointCollection(pts);
+                    area.Insert(0, new Point(0, chartBottom));
+                    area.Add(new Point(width, chartBottom));
+                    envPolygon.Points = area;
+                }
+            }
+
+            void Clip_MouseEnter(object sender, MouseEventArgs e)
+            {
+                if (volPolyline != null) volPolyline.StrokeThickness = 2.6;
+            }
+
+            void Clip_MouseLeave(object sender, MouseEventArgs e)
+            {
+                if (volPolyline != null) volPolyline.StrokeThickness = 1.8;
+            }
+
+            void AddVolumeKeyframeAtCursor() => AddEnvelopeKeyframeAtCursor("Volume");
+            void AddPanKeyframeAtCursor() => AddEnvelopeKeyframeAtCursor("AudioPan");
+
+            void AddEnvelopeKeyframeAtCursor(string property)
+            {
+                var pos = Mouse.GetPosition(clipGrid);
+                double t = Math.Clamp(pos.X / Math.Max(1, effectivePPS), 0, clip.DurationSeconds);
+                double value = property == "Volume"
+                    ? Math.Clamp((chartBottom - pos.Y) / Math.Max(1, availH) * 200.0, 0, 200)
+                    : clip.GetInterpolatedValue(t, property, clip.AudioPan);
+                clip.Keyframes.RemoveAll(k => k.Property == property && Math.Abs(k.TimeOffset - t) <= 0.05);
+                var kf = new ClipKeyframe { Property = property, TimeOffset = t, Value = Math.Round(value, 1) };
+                clip.Keyframes.Add(kf);
+                _selectedKeyframe = kf;
+                _selectedKeyframeClip = clip;
+                UpdateNativeVolPolyline();
+                RedrawKeyframeDots(clip, clipGrid, width, height, effectivePPS);
+                UpdateKeyframeProperties();
+                ProjectDirty?.Invoke();
+            }
+
+            void SetVolumePreset(double volumePercent) => SetClipVolume(clip, volumePercent);
+            void ApplyFadeInPreset(double seconds) => SetClipFades(clip, seconds, clip.FadeOutDuration);
+            void ApplyFadeOutPreset(double seconds) => SetClipFades(clip, clip.FadeInDuration, seconds);
         }
     }
 }

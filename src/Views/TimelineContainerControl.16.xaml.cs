@@ -48,10 +48,10 @@ namespace PeltaTix.Views
             // a resource of another type. In that case the menu keeps its default style.
             if (FindResource("ContextMenuStyle") is Style ctxStyle) cm.Style = ctxStyle;
 
-            // Module clips with GlobalOpcode 11 get the menu headed TEXT OVERLAY, and those with 4
-            // get the AUDIO menu. Every other clip, module or not, gets the VIDEO menu. A new clip
-            // kind needs its own branch before the final else.
-            if (clip.IsModule && clip.GlobalOpcode == 11L)
+            // Text clips get the menu headed TEXT OVERLAY, and clips on audio tracks get the AUDIO
+            // menu. Every other clip gets the VIDEO menu. A new clip kind needs its own branch
+            // before the final else.
+            if (IsTextClip(clip))
             {
                 var headerText = new System.Windows.Controls.TextBlock
                 {
@@ -59,7 +59,7 @@ namespace PeltaTix.Views
                     FontWeight = System.Windows.FontWeights.Bold,
                     FontSize = 11,
                     Padding = new System.Windows.Thickness(8, 8, 8, 4),
-                    Foreground = System.Windows.Media.SystemColors.ActiveCaptionTextBrush
+                    Foreground = System.Windows.SystemColors.ActiveCaptionTextBrush
                 };
                 // A disabled MenuItem wrapping a TextBlock acts as a title that cannot be clicked.
                 // The same pattern heads all three menus.
@@ -98,15 +98,15 @@ namespace PeltaTix.Views
                 itemColor.Click += (_, _) => FocusColorGrading(clip);
                 cm.Items.Add(itemColor);
             }
-            else if (clip.IsModule && clip.GlobalOpcode == 4L)
+            else if (clip.Track.StartsWith("A"))
             {
                 var headerText = new System.Windows.Controls.TextBlock
                 {
-                    Text = $"AUDIO ({clip.GlobalOpcode})",
+                    Text = "AUDIO",
                     FontWeight = System.Windows.FontWeights.Bold,
                     FontSize = 11,
                     Padding = new System.Windows.Thickness(8, 8, 8, 4),
-                    Foreground = System.Windows.Media.SystemColors.ActiveCaptionTextBrush
+                    Foreground = System.Windows.SystemColors.ActiveCaptionTextBrush
                 };
                 var headerItem = new System.Windows.Controls.MenuItem { Header = headerText, IsEnabled = false };
                 cm.Items.Add(headerItem);
@@ -375,11 +375,11 @@ namespace PeltaTix.Views
             {
                 var headerText = new System.Windows.Controls.TextBlock
                 {
-                    Text = $"VIDEO ({clip.GlobalOpcode})",
+                    Text = "VIDEO",
                     FontWeight = System.Windows.FontWeights.Bold,
                     FontSize = 11,
                     Padding = new System.Windows.Thickness(8, 8, 8, 4),
-                    Foreground = System.Windows.Media.SystemColors.ActiveCaptionTextBrush
+                    Foreground = System.Windows.SystemColors.ActiveCaptionTextBrush
                 };
                 var headerItem = new System.Windows.Controls.MenuItem { Header = headerText, IsEnabled = false };
                 cm.Items.Add(headerItem);

@@ -656,6 +656,15 @@ public partial class TimelineContainerControl : UserControl, ITimelineAudioConte
 
             kfDot.ContextMenu = cmKf;
         }
+
+        void UpdatePolylineVisuals()
+        {
+            double y = bottomY - Math.Clamp(clip.Volume / 200.0, 0, 1) * availH;
+            var pts = new PointCollection { new Point(0, y), new Point(width, y) };
+            volPolyline.Points = pts;
+            hitPolyline.Points = pts;
+            envPolygon.Points = new PointCollection { new Point(0, bottomY), new Point(0, y), new Point(width, y), new Point(width, bottomY) };
+        }
     }
 
     /// <summary>

@@ -204,7 +204,7 @@ namespace PeltaTix.Views
 
                         // The start may move later than the drop point so the new clip does not
                         // overlap others on the track.
-                        double adjustedStart = FindNonOverlappingStart(targetTrack, startSec, duration);
+                        double adjustedStart = FindNonOverlappingStart(targetTrack, startSec, duration, null);
 
                         // Lower Third and Caption templates are placed 120 units lower; all other
                         // categories start at 0.

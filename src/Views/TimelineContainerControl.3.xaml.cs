@@ -253,7 +253,7 @@ namespace PeltaTix.Views
                         float currentMax = 0f;
                         int sampleCount = 0;
                         int read;
-                        while ((read = reader.Read(buffer, 0, buffer.Length)) > 0)
+                        while ((read = reader.Read(buffer.AsSpan())) > 0)
                         {
                             for (int i = 0; i < read; i++)
                             {

@@ -117,7 +117,7 @@ namespace PeltaTix.Views
         {
             if (_trackCanvases.Count == 0) return;
             InvalidateMaxContentDuration();
-            UpdateZoomSliderBounds(triggerRedraw: true);
+            UpdateZoomSliderBounds(true);
             double timelineWidth = CalculateTimelineWidth();
             double pixelsPerSecond = _pixelsPerSecond * _zoomLevel;
 

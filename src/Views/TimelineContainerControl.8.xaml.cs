@@ -326,9 +326,16 @@ namespace PeltaTix.Views
                             dur = Math.Min(Math.Min(target!.DurationSeconds, adjacent.DurationSeconds), 5.0);
                         }
                         
-                        target!.TransitionEffect = transition.Name;
-                        target.TransitionDuration = dur;
-                        target.TransitionPosition = (target == c1) ? "Out" : "In";
+                        if (target == c1)
+                        {
+                            target!.TransitionOutType = transition.Name;
+                            target.TransitionOutDuration = dur;
+                        }
+                        else
+                        {
+                            target!.TransitionInType = transition.Name;
+                            target.TransitionInDuration = dur;
+                        }
                         
                         RaiseTimelineChanged();
                         RedrawClips();

@@ -242,7 +242,7 @@ else
                     contentGrid.Children.Add(audioPreviewGrid);
 
                     LoadAudioWaveformAsync(clip, waveImg, (int)drawW, drawH);
-                    _ = EnsurePeaksExtractedAsync(clip);
+                    EnsurePeaksExtractedAsync(clip);
                 }
             }
             else if (isImageFile && System.IO.File.Exists(clip.FilePath))
@@ -635,7 +635,7 @@ else
                                     var waiting = others.Where(o => o.Track == clipTrack && o.StartSeconds >= origEnd - 0.01).ToList();
                                     if (others.Count > 0)
                                     {
-                                        var before = string.Join(", ", others.Select(o => $"[{o.Track}: {o.Title}@{o.StartSeconds:F2}]"));
+                                        var before = string.Join(", ", others.Select(o => $"[{o.Track}: {o.Name}@{o.StartSeconds:F2}]"));
                                         System.Diagnostics.Debug.WriteLine($"  >> Others present ({others.Count}): {before}");
                                     }
 
@@ -667,18 +667,18 @@ else
                                         double clampedT = Math.Round((_dragOffsetStarts[localClipToCheck] + clampedDeltaSec) * 2.0) / 2.0;
                                         t = Math.Max(0, clampedT);
 
-                                        System.Diagnostics.Debug.WriteLine($"  >> Collision magnetic lock applied! Jumped clip {localClipToCheck.Title} to P={t:F2}s");
+                                        System.Diagnostics.Debug.WriteLine($"  >> Collision magnetic lock applied! Jumped clip {localClipToCheck.Name} to P={t:F2}s");
                                         
                                         if (Math.Abs(minDelta) <= 0.01)
                                         {
-                                            _playbackService?.ShowToast($"Clip '{localClipToCheck.Title}' conflicts with '{(others.FirstOrDefault(o => o.Track == localClipToCheck.Track && o.StartSeconds >= _dragOffsetStarts[localClipToCheck] + localClipToCheck.DurationSeconds - 0.01)?.Title ?? "next clip")}'.", "", 3000);
+                                            _playbackService?.ShowToast($"Clip '{localClipToCheck.Name}' conflicts with '{(others.FirstOrDefault(o => o.Track == localClipToCheck.Track && o.StartSeconds >= _dragOffsetStarts[localClipToCheck] + localClipToCheck.DurationSeconds - 0.01)?.Name ?? "next clip")}'.", "", 3000);
                                         }
                                     }
                                     else
                                     {
                                         collidedTarget = conflictTargetStart;
                                         System.Diagnostics.Debug.WriteLine($"  >> Collision detected! Gap is large ({minDelta:F2}s). Preventing drop without pushing.");
-                                        _playbackService?.ShowToast($"No space available. Clip '{localClipToCheck.Title}' requires at least {localClipToCheck.DurationSeconds:F2}s space.", "", 3000);
+                                        _playbackService?.ShowToast($"No space available. Clip '{localClipToCheck.Name}' requires at least {localClipToCheck.DurationSeconds:F2}s space.", "", 3000);
                                     }
                                 }
                                 else if (requestedDelta <= 0.2)
@@ -686,14 +686,14 @@ else
                                     double d = Math.Round(Math.Max(0, requestedDelta) * 2.0) / 2.0;
                                     double jumpedT = Math.Round((_dragOffsetStarts[localClipToCheck] + d) * 2.0) / 2.0;
                                     t = Math.Max(0, jumpedT);
-                                    System.Diagnostics.Debug.WriteLine($"  >> Magnetic {(others.Any() ? "clamp" : "spring-snap")} applied! Jumped clip {localClipToCheck.Title} to P={t:F2}s");
+                                    System.Diagnostics.Debug.WriteLine($"  >> Magnetic {(others.Any() ? "clamp" : "spring-snap")} applied! Jumped clip {localClipToCheck.Name} to P={t:F2}s");
 
                                     if (others.Any() && Math.Abs(t - (_dragOffsetStarts[localClipToCheck] + requestedDelta)) < 0.001)
                                     {
                                         double orig = _dragOffsetStarts[localClipToCheck];
                                         double end = orig + localClipToCheck.DurationSeconds;
                                         var blocker = others.Where(o => o.Track == localClipToCheck.Track && o.StartSeconds >= end - 0.01).OrderBy(o => o.StartSeconds).FirstOrDefault();
-                                        _playbackService?.ShowToast($"Clip '{localClipToCheck.Title}' was snap-pushed about '{blocker?.Title ?? "next clip"}'.", "", 3000);
+                                        _playbackService?.ShowToast($"Clip '{localClipToCheck.Name}' was snap-pushed about '{blocker?.Name ?? "next clip"}'.", "", 3000);
                                     }
                                 }
                                 else
@@ -745,13 +745,13 @@ else
                                         double clampedDeltaSec = Math.Round(Math.Min(0, maxDelta) * 2.0) / 2.0;
                                         double clampedT = Math.Round((_dragOffsetStarts[localClipToCheck] + clampedDeltaSec) * 2.0) / 2.0;
                                         t = Math.Max(0, clampedT);
-                                        System.Diagnostics.Debug.WriteLine($"  >> Leftward magnetic snap lock applied! Clamped clip {localClipToCheck.Title} to P={t:F2}s");
+                                        System.Diagnostics.Debug.WriteLine($"  >> Leftward magnetic snap lock applied! Clamped clip {localClipToCheck.Name} to P={t:F2}s");
                                     }
                                     else
                                     {
                                         collidedTarget = blockerTargetEnd;
                                         System.Diagnostics.Debug.WriteLine($"  >> Leftward collision detected! Gap is large ({Math.Abs(maxDelta):F2}s). Clamping to blocker end {blockerTargetEnd:F2}s.");
-                                        _playbackService?.ShowToast($"No space available. Clip '{localClipToCheck.Title}' requires at least {localClipToCheck.DurationSeconds:F2}s space.", "", 3000);
+                                        _playbackService?.ShowToast($"No space available. Clip '{localClipToCheck.Name}' requires at least {localClipToCheck.DurationSeconds:F2}s space.", "", 3000);
                                     }
                                 }
                                 else

@@ -386,11 +386,11 @@ namespace PeltaTix.Views
                 menu.Items.Add(splitAllItem);
 
                 var rippleTrimStartItem = new MenuItem { Header = "Ripple Trim Start to Playhead", InputGestureText = "Q" };
-                rippleTrimStartItem.Click += (s, ev) => RippleTrimStartToPlayhead(clip);
+                rippleTrimStartItem.Click += (s, ev) => RippleTrimStartToPlayhead();
                 menu.Items.Add(rippleTrimStartItem);
 
                 var rippleTrimEndItem = new MenuItem { Header = "Ripple Trim End to Playhead", InputGestureText = "W" };
-                rippleTrimEndItem.Click += (s, ev) => RippleTrimEndToPlayhead(clip);
+                rippleTrimEndItem.Click += (s, ev) => RippleTrimEndToPlayhead();
                 menu.Items.Add(rippleTrimEndItem);
 
                 menu.Items.Add(new Separator());
@@ -714,11 +714,11 @@ namespace PeltaTix.Views
                 menu.Items.Add(splitAllItem);
 
                 var rippleTrimStartItem = new MenuItem { Header = "Ripple Trim Start to Playhead", InputGestureText = "Q" };
-                rippleTrimStartItem.Click += (s, ev) => RippleTrimStartToPlayhead(clip);
+                rippleTrimStartItem.Click += (s, ev) => RippleTrimStartToPlayhead();
                 menu.Items.Add(rippleTrimStartItem);
 
                 var rippleTrimEndItem = new MenuItem { Header = "Ripple Trim End to Playhead", InputGestureText = "W" };
-                rippleTrimEndItem.Click += (s, ev) => RippleTrimEndToPlayhead(clip);
+                rippleTrimEndItem.Click += (s, ev) => RippleTrimEndToPlayhead();
                 menu.Items.Add(rippleTrimEndItem);
 
                 menu.Items.Add(new Separator());
@@ -912,11 +912,11 @@ namespace PeltaTix.Views
                 menu.Items.Add(splitItem);
 
                 var rippleTrimStartItem = new MenuItem { Header = "Ripple Trim Start to Playhead", InputGestureText = "Q" };
-                rippleTrimStartItem.Click += (s, ev) => RippleTrimStartToPlayhead(clip);
+                rippleTrimStartItem.Click += (s, ev) => RippleTrimStartToPlayhead();
                 menu.Items.Add(rippleTrimStartItem);
 
                 var rippleTrimEndItem = new MenuItem { Header = "Ripple Trim End to Playhead", InputGestureText = "W" };
-                rippleTrimEndItem.Click += (s, ev) => RippleTrimEndToPlayhead(clip);
+                rippleTrimEndItem.Click += (s, ev) => RippleTrimEndToPlayhead();
                 menu.Items.Add(rippleTrimEndItem);
 
                 menu.Items.Add(new Separator());
@@ -1019,11 +1019,11 @@ namespace PeltaTix.Views
                 menu.Items.Add(splitAllItem);
 
                 var rippleTrimStartItem = new MenuItem { Header = "Ripple Trim Start to Playhead", InputGestureText = "Q" };
-                rippleTrimStartItem.Click += (s, ev) => RippleTrimStartToPlayhead(clip);
+                rippleTrimStartItem.Click += (s, ev) => RippleTrimStartToPlayhead();
                 menu.Items.Add(rippleTrimStartItem);
 
                 var rippleTrimEndItem = new MenuItem { Header = "Ripple Trim End to Playhead", InputGestureText = "W" };
-                rippleTrimEndItem.Click += (s, ev) => RippleTrimEndToPlayhead(clip);
+                rippleTrimEndItem.Click += (s, ev) => RippleTrimEndToPlayhead();
                 menu.Items.Add(rippleTrimEndItem);
 
                 // Freeze frame and scene-cut detection receive the right-clicked clip; Split does
@@ -1333,7 +1333,7 @@ namespace PeltaTix.Views
                 // ListBox.SelectAll throws NotSupportedException when SelectionMode is Single, so
                 // ClipsListBox must allow multiple selection. This selects the list box items
                 // directly rather than going through _selectedClips.
-                selectAllItem.Click += (s, ev) => TimelineControl.ClipsListBox.SelectAll();
+                selectAllItem.Click += (s, ev) => SelectAllClips();
                 menu.Items.Add(selectAllItem);
                 menu.Items.Add(new Separator());
 

@@ -480,6 +480,8 @@ namespace PeltaTix.Views
         public TimelineContainerControl()
         {
             InitializeComponent();
+            SetupSharedContextMenus();
+            InitializeClipGestures();
             Loaded += OnLoaded;
             Unloaded += OnUnloaded;
             PeltaTix.ViewModels.MainViewModel.ThemeChanged += theme =>

@@ -16,5 +16,10 @@ namespace PeltaTix.Views
         {
             InitializeComponent();
         }
+
+        public bool IsTrackSolo(string trackId) => InnerTimeline.IsTrackSolo(trackId);
+        public bool IsTrackMuted(string trackId) => InnerTimeline.IsTrackMuted(trackId);
+        public double GetTrackVolume(string trackId) => InnerTimeline.GetTrackVolume(trackId);
+        public double GetTrackBalance(string trackId) => InnerTimeline.GetTrackBalance(trackId);
     }
 }
