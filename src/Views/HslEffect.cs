@@ -138,6 +138,9 @@ float4 main(float2 uv : TEXCOORD) : COLOR
 
     private static readonly Lazy<PixelShader?> _shader = new(CompileShader);
 
+    /// <summary>False where the shader could not be compiled on this machine.</summary>
+    public bool HasShader => PixelShader != null;
+
     public HslEffect()
     {
         var shader = _shader.Value;

@@ -80,8 +80,7 @@ namespace PeltaTix.Views
         {
             try
             {
-                // A null PixelShader means the shader could not be compiled on this machine.
-                if (hsl == null || hsl.PixelShader == null)
+                if (hsl == null || !hsl.HasShader)
                 {
                     SetPlayerEffectSafely(null);
                     return;

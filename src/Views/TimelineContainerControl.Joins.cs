@@ -233,7 +233,6 @@ namespace PeltaTix.Views
             Canvas.SetLeft(PlayheadLine, x);
             PlayheadLine.Height = PlayheadTotalHeight;
             Canvas.SetLeft(PlayheadHead, x);
-            DrawMarkers();
         }
 
         /// <summary>Mirror of GotoNextMarker: the last marker before the playhead, wrapping to the last one.</summary>
@@ -338,12 +337,8 @@ namespace PeltaTix.Views
         private void RemoveClipSelection(TimelineClip clip)
         {
             _selectedClips.Remove(clip);
-            if (_selectedClip == clip)
-            {
-                _selectedClip = null;
-                SelectedClip = _selectedClips.FirstOrDefault();
-            }
-            UpdateVisualSelectionStyles();
+            if (_selectedClip == clip) SelectedClip = _selectedClips.FirstOrDefault();
+            else UpdateVisualSelectionStyles();
         }
 
         private void DeselectAllClips()
