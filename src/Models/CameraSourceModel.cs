@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -30,7 +31,7 @@ public class CameraSourceModel : ObservableObject
     private Process _captureProcess;
     // A device opens once: a camera that starts capturing takes it from an older model of the same
     // device (the camera list builds new models on every refresh).
-    private static readonly System.Collections.Generic.Dictionary<string, CameraSourceModel> Capturing = new System.Collections.Generic.Dictionary<string, CameraSourceModel>(StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<string, CameraSourceModel> Capturing = new Dictionary<string, CameraSourceModel>(StringComparer.OrdinalIgnoreCase);
 
     public string Id { get; set; } = string.Empty;
     public string SourceType { get; set; } = string.Empty;

@@ -842,9 +842,13 @@ namespace PeltaTix.Views
             dialog.ShowDialog();
         }
 
+        /// <summary>Captions are generated in the editor's Captions workspace, with the clip selected.</summary>
         public void PromptGenerateCaptions(TimelineClip clip)
         {
-            FindParent<VideoEditorView>(this)?.PropertiesPanel?.SetStatusMessage("Auto captions are not available yet: this build has no speech-to-text engine. Add caption clips manually on a text track (T1).");
+            if (clip != null) SelectedClip = clip;
+            var editor = FindParent<VideoEditorView>(this);
+            editor?.SwitchToWorkspace("Captions");
+            editor?.PropertiesPanel?.SetStatusMessage("Captions workspace: choose the engine and language, then Generate Captions.");
         }
 
         public void PromptRemoveBackground(TimelineClip clip)

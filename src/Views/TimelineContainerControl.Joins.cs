@@ -250,6 +250,13 @@ namespace PeltaTix.Views
                 SetPlayheadSeconds(_markers[_markers.Count - 1]);
         }
 
+        // ── Numbered-track reads of the properties panel's mixer (audio tracks A1, A2, ...) ──
+        public string MuteSoloColPrefix => "A";
+        public double GetTrackVolumeDb(int trackNumber) => GetTrackVolume(MuteSoloColPrefix + trackNumber);
+        public double GetTrackBalance(int trackNumber) => GetTrackBalance(MuteSoloColPrefix + trackNumber);
+        public bool IsTrackMuted(int trackNumber) => IsTrackMuted(MuteSoloColPrefix + trackNumber);
+        public bool IsTrackSoloed(int trackNumber) => IsTrackSolo(MuteSoloColPrefix + trackNumber);
+
         // ── Snapping ──
         private Rectangle? _snapGuide;
 
