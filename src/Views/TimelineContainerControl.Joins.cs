@@ -26,7 +26,6 @@ namespace PeltaTix.Views
 
         public void RaiseTimelineChanged()
         {
-            _isModified = true;
             _cachedMaxContentEndSeconds = -1;
             TimelineChanged?.Invoke(this, EventArgs.Empty);
         }
