@@ -321,7 +321,7 @@ public partial class PreviewAreaControl
 
         if (!string.IsNullOrEmpty(_demoEffectName))
         {
-            timelineControl.ApplyEffectToClip(clipToEdit, _demoEffectName, saveState: true);
+            timelineControl.ApplyEffectToClip(clipToEdit, _demoEffectName);
             videoEditor?.PropertiesPanel?.SetStatusMessage($"Applied effect '{_demoEffectName}' to '{clipToEdit.Name}'.");
         }
         else if (!string.IsNullOrEmpty(_demoTransitionName))

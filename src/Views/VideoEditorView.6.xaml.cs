@@ -709,7 +709,7 @@ namespace PeltaTix.Views
                 System.Windows.Controls.Border outerBorder;
                 System.Windows.Controls.TextBlock textBlock;
 
-                var anim = TextAnimationEngine.Resolve(clip.TextAnimation);
+                var anim = TextAnimationEngine.Resolve(clip.TextLoopAnimation);
                 if (anim.Kind == TextAnimKind.Typewriter)
                 {
                     var bg = new System.Windows.Controls.Border
@@ -725,7 +725,7 @@ namespace PeltaTix.Views
 
                     textBlock = new System.Windows.Controls.TextBlock
                     {
-                        Text = clip.TextContent,
+                        Text = clip.Name,
                         FontFamily = new System.Windows.Media.FontFamily(clip.TextFontFamily),
                         FontSize = clip.TextFontSize,
                         Foreground = GetBrushFromColorName(clip.TextColor, (System.Windows.Media.Brush)System.Windows.Media.Brushes.White),
@@ -741,7 +741,7 @@ namespace PeltaTix.Views
                 {
                     var typeText = new PeltaTix.Controls.TypewriterTextBlock
                     {
-                        Text = clip.TextContent,
+                        Text = clip.Name,
                         FontFamily = new System.Windows.Media.FontFamily(clip.TextFontFamily),
                         FontSize = clip.TextFontSize,
                         Foreground = GetBrushFromColorName(clip.TextColor, (System.Windows.Media.Brush)System.Windows.Media.Brushes.White),

@@ -98,15 +98,15 @@ namespace PeltaTix.Views
                     using (var dc = dv.RenderOpen())
                     {
                         RenderOptions.SetBitmapScalingMode(dv, BitmapScalingMode.NearestNeighbor);
-                        var anim = clip.TextAnimation ?? "none";
+                        var anim = clip.TextLoopAnimation ?? "none";
 
                         for (int i = 0; i < elements.Count; i++)
                         {
                             string ch = elements[i];
                             // Every text element gets the same advance of 2*charHalf, whatever its
-                            // real glyph width. With TextSize 48 at 1920 px, charHalf is
+                            // real glyph width. With TextFontSize 48 at 1920 px, charHalf is
                             // 48*2.4*0.325 = 37.44, so each element takes 74.88 px.
-                            double charHalf = clip.TextSize * scaleFactor * 0.325; // approx width of a char
+                            double charHalf = clip.TextFontSize * scaleFactor * 0.325; // approx width of a char
                             
                             // Marges droite uniquement (left ne coupe plus les caracteres a gauche)
                             double alignRightMargin = 25.0 * scaleFactor;
@@ -114,7 +114,7 @@ namespace PeltaTix.Views
                             double charCenterX;
                             double charCenterY;
 
-                            switch (clip.TextAlign)
+                            switch (clip.TextAlignment)
                             {
                                 case "Left":
                                     charCenterX = 0 + alignRightMargin + charHalf + i * charHalf * 2.0;
@@ -133,35 +133,35 @@ namespace PeltaTix.Views
                                     break;
                             }
 
-                            switch (clip.TextPosition)
+                            switch (clip.TextVerticalAlignment)
                             {
                                 case "Top": charCenterY = 0 + 20; break;
-                                case "Center": charCenterY = height / 2.0; break;
+                                case "VCenter": charCenterY = height / 2.0; break;
                                 case "Bottom":
                                 default: charCenterY = height - 20; break;
                             }
-                            switch (clip.TextAlign)
+                            switch (clip.TextAlignment)
                             {
                                 case "Left": dc.PushTransform(new TranslateTransform(0, 0)); break;
                                 case "Center": dc.PushTransform(new TranslateTransform(-width/2.0, 0)); break;
                                 case "Right": default: dc.PushTransform(new TranslateTransform(-width, 0)); break;
                             }
-                            switch (clip.TextPosition)
+                            switch (clip.TextVerticalAlignment)
                             {
                                 case "Top": dc.PushTransform(new TranslateTransform(0, 20)); break;
-                                case "Center": dc.PushTransform(new TranslateTransform(0, -height/2.0)); break;
+                                case "VCenter": dc.PushTransform(new TranslateTransform(0, -height/2.0)); break;
                                 case "Bottom": default: dc.PushTransform(new TranslateTransform(0, -height)); break;
                             }
 
                             // Appliquer les positions personnalisees du clip si definies (centre relatif du caractere)
-                            if (clip.TextOffsetX != 0 || clip.TextOffsetY != 0)
+                            if (clip.TextPositionX != 0 || clip.TextPositionY != 0)
                             {
-                                // TextOffsetX/Y move the text from the frame centre in units of
-                                // half the frame. TextSize/100 scales the element's distance from
-                                // the centre. With width 1920 and offset 0.5, the centre moves
-                                // from 960 to 1440.
-                                charCenterX = width * 0.5 + (clip.TextOffsetX * width * 0.5) + (charCenterX - width * 0.5) * (clip.TextSize / 100.0);
-                                charCenterY = height * 0.5 + (clip.TextOffsetY * height * 0.5) + (charCenterY - height * 0.5) * (clip.TextSize / 100.0);
+                                // TextPositionX/Y move the text from the frame centre in units of
+                                // an 800-wide frame, as the preview places it. TextFontSize/100
+                                // scales the element's distance from the centre. With width 1920
+                                // and TextPositionX 200, the centre moves from 960 to 1440.
+                                charCenterX = width * 0.5 + (clip.TextPositionX * scaleFactor) + (charCenterX - width * 0.5) * (clip.TextFontSize / 100.0);
+                                charCenterY = height * 0.5 + (clip.TextPositionY * scaleFactor) + (charCenterY - height * 0.5) * (clip.TextFontSize / 100.0);
                             }
 
                             // Writes the keyframed values for local time t into the clip before
