@@ -317,7 +317,7 @@ catch { }
 }
 
 public ObservableCollection<WindowHelper.WindowInfo> AvailableWindows { get => _availableWindows; set => SetProperty(ref _availableWindows, value); }
-public WindowHelper.WindowInfo? SelectedWindow { get => _selectedWindow; set => SetProperty(ref _selectedWindow, value); }
+public WindowHelper.WindowInfo SelectedWindow { get => _selectedWindow; set => SetProperty(ref _selectedWindow, value); }
 public ObservableCollection<string> AvailableCameras { get => _availableCameras; set => SetProperty(ref _availableCameras, value); }
 public bool HasOnlineCameras => MultiCameraSources.Any(c => c.IsOnline);
 

@@ -53,7 +53,7 @@ namespace PeltaTix.ViewModels
         private RecordingService _recordingService;
         private RecordingConfig? _activeRecordingConfig;
         private DispatcherTimer? _timer;
-        private WindowHelper.WindowInfo? _selectedWindow;
+        private WindowHelper.WindowInfo _selectedWindow;
         private bool _isNoiseReductionEnabled;
         private string? _selectedMicrophone;
 
