@@ -33,11 +33,13 @@ namespace PeltaTix
                     _viewModel.InitializeHotkeys(this);
                     // Perform license verification in background on startup
                     _viewModel.CheckLicenseOnlineAsync(false);
-                    // A project file given on the command line opens in the editor.
+                    // A project file given on the command line opens in the editor. Loaded reaches
+                    // this window before its children, so the open waits until the editor and its
+                    // timeline have run their own Loaded handlers.
                     if (App.StartupProjectPath != null)
                     {
                         _viewModel.IsVideoEditorVisible = true;
-                        VideoEditor.OpenProjectFile(App.StartupProjectPath);
+                        Dispatcher.BeginInvoke(new Action(() => VideoEditor.OpenProjectFile(App.StartupProjectPath)), System.Windows.Threading.DispatcherPriority.Background);
                     }
                 }
                 // Perform update check in background on startup

@@ -385,6 +385,7 @@ namespace PeltaTix.ViewModels
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
                     StopTimer(); StatusText = "Saved to " + System.IO.Path.GetFileName(path);
+                    StopMouseFeedback(); StopRegionHighlight();
                     IsRecording = false; IsPaused = false;
                     CloseToolbar();
                     if (System.Windows.Application.Current.MainWindow != null)
@@ -403,6 +404,7 @@ namespace PeltaTix.ViewModels
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
                     StopTimer(); StatusText = "Error: " + err;
+                    StopMouseFeedback(); StopRegionHighlight();
                     IsRecording = false; IsPaused = false;
                     CloseToolbar();
                     if (System.Windows.Application.Current.MainWindow != null)
@@ -874,6 +876,8 @@ namespace PeltaTix.ViewModels
                     e.PropertyName == nameof(StreamCamera) ||
                     e.PropertyName == nameof(StreamDesktopAudio) ||
                     e.PropertyName == nameof(StreamAudioEnabled) ||
+                    e.PropertyName == nameof(IsStreamVideoSource) ||
+                    e.PropertyName == nameof(IsStreamLoop) ||
                     e.PropertyName == nameof(IsNoiseReductionEnabled) ||
                     e.PropertyName == nameof(NoiseReductionLevel) ||
                     e.PropertyName == nameof(IsLogoEnabled) ||
@@ -987,6 +991,7 @@ namespace PeltaTix.ViewModels
                 if (Enum.TryParse<LogoPosition>(pos, out var p)) LogoPosition = p;
             });
             ResetTemplatePositionCommand = new RelayCommand(ResetTemplatePosition);
+            InitializeAutoZoomEffects();
             SelectAutoZoomEffectCommand = new RelayCommand<object>(SelectAutoZoomEffect);
             // The value is parsed with the invariant culture, so "1.5" works on locales that use a
             // decimal comma. Input that is not a number is ignored, and the result is clamped, so

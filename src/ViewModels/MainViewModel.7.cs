@@ -435,10 +435,11 @@ namespace PeltaTix.ViewModels
                 }
 
                 // 1. Base Video Source
-                if (IsStreamVideoSource)
+                if (IsStreamVideoSource && StreamVideoPlaylist.Count > 0)
                 {
                     var appDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PX Recoder");
                     var playlistPath = Path.Combine(appDataPath, "playlist.txt");
+                    Directory.CreateDirectory(appDataPath);
 
                     if (StreamVideoPlaylist.Count > 0)
                     {
@@ -549,10 +550,10 @@ namespace PeltaTix.ViewModels
                 var desktopVolume = IsStreamDesktopAudioMuted ? 0.0 : Math.Clamp(StreamDesktopAudioVolume / 100.0, 0.0, 2.0);
                 var audioMixFilter = "";
                 
-                // A connected pipe passes through unchanged with acopy; the volume filter applies
-                // only to other inputs.
-                string micFilter = _streamMicAudioPipeConnected ? "acopy" : $"volume={micVolume:0.00}";
-                string desktopFilter = _streamDesktopAudioPipeConnected ? "acopy" : $"volume={desktopVolume:0.00}";
+                // A pipe input passes through unchanged with acopy, since its samples already carry
+                // the volume and mute; the volume filter applies only to other inputs.
+                string micFilter = _streamMicAudioPipe != null ? "acopy" : $"volume={micVolume:0.00}";
+                string desktopFilter = _streamDesktopAudioPipe != null ? "acopy" : $"volume={desktopVolume:0.00}";
 
                 if (micIdx >= 0 && desktopIdx >= 0)
                 {

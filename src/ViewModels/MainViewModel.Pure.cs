@@ -24,6 +24,7 @@ namespace PeltaTix.ViewModels
                 if (SetProperty(ref _isVideoEditorVisible, value) && value)
                 {
                     IsDashboardVisible = false;
+                    IsWebcamVisible = false;
                     IsLibraryVisible = false;
                     IsSettingsVisible = false;
                     IsStreamVisible = false;

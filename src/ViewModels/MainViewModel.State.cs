@@ -94,7 +94,7 @@ namespace PeltaTix.ViewModels
         public string RecordingOutputPath
         {
             get => _recordingOutputPath;
-            set => SetProperty(ref _recordingOutputPath, value);
+            set { if (SetProperty(ref _recordingOutputPath, value)) SetupLibraryWatcher(); }
         }
 
         public bool IsFullScreenMode

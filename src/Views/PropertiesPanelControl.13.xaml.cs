@@ -1,9 +1,11 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Shapes;
+using PeltaTix.Services;
 
 namespace PeltaTix.Views
 {
@@ -336,6 +338,18 @@ namespace PeltaTix.Views
         /// the top-to-bottom order of the sections. The outer viewer's PreviewMouseWheel tunnels,
         /// so it runs before any wheel handling by the sliders or lists inside it.
         /// </summary>
+        public PropertiesPanelControl()
+        {
+            InitializeComponent();
+            PopulateEffects();
+            PopulateTransitions();
+            PopulateFilterPresets();
+            PopulateTextAnimations();
+            InitializeTextPresets();
+            InitializeGraphicsTemplates();
+            LoadInstalledAudioPlugins();
+        }
+
         private void InitializeComponent()
         {
             var root = new DockPanel();
@@ -351,6 +365,9 @@ namespace PeltaTix.Views
             TabController = AddRadio(tabStrip, RightTab_Changed);
             TabTemplate = AddRadio(tabStrip, RightTab_Changed);
             TabAudio = AddRadio(tabStrip, RightTab_Changed);
+            TabAudioEffects = AddRadio(tabStrip, RightTab_Changed);
+            TabAudioPlugin = AddRadio(tabStrip, RightTab_Changed);
+            TabActiveFX = AddRadio(tabStrip, RightTab_Changed);
 
             StatusText = new TextBlock();
             DockPanel.SetDock(StatusText, Dock.Bottom);
@@ -364,6 +381,7 @@ namespace PeltaTix.Views
             PropertiesMainScrollViewer.Content = body;
 
             BuildEffectControlsPanel(body);
+            BuildAudioPanels(body);
             BuildTextPanel(body);
             BuildLumetriPanel(body);
             BuildInfoPanel(body);
@@ -381,6 +399,8 @@ namespace PeltaTix.Views
             ClipNameText = AddText(PanelEffectControls);
             ClipInfoText = AddText(PanelEffectControls);
             ActiveToolBadge = AddText(PanelEffectControls);
+            // The editor listens to ExportRequested, which this button raises.
+            AddButton(PanelEffectControls, Export_Click);
 
             // Expander is not a Panel, so its content goes in through Content rather than AddTo.
             VideoEffectsExpander = AddTo(PanelEffectControls, new Expander());
@@ -438,6 +458,138 @@ namespace PeltaTix.Views
             AddAudioSliderRow(audio, out AudioSpeedSlider, out AudioSpeedText);
             AddAudioSliderRow(audio, out AudioFadeInSlider, out AudioFadeInText);
             AddAudioSliderRow(audio, out AudioFadeOutSlider, out AudioFadeOutText);
+
+            // Clip EQ and dynamics, which LoadClipProperties fills. Preset names are the ones
+            // CmbClipEqPreset_SelectionChanged matches.
+            ChkClipEqEnable = AddCheck(audio, ClipEq_Changed);
+            CmbClipEqPreset = AddComboItems(audio, CmbClipEqPreset_SelectionChanged, "Flat", "Voice Clarity", "Bass Boost", "Treble Boost", "Acoustic Warmth", "Bright Vocal", "Radio");
+            AddValueRow(audio, ClipEqSlider_ValueChanged, out SliderClipEqLow, out TxtClipEqLow);
+            AddValueRow(audio, ClipEqSlider_ValueChanged, out SliderClipEqMid, out TxtClipEqMid);
+            AddValueRow(audio, ClipEqSlider_ValueChanged, out SliderClipEqHigh, out TxtClipEqHigh);
+            AddValueRow(audio, ClipDynamicsSlider_ValueChanged, out SliderClipDenoise, out TxtClipDenoise);
+            AddValueRow(audio, ClipDynamicsSlider_ValueChanged, out SliderClipCompressor, out TxtClipCompressor);
+            AddValueRow(audio, ClipDynamicsSlider_ValueChanged, out SliderClipReverb, out TxtClipReverb);
+            BtnClipAuditionSound = AddButton(audio, BtnClipAuditionSound_Click);
+            BtnOpenTrackMixer = AddButton(audio, BtnOpenTrackMixer_Click);
+
+            // The track mixer sits in the audio section, which is what the Audio tab shows.
+            PanelAudioMixer = AddTo(audio, new StackPanel());
+            // The presets are picked by index in CmbMixerPresets_SelectionChanged.
+            CmbMixerPresets = AddComboItems(PanelAudioMixer, CmbMixerPresets_SelectionChanged, "Flat", "Vocal", "Cinematic", "Podcast", "Game Trailer");
+            AddMixerStrip(PanelAudioMixer, "Master", out _, out BtnMuteMaster, out VuMeterMaster, out SliderVolMaster, out TxtVolMaster, out SliderBalMaster, out TxtBalMaster);
+            AddMixerStrip(PanelAudioMixer, "V1", out BtnSoloV1, out BtnMuteV1, out VuMeter_V1, out SliderVolV1, out TxtVolV1, out SliderBalV1, out TxtBalV1);
+            AddMixerStrip(PanelAudioMixer, "V2", out BtnSoloV2, out BtnMuteV2, out VuMeter_V2, out SliderVolV2, out TxtVolV2, out SliderBalV2, out TxtBalV2);
+            AddMixerStrip(PanelAudioMixer, "A1", out BtnSoloA1, out BtnMuteA1, out VuMeter_A1, out SliderVolA1, out TxtVolA1, out SliderBalA1, out TxtBalA1);
+            AddMixerStrip(PanelAudioMixer, "A2", out BtnSoloA2, out BtnMuteA2, out VuMeter_A2, out SliderVolA2, out TxtVolA2, out SliderBalA2, out TxtBalA2);
+            AddMixerStrip(PanelAudioMixer, "A3", out BtnSoloA3, out BtnMuteA3, out VuMeter_A3, out SliderVolA3, out TxtVolA3, out SliderBalA3, out TxtBalA3);
+            var mixerActions = AddRow(PanelAudioMixer);
+            AddButton(mixerActions, BtnAddTrackFromMixer_Click);
+            AddButton(mixerActions, BtnResetAudioMixer_Click);
+
+            // The selected clip's own level, pan and fades, as UpdateAudioMixerUI shows them.
+            var clipAudio = new StackPanel();
+            SectionClipAudioProps = AddTo(PanelAudioMixer, new Border { Child = clipAudio });
+            TxtSelectedClipAudioName = AddText(clipAudio);
+            AddValueRow(clipAudio, ClipAudio_ValueChanged, out SliderClipVolume, out TxtClipVolume);
+            AddValueRow(clipAudio, ClipAudio_ValueChanged, out SliderClipPan, out TxtClipPan);
+            AddValueRow(clipAudio, ClipAudio_ValueChanged, out SliderClipFadeIn, out TxtClipFadeIn);
+            AddValueRow(clipAudio, ClipAudio_ValueChanged, out SliderClipFadeOut, out TxtClipFadeOut);
+        }
+
+        /// <summary>
+        /// The audio effect, plug-in rack and active FX sections, shown by their own tabs.
+        /// </summary>
+        private void BuildAudioPanels(Panel body)
+        {
+            PanelAudioEffects = AddTo(body, new StackPanel());
+            TxtAudioEffectTarget = AddText(PanelAudioEffects);
+            // Index 0 is the bypass entry the handlers test for. The other names hold the words
+            // UpdateAudioEffectControlVisibility and AudioEffectsEngine look for.
+            CmbAudioEffectSelect = AddComboItems(PanelAudioEffects, CmbAudioEffectSelect_SelectionChanged, "None (Bypass)", "Equalizer", "Bass Boost", "Treble Boost", "High-Pass", "Low-Pass", "Reverb", "Chorus", "Echo", "Delay", "Noise Reduction", "Compressor", "Limiter", "De-Esser", "Pitch Shift", "Vocal Clarity");
+            ChkAudioEffectEnable = AddCheck(PanelAudioEffects, AudioEffectParam_Changed);
+            var scopeRow = AddRow(PanelAudioEffects);
+            RadioEffScopeFull = AddRadio(scopeRow, EffScope_Changed);
+            RadioEffScopeRegion = AddRadio(scopeRow, EffScope_Changed);
+            var region = AddTo(PanelAudioEffects, new StackPanel());
+            BoxEffRegionInputs = region;
+            var regionRow = AddRow(region);
+            TxtEffRegionStart = AddTextBox(regionRow, EffRegion_TextChanged);
+            AddButton(regionRow, BtnSetEffStartToPlayhead_Click);
+            TxtEffRegionEnd = AddTextBox(regionRow, EffRegion_TextChanged);
+            AddButton(regionRow, BtnSetEffEndToPlayhead_Click);
+            // BtnEffRegionPreset_Click reads "Full" or a length in seconds from the Tag.
+            var regionPresets = AddRow(region);
+            foreach (var tag in new[] { "Full", "2", "5" })
+            {
+                AddButton(regionPresets, BtnEffRegionPreset_Click).Tag = tag;
+            }
+
+            var boost = AddEffectBox(PanelAudioEffects, out ChkBassTrebleEnable);
+            BoxBassTrebleControls = boost;
+            TxtBoostHeader = AddText(boost);
+            AddValueRow(boost, AudioEffectParam_Changed, out SliderAudioGain, out TxtAudioGain);
+            AddValueRow(boost, AudioEffectParam_Changed, out SliderAudioFreq, out TxtAudioFreq);
+            var eq = AddEffectBox(PanelAudioEffects, out ChkEqEnable);
+            BoxEqControls = eq;
+            AddValueRow(eq, AudioEffectParam_Changed, out SliderEqLow, out TxtEqLow);
+            AddValueRow(eq, AudioEffectParam_Changed, out SliderEqMid, out TxtEqMid);
+            AddValueRow(eq, AudioEffectParam_Changed, out SliderEqHigh, out TxtEqHigh);
+            var reverb = AddEffectBox(PanelAudioEffects, out ChkReverbEnable);
+            BoxReverbControls = reverb;
+            TxtReverbHeader = AddText(reverb);
+            AddValueRow(reverb, AudioEffectParam_Changed, out SliderReverbMix, out TxtReverbMix);
+            AddValueRow(reverb, AudioEffectParam_Changed, out SliderReverbRoom, out TxtReverbRoom);
+            var echo = AddEffectBox(PanelAudioEffects, out ChkEchoEnable);
+            BoxEchoControls = echo;
+            AddValueRow(echo, AudioEffectParam_Changed, out SliderEchoDelay, out TxtEchoDelay);
+            AddValueRow(echo, AudioEffectParam_Changed, out SliderEchoDecay, out TxtEchoDecay);
+            var noise = AddEffectBox(PanelAudioEffects, out ChkNoiseReductionEnable);
+            BoxNoiseReductionControls = noise;
+            AddValueRow(noise, AudioEffectParam_Changed, out SliderNoiseReduction, out TxtNoiseReduction);
+            var dynamics = AddEffectBox(PanelAudioEffects, out ChkCompEnable);
+            BoxDynamicsControls = dynamics;
+            AddValueRow(dynamics, AudioEffectParam_Changed, out SliderDynThresh, out TxtDynThresh);
+            AddValueRow(dynamics, AudioEffectParam_Changed, out SliderDynRatio, out TxtDynRatio);
+            var pitch = AddEffectBox(PanelAudioEffects, out ChkPitchEnable);
+            BoxPitchControls = pitch;
+            AddValueRow(pitch, AudioEffectParam_Changed, out SliderPitchShift, out TxtPitchShift);
+            var effectActions = AddRow(PanelAudioEffects);
+            AddButton(effectActions, BtnActivateEffect_Click);
+            AddButton(effectActions, BtnApplyAudioEffectToClip_Click);
+            AddButton(effectActions, BtnAuditionAudioEffect_Click);
+            AddButton(effectActions, BtnResetAudioEffect_Click);
+
+            PanelAudioPlugin = AddTo(body, new StackPanel());
+            // SelectPluginTargetChannel finds a channel by the track id in its text.
+            CmbPluginTargetChannel = AddComboItems(PanelAudioPlugin, CmbPluginTargetChannel_SelectionChanged, "Master Bus (Main Mix Out)", "V1", "V2", "A1", "A2", "A3");
+            SlotsRackContainer = AddTo(PanelAudioPlugin, new StackPanel());
+            AddButton(PanelAudioPlugin, BtnAuditionVst_Click);
+            var inspector = AddTo(PanelAudioPlugin, new StackPanel());
+            BoxPluginInspector = inspector;
+            TxtActivePluginName = AddText(inspector);
+            TxtActivePluginType = AddText(inspector);
+            ChkActivePluginBypass = AddCheck(inspector, ActivePluginBypass_Changed);
+            AddButton(inspector, BtnResetActivePlugin_Click);
+            DynamicPluginParametersHost = AddTo(inspector, new StackPanel());
+            ChkPluginEqEnable = AddCheck(PanelAudioPlugin, PluginParam_Changed);
+            AddValueRow(PanelAudioPlugin, PluginParam_Changed, out SliderPluginEqLow, out TxtPluginEqLow);
+            AddValueRow(PanelAudioPlugin, PluginParam_Changed, out SliderPluginEqMid, out TxtPluginEqMid);
+            AddValueRow(PanelAudioPlugin, PluginParam_Changed, out SliderPluginEqHigh, out TxtPluginEqHigh);
+            ChkPluginReverbEnable = AddCheck(PanelAudioPlugin, PluginParam_Changed);
+            AddValueRow(PanelAudioPlugin, PluginParam_Changed, out SliderPluginReverbMix, out TxtPluginReverbMix);
+            AddValueRow(PanelAudioPlugin, PluginParam_Changed, out SliderPluginReverbRoom, out TxtPluginReverbRoom);
+            ChkPluginCompEnable = AddCheck(PanelAudioPlugin, PluginParam_Changed);
+            AddValueRow(PanelAudioPlugin, PluginParam_Changed, out SliderPluginCompThresh, out TxtPluginCompThresh);
+            AddValueRow(PanelAudioPlugin, PluginParam_Changed, out SliderPluginCompRatio, out TxtPluginCompRatio);
+            ChkPluginPitchEnable = AddCheck(PanelAudioPlugin, PluginParam_Changed);
+            AddValueRow(PanelAudioPlugin, PluginParam_Changed, out SliderPluginPitchSemi, out TxtPluginPitchSemi);
+
+            PanelActiveFX = AddTo(body, new StackPanel());
+            TxtActiveFXBadge = AddText(PanelActiveFX);
+            var activeFxActions = AddRow(PanelActiveFX);
+            AddButton(activeFxActions, BtnRefreshActiveFX_Click);
+            AddButton(activeFxActions, BtnBypassAllActiveFX_Click);
+            ActiveFXListContainer = AddTo(PanelActiveFX, new StackPanel());
         }
 
         private void BuildTextPanel(Panel body)
@@ -446,8 +598,8 @@ namespace PeltaTix.Views
             AddButton(PanelTextProperties, BtnAddTextToTimeline_Click);
 
             TextSubTabsContainer = AddRow(PanelTextProperties);
-            TextSubTab_Text = AddRadio(TextSubTabsContainer, TextSubTab_Checked);
-            TextSubTab_Anim = AddRadio(TextSubTabsContainer, TextSubTab_Checked);
+            TextSubTab_Text = AddTagRadio(TextSubTabsContainer, TextSubTab_Checked, "Text");
+            TextSubTab_Anim = AddTagRadio(TextSubTabsContainer, TextSubTab_Checked, "Anim");
 
             SubPanelText = AddTo(PanelTextProperties, new StackPanel());
             TextContentBox = AddTextBox(SubPanelText, TextContentBox_TextChanged);
@@ -472,19 +624,26 @@ namespace PeltaTix.Views
             TxtLineSpacing = AddSpinText(AddRow(SubPanelText));
 
             var alignRow = AddRow(SubPanelText);
-            BtnAlignLeft = AddChoice(alignRow, TextAlign_Checked, TextAlign_Click);
-            BtnAlignCenter = AddChoice(alignRow, TextAlign_Checked, TextAlign_Click);
-            BtnAlignRight = AddChoice(alignRow, TextAlign_Checked, TextAlign_Click);
+            // The handlers store the radio's Tag as the clip's alignment.
+            BtnAlignLeft = WithTag(AddChoice(alignRow, TextAlign_Checked, TextAlign_Click), "Left");
+            BtnAlignCenter = WithTag(AddChoice(alignRow, TextAlign_Checked, TextAlign_Click), "Center");
+            BtnAlignRight = WithTag(AddChoice(alignRow, TextAlign_Checked, TextAlign_Click), "Right");
 
             var verticalAlignRow = AddRow(SubPanelText);
             // Vertical alignment reacts only to user clicks. Horizontal alignment, above, also
             // reacts to Checked.
-            BtnAlignTop = AddClickRadio(verticalAlignRow, TextVAlign_Click);
-            BtnAlignVCenter = AddClickRadio(verticalAlignRow, TextVAlign_Click);
-            BtnAlignBottom = AddClickRadio(verticalAlignRow, TextVAlign_Click);
+            BtnAlignTop = WithTag(AddClickRadio(verticalAlignRow, TextVAlign_Click), "Top");
+            BtnAlignVCenter = WithTag(AddClickRadio(verticalAlignRow, TextVAlign_Click), "VCenter");
+            BtnAlignBottom = WithTag(AddClickRadio(verticalAlignRow, TextVAlign_Click), "Bottom");
 
             TxtActivePresetName = AddText(SubPanelText);
             TextPresetsHost = AddTo(SubPanelText, new ItemsControl());
+            // A preset card is a button carrying its preset's Tag, which is all the click reads.
+            var presetCard = new FrameworkElementFactory(typeof(Button));
+            presetCard.SetBinding(ContentControl.ContentProperty, new Binding("Name"));
+            presetCard.SetBinding(FrameworkElement.TagProperty, new Binding("Tag"));
+            presetCard.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(PresetStyleItem_Click));
+            TextPresetsHost.ItemTemplate = new DataTemplate { VisualTree = presetCard };
 
             var transformHeader = AddRow(SubPanelText);
             BtnTransformExpand = AddTo(transformHeader, new ToggleButton());
@@ -501,11 +660,11 @@ namespace PeltaTix.Views
             AddKeyframeButton(positionRow);
             AddSpinSliderRow(TransformContentStack, TextTransform_Changed, SpinButton_Click, out TextRotationSlider, out TextRotationText);
             var canvasAlignRow = AddRow(TransformContentStack);
-            // Six alignment buttons with one shared handler and no fields, so CanvasAlign_Click
-            // can tell them apart only through the sender.
-            for (int i = 0; i < 6; i++)
+            // Six alignment buttons with one shared handler and no fields. CanvasAlign_Click tells
+            // them apart by their Tag.
+            foreach (var tag in new[] { "AlignLeftCanvas", "AlignCenterHCanvas", "AlignRightCanvas", "AlignTopCanvas", "AlignCenterVCanvas", "AlignBottomCanvas" })
             {
-                AddButton(canvasAlignRow, CanvasAlign_Click);
+                AddButton(canvasAlignRow, CanvasAlign_Click).Tag = tag;
             }
 
             // TextBlend_Changed serves both the check box's Click and the slider's ValueChanged. A
@@ -544,11 +703,11 @@ namespace PeltaTix.Views
             TxtSearchTextAnim = AddTextBox(SubPanelAnim, TxtSearchTextAnim_TextChanged);
 
             TextAnimCategoryTabsPanel = AddRow(SubPanelAnim);
-            AnimCatAll = AddRadio(TextAnimCategoryTabsPanel, TextAnimCategory_Checked);
-            AnimCatIn = AddRadio(TextAnimCategoryTabsPanel, TextAnimCategory_Checked);
-            AnimCatOut = AddRadio(TextAnimCategoryTabsPanel, TextAnimCategory_Checked);
-            AnimCatLoop = AddRadio(TextAnimCategoryTabsPanel, TextAnimCategory_Checked);
-            AnimCatKinetic = AddRadio(TextAnimCategoryTabsPanel, TextAnimCategory_Checked);
+            AnimCatAll = AddTagRadio(TextAnimCategoryTabsPanel, TextAnimCategory_Checked, "All");
+            AnimCatIn = AddTagRadio(TextAnimCategoryTabsPanel, TextAnimCategory_Checked, "In");
+            AnimCatOut = AddTagRadio(TextAnimCategoryTabsPanel, TextAnimCategory_Checked, "Out");
+            AnimCatLoop = AddTagRadio(TextAnimCategoryTabsPanel, TextAnimCategory_Checked, "Loop");
+            AnimCatKinetic = AddTagRadio(TextAnimCategoryTabsPanel, TextAnimCategory_Checked, "Kinetic");
 
             TxtActiveTextAnimInfo = AddText(SubPanelAnim);
             BtnPreviewTextAnim = AddButton(SubPanelAnim, BtnPreviewTextAnim_Click);
@@ -561,7 +720,7 @@ namespace PeltaTix.Views
             SliderTextLoopSpeed = AddSlider(loopSpeedRow, SliderTextLoopSpeed_ValueChanged);
             TextLoopSpeedText = AddText(loopSpeedRow);
 
-            TextAnimationCardsHost = AddTo(SubPanelAnim, new ItemsControl());
+            TextAnimationCardsHost = AddCardsHost(SubPanelAnim, TextAnimCard_MouseLeftButtonDown);
         }
 
         private void BuildLumetriPanel(Panel body)
@@ -569,9 +728,9 @@ namespace PeltaTix.Views
             PanelLumetriColor = AddTo(body, new StackPanel());
 
             var subTabs = AddRow(PanelLumetriColor);
-            SubTabPresets = AddRadio(subTabs, ColorSubTab_Checked);
-            SubTabBasic = AddRadio(subTabs, ColorSubTab_Checked);
-            SubTabColorWheel = AddRadio(subTabs, ColorSubTab_Checked);
+            SubTabPresets = AddTagRadio(subTabs, ColorSubTab_Checked, "Presets");
+            SubTabBasic = AddTagRadio(subTabs, ColorSubTab_Checked, "Basic");
+            SubTabColorWheel = AddTagRadio(subTabs, ColorSubTab_Checked, "ColorWheel");
             // Added to the same row as the other sub-tabs, so these two join their exclusive
             // group.
             SubTabHsl = AddTo(subTabs, new RadioButton());
@@ -581,13 +740,15 @@ namespace PeltaTix.Views
             SubPanelPresets = AddTo(PanelLumetriColor, new StackPanel());
             TxtFilterIntensity = AddText(SubPanelPresets);
             FilterIntensitySlider = AddSlider(SubPanelPresets, FilterIntensitySlider_ValueChanged);
+            AddButton(SubPanelPresets, ResetFilterPreset_Click);
+            AddTextBox(SubPanelPresets, TxtSearchFilters_TextChanged);
             FilterCategoryTabsPanel = AddRow(SubPanelPresets);
-            FilterCatAll = AddRadio(FilterCategoryTabsPanel, FilterCategory_Checked);
-            FilterCatCinematic = AddRadio(FilterCategoryTabsPanel, FilterCategory_Checked);
-            FilterCatVintage = AddRadio(FilterCategoryTabsPanel, FilterCategory_Checked);
-            FilterCatTone = AddRadio(FilterCategoryTabsPanel, FilterCategory_Checked);
-            FilterCatBW = AddRadio(FilterCategoryTabsPanel, FilterCategory_Checked);
-            FilterPresetsHost = AddTo(SubPanelPresets, new ItemsControl());
+            FilterCatAll = AddTagRadio(FilterCategoryTabsPanel, FilterCategory_Checked, "All");
+            FilterCatCinematic = AddTagRadio(FilterCategoryTabsPanel, FilterCategory_Checked, "Cinematic");
+            FilterCatVintage = AddTagRadio(FilterCategoryTabsPanel, FilterCategory_Checked, "Vintage");
+            FilterCatTone = AddTagRadio(FilterCategoryTabsPanel, FilterCategory_Checked, "Tone");
+            FilterCatBW = AddTagRadio(FilterCategoryTabsPanel, FilterCategory_Checked, "BW");
+            FilterPresetsHost = AddCardsHost(SubPanelPresets, FilterPresetCard_MouseLeftButtonDown);
 
             SubPanelBasic = AddTo(PanelLumetriColor, new StackPanel());
             AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out TempSlider, out TempText);
@@ -615,16 +776,15 @@ namespace PeltaTix.Views
             // KeyframeButton_Click with no reference held.
             HslKeyframeBtn = AddKeyframeButton(hslHeader);
             var hslCircles = AddRow(SubPanelHsl);
-            // Eight circles share one handler. Comparing the sender with HslCircle0 to HslCircle7
-            // is what identifies the chosen one.
-            HslCircle0 = AddButton(hslCircles, HslCircle_Click);
-            HslCircle1 = AddButton(hslCircles, HslCircle_Click);
-            HslCircle2 = AddButton(hslCircles, HslCircle_Click);
-            HslCircle3 = AddButton(hslCircles, HslCircle_Click);
-            HslCircle4 = AddButton(hslCircles, HslCircle_Click);
-            HslCircle5 = AddButton(hslCircles, HslCircle_Click);
-            HslCircle6 = AddButton(hslCircles, HslCircle_Click);
-            HslCircle7 = AddButton(hslCircles, HslCircle_Click);
+            // Eight circles share one handler, which reads the colour index from the Tag.
+            HslCircle0 = WithTag(AddButton(hslCircles, HslCircle_Click), "0");
+            HslCircle1 = WithTag(AddButton(hslCircles, HslCircle_Click), "1");
+            HslCircle2 = WithTag(AddButton(hslCircles, HslCircle_Click), "2");
+            HslCircle3 = WithTag(AddButton(hslCircles, HslCircle_Click), "3");
+            HslCircle4 = WithTag(AddButton(hslCircles, HslCircle_Click), "4");
+            HslCircle5 = WithTag(AddButton(hslCircles, HslCircle_Click), "5");
+            HslCircle6 = WithTag(AddButton(hslCircles, HslCircle_Click), "6");
+            HslCircle7 = WithTag(AddButton(hslCircles, HslCircle_Click), "7");
             // HSL rows use HslSpinButton_Click rather than the SpinButton_Click shared by the
             // other spin-slider rows.
             AddSpinSliderRow(SubPanelHsl, HslSlider_ValueChanged, HslSpinButton_Click, out HslHueSlider, out HslHueText);
@@ -680,12 +840,13 @@ namespace PeltaTix.Views
             PanelEffects = AddTo(body, new StackPanel());
             TxtSearchEffects = AddTextBox(PanelEffects, TxtSearchEffects_TextChanged);
             EffectsCategoryTabsPanel = AddRow(PanelEffects);
-            FxCatAll = AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked);
+            // Every effect in the catalogue has the category "All", so only this radio has a Tag.
+            FxCatAll = AddTagRadio(EffectsCategoryTabsPanel, FxCategory_Checked, "All");
             FxCatColor = AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked);
             FxCatBlur = AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked);
             FxCatVintage = AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked);
             FxCatStyle = AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked);
-            EffectsCardsHost = AddTo(PanelEffects, new ItemsControl());
+            EffectsCardsHost = AddCardsHost(PanelEffects, EffectCard_MouseLeftButtonDown);
         }
 
         private void BuildTransitionsPanel(Panel body)
@@ -694,15 +855,16 @@ namespace PeltaTix.Views
             BtnAddTransitionPlugin = AddButton(PanelTransitions, BtnAddTransitionPlugin_Click);
             TxtSearchTransitions = AddTextBox(PanelTransitions, TxtSearchTransitions_TextChanged);
             TransitionCategoryTabsPanel = AddRow(PanelTransitions);
-            TransCatAll = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
-            TransCatDissolve = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
-            TransCatWipe = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
-            TransCatMotion = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
-            TransCatZoom = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
-            TransCatSpin = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
-            TransCatIris = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
-            TransCatSlice = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
-            TransCatGlitch = AddRadio(TransitionCategoryTabsPanel, TransCategory_Checked);
+            TransCatAll = AddTagRadio(TransitionCategoryTabsPanel, TransCategory_Checked, "All");
+            TransCatDissolve = AddTagRadio(TransitionCategoryTabsPanel, TransCategory_Checked, "Dissolve");
+            TransCatWipe = AddTagRadio(TransitionCategoryTabsPanel, TransCategory_Checked, "Wipe");
+            TransCatMotion = AddTagRadio(TransitionCategoryTabsPanel, TransCategory_Checked, "Motion");
+            TransCatZoom = AddTagRadio(TransitionCategoryTabsPanel, TransCategory_Checked, "Zoom");
+            TransCatSpin = AddTagRadio(TransitionCategoryTabsPanel, TransCategory_Checked, "Spin");
+            TransCatIris = AddTagRadio(TransitionCategoryTabsPanel, TransCategory_Checked, "Iris");
+            TransCatSlice = AddTagRadio(TransitionCategoryTabsPanel, TransCategory_Checked, "Slice");
+            // The glitch family is the one PopulateTransitions files under "Stylised".
+            TransCatGlitch = AddTagRadio(TransitionCategoryTabsPanel, TransCategory_Checked, "Stylised");
             TxtActiveTransitionInfo = AddText(PanelTransitions);
             var activeRow = AddRow(PanelTransitions);
             BtnPreviewActiveTransition = AddButton(activeRow, BtnPreviewActiveTransition_Click);
@@ -710,7 +872,7 @@ namespace PeltaTix.Views
             var durationRow = AddRow(PanelTransitions);
             SliderTransitionDuration = AddSlider(durationRow, SliderTransitionDuration_ValueChanged);
             TxtTransitionDurationValue = AddText(durationRow);
-            TransitionsCardsHost = AddTo(PanelTransitions, new ItemsControl());
+            TransitionsCardsHost = AddCardsHost(PanelTransitions, TransitionCard_MouseLeftButtonDown);
         }
 
         private void BuildCaptionsPanels(Panel body)
@@ -732,8 +894,16 @@ namespace PeltaTix.Views
             // Lets clicks on the watermark fall through to the password box beneath it.
             CaptionApiKeyWatermark.IsHitTestVisible = false;
 
+            // The pipeline reads a language item's Tag as its code. Besides English, these are the
+            // languages that WhisperCaptionService gives their own script or font.
             CaptionLanguageSelect = AddTo(PanelCaptions, new ComboBox());
-            CaptionAnimationSelect = AddTo(PanelCaptions, new ComboBox());
+            foreach (var code in new[] { "auto", "en", "bn", "as", "hi", "mr", "ne", "sa", "pa", "gu", "ta", "te", "kn", "ml", "si", "ur", "ar", "he", "el", "ru", "hy", "ka", "zh", "yue", "ja", "ko", "th", "lo", "km", "my", "bo", "am" })
+            {
+                CaptionLanguageSelect.Items.Add(new ComboBoxItem { Content = WhisperCaptionService.GetLanguageDisplayName(code), Tag = code });
+            }
+            CaptionLanguageSelect.SelectedIndex = 0;
+            // Item texts hold the words BtnGenerateCaptions_Click looks for; Typewriter is its default.
+            CaptionAnimationSelect = AddComboItems(PanelCaptions, null, "Typewriter", "Fade In", "Pop Up", "Slide Up", "Static");
 
             var actionRow = AddRow(PanelCaptions);
             BtnGenerateCaptions = AddButton(actionRow, BtnGenerateCaptions_Click);
@@ -760,12 +930,18 @@ namespace PeltaTix.Views
             // before the list's own scroll viewer.
             CaptionsEditList.PreviewMouseWheel += ListBox_PreviewMouseWheel;
             CaptionsEditList.SelectionChanged += CaptionsEditList_SelectionChanged;
+            // Each caption row is a text box over the caption's text; editing it renames the clip.
+            var captionRow = new FrameworkElementFactory(typeof(TextBox));
+            captionRow.SetBinding(TextBox.TextProperty, new Binding("Text"));
+            captionRow.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler(CaptionText_Changed));
+            CaptionsEditList.ItemTemplate = new DataTemplate { VisualTree = captionRow };
 
             // The caption style panel is added to the body, not to PanelCaptions, so it is a
             // sibling section that can be shown or hidden on its own.
             PanelCaptionsStyle = AddTo(body, new StackPanel());
             CaptionSizeSlider = AddSlider(PanelCaptionsStyle, CaptionSizeSlider_ValueChanged);
-            CaptionColorSelect = AddCombo(PanelCaptionsStyle, CaptionColorSelect_SelectionChanged);
+            // White first: the style reset selects index 0.
+            CaptionColorSelect = AddComboItems(PanelCaptionsStyle, CaptionColorSelect_SelectionChanged, "White", "Yellow", "Cyan", "Red", "Green");
             CaptionBgOpacitySlider = AddSlider(PanelCaptionsStyle, CaptionBgOpacitySlider_ValueChanged);
             BtnResetCaptionStyle = AddButton(PanelCaptionsStyle, BtnResetCaptionStyle_Click);
         }
@@ -773,15 +949,17 @@ namespace PeltaTix.Views
         private void BuildTemplatesPanel(Panel body)
         {
             PanelGraphicsTemplates = AddTo(body, new StackPanel());
+            AddTextBox(PanelGraphicsTemplates, TxtSearchTemplates_TextChanged);
             TemplateCategoryTabsPanel = AddRow(PanelGraphicsTemplates);
-            TplCatAll = AddRadio(TemplateCategoryTabsPanel, TplCategory_Checked);
-            TplCatIntro = AddRadio(TemplateCategoryTabsPanel, TplCategory_Checked);
-            TplCatLower = AddRadio(TemplateCategoryTabsPanel, TplCategory_Checked);
-            TplCatTitle = AddRadio(TemplateCategoryTabsPanel, TplCategory_Checked);
-            TplCatCaption = AddRadio(TemplateCategoryTabsPanel, TplCategory_Checked);
-            TplCatOutro = AddRadio(TemplateCategoryTabsPanel, TplCategory_Checked);
-            TplCatKinetic = AddRadio(TemplateCategoryTabsPanel, TplCategory_Checked);
-            TemplateCardsHost = AddTo(PanelGraphicsTemplates, new ItemsControl());
+            TplCatAll = AddTagRadio(TemplateCategoryTabsPanel, TplCategory_Checked, "All");
+            TplCatIntro = AddTagRadio(TemplateCategoryTabsPanel, TplCategory_Checked, "Intro");
+            TplCatLower = AddTagRadio(TemplateCategoryTabsPanel, TplCategory_Checked, "Lower Third");
+            TplCatTitle = AddTagRadio(TemplateCategoryTabsPanel, TplCategory_Checked, "Title");
+            TplCatCaption = AddTagRadio(TemplateCategoryTabsPanel, TplCategory_Checked, "Caption");
+            TplCatOutro = AddTagRadio(TemplateCategoryTabsPanel, TplCategory_Checked, "Outro");
+            TplCatKinetic = AddTagRadio(TemplateCategoryTabsPanel, TplCategory_Checked, "Kinetic");
+            AddButton(PanelGraphicsTemplates, BtnInsertTemplate_Click);
+            TemplateCardsHost = AddCardsHost(PanelGraphicsTemplates, TemplateCard_MouseLeftButtonDown, TemplateCard_DoubleClick);
         }
 
         // Layout building blocks
@@ -857,6 +1035,20 @@ namespace PeltaTix.Views
         }
 
         /// <summary>
+        /// The category and sub-tab handlers read which choice was made from the radio's Tag.
+        /// </summary>
+        private static RadioButton AddTagRadio(Panel parent, RoutedEventHandler isChecked, string tag)
+        {
+            return WithTag(AddRadio(parent, isChecked), tag);
+        }
+
+        private static T WithTag<T>(T element, string tag) where T : FrameworkElement
+        {
+            element.Tag = tag;
+            return element;
+        }
+
+        /// <summary>
         /// Wired to Click only, so setting IsChecked from code changes the display without running
         /// the handler.
         /// </summary>
@@ -895,6 +1087,31 @@ namespace PeltaTix.Views
             var combo = AddTo(parent, new ComboBox());
             combo.SelectionChanged += selectionChanged;
             return combo;
+        }
+
+        /// <summary>
+        /// The handlers read the selected ComboBoxItem's Content, so the items carry their text there.
+        /// </summary>
+        private static ComboBox AddComboItems(Panel parent, SelectionChangedEventHandler selectionChanged, params string[] items)
+        {
+            var combo = AddTo(parent, new ComboBox());
+            foreach (var item in items) combo.Items.Add(new ComboBoxItem { Content = item });
+            combo.SelectedIndex = 0;
+            if (selectionChanged != null) combo.SelectionChanged += selectionChanged;
+            return combo;
+        }
+
+        /// <summary>
+        /// Each card shows its item's Name, and its item is its DataContext, which is what the card
+        /// handlers read from the sender. A ContentControl card raises both mouse events.
+        /// </summary>
+        private static ItemsControl AddCardsHost(Panel parent, MouseButtonEventHandler mouseDown, MouseButtonEventHandler doubleClick = null)
+        {
+            var card = new FrameworkElementFactory(typeof(ContentControl));
+            card.SetBinding(ContentControl.ContentProperty, new Binding("Name"));
+            card.AddHandler(UIElement.MouseLeftButtonDownEvent, mouseDown);
+            if (doubleClick != null) card.AddHandler(Control.MouseDoubleClickEvent, doubleClick);
+            return AddTo(parent, new ItemsControl { ItemTemplate = new DataTemplate { VisualTree = card } });
         }
 
         private static TextBox AddTextBox(Panel parent, TextChangedEventHandler textChanged)
@@ -940,6 +1157,45 @@ namespace PeltaTix.Views
             AddRepeatButton(row, spin);
             AddRepeatButton(row, spin);
             AddKeyframeButton(row);
+        }
+
+        private static void AddValueRow(Panel parent, RoutedPropertyChangedEventHandler<double> valueChanged, out Slider slider, out TextBlock text)
+        {
+            var row = AddRow(parent);
+            slider = AddSlider(row, valueChanged);
+            text = AddText(row);
+        }
+
+        /// <summary>
+        /// An effect block: its enable check box, then the rows the caller adds.
+        /// </summary>
+        private StackPanel AddEffectBox(Panel parent, out CheckBox enable)
+        {
+            var box = AddTo(parent, new StackPanel());
+            enable = AddCheck(box, AudioEffectParam_Changed);
+            return box;
+        }
+
+        /// <summary>
+        /// One mixer channel. The track id goes into the Tag of its solo, mute, FX, volume and balance
+        /// controls, which is how the shared mixer handlers tell the channels apart. The master
+        /// strip has no solo button.
+        /// </summary>
+        private void AddMixerStrip(Panel parent, string trackId, out Button solo, out Button mute, out ProgressBar meter, out Slider volume, out TextBlock volumeText, out Slider balance, out TextBlock balanceText)
+        {
+            var strip = AddRow(parent);
+            solo = trackId == "Master" ? null : AddButton(strip, TrackSolo_Click);
+            mute = AddButton(strip, TrackMute_Click);
+            var fx = AddButton(strip, BtnOpenTrackFx_Click);
+            meter = AddTo(strip, new ProgressBar());
+            volume = AddSlider(strip, TrackVol_ValueChanged);
+            volumeText = AddText(strip);
+            balance = AddSlider(strip, TrackBal_ValueChanged);
+            balanceText = AddText(strip);
+            foreach (var control in new FrameworkElement[] { solo, mute, fx, volume, balance })
+            {
+                if (control != null) control.Tag = trackId;
+            }
         }
 
         private void AddAudioSliderRow(Panel parent, out Slider slider, out TextBlock text)

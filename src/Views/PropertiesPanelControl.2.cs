@@ -131,6 +131,9 @@ namespace PeltaTix.Views
             else if (TabLumetri != null && TabLumetri.IsChecked == true) activeTab = "LumetriColor";
             else if (TabColorWheel != null && TabColorWheel.IsChecked == true) activeTab = "ColorWheel";
             else if (TabAudio != null && TabAudio.IsChecked == true) activeTab = "AudioProperties";
+            else if (TabAudioEffects != null && TabAudioEffects.IsChecked == true) activeTab = "AudioEffects";
+            else if (TabAudioPlugin != null && TabAudioPlugin.IsChecked == true) activeTab = "AudioPlugin";
+            else if (TabActiveFX != null && TabActiveFX.IsChecked == true) activeTab = "ActiveFX";
             else if (TabEffects != null && TabEffects.IsChecked == true) activeTab = "Effects";
             else if (TabTransitions != null && TabTransitions.IsChecked == true) activeTab = "Transitions";
             else if (TabTemplate != null && TabTemplate.IsChecked == true && _currentWorkspace != "Filters") activeTab = "Template";
@@ -254,6 +257,9 @@ namespace PeltaTix.Views
                         this.AudioPropertiesExpander.Visibility = System.Windows.Visibility.Visible;
                         this.AudioPropertiesExpander.IsExpanded = true;
                     }
+                    // The effect, plug-in and active FX tabs add their own panel below it.
+                    System.Windows.FrameworkElement audioTabPanel = activeTab == "AudioEffects" ? PanelAudioEffects : activeTab == "AudioPlugin" ? PanelAudioPlugin : activeTab == "ActiveFX" ? PanelActiveFX : null;
+                    if (audioTabPanel != null) audioTabPanel.Visibility = System.Windows.Visibility.Visible;
                     break;
                 case "Info":
                     this.PanelInfo.Visibility = System.Windows.Visibility.Visible;

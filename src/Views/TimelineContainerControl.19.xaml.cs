@@ -55,9 +55,8 @@ namespace PeltaTix.Views
 
                     try
                     {
-                        // Progress reports are discarded; the loading overlay is the only
-                        // feedback.
-                        var progress = new Progress<double>(p => { });
+                        // Percent reports drive the loading overlay's bar and the status line.
+                        var progress = new Progress<double>(p => ReportAudioExtractionProgress(view, p));
                         // Any exception from the extractor is swallowed, so every failure reaches
                         // the check below as a null or missing path.
                         tempAudioPath = await PeltaTix.Helpers.FFmpegHelper.ExtractAudioAsync(clip.FilePath, outputPath, progress, extractionDuration);

@@ -209,19 +209,19 @@ namespace PeltaTix.Views
             }
             if (e.Data!.GetDataPresent("AnimatedTextTemplate"))
             {
-                if (e.Data.GetData("AnimatedTextTemplate") is TextAnimationTemplate template)
+                if (e.Data.GetData("AnimatedTextTemplate") is AnimatedTextTemplate template)
                 {
                     // The drop X is in pixels, and dividing by _zoomLevel turns it into seconds,
                     // floored at 0.
                     double startSec = Math.Max(0, e.GetPosition(canvas).X / _zoomLevel);
-                    CreateTextClip("Caption", _trackColors[track], startSec, 5.0, template.EnterAnimation, template.ExitAnimation, template.TextContent, track);
+                    CreateTextClip("Caption", _trackColors[track], startSec, 5.0, template.TransitionIn, "None", template.PreviewText, track);
                 }
                 return;
             }
 
             if (e.Data.GetDataPresent("VideoEditorEffect"))
             {
-                if (e.Data.GetData("VideoEditorEffect") is EffectItem effect)
+                if (e.Data.GetData("VideoEditorEffect") is string effect)
                 {
                     double targetTime = Math.Max(0, e.GetPosition(canvas).X / _zoomLevel);
                     TimelineClip? targetClip = null;
@@ -252,7 +252,7 @@ namespace PeltaTix.Views
                     {
                         // The effect goes on the start half when the drop is within 0.2 s of the
                         // clip start or before its midpoint. Otherwise it goes on the end half.
-                        ApplyEffectToClip(targetClip, effect.Name, Math.Abs(targetTime - targetClip.StartSeconds) < 0.2 || targetTime < targetClip.StartSeconds + targetClip.DurationSeconds / 2.0);
+                        ApplyEffectToClip(targetClip, effect, Math.Abs(targetTime - targetClip.StartSeconds) < 0.2 || targetTime < targetClip.StartSeconds + targetClip.DurationSeconds / 2.0);
                     }
                 }
                 return;
@@ -260,7 +260,7 @@ namespace PeltaTix.Views
 
             if (e.Data.GetDataPresent("VideoEditorFilter"))
             {
-                if (e.Data.GetData("VideoEditorFilter") is EffectItem filter)
+                if (e.Data.GetData("VideoEditorFilter") is string filter)
                 {
                     double targetTime = Math.Max(0, e.GetPosition(canvas).X / _zoomLevel);
                     TimelineClip? targetClip = null;
@@ -284,7 +284,7 @@ namespace PeltaTix.Views
                     if (targetClip != null)
                     {
                         // Filters always take the default start-anchored placement.
-                        ApplyEffectToClip(targetClip, filter.Name);
+                        ApplyEffectToClip(targetClip, filter);
                     }
                 }
                 return;
@@ -292,7 +292,7 @@ namespace PeltaTix.Views
 
             if (e.Data.GetDataPresent("VideoEditorTransition"))
             {
-                if (e.Data.GetData("VideoEditorTransition") is EffectItem transition)
+                if (e.Data.GetData("VideoEditorTransition") is string transition)
                 {
                     double targetTime = Math.Max(0, e.GetPosition(canvas).X / _zoomLevel);
                     // Called before the track name is parsed, so two video tracks exist even when
@@ -328,25 +328,19 @@ namespace PeltaTix.Views
                         
                         if (target == c1)
                         {
-                            target!.TransitionOutType = transition.Name;
+                            target!.TransitionOutType = transition;
                             target.TransitionOutDuration = dur;
                         }
                         else
                         {
-                            target!.TransitionInType = transition.Name;
+                            target!.TransitionInType = transition;
                             target.TransitionInDuration = dur;
                         }
                         
                         RaiseTimelineChanged();
                         RedrawClips();
                         FindParent<VideoEditorView>(this)?.PropertiesPanel?.SetStatusMessage(
-                            $"Transition '{transition.Name}' applied to the {(target == c1 ? "end" : "start")} of the clip.");
-                    }
-                    else
-                    {
-                        // With no clip edge near the drop point, the transition's file is placed
-                        // on the track like ordinary media.
-                        PlaceFileOnTimeline(transition.FilePath, track);
+                            $"Transition '{transition}' applied to the {(target == c1 ? "end" : "start")} of the clip.");
                     }
                 }
                 return;

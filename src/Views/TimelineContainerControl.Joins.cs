@@ -137,7 +137,7 @@ namespace PeltaTix.Views
                     foreach (double cut in new[] { a, b }.Distinct())
                     {
                         var target = _clips.FirstOrDefault(c => c.Track == track && cut > c.StartSeconds + 0.05 && cut < c.StartSeconds + c.DurationSeconds - 0.05);
-                        if (target != null) SplitSingleClip(target, cut);
+                        if (target != null && SplitSingleClip(target, cut) is { } right) _clips.Add(right);
                     }
                     RedrawClips();
                 }
@@ -374,7 +374,7 @@ namespace PeltaTix.Views
             var targets = _selectedClips.Where(c => !IsTrackLocked(c.Track) && sec > c.StartSeconds + 0.05 && sec < c.StartSeconds + c.DurationSeconds - 0.05).ToList();
             if (targets.Count == 0) return;
             RaiseTimelineChanged();
-            foreach (var c in targets) SplitSingleClip(c, sec);
+            foreach (var c in targets) if (SplitSingleClip(c, sec) is { } right) _clips.Add(right);
             RedrawClips();
             SetStatus($"Split {targets.Count} clip(s) at {FormatSeconds(sec)}.", "");
         }
@@ -392,7 +392,7 @@ namespace PeltaTix.Views
             if (tickMs > 0) at = Math.Round(at * 1000.0 / tickMs) * tickMs / 1000.0;
             if (at <= clip.StartSeconds + 0.05 || at >= end - 0.05) return;
             RaiseTimelineChanged();
-            SplitSingleClip(clip, at);
+            if (SplitSingleClip(clip, at) is { } right) _clips.Add(right);
             RedrawClips();
         }
 
@@ -510,7 +510,7 @@ namespace PeltaTix.Views
         private void ApplyTextAlignment(TimelineClip clip, string alignment) => AlignTextClip(clip, alignment);
 
         // ── Keyframes ──
-        private void AddKeyframeAtPlayhead(TimelineClip clip, string property)
+        private void AddKeyframeAtPlayhead(TimelineClip clip, string property, double? value = null)
         {
             if (clip == null || IsTrackLocked(clip.Track)) return;
             if (_playheadSeconds < clip.StartSeconds || _playheadSeconds > clip.StartSeconds + clip.DurationSeconds)
@@ -518,13 +518,20 @@ namespace PeltaTix.Views
                 SetStatus("Move the playhead over the clip to add a keyframe.", "");
                 return;
             }
-            AddKeyframeToClip(clip, property);
+            // Position is keyed as its two axes, the names the preview and export read.
+            if (property == "Position")
+            {
+                AddKeyframeToClip(clip, "TextPositionX");
+                AddKeyframeToClip(clip, "TextPositionY");
+                return;
+            }
+            AddKeyframeToClip(clip, property, null, value);
         }
 
         private void AddVolumeKeyframeAtPlayhead(TimelineClip clip) => AddKeyframeAtPlayhead(clip, "Volume");
         private void AddAudioPanKeyframeAtPlayhead(TimelineClip clip) => AddKeyframeAtPlayhead(clip, "AudioPan");
         private void AddAudioEqKeyframeAtPlayhead(TimelineClip clip) => AddKeyframeAtPlayhead(clip, "EqMid");
-        private void AddAudioMixKeyframeAtPlayhead(TimelineClip clip) => AddKeyframeAtPlayhead(clip, "AudioEffectMix");
+        private void AddAudioMixKeyframeAtPlayhead(TimelineClip clip) => AddKeyframeAtPlayhead(clip, "AudioEffectMix", 100.0);
         private void AddAudioReverbKeyframeAtPlayhead(TimelineClip clip) => AddKeyframeAtPlayhead(clip, "ReverbMix");
         private void AddAudioPitchKeyframeAtPlayhead(TimelineClip clip) => AddKeyframeAtPlayhead(clip, "PitchShiftSemi");
 

@@ -447,74 +447,9 @@ else
                 }
                 else
                 {
-                    _isDraggingClip = true;
-                    _clipDragStart = p;
-                    _dragOffsetStarts.Clear();
-
-                    // Support Shift-Click multi-selection toggle
-                    bool isShift = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
-                    bool wasAlreadySelected = _selectedClips.Contains(clip) || _selectedClip == clip;
-
-                    // A Shift press only toggles this clip's membership. It never starts a drag,
-                    // so mouse-up sees no drag start.
-                    if (isShift)
-                    {
-                        if (wasAlreadySelected)
-                        {
-                            // Toggle OFF on mouse down
-                            RemoveClipSelection(clip);
-                        }
-                        else
-                        {
-                            // Toggle ON on mouse down
-                            AddClipToSelection(clip);
-                        }
-
-                        // Do not clear others or track drag when shift is held
-                        _isDraggingClip = false;
-                        _clipDragStart = null;
-                    }
-                    else
-                    {
-                        // A plain press on an unselected clip replaces the selection. A press on a
-                        // clip that is already selected keeps the group so the whole group can be
-                        // dragged.
-                        if (!wasAlreadySelected)
-                        {
-                            // Clicking a clip that is NOT selected: select ONLY this clip
-                            DeselectAllClips();
-                            AddClipToSelection(clip);
-                            clearOthersOnMouseUp = false;
-                        }
-                        else
-                        {
-                            // Clicking a clip that IS selected: keep other selected clips intact for a group drag!
-                            // If the user drops without dragging, we will clear other selections on mouse up.
-                            clearOthersOnMouseUp = true;
-                        }
-                    }
-
-                    if (_isDraggingClip)
-                    {
-                        // Record initial offset of all selected clips
-                        foreach (var c in _selectedClips.ToList())
-                        {
-                            _dragOffsetStarts[c] = c.StartSeconds;
-                        }
-
-#pragma warning disable CS0618 // Type or member is obsolete
-                        // DragDrop.DoDragDrop runs its own modal loop and returns only when the
-                        // drag ends. The flags below are reset only after that, so they are ready
-                        // for the next press.
-                        DragDrop.DoDragDrop(clipBody, clip, DragDropEffects.Move);
-#pragma warning restore CS0618 // Type or member is obsolete
-
-                        _isDraggingClip = false;
-                        _clipDragStart = null;
-                        clearOthersOnMouseUp = false;
-                    }
-
-                    e.Handled = true;
+                    // Selection, keyframe clicks, double-click, and move or edge trim through
+                    // UpdateClipDragPosition and FinalizeClipDrag.
+                    ClipBody_MouseLeftButtonDown(clip, clipBody, track, height, effectivePPS, e);
                 }
             };
 
@@ -937,6 +872,7 @@ else
                 transBorderIn.MouseLeftButtonDown += (s, ev) =>
                 {
                     ActiveTransitionBorder = s as Border;
+                    TransIn_MouseDown(clip, s, ev);
                 };
 
                 // Clip badges inside inner Canvas
@@ -1119,6 +1055,7 @@ else
                 transBorderOut.MouseLeftButtonDown += (s, ev) =>
                 {
                     ActiveTransitionBorder = s as Border;
+                    TransOut_MouseDown(clip, s, ev);
                 };
 
                 // Clip badges inside inner Canvas

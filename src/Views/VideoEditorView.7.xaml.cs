@@ -78,6 +78,9 @@ namespace PeltaTix.Views
 
             using var proc = Process.Start(startInfo);
             if (proc == null) return null;
+            // stderr is drained in the background so ffmpeg's progress lines cannot fill the pipe
+            // and stall it while frames are still being written.
+            _ = proc.StandardError.ReadToEndAsync();
 
             var inStream = proc.StandardInput.BaseStream;
 
@@ -85,103 +88,9 @@ namespace PeltaTix.Views
             var pixelBuffer = new byte[width * height * 4];
             int stride = width * 4;
 
-            // Render the frames on the UI thread
-            await Dispatcher.InvokeAsync(() =>
-            {
-                for (int f = 0; f < totalFrames; f++)
-                {
-                    // Local time in the clip for this frame. Frame 45 at 30 fps is 1.5 s.
-                    double t = (double)f / fps; // Temps local dans le clip
-                    
-                    // Dessiner le frame entier dans le visuel temporaire
-                    var dv = new DrawingVisual();
-                    using (var dc = dv.RenderOpen())
-                    {
-                        RenderOptions.SetBitmapScalingMode(dv, BitmapScalingMode.NearestNeighbor);
-                        var anim = clip.TextLoopAnimation ?? "none";
-
-                        for (int i = 0; i < elements.Count; i++)
-                        {
-                            string ch = elements[i];
-                            // Every text element gets the same advance of 2*charHalf, whatever its
-                            // real glyph width. With TextFontSize 48 at 1920 px, charHalf is
-                            // 48*2.4*0.325 = 37.44, so each element takes 74.88 px.
-                            double charHalf = clip.TextFontSize * scaleFactor * 0.325; // approx width of a char
-                            
-                            // Marges droite uniquement (left ne coupe plus les caracteres a gauche)
-                            double alignRightMargin = 25.0 * scaleFactor;
-
-                            double charCenterX;
-                            double charCenterY;
-
-                            switch (clip.TextAlignment)
-                            {
-                                case "Left":
-                                    charCenterX = 0 + alignRightMargin + charHalf + i * charHalf * 2.0;
-                                    break;
-                                case "Center":
-                                    // The row is count*2*charHalf wide, and the first centre sits
-                                    // half an element in from its left edge, so the row is centred
-                                    // on width/2.
-                                    charCenterX = (width / 2.0) - (elements.Count * charHalf) + charHalf + i * charHalf * 2.0;
-                                    break;
-                                case "Right":
-                                default:
-                                    // The row ends alignRightMargin before the right edge. Unknown
-                                    // alignments fall here.
-                                    charCenterX = width - alignRightMargin - (elements.Count * charHalf) + charHalf + i * charHalf * 2.0;
-                                    break;
-                            }
-
-                            switch (clip.TextVerticalAlignment)
-                            {
-                                case "Top": charCenterY = 0 + 20; break;
-                                case "VCenter": charCenterY = height / 2.0; break;
-                                case "Bottom":
-                                default: charCenterY = height - 20; break;
-                            }
-                            switch (clip.TextAlignment)
-                            {
-                                case "Left": dc.PushTransform(new TranslateTransform(0, 0)); break;
-                                case "Center": dc.PushTransform(new TranslateTransform(-width/2.0, 0)); break;
-                                case "Right": default: dc.PushTransform(new TranslateTransform(-width, 0)); break;
-                            }
-                            switch (clip.TextVerticalAlignment)
-                            {
-                                case "Top": dc.PushTransform(new TranslateTransform(0, 20)); break;
-                                case "VCenter": dc.PushTransform(new TranslateTransform(0, -height/2.0)); break;
-                                case "Bottom": default: dc.PushTransform(new TranslateTransform(0, -height)); break;
-                            }
-
-                            // Appliquer les positions personnalisees du clip si definies (centre relatif du caractere)
-                            if (clip.TextPositionX != 0 || clip.TextPositionY != 0)
-                            {
-                                // TextPositionX/Y move the text from the frame centre in units of
-                                // an 800-wide frame, as the preview places it. TextFontSize/100
-                                // scales the element's distance from the centre. With width 1920
-                                // and TextPositionX 200, the centre moves from 960 to 1440.
-                                charCenterX = width * 0.5 + (clip.TextPositionX * scaleFactor) + (charCenterX - width * 0.5) * (clip.TextFontSize / 100.0);
-                                charCenterY = height * 0.5 + (clip.TextPositionY * scaleFactor) + (charCenterY - height * 0.5) * (clip.TextFontSize / 100.0);
-                            }
-
-                            // Writes the keyframed values for local time t into the clip before
-                            // the effect draws, so each frame shows its own animated state.
-                            clip.ApplyInterpolatedKeyframes(t);
-                            ApplyTextAnimEffects(dc, clip, anim, t, ch, charCenterX, charCenterY, charHalf * 2.0, scaleFactor);
-                            dc.Pop();
-                            dc.Pop();
-                            dc.Pop();
-                        }
-                    }
-
-                    // Rendu en Buffer
-                    var renderBitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(width, height, 96.0, 96.0, System.Windows.Media.PixelFormats.Pbgra32);
-                    renderBitmap.Render(dv);
-                    
-                    renderBitmap.CopyPixels(pixelBuffer, stride, 0);
-                    inStream.Write(pixelBuffer, 0, pixelBuffer.Length);
-                }
-            });
+            // Render the frames on the UI thread with the full text renderer (styles, transitions,
+            // typewriter, loop animations and keyframes), written straight into ffmpeg's stdin.
+            await Dispatcher.InvokeAsync(() => GenerateTextDynamicFrames(clip, scaleFactor, fullText, elements, width, height, duration, fps, pixelBuffer, stride, inStream));
 
             // Closing stdin marks the end of input so ffmpeg can finish the file. Any error here
             // is ignored, and success is judged only by the file existing.

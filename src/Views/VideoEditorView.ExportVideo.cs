@@ -287,13 +287,16 @@ namespace PeltaTix.Views
                                         }
                                         else
                                         {
-                                            string staticTextPath = RenderTextClipToPng(textExportClip, selectedWidth, selectedHeight, tempDir, i);
+                                            string staticTextPath = Path.Combine(tempDir, $"text_overlay_{i:D3}.png");
+                                            Dispatcher.Invoke(() => GenerateTextPngLayer(textExportClip, selectedWidth, selectedHeight, staticTextPath));
                                             textExportClip.FilePath = staticTextPath;
                                         }
                                     }
                                     else
                                     {
-                                        string staticTextPath = RenderTextClipToPng(textExportClip, selectedWidth, selectedHeight, tempDir, i);
+                                        // A full-frame (W x H) PNG with the clip's styles, as the overlay below expects.
+                                        string staticTextPath = Path.Combine(tempDir, $"text_overlay_{i:D3}.png");
+                                        Dispatcher.Invoke(() => GenerateTextPngLayer(textExportClip, selectedWidth, selectedHeight, staticTextPath));
                                         textExportClip.FilePath = staticTextPath;
                                     }
                                     overlayClips.Add(textExportClip);
