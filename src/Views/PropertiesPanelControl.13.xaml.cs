@@ -414,17 +414,17 @@ namespace PeltaTix.Views
             var scaleRow = AddRow(video);
             ScaleSlider = AddSlider(scaleRow, Slider_ValueChanged);
             ScaleText = AddText(scaleRow);
-            AddKeyframeButton(scaleRow);
+            AddKeyframeButton(scaleRow, "Scale");
 
             var rotationRow = AddRow(video);
             RotationSlider = AddSlider(rotationRow, Slider_ValueChanged);
             RotationText = AddText(rotationRow);
-            AddKeyframeButton(rotationRow);
+            AddKeyframeButton(rotationRow, "Rotation");
 
             var opacityRow = AddRow(video);
             OpacitySlider = AddSlider(opacityRow, Slider_ValueChanged);
             OpacityText = AddText(opacityRow);
-            AddKeyframeButton(opacityRow);
+            AddKeyframeButton(opacityRow, "Opacity");
 
             var speedRow = AddRow(video);
             SpeedSlider = AddSlider(speedRow, Slider_ValueChanged);
@@ -439,7 +439,7 @@ namespace PeltaTix.Views
             AudioVolumeText = AddText(volumeRow);
             BtnResetAudioVolume = AddButton(volumeRow, BtnResetAudioVolume_Click);
             // Adds previous, add-keyframe and next buttons in that order after the reset button.
-            AddKeyframeNavigation(volumeRow);
+            AddKeyframeNavigation(volumeRow, "Volume");
 
             // Wired to Checked and Unchecked rather than Click, so setting IsChecked from code
             // also runs ChkClipMute_Changed.
@@ -451,13 +451,13 @@ namespace PeltaTix.Views
             AudioPanSlider = AddSlider(panRow, AudioPanSlider_ValueChanged);
             AudioPanText = AddText(panRow);
             BtnResetAudioPan = AddButton(panRow, BtnResetAudioPan_Click);
-            AddKeyframeNavigation(panRow);
+            AddKeyframeNavigation(panRow, "AudioPan");
 
             // Speed and both fades share AudioSlider_ValueChanged with the volume slider. Pan has
             // its own handler.
-            AddAudioSliderRow(audio, out AudioSpeedSlider, out AudioSpeedText);
-            AddAudioSliderRow(audio, out AudioFadeInSlider, out AudioFadeInText);
-            AddAudioSliderRow(audio, out AudioFadeOutSlider, out AudioFadeOutText);
+            AddAudioSliderRow(audio, "AudioSpeed", out AudioSpeedSlider, out AudioSpeedText);
+            AddAudioSliderRow(audio, "FadeInDuration", out AudioFadeInSlider, out AudioFadeInText);
+            AddAudioSliderRow(audio, "FadeOutDuration", out AudioFadeOutSlider, out AudioFadeOutText);
 
             // Clip EQ and dynamics, which LoadClipProperties fills. Preset names are the ones
             // CmbClipEqPreset_SelectionChanged matches.
@@ -604,7 +604,7 @@ namespace PeltaTix.Views
             SubPanelText = AddTo(PanelTextProperties, new StackPanel());
             TextContentBox = AddTextBox(SubPanelText, TextContentBox_TextChanged);
             CboFontFamily = AddCombo(SubPanelText, CboFontFamily_SelectionChanged);
-            AddSpinSliderRow(SubPanelText, TextFontSizeSlider_ValueChanged, SpinButton_Click, out TextFontSizeSlider, out TextFontSizeText);
+            AddSpinSliderRow(SubPanelText, TextFontSizeSlider_ValueChanged, SpinButton_Click, "FontSize", "TextFontSize", out TextFontSizeSlider, out TextFontSizeText);
 
             var patternRow = AddRow(SubPanelText);
             BtnBold = AddToggle(patternRow, TextPattern_Click);
@@ -618,10 +618,11 @@ namespace PeltaTix.Views
 
             var colorRow = AddRow(SubPanelText);
             CboTextColor = AddCombo(colorRow, CboTextColor_SelectionChanged);
-            AddKeyframeButton(colorRow);
+            // No keyframed property is named for the colour, so this button has no Tag.
+            AddButton(colorRow, KeyframeButton_Click);
 
-            TxtCharSpacing = AddSpinText(AddRow(SubPanelText));
-            TxtLineSpacing = AddSpinText(AddRow(SubPanelText));
+            TxtCharSpacing = AddSpinText(AddRow(SubPanelText), "CharSpacing");
+            TxtLineSpacing = AddSpinText(AddRow(SubPanelText), "LineSpacing");
 
             var alignRow = AddRow(SubPanelText);
             // The handlers store the radio's Tag as the clip's alignment.
@@ -648,17 +649,17 @@ namespace PeltaTix.Views
             var transformHeader = AddRow(SubPanelText);
             BtnTransformExpand = AddTo(transformHeader, new ToggleButton());
             AddButton(transformHeader, TransformReset_Click);
-            AddKeyframeButton(transformHeader);
+            AddKeyframeButton(transformHeader, "Transform");
             TransformContentStack = AddTo(SubPanelText, new StackPanel());
-            AddSpinSliderRow(TransformContentStack, TextTransform_Changed, SpinButton_Click, out TextScaleSlider, out TextScaleText);
+            AddSpinSliderRow(TransformContentStack, TextTransform_Changed, SpinButton_Click, "Scale", "Scale", out TextScaleSlider, out TextScaleText);
             // Same handler as the scale and rotation sliders, so TextTransform_Changed receives
             // both Click and ValueChanged events.
             ChkUniformScale = AddCheck(TransformContentStack, TextTransform_Changed);
             var positionRow = AddRow(TransformContentStack);
-            TxtTextPosX = AddSpinText(positionRow);
-            TxtTextPosY = AddSpinText(positionRow);
-            AddKeyframeButton(positionRow);
-            AddSpinSliderRow(TransformContentStack, TextTransform_Changed, SpinButton_Click, out TextRotationSlider, out TextRotationText);
+            TxtTextPosX = AddSpinText(positionRow, "PosX");
+            TxtTextPosY = AddSpinText(positionRow, "PosY");
+            AddKeyframeButton(positionRow, "TextPosition");
+            AddSpinSliderRow(TransformContentStack, TextTransform_Changed, SpinButton_Click, "Rotation", "TextRotation", out TextRotationSlider, out TextRotationText);
             var canvasAlignRow = AddRow(TransformContentStack);
             // Six alignment buttons with one shared handler and no fields. CanvasAlign_Click tells
             // them apart by their Tag.
@@ -672,29 +673,29 @@ namespace PeltaTix.Views
             // RoutedPropertyChangedEventHandler<double> by contravariance. The shared handler
             // therefore sees only the base args type and has to cast to read the slider's old or
             // new value.
-            BlendContentStack = AddOptionSection(SubPanelText, TextBlend_Changed, BlendReset_Click, out ChkBlend, out BtnBlendExpand);
-            AddSpinSliderRow(BlendContentStack, TextBlend_Changed, SpinButton_Click, out TextOpacitySlider, out TextOpacityText);
+            BlendContentStack = AddOptionSection(SubPanelText, TextBlend_Changed, BlendReset_Click, "TextBlend", out ChkBlend, out BtnBlendExpand);
+            AddSpinSliderRow(BlendContentStack, TextBlend_Changed, SpinButton_Click, "Opacity", "TextOpacity", out TextOpacitySlider, out TextOpacityText);
 
-            StrokeContentStack = AddOptionSection(SubPanelText, TextStroke_Changed, StrokeReset_Click, out ChkStroke, out BtnStrokeExpand);
+            StrokeContentStack = AddOptionSection(SubPanelText, TextStroke_Changed, StrokeReset_Click, "TextStroke", out ChkStroke, out BtnStrokeExpand);
             CboStrokeColor = AddCombo(StrokeContentStack, CboStrokeColor_SelectionChanged);
-            AddSpinSliderRow(StrokeContentStack, TextStroke_Changed, SpinButton_Click, out TextStrokeThicknessSlider, out TextStrokeThicknessText);
+            AddSpinSliderRow(StrokeContentStack, TextStroke_Changed, SpinButton_Click, "StrokeThickness", "TextStrokeThickness", out TextStrokeThicknessSlider, out TextStrokeThicknessText);
 
-            BackgroundContentStack = AddOptionSection(SubPanelText, TextBackground_Changed, BackgroundReset_Click, out ChkBackground, out BtnBackgroundExpand);
+            BackgroundContentStack = AddOptionSection(SubPanelText, TextBackground_Changed, BackgroundReset_Click, "TextBackground", out ChkBackground, out BtnBackgroundExpand);
             CboBackgroundColor = AddCombo(BackgroundContentStack, CboBackgroundColor_SelectionChanged);
-            AddSpinSliderRow(BackgroundContentStack, TextBackground_Changed, SpinButton_Click, out TextBackgroundOpacitySlider, out TextBackgroundOpacityText);
+            AddSpinSliderRow(BackgroundContentStack, TextBackground_Changed, SpinButton_Click, "BgOpacity", "TextBackgroundOpacity", out TextBackgroundOpacitySlider, out TextBackgroundOpacityText);
 
-            GlowContentStack = AddOptionSection(SubPanelText, TextGlow_Changed, GlowReset_Click, out ChkGlow, out BtnGlowExpand);
+            GlowContentStack = AddOptionSection(SubPanelText, TextGlow_Changed, GlowReset_Click, "TextGlow", out ChkGlow, out BtnGlowExpand);
             CboGlowColor = AddCombo(GlowContentStack, CboGlowColor_SelectionChanged);
-            AddSpinSliderRow(GlowContentStack, TextGlow_Changed, SpinButton_Click, out TextGlowRadiusSlider, out TextGlowRadiusText);
+            AddSpinSliderRow(GlowContentStack, TextGlow_Changed, SpinButton_Click, "GlowRadius", "TextGlowRadius", out TextGlowRadiusSlider, out TextGlowRadiusText);
 
-            ShadowContentStack = AddOptionSection(SubPanelText, TextShadow_Changed, ShadowReset_Click, out ChkShadow, out BtnShadowExpand);
+            ShadowContentStack = AddOptionSection(SubPanelText, TextShadow_Changed, ShadowReset_Click, "TextShadow", out ChkShadow, out BtnShadowExpand);
             CboShadowColor = AddCombo(ShadowContentStack, CboShadowColor_SelectionChanged);
-            AddSpinSliderRow(ShadowContentStack, TextShadow_Changed, SpinButton_Click, out TextShadowBlurSlider, out TextShadowBlurText);
-            AddSpinSliderRow(ShadowContentStack, TextShadow_Changed, SpinButton_Click, out TextShadowDepthSlider, out TextShadowDepthText);
-            AddSpinSliderRow(ShadowContentStack, TextShadow_Changed, SpinButton_Click, out TextShadowDirectionSlider, out TextShadowDirectionText);
+            AddSpinSliderRow(ShadowContentStack, TextShadow_Changed, SpinButton_Click, "ShadowBlur", "TextShadowBlur", out TextShadowBlurSlider, out TextShadowBlurText);
+            AddSpinSliderRow(ShadowContentStack, TextShadow_Changed, SpinButton_Click, "ShadowDepth", "TextShadowDepth", out TextShadowDepthSlider, out TextShadowDepthText);
+            AddSpinSliderRow(ShadowContentStack, TextShadow_Changed, SpinButton_Click, "ShadowDir", "TextShadowDirection", out TextShadowDirectionSlider, out TextShadowDirectionText);
 
-            CurveContentStack = AddOptionSection(SubPanelText, TextCurve_Changed, CurveReset_Click, out ChkCurve, out BtnCurveExpand);
-            AddSpinSliderRow(CurveContentStack, TextCurve_Changed, SpinButton_Click, out TextCurveAmountSlider, out TextCurveAmountText);
+            CurveContentStack = AddOptionSection(SubPanelText, TextCurve_Changed, CurveReset_Click, "TextCurve", out ChkCurve, out BtnCurveExpand);
+            AddSpinSliderRow(CurveContentStack, TextCurve_Changed, SpinButton_Click, "CurveAmount", "TextCurveAmount", out TextCurveAmountSlider, out TextCurveAmountText);
 
             SubPanelAnim = AddTo(PanelTextProperties, new StackPanel());
             AnimList = AddTo(SubPanelAnim, new ListBox());
@@ -751,21 +752,21 @@ namespace PeltaTix.Views
             FilterPresetsHost = AddCardsHost(SubPanelPresets, FilterPresetCard_MouseLeftButtonDown);
 
             SubPanelBasic = AddTo(PanelLumetriColor, new StackPanel());
-            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out TempSlider, out TempText);
-            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out TintSlider, out TintText);
-            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out SaturationSlider, out SaturationText);
-            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out ExposureSlider, out ExposureText);
-            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out ContrastSlider, out ContrastText);
-            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out HighlightsSlider, out HighlightsText);
-            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out ShadowsSlider, out ShadowsText);
-            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out WhitesSlider, out WhitesText);
-            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out BlacksSlider, out BlacksText);
-            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out BrillianceSlider, out BrillianceText);
-            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out SharpenSlider, out SharpenText);
-            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out ClaritySlider, out ClarityText);
-            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out ParticlesSlider, out ParticlesText);
-            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out FadeSlider, out FadeText);
-            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, out VignetteSlider, out VignetteText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Temp", "Temp", out TempSlider, out TempText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Tint", "Tint", out TintSlider, out TintText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Saturation", "Saturation", out SaturationSlider, out SaturationText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Exposure", "Exposure", out ExposureSlider, out ExposureText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Contrast", "Contrast", out ContrastSlider, out ContrastText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Highlights", "Highlights", out HighlightsSlider, out HighlightsText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Shadows", "Shadows", out ShadowsSlider, out ShadowsText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Whites", "Whites", out WhitesSlider, out WhitesText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Blacks", "Blacks", out BlacksSlider, out BlacksText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Brilliance", "Brilliance", out BrillianceSlider, out BrillianceText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Sharpen", "Sharpen", out SharpenSlider, out SharpenText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Clarity", "Clarity", out ClaritySlider, out ClarityText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Particles", "Particles", out ParticlesSlider, out ParticlesText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Fade", "Fade", out FadeSlider, out FadeText);
+            AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Vignette", "Vignette", out VignetteSlider, out VignetteText);
             AddButton(SubPanelBasic, SavePresetButton_Click);
 
             SubPanelHsl = AddTo(PanelLumetriColor, new StackPanel());
@@ -774,7 +775,7 @@ namespace PeltaTix.Views
             AddButton(hslHeader, HslReset_Click);
             // The only keyframe button kept in a field. Every other one goes through
             // KeyframeButton_Click with no reference held.
-            HslKeyframeBtn = AddKeyframeButton(hslHeader);
+            HslKeyframeBtn = AddKeyframeButton(hslHeader, "Hsl");
             var hslCircles = AddRow(SubPanelHsl);
             // Eight circles share one handler, which reads the colour index from the Tag.
             HslCircle0 = WithTag(AddButton(hslCircles, HslCircle_Click), "0");
@@ -787,9 +788,9 @@ namespace PeltaTix.Views
             HslCircle7 = WithTag(AddButton(hslCircles, HslCircle_Click), "7");
             // HSL rows use HslSpinButton_Click rather than the SpinButton_Click shared by the
             // other spin-slider rows.
-            AddSpinSliderRow(SubPanelHsl, HslSlider_ValueChanged, HslSpinButton_Click, out HslHueSlider, out HslHueText);
-            AddSpinSliderRow(SubPanelHsl, HslSlider_ValueChanged, HslSpinButton_Click, out HslSatSlider, out HslSatText);
-            AddSpinSliderRow(SubPanelHsl, HslSlider_ValueChanged, HslSpinButton_Click, out HslBrightSlider, out HslBrightText);
+            AddSpinSliderRow(SubPanelHsl, HslSlider_ValueChanged, HslSpinButton_Click, "HslHue", "HslHue", out HslHueSlider, out HslHueText);
+            AddSpinSliderRow(SubPanelHsl, HslSlider_ValueChanged, HslSpinButton_Click, "HslSat", "HslSat", out HslSatSlider, out HslSatText);
+            AddSpinSliderRow(SubPanelHsl, HslSlider_ValueChanged, HslSpinButton_Click, "HslBright", "HslBright", out HslBrightSlider, out HslBrightText);
 
             SubPanelCurves = AddTo(PanelLumetriColor, new StackPanel());
             var curvesAllRow = AddRow(SubPanelCurves);
@@ -807,15 +808,13 @@ namespace PeltaTix.Views
             RedCurveCanvas = AddCurveCanvas(SubPanelCurves, RedCurve_MouseDown, RedCurve_MouseMove, out RedCurvePath, out RedNodeStart, out RedNodeEnd);
 
             SubPanelColorWheel = AddTo(PanelLumetriColor, new StackPanel());
-            WheelModeCombo = AddCombo(SubPanelColorWheel, WheelModeCombo_SelectionChanged);
+            // LoadClipProperties selects index 1 for "Log" and 0 otherwise; "Primary" is the reset mode.
+            WheelModeCombo = AddComboItems(SubPanelColorWheel, WheelModeCombo_SelectionChanged, "Primary", "Log");
             var intensityRow = AddRow(SubPanelColorWheel);
             WheelIntensitySlider = AddSlider(intensityRow, WheelIntensitySlider_ValueChanged);
             WheelIntensityText = AddText(intensityRow);
-            // Both intensity spin buttons share WheelSpinButton_Click and are kept nowhere, so
-            // they are told apart only through the sender.
-            AddRepeatButton(intensityRow, WheelSpinButton_Click);
-            AddRepeatButton(intensityRow, WheelSpinButton_Click);
-            AddKeyframeNavigation(intensityRow);
+            AddSpinButtons(intensityRow, WheelSpinButton_Click, "WheelIntensity");
+            AddKeyframeNavigation(intensityRow, "WheelIntensity");
 
             // With no Rows or Columns set, UniformGrid sizes itself from the child count. Four
             // wheels give ceil(sqrt(4)) = 2, so the layout is a 2 x 2 grid.
@@ -990,18 +989,30 @@ namespace PeltaTix.Views
 
         /// <summary>
         /// An instance method because it wires an instance handler. The static helpers receive
-        /// their handler as an argument instead.
+        /// their handler as an argument instead. The Tag names the keyframed property, and the
+        /// diamond is what CacheKeyframeButtons looks for.
         /// </summary>
-        private Button AddKeyframeButton(Panel parent)
+        private Button AddKeyframeButton(Panel parent, string property)
         {
-            return AddButton(parent, KeyframeButton_Click);
+            var button = WithTag(AddButton(parent, KeyframeButton_Click), property);
+            button.Content = "◇";
+            return button;
         }
 
-        private void AddKeyframeNavigation(Panel parent)
+        private void AddKeyframeNavigation(Panel parent, string property)
         {
-            AddButton(parent, PrevKeyframeButton_Click);
-            AddKeyframeButton(parent);
-            AddButton(parent, NextKeyframeButton_Click);
+            WithTag(AddButton(parent, PrevKeyframeButton_Click), property);
+            AddKeyframeButton(parent, property);
+            WithTag(AddButton(parent, NextKeyframeButton_Click), property);
+        }
+
+        /// <summary>
+        /// A decrease and an increase button. The spin handlers read "Name|step" from the Tag.
+        /// </summary>
+        private static void AddSpinButtons(Panel parent, RoutedEventHandler spin, string name)
+        {
+            AddRepeatButton(parent, spin).Tag = name + "|-1";
+            AddRepeatButton(parent, spin).Tag = name + "|1";
         }
 
         /// <summary>
@@ -1136,27 +1147,25 @@ namespace PeltaTix.Views
         /// Only the text is returned. Its two spin buttons share SpinButton_Click with every
         /// spin-slider row that passes that handler.
         /// </summary>
-        private TextBlock AddSpinText(Panel parent)
+        private TextBlock AddSpinText(Panel parent, string name)
         {
             var text = AddText(parent);
-            AddRepeatButton(parent, SpinButton_Click);
-            AddRepeatButton(parent, SpinButton_Click);
+            AddSpinButtons(parent, SpinButton_Click, name);
             return text;
         }
 
         /// <summary>
         /// Row order is slider, value text, two spin buttons, then a keyframe button. Only the
-        /// slider and the text are handed back. The two spin buttons share one handler and are kept
-        /// nowhere, so they differ only by their place in the row.
+        /// slider and the text are handed back. The spin buttons carry the spin name, the keyframe
+        /// button the keyframed property.
         /// </summary>
-        private void AddSpinSliderRow(Panel parent, RoutedPropertyChangedEventHandler<double> valueChanged, RoutedEventHandler spin, out Slider slider, out TextBlock text)
+        private void AddSpinSliderRow(Panel parent, RoutedPropertyChangedEventHandler<double> valueChanged, RoutedEventHandler spin, string name, string keyframe, out Slider slider, out TextBlock text)
         {
             var row = AddRow(parent);
             slider = AddSlider(row, valueChanged);
             text = AddText(row);
-            AddRepeatButton(row, spin);
-            AddRepeatButton(row, spin);
-            AddKeyframeButton(row);
+            AddSpinButtons(row, spin, name);
+            AddKeyframeButton(row, keyframe);
         }
 
         private static void AddValueRow(Panel parent, RoutedPropertyChangedEventHandler<double> valueChanged, out Slider slider, out TextBlock text)
@@ -1198,12 +1207,12 @@ namespace PeltaTix.Views
             }
         }
 
-        private void AddAudioSliderRow(Panel parent, out Slider slider, out TextBlock text)
+        private void AddAudioSliderRow(Panel parent, string keyframe, out Slider slider, out TextBlock text)
         {
             var row = AddRow(parent);
             slider = AddSlider(row, AudioSlider_ValueChanged);
             text = AddText(row);
-            AddKeyframeNavigation(row);
+            AddKeyframeNavigation(row, keyframe);
         }
 
         /// <summary>
@@ -1211,13 +1220,13 @@ namespace PeltaTix.Views
         /// content stack below it, not inside it. The caller fills the returned stack. The toggled
         /// handler is also what callers pass for the section's slider rows.
         /// </summary>
-        private StackPanel AddOptionSection(Panel parent, RoutedEventHandler toggled, RoutedEventHandler reset, out CheckBox check, out ToggleButton expand)
+        private StackPanel AddOptionSection(Panel parent, RoutedEventHandler toggled, RoutedEventHandler reset, string keyframe, out CheckBox check, out ToggleButton expand)
         {
             var header = AddRow(parent);
             check = AddCheck(header, toggled);
             expand = AddTo(header, new ToggleButton());
             AddButton(header, reset);
-            AddKeyframeButton(header);
+            AddKeyframeButton(header, keyframe);
             return AddTo(parent, new StackPanel());
         }
 
