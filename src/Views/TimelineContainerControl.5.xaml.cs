@@ -668,6 +668,9 @@ namespace PeltaTix.Views
             // The ruler is marked dirty before DrawRuler so that it is rebuilt for the new scale.
             _rulerVisualDirty = true;
             DrawRuler();
+            // Marker x positions scale with the zoom too.
+            _markersVisualDirty = true;
+            DrawMarkers();
             RedrawClips();
             ResetScrollBarThumbSize();
         }

@@ -662,9 +662,8 @@ namespace PeltaTix.Views
                     int markerIndex = 1;
                     foreach (double t in _markers)
                     {
-                        // Marker x depends on the current zoom, yet the drawing is rebuilt only
-                        // when _markersVisualDirty is set. A zoom change leaves markers at their
-                        // old positions unless that flag is raised.
+                        // Marker x depends on the current zoom; RefreshZoom raises
+                        // _markersVisualDirty so a zoom change redraws them.
                         double x = t * _pixelsPerSecond * _zoomLevel;
 
                         // Draw dashed vertical line

@@ -431,12 +431,6 @@ namespace PeltaTix.Views
                 AddTrack("Video");
         }
 
-        private void PlaceFileOnTimeline(string filePath, string track)
-        {
-            if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath)) return;
-            AddMediaToTrackAt(filePath, track, _playheadSeconds);
-        }
-
         /// <summary>
         /// Adds dropped files to the track of the given canvas. With insertRipple the clips from
         /// the drop point on move right by the total length of the new media first.
