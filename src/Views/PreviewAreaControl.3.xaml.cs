@@ -567,6 +567,14 @@ namespace PeltaTix.Views
         public void SetAspectRatio(double ratio)
         {
             _currentAspectRatio = ratio;
+            // Handed on as a canvas with a 1080 px short side, the sizes CanvasAspectRatioWindow
+            // offers, through the editor when hosted so the project resolution follows.
+            int w = ratio >= 1.0 ? (int)Math.Round(1080 * ratio) : 1080;
+            int h = ratio >= 1.0 ? 1080 : (int)Math.Round(1080 / ratio);
+            string name = ratio > 1.5 ? "16:9 Landscape" : ratio < 1.0 ? "9:16 Portrait" : ratio > 1.0 ? "4:3 Standard" : "1:1 Square";
+            var editor = FindParent<VideoEditorView>(this);
+            if (editor != null) editor.SetProjectCanvasResolution(w, h, name);
+            else SetCanvasAspectRatio(w, h, name);
         }
 
         public void SetPlaybackQuality(string quality)
