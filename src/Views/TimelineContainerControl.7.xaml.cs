@@ -509,6 +509,8 @@ namespace PeltaTix.Views
             };
             canvas.DragOver += TrackCanvas_DragOver;
             canvas.Drop += TrackCanvas_Drop;
+            canvas.MouseLeftButtonDown += TrackCanvas_MouseLeftButtonDown;
+            canvas.MouseRightButtonDown += TrackCanvas_MouseRightButtonDown;
 
             canvas.SetResourceReference(Panel.BackgroundProperty, type switch
             {
