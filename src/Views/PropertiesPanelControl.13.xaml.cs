@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -357,17 +358,17 @@ namespace PeltaTix.Views
             var tabStrip = new StackPanel { Orientation = Orientation.Horizontal };
             DockPanel.SetDock(tabStrip, Dock.Top);
             root.Children.Add(tabStrip);
-            TabLumetri = AddRadio(tabStrip, RightTab_Changed);
-            TabColorWheel = AddRadio(tabStrip, RightTab_Changed);
-            TabEffectControls = AddRadio(tabStrip, RightTab_Changed);
-            TabEffects = AddRadio(tabStrip, RightTab_Changed);
-            TabTransitions = AddRadio(tabStrip, RightTab_Changed);
-            TabController = AddRadio(tabStrip, RightTab_Changed);
-            TabTemplate = AddRadio(tabStrip, RightTab_Changed);
-            TabAudio = AddRadio(tabStrip, RightTab_Changed);
-            TabAudioEffects = AddRadio(tabStrip, RightTab_Changed);
-            TabAudioPlugin = AddRadio(tabStrip, RightTab_Changed);
-            TabActiveFX = AddRadio(tabStrip, RightTab_Changed);
+            TabLumetri = WithContent(AddRadio(tabStrip, RightTab_Changed), "Color");
+            TabColorWheel = WithContent(AddRadio(tabStrip, RightTab_Changed), "Wheels");
+            TabEffectControls = WithContent(AddRadio(tabStrip, RightTab_Changed), "Controls");
+            TabEffects = WithContent(AddRadio(tabStrip, RightTab_Changed), "Effects");
+            TabTransitions = WithContent(AddRadio(tabStrip, RightTab_Changed), "Transitions");
+            TabController = WithContent(AddRadio(tabStrip, RightTab_Changed), "Text");
+            TabTemplate = WithContent(AddRadio(tabStrip, RightTab_Changed), "Templates");
+            TabAudio = WithContent(AddRadio(tabStrip, RightTab_Changed), "Audio");
+            TabAudioEffects = WithContent(AddRadio(tabStrip, RightTab_Changed), "Audio FX");
+            TabAudioPlugin = WithContent(AddRadio(tabStrip, RightTab_Changed), "Plug-ins");
+            TabActiveFX = WithContent(AddRadio(tabStrip, RightTab_Changed), "Active FX");
 
             StatusText = new TextBlock();
             DockPanel.SetDock(StatusText, Dock.Bottom);
@@ -389,6 +390,7 @@ namespace PeltaTix.Views
             BuildTransitionsPanel(body);
             BuildCaptionsPanels(body);
             BuildTemplatesPanel(body);
+            SetSliderRanges();
 
             Content = root;
         }
@@ -400,7 +402,7 @@ namespace PeltaTix.Views
             ClipInfoText = AddText(PanelEffectControls);
             ActiveToolBadge = AddText(PanelEffectControls);
             // The editor listens to ExportRequested, which this button raises.
-            AddButton(PanelEffectControls, Export_Click);
+            WithContent(AddButton(PanelEffectControls, Export_Click), "Export");
 
             // Expander is not a Panel, so its content goes in through Content rather than AddTo.
             VideoEffectsExpander = AddTo(PanelEffectControls, new Expander());
@@ -408,25 +410,30 @@ namespace PeltaTix.Views
             VideoEffectsExpander.Content = video;
 
             var positionRow = AddRow(video);
+            AddCaption(positionRow, "Position");
             PosX = AddText(positionRow);
             PosY = AddText(positionRow);
 
             var scaleRow = AddRow(video);
+            AddCaption(scaleRow, "Scale");
             ScaleSlider = AddSlider(scaleRow, Slider_ValueChanged);
             ScaleText = AddText(scaleRow);
             AddKeyframeButton(scaleRow, "Scale");
 
             var rotationRow = AddRow(video);
+            AddCaption(rotationRow, "Rotation");
             RotationSlider = AddSlider(rotationRow, Slider_ValueChanged);
             RotationText = AddText(rotationRow);
             AddKeyframeButton(rotationRow, "Rotation");
 
             var opacityRow = AddRow(video);
+            AddCaption(opacityRow, "Opacity");
             OpacitySlider = AddSlider(opacityRow, Slider_ValueChanged);
             OpacityText = AddText(opacityRow);
             AddKeyframeButton(opacityRow, "Opacity");
 
             var speedRow = AddRow(video);
+            AddCaption(speedRow, "Speed");
             SpeedSlider = AddSlider(speedRow, Slider_ValueChanged);
             SpeedText = AddText(speedRow);
 
@@ -435,22 +442,24 @@ namespace PeltaTix.Views
             AudioPropertiesExpander.Content = audio;
 
             var volumeRow = AddRow(audio);
+            AddCaption(volumeRow, "Volume");
             AudioVolumeSlider = AddSlider(volumeRow, AudioSlider_ValueChanged);
             AudioVolumeText = AddText(volumeRow);
-            BtnResetAudioVolume = AddButton(volumeRow, BtnResetAudioVolume_Click);
+            BtnResetAudioVolume = WithContent(AddButton(volumeRow, BtnResetAudioVolume_Click), "Reset");
             // Adds previous, add-keyframe and next buttons in that order after the reset button.
             AddKeyframeNavigation(volumeRow, "Volume");
 
             // Wired to Checked and Unchecked rather than Click, so setting IsChecked from code
             // also runs ChkClipMute_Changed.
-            ChkClipMute = AddTo(audio, new CheckBox());
+            ChkClipMute = AddTo(audio, new CheckBox { Content = "Mute" });
             ChkClipMute.Checked += ChkClipMute_Changed;
             ChkClipMute.Unchecked += ChkClipMute_Changed;
 
             var panRow = AddRow(audio);
+            AddCaption(panRow, "Pan");
             AudioPanSlider = AddSlider(panRow, AudioPanSlider_ValueChanged);
             AudioPanText = AddText(panRow);
-            BtnResetAudioPan = AddButton(panRow, BtnResetAudioPan_Click);
+            BtnResetAudioPan = WithContent(AddButton(panRow, BtnResetAudioPan_Click), "Reset");
             AddKeyframeNavigation(panRow, "AudioPan");
 
             // Speed and both fades share AudioSlider_ValueChanged with the volume slider. Pan has
@@ -461,16 +470,16 @@ namespace PeltaTix.Views
 
             // Clip EQ and dynamics, which LoadClipProperties fills. Preset names are the ones
             // CmbClipEqPreset_SelectionChanged matches.
-            ChkClipEqEnable = AddCheck(audio, ClipEq_Changed);
+            ChkClipEqEnable = WithContent(AddCheck(audio, ClipEq_Changed), "EQ");
             CmbClipEqPreset = AddComboItems(audio, CmbClipEqPreset_SelectionChanged, "Flat", "Voice Clarity", "Bass Boost", "Treble Boost", "Acoustic Warmth", "Bright Vocal", "Radio");
-            AddValueRow(audio, ClipEqSlider_ValueChanged, out SliderClipEqLow, out TxtClipEqLow);
-            AddValueRow(audio, ClipEqSlider_ValueChanged, out SliderClipEqMid, out TxtClipEqMid);
-            AddValueRow(audio, ClipEqSlider_ValueChanged, out SliderClipEqHigh, out TxtClipEqHigh);
-            AddValueRow(audio, ClipDynamicsSlider_ValueChanged, out SliderClipDenoise, out TxtClipDenoise);
-            AddValueRow(audio, ClipDynamicsSlider_ValueChanged, out SliderClipCompressor, out TxtClipCompressor);
-            AddValueRow(audio, ClipDynamicsSlider_ValueChanged, out SliderClipReverb, out TxtClipReverb);
-            BtnClipAuditionSound = AddButton(audio, BtnClipAuditionSound_Click);
-            BtnOpenTrackMixer = AddButton(audio, BtnOpenTrackMixer_Click);
+            AddValueRow(audio, "Eq Low", ClipEqSlider_ValueChanged, out SliderClipEqLow, out TxtClipEqLow);
+            AddValueRow(audio, "Eq Mid", ClipEqSlider_ValueChanged, out SliderClipEqMid, out TxtClipEqMid);
+            AddValueRow(audio, "Eq High", ClipEqSlider_ValueChanged, out SliderClipEqHigh, out TxtClipEqHigh);
+            AddValueRow(audio, "Denoise", ClipDynamicsSlider_ValueChanged, out SliderClipDenoise, out TxtClipDenoise);
+            AddValueRow(audio, "Compressor", ClipDynamicsSlider_ValueChanged, out SliderClipCompressor, out TxtClipCompressor);
+            AddValueRow(audio, "Reverb", ClipDynamicsSlider_ValueChanged, out SliderClipReverb, out TxtClipReverb);
+            BtnClipAuditionSound = WithContent(AddButton(audio, BtnClipAuditionSound_Click), "▶ Audition Sound");
+            BtnOpenTrackMixer = WithContent(AddButton(audio, BtnOpenTrackMixer_Click), "Track Mixer");
 
             // The track mixer sits in the audio section, which is what the Audio tab shows.
             PanelAudioMixer = AddTo(audio, new StackPanel());
@@ -483,17 +492,17 @@ namespace PeltaTix.Views
             AddMixerStrip(PanelAudioMixer, "A2", out BtnSoloA2, out BtnMuteA2, out VuMeter_A2, out SliderVolA2, out TxtVolA2, out SliderBalA2, out TxtBalA2);
             AddMixerStrip(PanelAudioMixer, "A3", out BtnSoloA3, out BtnMuteA3, out VuMeter_A3, out SliderVolA3, out TxtVolA3, out SliderBalA3, out TxtBalA3);
             var mixerActions = AddRow(PanelAudioMixer);
-            AddButton(mixerActions, BtnAddTrackFromMixer_Click);
-            AddButton(mixerActions, BtnResetAudioMixer_Click);
+            WithContent(AddButton(mixerActions, BtnAddTrackFromMixer_Click), "Add Track");
+            WithContent(AddButton(mixerActions, BtnResetAudioMixer_Click), "Reset Mixer");
 
             // The selected clip's own level, pan and fades, as UpdateAudioMixerUI shows them.
             var clipAudio = new StackPanel();
             SectionClipAudioProps = AddTo(PanelAudioMixer, new Border { Child = clipAudio });
             TxtSelectedClipAudioName = AddText(clipAudio);
-            AddValueRow(clipAudio, ClipAudio_ValueChanged, out SliderClipVolume, out TxtClipVolume);
-            AddValueRow(clipAudio, ClipAudio_ValueChanged, out SliderClipPan, out TxtClipPan);
-            AddValueRow(clipAudio, ClipAudio_ValueChanged, out SliderClipFadeIn, out TxtClipFadeIn);
-            AddValueRow(clipAudio, ClipAudio_ValueChanged, out SliderClipFadeOut, out TxtClipFadeOut);
+            AddValueRow(clipAudio, "Volume", ClipAudio_ValueChanged, out SliderClipVolume, out TxtClipVolume);
+            AddValueRow(clipAudio, "Pan", ClipAudio_ValueChanged, out SliderClipPan, out TxtClipPan);
+            AddValueRow(clipAudio, "Fade In", ClipAudio_ValueChanged, out SliderClipFadeIn, out TxtClipFadeIn);
+            AddValueRow(clipAudio, "Fade Out", ClipAudio_ValueChanged, out SliderClipFadeOut, out TxtClipFadeOut);
         }
 
         /// <summary>
@@ -506,120 +515,129 @@ namespace PeltaTix.Views
             // Index 0 is the bypass entry the handlers test for. The other names hold the words
             // UpdateAudioEffectControlVisibility and AudioEffectsEngine look for.
             CmbAudioEffectSelect = AddComboItems(PanelAudioEffects, CmbAudioEffectSelect_SelectionChanged, "None (Bypass)", "Equalizer", "Bass Boost", "Treble Boost", "High-Pass", "Low-Pass", "Reverb", "Chorus", "Echo", "Delay", "Noise Reduction", "Compressor", "Limiter", "De-Esser", "Pitch Shift", "Vocal Clarity");
-            ChkAudioEffectEnable = AddCheck(PanelAudioEffects, AudioEffectParam_Changed);
+            ChkAudioEffectEnable = WithContent(AddCheck(PanelAudioEffects, AudioEffectParam_Changed), "Enable Effect");
             var scopeRow = AddRow(PanelAudioEffects);
-            RadioEffScopeFull = AddRadio(scopeRow, EffScope_Changed);
-            RadioEffScopeRegion = AddRadio(scopeRow, EffScope_Changed);
+            RadioEffScopeFull = WithContent(AddRadio(scopeRow, EffScope_Changed), "Full Clip");
+            RadioEffScopeRegion = WithContent(AddRadio(scopeRow, EffScope_Changed), "Region");
             var region = AddTo(PanelAudioEffects, new StackPanel());
             BoxEffRegionInputs = region;
             var regionRow = AddRow(region);
+            AddCaption(regionRow, "Start");
             TxtEffRegionStart = AddTextBox(regionRow, EffRegion_TextChanged);
-            AddButton(regionRow, BtnSetEffStartToPlayhead_Click);
+            WithContent(AddButton(regionRow, BtnSetEffStartToPlayhead_Click), "Start at Playhead");
+            AddCaption(regionRow, "End");
             TxtEffRegionEnd = AddTextBox(regionRow, EffRegion_TextChanged);
-            AddButton(regionRow, BtnSetEffEndToPlayhead_Click);
+            WithContent(AddButton(regionRow, BtnSetEffEndToPlayhead_Click), "End at Playhead");
             // BtnEffRegionPreset_Click reads "Full" or a length in seconds from the Tag.
             var regionPresets = AddRow(region);
             foreach (var tag in new[] { "Full", "2", "5" })
             {
-                AddButton(regionPresets, BtnEffRegionPreset_Click).Tag = tag;
+                WithContent(AddButton(regionPresets, BtnEffRegionPreset_Click), tag).Tag = tag;
             }
 
             var boost = AddEffectBox(PanelAudioEffects, out ChkBassTrebleEnable);
             BoxBassTrebleControls = boost;
             TxtBoostHeader = AddText(boost);
-            AddValueRow(boost, AudioEffectParam_Changed, out SliderAudioGain, out TxtAudioGain);
-            AddValueRow(boost, AudioEffectParam_Changed, out SliderAudioFreq, out TxtAudioFreq);
+            AddValueRow(boost, "Audio Gain", AudioEffectParam_Changed, out SliderAudioGain, out TxtAudioGain);
+            AddValueRow(boost, "Audio Freq", AudioEffectParam_Changed, out SliderAudioFreq, out TxtAudioFreq);
             var eq = AddEffectBox(PanelAudioEffects, out ChkEqEnable);
             BoxEqControls = eq;
-            AddValueRow(eq, AudioEffectParam_Changed, out SliderEqLow, out TxtEqLow);
-            AddValueRow(eq, AudioEffectParam_Changed, out SliderEqMid, out TxtEqMid);
-            AddValueRow(eq, AudioEffectParam_Changed, out SliderEqHigh, out TxtEqHigh);
+            AddValueRow(eq, "Eq Low", AudioEffectParam_Changed, out SliderEqLow, out TxtEqLow);
+            AddValueRow(eq, "Eq Mid", AudioEffectParam_Changed, out SliderEqMid, out TxtEqMid);
+            AddValueRow(eq, "Eq High", AudioEffectParam_Changed, out SliderEqHigh, out TxtEqHigh);
             var reverb = AddEffectBox(PanelAudioEffects, out ChkReverbEnable);
             BoxReverbControls = reverb;
             TxtReverbHeader = AddText(reverb);
-            AddValueRow(reverb, AudioEffectParam_Changed, out SliderReverbMix, out TxtReverbMix);
-            AddValueRow(reverb, AudioEffectParam_Changed, out SliderReverbRoom, out TxtReverbRoom);
+            AddValueRow(reverb, "Reverb Mix", AudioEffectParam_Changed, out SliderReverbMix, out TxtReverbMix);
+            AddValueRow(reverb, "Reverb Room", AudioEffectParam_Changed, out SliderReverbRoom, out TxtReverbRoom);
             var echo = AddEffectBox(PanelAudioEffects, out ChkEchoEnable);
             BoxEchoControls = echo;
-            AddValueRow(echo, AudioEffectParam_Changed, out SliderEchoDelay, out TxtEchoDelay);
-            AddValueRow(echo, AudioEffectParam_Changed, out SliderEchoDecay, out TxtEchoDecay);
+            AddValueRow(echo, "Echo Delay", AudioEffectParam_Changed, out SliderEchoDelay, out TxtEchoDelay);
+            AddValueRow(echo, "Echo Decay", AudioEffectParam_Changed, out SliderEchoDecay, out TxtEchoDecay);
             var noise = AddEffectBox(PanelAudioEffects, out ChkNoiseReductionEnable);
             BoxNoiseReductionControls = noise;
-            AddValueRow(noise, AudioEffectParam_Changed, out SliderNoiseReduction, out TxtNoiseReduction);
+            AddValueRow(noise, "Noise Reduction", AudioEffectParam_Changed, out SliderNoiseReduction, out TxtNoiseReduction);
             var dynamics = AddEffectBox(PanelAudioEffects, out ChkCompEnable);
             BoxDynamicsControls = dynamics;
-            AddValueRow(dynamics, AudioEffectParam_Changed, out SliderDynThresh, out TxtDynThresh);
-            AddValueRow(dynamics, AudioEffectParam_Changed, out SliderDynRatio, out TxtDynRatio);
+            AddValueRow(dynamics, "Dyn Thresh", AudioEffectParam_Changed, out SliderDynThresh, out TxtDynThresh);
+            AddValueRow(dynamics, "Dyn Ratio", AudioEffectParam_Changed, out SliderDynRatio, out TxtDynRatio);
             var pitch = AddEffectBox(PanelAudioEffects, out ChkPitchEnable);
             BoxPitchControls = pitch;
-            AddValueRow(pitch, AudioEffectParam_Changed, out SliderPitchShift, out TxtPitchShift);
+            AddValueRow(pitch, "Pitch Shift", AudioEffectParam_Changed, out SliderPitchShift, out TxtPitchShift);
             var effectActions = AddRow(PanelAudioEffects);
-            AddButton(effectActions, BtnActivateEffect_Click);
-            AddButton(effectActions, BtnApplyAudioEffectToClip_Click);
-            AddButton(effectActions, BtnAuditionAudioEffect_Click);
-            AddButton(effectActions, BtnResetAudioEffect_Click);
+            WithContent(AddButton(effectActions, BtnActivateEffect_Click), "Activate");
+            WithContent(AddButton(effectActions, BtnApplyAudioEffectToClip_Click), "Apply to Clip");
+            WithContent(AddButton(effectActions, BtnAuditionAudioEffect_Click), "Audition");
+            WithContent(AddButton(effectActions, BtnResetAudioEffect_Click), "Reset");
 
             PanelAudioPlugin = AddTo(body, new StackPanel());
             // SelectPluginTargetChannel finds a channel by the track id in its text.
             CmbPluginTargetChannel = AddComboItems(PanelAudioPlugin, CmbPluginTargetChannel_SelectionChanged, "Master Bus (Main Mix Out)", "V1", "V2", "A1", "A2", "A3");
             SlotsRackContainer = AddTo(PanelAudioPlugin, new StackPanel());
-            AddButton(PanelAudioPlugin, BtnAuditionVst_Click);
+            WithContent(AddButton(PanelAudioPlugin, BtnAuditionVst_Click), "Audition");
             var inspector = AddTo(PanelAudioPlugin, new StackPanel());
             BoxPluginInspector = inspector;
             TxtActivePluginName = AddText(inspector);
             TxtActivePluginType = AddText(inspector);
-            ChkActivePluginBypass = AddCheck(inspector, ActivePluginBypass_Changed);
-            AddButton(inspector, BtnResetActivePlugin_Click);
+            ChkActivePluginBypass = WithContent(AddCheck(inspector, ActivePluginBypass_Changed), "Bypass");
+            WithContent(AddButton(inspector, BtnResetActivePlugin_Click), "Reset");
             DynamicPluginParametersHost = AddTo(inspector, new StackPanel());
-            ChkPluginEqEnable = AddCheck(PanelAudioPlugin, PluginParam_Changed);
-            AddValueRow(PanelAudioPlugin, PluginParam_Changed, out SliderPluginEqLow, out TxtPluginEqLow);
-            AddValueRow(PanelAudioPlugin, PluginParam_Changed, out SliderPluginEqMid, out TxtPluginEqMid);
-            AddValueRow(PanelAudioPlugin, PluginParam_Changed, out SliderPluginEqHigh, out TxtPluginEqHigh);
-            ChkPluginReverbEnable = AddCheck(PanelAudioPlugin, PluginParam_Changed);
-            AddValueRow(PanelAudioPlugin, PluginParam_Changed, out SliderPluginReverbMix, out TxtPluginReverbMix);
-            AddValueRow(PanelAudioPlugin, PluginParam_Changed, out SliderPluginReverbRoom, out TxtPluginReverbRoom);
-            ChkPluginCompEnable = AddCheck(PanelAudioPlugin, PluginParam_Changed);
-            AddValueRow(PanelAudioPlugin, PluginParam_Changed, out SliderPluginCompThresh, out TxtPluginCompThresh);
-            AddValueRow(PanelAudioPlugin, PluginParam_Changed, out SliderPluginCompRatio, out TxtPluginCompRatio);
-            ChkPluginPitchEnable = AddCheck(PanelAudioPlugin, PluginParam_Changed);
-            AddValueRow(PanelAudioPlugin, PluginParam_Changed, out SliderPluginPitchSemi, out TxtPluginPitchSemi);
+            ChkPluginEqEnable = WithContent(AddCheck(PanelAudioPlugin, PluginParam_Changed), "EQ");
+            AddValueRow(PanelAudioPlugin, "Eq Low", PluginParam_Changed, out SliderPluginEqLow, out TxtPluginEqLow);
+            AddValueRow(PanelAudioPlugin, "Eq Mid", PluginParam_Changed, out SliderPluginEqMid, out TxtPluginEqMid);
+            AddValueRow(PanelAudioPlugin, "Eq High", PluginParam_Changed, out SliderPluginEqHigh, out TxtPluginEqHigh);
+            ChkPluginReverbEnable = WithContent(AddCheck(PanelAudioPlugin, PluginParam_Changed), "Reverb");
+            AddValueRow(PanelAudioPlugin, "Reverb Mix", PluginParam_Changed, out SliderPluginReverbMix, out TxtPluginReverbMix);
+            AddValueRow(PanelAudioPlugin, "Reverb Room", PluginParam_Changed, out SliderPluginReverbRoom, out TxtPluginReverbRoom);
+            ChkPluginCompEnable = WithContent(AddCheck(PanelAudioPlugin, PluginParam_Changed), "Compressor");
+            AddValueRow(PanelAudioPlugin, "Comp Thresh", PluginParam_Changed, out SliderPluginCompThresh, out TxtPluginCompThresh);
+            AddValueRow(PanelAudioPlugin, "Comp Ratio", PluginParam_Changed, out SliderPluginCompRatio, out TxtPluginCompRatio);
+            ChkPluginPitchEnable = WithContent(AddCheck(PanelAudioPlugin, PluginParam_Changed), "Pitch");
+            AddValueRow(PanelAudioPlugin, "Pitch Semi", PluginParam_Changed, out SliderPluginPitchSemi, out TxtPluginPitchSemi);
 
             PanelActiveFX = AddTo(body, new StackPanel());
             TxtActiveFXBadge = AddText(PanelActiveFX);
             var activeFxActions = AddRow(PanelActiveFX);
-            AddButton(activeFxActions, BtnRefreshActiveFX_Click);
-            AddButton(activeFxActions, BtnBypassAllActiveFX_Click);
+            WithContent(AddButton(activeFxActions, BtnRefreshActiveFX_Click), "Refresh");
+            WithContent(AddButton(activeFxActions, BtnBypassAllActiveFX_Click), "Bypass All");
             ActiveFXListContainer = AddTo(PanelActiveFX, new StackPanel());
         }
 
         private void BuildTextPanel(Panel body)
         {
             PanelTextProperties = AddTo(body, new StackPanel());
-            AddButton(PanelTextProperties, BtnAddTextToTimeline_Click);
+            WithContent(AddButton(PanelTextProperties, BtnAddTextToTimeline_Click), "Add Text");
 
             TextSubTabsContainer = AddRow(PanelTextProperties);
             TextSubTab_Text = AddTagRadio(TextSubTabsContainer, TextSubTab_Checked, "Text");
             TextSubTab_Anim = AddTagRadio(TextSubTabsContainer, TextSubTab_Checked, "Anim");
 
             SubPanelText = AddTo(PanelTextProperties, new StackPanel());
+            AddCaption(SubPanelText, "Text");
             TextContentBox = AddTextBox(SubPanelText, TextContentBox_TextChanged);
             CboFontFamily = AddCombo(SubPanelText, CboFontFamily_SelectionChanged);
+            // The font handler and LoadClipProperties read a font name from each ComboBoxItem's Content.
+            foreach (var family in System.Windows.Media.Fonts.SystemFontFamilies.OrderBy(f => f.Source))
+            {
+                CboFontFamily.Items.Add(new ComboBoxItem { Content = family.Source });
+            }
             AddSpinSliderRow(SubPanelText, TextFontSizeSlider_ValueChanged, SpinButton_Click, "FontSize", "TextFontSize", out TextFontSizeSlider, out TextFontSizeText);
 
             var patternRow = AddRow(SubPanelText);
-            BtnBold = AddToggle(patternRow, TextPattern_Click);
-            BtnUnderline = AddToggle(patternRow, TextPattern_Click);
-            BtnItalic = AddToggle(patternRow, TextPattern_Click);
+            BtnBold = WithContent(AddToggle(patternRow, TextPattern_Click), "B");
+            BtnUnderline = WithContent(AddToggle(patternRow, TextPattern_Click), "U");
+            BtnItalic = WithContent(AddToggle(patternRow, TextPattern_Click), "I");
 
             var caseRow = AddRow(SubPanelText);
-            BtnCaseUpper = AddChoice(caseRow, TextCase_Checked, TextCase_Click);
-            BtnCaseLower = AddChoice(caseRow, TextCase_Checked, TextCase_Click);
-            BtnCaseTitle = AddChoice(caseRow, TextCase_Checked, TextCase_Click);
+            BtnCaseUpper = WithContent(AddChoice(caseRow, TextCase_Checked, TextCase_Click), "TT");
+            BtnCaseLower = WithContent(AddChoice(caseRow, TextCase_Checked, TextCase_Click), "tt");
+            BtnCaseTitle = WithContent(AddChoice(caseRow, TextCase_Checked, TextCase_Click), "Tt");
 
             var colorRow = AddRow(SubPanelText);
-            CboTextColor = AddCombo(colorRow, CboTextColor_SelectionChanged);
+            AddCaption(colorRow, "Color");
+            CboTextColor = AddColorCombo(colorRow, CboTextColor_SelectionChanged);
             // No keyframed property is named for the colour, so this button has no Tag.
-            AddButton(colorRow, KeyframeButton_Click);
+            AddButton(colorRow, KeyframeButton_Click).Content = "◇";
 
             TxtCharSpacing = AddSpinText(AddRow(SubPanelText), "CharSpacing");
             TxtLineSpacing = AddSpinText(AddRow(SubPanelText), "LineSpacing");
@@ -647,15 +665,17 @@ namespace PeltaTix.Views
             TextPresetsHost.ItemTemplate = new DataTemplate { VisualTree = presetCard };
 
             var transformHeader = AddRow(SubPanelText);
-            BtnTransformExpand = AddTo(transformHeader, new ToggleButton());
-            AddButton(transformHeader, TransformReset_Click);
+            AddCaption(transformHeader, "Transform");
+            BtnTransformExpand = WithContent(AddTo(transformHeader, new ToggleButton()), "▾");
+            WithContent(AddButton(transformHeader, TransformReset_Click), "Reset");
             AddKeyframeButton(transformHeader, "Transform");
             TransformContentStack = AddTo(SubPanelText, new StackPanel());
             AddSpinSliderRow(TransformContentStack, TextTransform_Changed, SpinButton_Click, "Scale", "Scale", out TextScaleSlider, out TextScaleText);
             // Same handler as the scale and rotation sliders, so TextTransform_Changed receives
             // both Click and ValueChanged events.
-            ChkUniformScale = AddCheck(TransformContentStack, TextTransform_Changed);
+            ChkUniformScale = WithContent(AddCheck(TransformContentStack, TextTransform_Changed), "Uniform Scale");
             var positionRow = AddRow(TransformContentStack);
+            AddCaption(positionRow, "Position");
             TxtTextPosX = AddSpinText(positionRow, "PosX");
             TxtTextPosY = AddSpinText(positionRow, "PosY");
             AddKeyframeButton(positionRow, "TextPosition");
@@ -665,7 +685,7 @@ namespace PeltaTix.Views
             // them apart by their Tag.
             foreach (var tag in new[] { "AlignLeftCanvas", "AlignCenterHCanvas", "AlignRightCanvas", "AlignTopCanvas", "AlignCenterVCanvas", "AlignBottomCanvas" })
             {
-                AddButton(canvasAlignRow, CanvasAlign_Click).Tag = tag;
+                WithContent(AddButton(canvasAlignRow, CanvasAlign_Click), tag.Replace("Align", "").Replace("Canvas", "")).Tag = tag;
             }
 
             // TextBlend_Changed serves both the check box's Click and the slider's ValueChanged. A
@@ -677,19 +697,19 @@ namespace PeltaTix.Views
             AddSpinSliderRow(BlendContentStack, TextBlend_Changed, SpinButton_Click, "Opacity", "TextOpacity", out TextOpacitySlider, out TextOpacityText);
 
             StrokeContentStack = AddOptionSection(SubPanelText, TextStroke_Changed, StrokeReset_Click, "TextStroke", out ChkStroke, out BtnStrokeExpand);
-            CboStrokeColor = AddCombo(StrokeContentStack, CboStrokeColor_SelectionChanged);
+            CboStrokeColor = AddColorCombo(StrokeContentStack, CboStrokeColor_SelectionChanged);
             AddSpinSliderRow(StrokeContentStack, TextStroke_Changed, SpinButton_Click, "StrokeThickness", "TextStrokeThickness", out TextStrokeThicknessSlider, out TextStrokeThicknessText);
 
             BackgroundContentStack = AddOptionSection(SubPanelText, TextBackground_Changed, BackgroundReset_Click, "TextBackground", out ChkBackground, out BtnBackgroundExpand);
-            CboBackgroundColor = AddCombo(BackgroundContentStack, CboBackgroundColor_SelectionChanged);
+            CboBackgroundColor = AddColorCombo(BackgroundContentStack, CboBackgroundColor_SelectionChanged);
             AddSpinSliderRow(BackgroundContentStack, TextBackground_Changed, SpinButton_Click, "BgOpacity", "TextBackgroundOpacity", out TextBackgroundOpacitySlider, out TextBackgroundOpacityText);
 
             GlowContentStack = AddOptionSection(SubPanelText, TextGlow_Changed, GlowReset_Click, "TextGlow", out ChkGlow, out BtnGlowExpand);
-            CboGlowColor = AddCombo(GlowContentStack, CboGlowColor_SelectionChanged);
+            CboGlowColor = AddColorCombo(GlowContentStack, CboGlowColor_SelectionChanged);
             AddSpinSliderRow(GlowContentStack, TextGlow_Changed, SpinButton_Click, "GlowRadius", "TextGlowRadius", out TextGlowRadiusSlider, out TextGlowRadiusText);
 
             ShadowContentStack = AddOptionSection(SubPanelText, TextShadow_Changed, ShadowReset_Click, "TextShadow", out ChkShadow, out BtnShadowExpand);
-            CboShadowColor = AddCombo(ShadowContentStack, CboShadowColor_SelectionChanged);
+            CboShadowColor = AddColorCombo(ShadowContentStack, CboShadowColor_SelectionChanged);
             AddSpinSliderRow(ShadowContentStack, TextShadow_Changed, SpinButton_Click, "ShadowBlur", "TextShadowBlur", out TextShadowBlurSlider, out TextShadowBlurText);
             AddSpinSliderRow(ShadowContentStack, TextShadow_Changed, SpinButton_Click, "ShadowDepth", "TextShadowDepth", out TextShadowDepthSlider, out TextShadowDepthText);
             AddSpinSliderRow(ShadowContentStack, TextShadow_Changed, SpinButton_Click, "ShadowDir", "TextShadowDirection", out TextShadowDirectionSlider, out TextShadowDirectionText);
@@ -700,7 +720,8 @@ namespace PeltaTix.Views
             SubPanelAnim = AddTo(PanelTextProperties, new StackPanel());
             AnimList = AddTo(SubPanelAnim, new ListBox());
             AnimList.SelectionChanged += AnimList_SelectionChanged;
-            BtnResetTextAnim = AddButton(SubPanelAnim, BtnResetTextAnim_Click);
+            BtnResetTextAnim = WithContent(AddButton(SubPanelAnim, BtnResetTextAnim_Click), "Reset");
+            AddCaption(SubPanelAnim, "Search");
             TxtSearchTextAnim = AddTextBox(SubPanelAnim, TxtSearchTextAnim_TextChanged);
 
             TextAnimCategoryTabsPanel = AddRow(SubPanelAnim);
@@ -711,13 +732,15 @@ namespace PeltaTix.Views
             AnimCatKinetic = AddTagRadio(TextAnimCategoryTabsPanel, TextAnimCategory_Checked, "Kinetic");
 
             TxtActiveTextAnimInfo = AddText(SubPanelAnim);
-            BtnPreviewTextAnim = AddButton(SubPanelAnim, BtnPreviewTextAnim_Click);
+            BtnPreviewTextAnim = WithContent(AddButton(SubPanelAnim, BtnPreviewTextAnim_Click), "Preview");
 
             var animSpeedRow = AddRow(SubPanelAnim);
+            AddCaption(animSpeedRow, "Duration");
             AnimSpeedSlider = AddSlider(animSpeedRow, AnimSpeedSlider_ValueChanged);
             AnimSpeedText = AddText(animSpeedRow);
 
             var loopSpeedRow = AddRow(SubPanelAnim);
+            AddCaption(loopSpeedRow, "Loop Speed");
             SliderTextLoopSpeed = AddSlider(loopSpeedRow, SliderTextLoopSpeed_ValueChanged);
             TextLoopSpeedText = AddText(loopSpeedRow);
 
@@ -732,16 +755,16 @@ namespace PeltaTix.Views
             SubTabPresets = AddTagRadio(subTabs, ColorSubTab_Checked, "Presets");
             SubTabBasic = AddTagRadio(subTabs, ColorSubTab_Checked, "Basic");
             SubTabColorWheel = AddTagRadio(subTabs, ColorSubTab_Checked, "ColorWheel");
-            // Added to the same row as the other sub-tabs, so these two join their exclusive
-            // group.
-            SubTabHsl = AddTo(subTabs, new RadioButton());
-            SubTabCurves = AddTo(subTabs, new RadioButton());
-            BtnResetColorControls = AddButton(PanelLumetriColor, ResetColorControls_Click);
+            SubTabHsl = AddTagRadio(subTabs, ColorSubTab_Checked, "Hsl");
+            SubTabCurves = AddTagRadio(subTabs, ColorSubTab_Checked, "Curves");
+            BtnResetColorControls = WithContent(AddButton(PanelLumetriColor, ResetColorControls_Click), "Reset");
 
             SubPanelPresets = AddTo(PanelLumetriColor, new StackPanel());
             TxtFilterIntensity = AddText(SubPanelPresets);
+            AddCaption(SubPanelPresets, "Intensity");
             FilterIntensitySlider = AddSlider(SubPanelPresets, FilterIntensitySlider_ValueChanged);
-            AddButton(SubPanelPresets, ResetFilterPreset_Click);
+            WithContent(AddButton(SubPanelPresets, ResetFilterPreset_Click), "Reset Filter");
+            AddCaption(SubPanelPresets, "Search");
             AddTextBox(SubPanelPresets, TxtSearchFilters_TextChanged);
             FilterCategoryTabsPanel = AddRow(SubPanelPresets);
             FilterCatAll = AddTagRadio(FilterCategoryTabsPanel, FilterCategory_Checked, "All");
@@ -767,25 +790,25 @@ namespace PeltaTix.Views
             AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Particles", "Particles", out ParticlesSlider, out ParticlesText);
             AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Fade", "Fade", out FadeSlider, out FadeText);
             AddSpinSliderRow(SubPanelBasic, Slider_ValueChanged, SpinButton_Click, "Vignette", "Vignette", out VignetteSlider, out VignetteText);
-            AddButton(SubPanelBasic, SavePresetButton_Click);
+            WithContent(AddButton(SubPanelBasic, SavePresetButton_Click), "Save Preset");
 
             SubPanelHsl = AddTo(PanelLumetriColor, new StackPanel());
             var hslHeader = AddRow(SubPanelHsl);
-            HslEnabledCheck = AddCheck(hslHeader, HslEnabled_Click);
-            AddButton(hslHeader, HslReset_Click);
+            HslEnabledCheck = WithContent(AddCheck(hslHeader, HslEnabled_Click), "HSL");
+            WithContent(AddButton(hslHeader, HslReset_Click), "Reset");
             // The only keyframe button kept in a field. Every other one goes through
             // KeyframeButton_Click with no reference held.
             HslKeyframeBtn = AddKeyframeButton(hslHeader, "Hsl");
             var hslCircles = AddRow(SubPanelHsl);
             // Eight circles share one handler, which reads the colour index from the Tag.
-            HslCircle0 = WithTag(AddButton(hslCircles, HslCircle_Click), "0");
-            HslCircle1 = WithTag(AddButton(hslCircles, HslCircle_Click), "1");
-            HslCircle2 = WithTag(AddButton(hslCircles, HslCircle_Click), "2");
-            HslCircle3 = WithTag(AddButton(hslCircles, HslCircle_Click), "3");
-            HslCircle4 = WithTag(AddButton(hslCircles, HslCircle_Click), "4");
-            HslCircle5 = WithTag(AddButton(hslCircles, HslCircle_Click), "5");
-            HslCircle6 = WithTag(AddButton(hslCircles, HslCircle_Click), "6");
-            HslCircle7 = WithTag(AddButton(hslCircles, HslCircle_Click), "7");
+            HslCircle0 = WithTag(WithContent(AddButton(hslCircles, HslCircle_Click), "Red"), "0");
+            HslCircle1 = WithTag(WithContent(AddButton(hslCircles, HslCircle_Click), "Orange"), "1");
+            HslCircle2 = WithTag(WithContent(AddButton(hslCircles, HslCircle_Click), "Yellow"), "2");
+            HslCircle3 = WithTag(WithContent(AddButton(hslCircles, HslCircle_Click), "Green"), "3");
+            HslCircle4 = WithTag(WithContent(AddButton(hslCircles, HslCircle_Click), "Aqua"), "4");
+            HslCircle5 = WithTag(WithContent(AddButton(hslCircles, HslCircle_Click), "Blue"), "5");
+            HslCircle6 = WithTag(WithContent(AddButton(hslCircles, HslCircle_Click), "Purple"), "6");
+            HslCircle7 = WithTag(WithContent(AddButton(hslCircles, HslCircle_Click), "Magenta"), "7");
             // HSL rows use HslSpinButton_Click rather than the SpinButton_Click shared by the
             // other spin-slider rows.
             AddSpinSliderRow(SubPanelHsl, HslSlider_ValueChanged, HslSpinButton_Click, "HslHue", "HslHue", out HslHueSlider, out HslHueText);
@@ -794,23 +817,24 @@ namespace PeltaTix.Views
 
             SubPanelCurves = AddTo(PanelLumetriColor, new StackPanel());
             var curvesAllRow = AddRow(SubPanelCurves);
-            CurvesAllCheck = AddCheck(curvesAllRow, CurvesCheck_Click);
-            AddButton(curvesAllRow, CurvesResetLuma_Click);
+            CurvesAllCheck = WithContent(AddCheck(curvesAllRow, CurvesCheck_Click), "Curves");
+            WithContent(AddButton(curvesAllRow, CurvesResetLuma_Click), "Reset");
             var lumaHeader = AddRow(SubPanelCurves);
-            CurvesLumaCheck = AddCheck(lumaHeader, CurvesCheck_Click);
-            AddButton(lumaHeader, CurvesResetLuma_Click);
+            CurvesLumaCheck = WithContent(AddCheck(lumaHeader, CurvesCheck_Click), "Luma");
+            WithContent(AddButton(lumaHeader, CurvesResetLuma_Click), "Reset");
             // The luma and red curves each get their own canvas and mouse handlers. The returned
             // canvas and the out path and nodes are the only handles to them.
             LumaCurveCanvas = AddCurveCanvas(SubPanelCurves, LumaCurve_MouseDown, LumaCurve_MouseMove, out LumaCurvePath, out LumaNodeStart, out LumaNodeEnd);
             var redHeader = AddRow(SubPanelCurves);
-            CurvesRedCheck = AddCheck(redHeader, CurvesCheck_Click);
-            AddButton(redHeader, CurvesResetRed_Click);
+            CurvesRedCheck = WithContent(AddCheck(redHeader, CurvesCheck_Click), "Red");
+            WithContent(AddButton(redHeader, CurvesResetRed_Click), "Reset");
             RedCurveCanvas = AddCurveCanvas(SubPanelCurves, RedCurve_MouseDown, RedCurve_MouseMove, out RedCurvePath, out RedNodeStart, out RedNodeEnd);
 
             SubPanelColorWheel = AddTo(PanelLumetriColor, new StackPanel());
             // LoadClipProperties selects index 1 for "Log" and 0 otherwise; "Primary" is the reset mode.
             WheelModeCombo = AddComboItems(SubPanelColorWheel, WheelModeCombo_SelectionChanged, "Primary", "Log");
             var intensityRow = AddRow(SubPanelColorWheel);
+            AddCaption(intensityRow, "Intensity");
             WheelIntensitySlider = AddSlider(intensityRow, WheelIntensitySlider_ValueChanged);
             WheelIntensityText = AddText(intensityRow);
             AddSpinButtons(intensityRow, WheelSpinButton_Click, "WheelIntensity");
@@ -837,21 +861,23 @@ namespace PeltaTix.Views
         private void BuildEffectsPanel(Panel body)
         {
             PanelEffects = AddTo(body, new StackPanel());
+            AddCaption(PanelEffects, "Search");
             TxtSearchEffects = AddTextBox(PanelEffects, TxtSearchEffects_TextChanged);
             EffectsCategoryTabsPanel = AddRow(PanelEffects);
             // Every effect in the catalogue has the category "All", so only this radio has a Tag.
             FxCatAll = AddTagRadio(EffectsCategoryTabsPanel, FxCategory_Checked, "All");
-            FxCatColor = AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked);
-            FxCatBlur = AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked);
-            FxCatVintage = AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked);
-            FxCatStyle = AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked);
+            FxCatColor = WithContent(AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked), "Color");
+            FxCatBlur = WithContent(AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked), "Blur");
+            FxCatVintage = WithContent(AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked), "Vintage");
+            FxCatStyle = WithContent(AddRadio(EffectsCategoryTabsPanel, FxCategory_Checked), "Style");
             EffectsCardsHost = AddCardsHost(PanelEffects, EffectCard_MouseLeftButtonDown);
         }
 
         private void BuildTransitionsPanel(Panel body)
         {
             PanelTransitions = AddTo(body, new StackPanel());
-            BtnAddTransitionPlugin = AddButton(PanelTransitions, BtnAddTransitionPlugin_Click);
+            BtnAddTransitionPlugin = WithContent(AddButton(PanelTransitions, BtnAddTransitionPlugin_Click), "Add Plug-in");
+            AddCaption(PanelTransitions, "Search");
             TxtSearchTransitions = AddTextBox(PanelTransitions, TxtSearchTransitions_TextChanged);
             TransitionCategoryTabsPanel = AddRow(PanelTransitions);
             TransCatAll = AddTagRadio(TransitionCategoryTabsPanel, TransCategory_Checked, "All");
@@ -866,9 +892,10 @@ namespace PeltaTix.Views
             TransCatGlitch = AddTagRadio(TransitionCategoryTabsPanel, TransCategory_Checked, "Stylised");
             TxtActiveTransitionInfo = AddText(PanelTransitions);
             var activeRow = AddRow(PanelTransitions);
-            BtnPreviewActiveTransition = AddButton(activeRow, BtnPreviewActiveTransition_Click);
-            BtnRemoveTransition = AddButton(activeRow, BtnRemoveTransition_Click);
+            BtnPreviewActiveTransition = WithContent(AddButton(activeRow, BtnPreviewActiveTransition_Click), "Preview");
+            BtnRemoveTransition = WithContent(AddButton(activeRow, BtnRemoveTransition_Click), "Remove");
             var durationRow = AddRow(PanelTransitions);
+            AddCaption(durationRow, "Duration");
             SliderTransitionDuration = AddSlider(durationRow, SliderTransitionDuration_ValueChanged);
             TxtTransitionDurationValue = AddText(durationRow);
             TransitionsCardsHost = AddCardsHost(PanelTransitions, TransitionCard_MouseLeftButtonDown);
@@ -889,7 +916,7 @@ namespace PeltaTix.Views
             CaptionGoogleApiKeyBox.PasswordChanged += CaptionGoogleApiKeyBox_PasswordChanged;
             // The watermark shares the Grid's single cell with the password box and is added after
             // it, so it draws on top.
-            CaptionApiKeyWatermark = AddText(apiKeyGrid);
+            CaptionApiKeyWatermark = AddCaption(apiKeyGrid, "Google Gemini API key");
             // Lets clicks on the watermark fall through to the password box beneath it.
             CaptionApiKeyWatermark.IsHitTestVisible = false;
 
@@ -905,8 +932,8 @@ namespace PeltaTix.Views
             CaptionAnimationSelect = AddComboItems(PanelCaptions, null, "Typewriter", "Fade In", "Pop Up", "Slide Up", "Static");
 
             var actionRow = AddRow(PanelCaptions);
-            BtnGenerateCaptions = AddButton(actionRow, BtnGenerateCaptions_Click);
-            BtnTranslateCaptions = AddButton(actionRow, BtnTranslateCaptions_Click);
+            BtnGenerateCaptions = WithContent(AddButton(actionRow, BtnGenerateCaptions_Click), "Generate Captions");
+            BtnTranslateCaptions = WithContent(AddButton(actionRow, BtnTranslateCaptions_Click), "Translate");
 
             DetectedLangBannerText = new TextBlock();
             // Border is not a Panel either. The text is given as its Child in the initializer,
@@ -938,16 +965,19 @@ namespace PeltaTix.Views
             // The caption style panel is added to the body, not to PanelCaptions, so it is a
             // sibling section that can be shown or hidden on its own.
             PanelCaptionsStyle = AddTo(body, new StackPanel());
+            AddCaption(PanelCaptionsStyle, "Caption Size");
             CaptionSizeSlider = AddSlider(PanelCaptionsStyle, CaptionSizeSlider_ValueChanged);
             // White first: the style reset selects index 0.
             CaptionColorSelect = AddComboItems(PanelCaptionsStyle, CaptionColorSelect_SelectionChanged, "White", "Yellow", "Cyan", "Red", "Green");
+            AddCaption(PanelCaptionsStyle, "Background Opacity");
             CaptionBgOpacitySlider = AddSlider(PanelCaptionsStyle, CaptionBgOpacitySlider_ValueChanged);
-            BtnResetCaptionStyle = AddButton(PanelCaptionsStyle, BtnResetCaptionStyle_Click);
+            BtnResetCaptionStyle = WithContent(AddButton(PanelCaptionsStyle, BtnResetCaptionStyle_Click), "Reset Style");
         }
 
         private void BuildTemplatesPanel(Panel body)
         {
             PanelGraphicsTemplates = AddTo(body, new StackPanel());
+            AddCaption(PanelGraphicsTemplates, "Search");
             AddTextBox(PanelGraphicsTemplates, TxtSearchTemplates_TextChanged);
             TemplateCategoryTabsPanel = AddRow(PanelGraphicsTemplates);
             TplCatAll = AddTagRadio(TemplateCategoryTabsPanel, TplCategory_Checked, "All");
@@ -957,8 +987,98 @@ namespace PeltaTix.Views
             TplCatCaption = AddTagRadio(TemplateCategoryTabsPanel, TplCategory_Checked, "Caption");
             TplCatOutro = AddTagRadio(TemplateCategoryTabsPanel, TplCategory_Checked, "Outro");
             TplCatKinetic = AddTagRadio(TemplateCategoryTabsPanel, TplCategory_Checked, "Kinetic");
-            AddButton(PanelGraphicsTemplates, BtnInsertTemplate_Click);
+            WithContent(AddButton(PanelGraphicsTemplates, BtnInsertTemplate_Click), "Insert Template");
             TemplateCardsHost = AddCardsHost(PanelGraphicsTemplates, TemplateCard_MouseLeftButtonDown, TemplateCard_DoubleClick);
+        }
+
+        /// <summary>
+        /// Slider ranges follow the values the handlers and the clip carry: Scale 10..800 and
+        /// Volume 0..400 as the preview and timeline clamp them, Rotation within ±360 as
+        /// RotateClip keeps it, speed 0.1..10 as the timeline speed dialog allows, Exposure ±5
+        /// where the preview saturates, grading, HSL and pan in ±100, audio effect and plug-in
+        /// rows as the plug-in inspector ranges them, and noise reduction up to the engine's 45 dB.
+        /// The audio fade sliders keep 0..10, which LoadClipProperties narrows per clip. The
+        /// caption and filter intensity sliders are read with no clip loaded, so they start at the
+        /// values their reset handlers restore.
+        /// </summary>
+        private void SetSliderRanges()
+        {
+            WithRange(ScaleSlider, 10, 800);
+            WithRange(RotationSlider, -360, 360);
+            WithRange(OpacitySlider, 0, 100);
+            WithRange(SpeedSlider, 0.1, 10);
+            WithRange(AudioVolumeSlider, 0, 400);
+            WithRange(AudioPanSlider, -100, 100);
+            WithRange(AudioSpeedSlider, 0.1, 10);
+            WithRange(SliderClipEqLow, -15, 15);
+            WithRange(SliderClipEqMid, -15, 15);
+            WithRange(SliderClipEqHigh, -15, 15);
+            WithRange(SliderClipDenoise, 0, 45);
+            WithRange(SliderClipCompressor, 0, 100);
+            WithRange(SliderClipReverb, 0, 100);
+            WithRange(SliderClipVolume, 0, 400);
+            WithRange(SliderClipPan, -100, 100);
+
+            WithRange(SliderAudioGain, -15, 15);
+            WithRange(SliderAudioFreq, 20, 12000);
+            WithRange(SliderEqLow, -15, 15);
+            WithRange(SliderEqMid, -15, 15);
+            WithRange(SliderEqHigh, -15, 15);
+            WithRange(SliderReverbMix, 0, 100);
+            WithRange(SliderReverbRoom, 0, 100);
+            WithRange(SliderEchoDelay, 10, 1000);
+            WithRange(SliderEchoDecay, 0, 1);
+            WithRange(SliderNoiseReduction, 0, 45);
+            WithRange(SliderDynThresh, -60, 0);
+            WithRange(SliderDynRatio, 1, 20);
+            WithRange(SliderPitchShift, -12, 12);
+            WithRange(SliderPluginEqLow, -15, 15);
+            WithRange(SliderPluginEqMid, -15, 15);
+            WithRange(SliderPluginEqHigh, -15, 15);
+            WithRange(SliderPluginReverbMix, 0, 100);
+            WithRange(SliderPluginReverbRoom, 0, 100);
+            WithRange(SliderPluginCompThresh, -60, 0);
+            WithRange(SliderPluginCompRatio, 1, 20);
+            WithRange(SliderPluginPitchSemi, -12, 12);
+
+            WithRange(TextFontSizeSlider, 8, 200);
+            WithRange(TextScaleSlider, 10, 800);
+            WithRange(TextRotationSlider, -360, 360);
+            WithRange(TextOpacitySlider, 0, 100);
+            WithRange(TextStrokeThicknessSlider, 0, 20);
+            WithRange(TextBackgroundOpacitySlider, 0, 100);
+            WithRange(TextGlowRadiusSlider, 0, 50);
+            WithRange(TextShadowBlurSlider, 0, 50);
+            WithRange(TextShadowDepthSlider, 0, 20);
+            WithRange(TextShadowDirectionSlider, 0, 360);
+            WithRange(TextCurveAmountSlider, -100, 100);
+            WithRange(AnimSpeedSlider, 0.1, 5);
+            WithRange(SliderTextLoopSpeed, 0.1, 5);
+
+            WithRange(FilterIntensitySlider, 0, 100).Value = 100;
+            WithRange(TempSlider, -100, 100);
+            WithRange(TintSlider, -100, 100);
+            WithRange(SaturationSlider, 0, 200);
+            WithRange(ExposureSlider, -5, 5);
+            WithRange(ContrastSlider, -100, 100);
+            WithRange(HighlightsSlider, -100, 100);
+            WithRange(ShadowsSlider, -100, 100);
+            WithRange(WhitesSlider, -100, 100);
+            WithRange(BlacksSlider, -100, 100);
+            WithRange(BrillianceSlider, -100, 100);
+            WithRange(SharpenSlider, 0, 100);
+            WithRange(ClaritySlider, -100, 100);
+            WithRange(ParticlesSlider, 0, 100);
+            WithRange(FadeSlider, 0, 100);
+            WithRange(VignetteSlider, -100, 100);
+            WithRange(HslHueSlider, -180, 180);
+            WithRange(HslSatSlider, -100, 100);
+            WithRange(HslBrightSlider, -100, 100);
+            WithRange(WheelIntensitySlider, 0, 100);
+
+            WithRange(SliderTransitionDuration, 0, 5);
+            WithRange(CaptionSizeSlider, 8, 200).Value = 24;
+            WithRange(CaptionBgOpacitySlider, 0, 100).Value = 50;
         }
 
         // Layout building blocks
@@ -978,6 +1098,26 @@ namespace PeltaTix.Views
         private static TextBlock AddText(Panel parent)
         {
             return AddTo(parent, new TextBlock());
+        }
+
+        /// <summary>
+        /// A caption at the head of a row whose controls would otherwise carry no name.
+        /// </summary>
+        private static TextBlock AddCaption(Panel parent, string caption)
+        {
+            var text = AddText(parent);
+            text.Text = caption;
+            return text;
+        }
+
+        /// <summary>
+        /// The text a button, tab, toggle or check box shows. Keyframe buttons keep their diamond,
+        /// which is how the keyframe refresh finds them.
+        /// </summary>
+        private static T WithContent<T>(T control, string content) where T : ContentControl
+        {
+            control.Content = content;
+            return control;
         }
 
         private static Button AddButton(Panel parent, RoutedEventHandler click)
@@ -1001,9 +1141,9 @@ namespace PeltaTix.Views
 
         private void AddKeyframeNavigation(Panel parent, string property)
         {
-            WithTag(AddButton(parent, PrevKeyframeButton_Click), property);
+            WithTag(WithContent(AddButton(parent, PrevKeyframeButton_Click), "◁"), property);
             AddKeyframeButton(parent, property);
-            WithTag(AddButton(parent, NextKeyframeButton_Click), property);
+            WithTag(WithContent(AddButton(parent, NextKeyframeButton_Click), "▷"), property);
         }
 
         /// <summary>
@@ -1011,8 +1151,8 @@ namespace PeltaTix.Views
         /// </summary>
         private static void AddSpinButtons(Panel parent, RoutedEventHandler spin, string name)
         {
-            AddRepeatButton(parent, spin).Tag = name + "|-1";
-            AddRepeatButton(parent, spin).Tag = name + "|1";
+            WithContent(AddRepeatButton(parent, spin), "-").Tag = name + "|-1";
+            WithContent(AddRepeatButton(parent, spin), "+").Tag = name + "|1";
         }
 
         /// <summary>
@@ -1050,7 +1190,7 @@ namespace PeltaTix.Views
         /// </summary>
         private static RadioButton AddTagRadio(Panel parent, RoutedEventHandler isChecked, string tag)
         {
-            return WithTag(AddRadio(parent, isChecked), tag);
+            return WithTag(WithContent(AddRadio(parent, isChecked), tag), tag);
         }
 
         private static T WithTag<T>(T element, string tag) where T : FrameworkElement
@@ -1101,6 +1241,18 @@ namespace PeltaTix.Views
         }
 
         /// <summary>
+        /// The colour handlers read the selected item as a KeyValuePair of name and brush, and
+        /// LoadClipProperties selects the pair from AvailableColors, so the items are its entries.
+        /// </summary>
+        private static ComboBox AddColorCombo(Panel parent, SelectionChangedEventHandler selectionChanged)
+        {
+            var combo = AddCombo(parent, selectionChanged);
+            combo.ItemsSource = AvailableColors;
+            combo.DisplayMemberPath = "Key";
+            return combo;
+        }
+
+        /// <summary>
         /// The handlers read the selected ComboBoxItem's Content, so the items carry their text there.
         /// </summary>
         private static ComboBox AddComboItems(Panel parent, SelectionChangedEventHandler selectionChanged, params string[] items)
@@ -1144,11 +1296,24 @@ namespace PeltaTix.Views
         }
 
         /// <summary>
+        /// Maximum goes first: WPF coerces Maximum up to Minimum, never Minimum down, so this order
+        /// reaches any range from the default 0..10. A Value outside the new range is coerced into
+        /// it, which raises ValueChanged once.
+        /// </summary>
+        private static Slider WithRange(Slider slider, double minimum, double maximum)
+        {
+            slider.Maximum = maximum;
+            slider.Minimum = minimum;
+            return slider;
+        }
+
+        /// <summary>
         /// Only the text is returned. Its two spin buttons share SpinButton_Click with every
         /// spin-slider row that passes that handler.
         /// </summary>
         private TextBlock AddSpinText(Panel parent, string name)
         {
+            AddCaption(parent, name);
             var text = AddText(parent);
             AddSpinButtons(parent, SpinButton_Click, name);
             return text;
@@ -1162,15 +1327,17 @@ namespace PeltaTix.Views
         private void AddSpinSliderRow(Panel parent, RoutedPropertyChangedEventHandler<double> valueChanged, RoutedEventHandler spin, string name, string keyframe, out Slider slider, out TextBlock text)
         {
             var row = AddRow(parent);
+            AddCaption(row, name);
             slider = AddSlider(row, valueChanged);
             text = AddText(row);
             AddSpinButtons(row, spin, name);
             AddKeyframeButton(row, keyframe);
         }
 
-        private static void AddValueRow(Panel parent, RoutedPropertyChangedEventHandler<double> valueChanged, out Slider slider, out TextBlock text)
+        private static void AddValueRow(Panel parent, string caption, RoutedPropertyChangedEventHandler<double> valueChanged, out Slider slider, out TextBlock text)
         {
             var row = AddRow(parent);
+            AddCaption(row, caption);
             slider = AddSlider(row, valueChanged);
             text = AddText(row);
         }
@@ -1181,7 +1348,7 @@ namespace PeltaTix.Views
         private StackPanel AddEffectBox(Panel parent, out CheckBox enable)
         {
             var box = AddTo(parent, new StackPanel());
-            enable = AddCheck(box, AudioEffectParam_Changed);
+            enable = WithContent(AddCheck(box, AudioEffectParam_Changed), "Enable");
             return box;
         }
 
@@ -1193,13 +1360,14 @@ namespace PeltaTix.Views
         private void AddMixerStrip(Panel parent, string trackId, out Button solo, out Button mute, out ProgressBar meter, out Slider volume, out TextBlock volumeText, out Slider balance, out TextBlock balanceText)
         {
             var strip = AddRow(parent);
-            solo = trackId == "Master" ? null : AddButton(strip, TrackSolo_Click);
-            mute = AddButton(strip, TrackMute_Click);
-            var fx = AddButton(strip, BtnOpenTrackFx_Click);
+            AddCaption(strip, trackId);
+            solo = trackId == "Master" ? null : WithContent(AddButton(strip, TrackSolo_Click), "S");
+            mute = WithContent(AddButton(strip, TrackMute_Click), "M");
+            var fx = WithContent(AddButton(strip, BtnOpenTrackFx_Click), "FX");
             meter = AddTo(strip, new ProgressBar());
-            volume = AddSlider(strip, TrackVol_ValueChanged);
+            volume = WithRange(AddSlider(strip, TrackVol_ValueChanged), -60, 12);
             volumeText = AddText(strip);
-            balance = AddSlider(strip, TrackBal_ValueChanged);
+            balance = WithRange(AddSlider(strip, TrackBal_ValueChanged), -100, 100);
             balanceText = AddText(strip);
             foreach (var control in new FrameworkElement[] { solo, mute, fx, volume, balance })
             {
@@ -1210,6 +1378,7 @@ namespace PeltaTix.Views
         private void AddAudioSliderRow(Panel parent, string keyframe, out Slider slider, out TextBlock text)
         {
             var row = AddRow(parent);
+            AddCaption(row, keyframe);
             slider = AddSlider(row, AudioSlider_ValueChanged);
             text = AddText(row);
             AddKeyframeNavigation(row, keyframe);
@@ -1223,9 +1392,10 @@ namespace PeltaTix.Views
         private StackPanel AddOptionSection(Panel parent, RoutedEventHandler toggled, RoutedEventHandler reset, string keyframe, out CheckBox check, out ToggleButton expand)
         {
             var header = AddRow(parent);
-            check = AddCheck(header, toggled);
-            expand = AddTo(header, new ToggleButton());
-            AddButton(header, reset);
+            // The keyframe names are "Text" plus the section's name, which captions the check box.
+            check = WithContent(AddCheck(header, toggled), keyframe.Substring(4));
+            expand = WithContent(AddTo(header, new ToggleButton()), "▾");
+            WithContent(AddButton(header, reset), "Reset");
             AddKeyframeButton(header, keyframe);
             return AddTo(parent, new StackPanel());
         }
@@ -1257,10 +1427,10 @@ namespace PeltaTix.Views
         private Canvas AddColorWheel(Panel parent, string tag, out Ellipse image, out Ellipse thumb, out Slider lumaSlider, out TextBlock redText, out TextBlock greenText, out TextBlock blueText)
         {
             var wheel = AddTo(parent, new StackPanel());
-            AddButton(wheel, WheelReset_Click).Tag = tag;
+            WithContent(AddButton(wheel, WheelReset_Click), "Reset " + tag).Tag = tag;
 
             var wheelRow = AddRow(wheel);
-            AddRepeatButton(wheelRow, WheelLumaLeft_Click);
+            WithContent(AddRepeatButton(wheelRow, WheelLumaLeft_Click), "-");
             // The wheel handlers work in an 86 px square: centre (43,43), radius 38, 8 px thumb.
             var canvas = AddTo(wheelRow, new Canvas { Width = 86, Height = 86, Tag = tag });
             canvas.MouseLeftButtonDown += Wheel_MouseDown;
@@ -1270,9 +1440,9 @@ namespace PeltaTix.Views
             Canvas.SetLeft(image, 5);
             Canvas.SetTop(image, 5);
             thumb = AddTo(canvas, new Ellipse { Width = 8, Height = 8, Fill = System.Windows.Media.Brushes.White, Stroke = System.Windows.Media.Brushes.Black, IsHitTestVisible = false });
-            AddRepeatButton(wheelRow, WheelLumaRight_Click);
+            WithContent(AddRepeatButton(wheelRow, WheelLumaRight_Click), "+");
 
-            lumaSlider = AddSlider(wheel, WheelLuma_ValueChanged);
+            lumaSlider = WithRange(AddSlider(wheel, WheelLuma_ValueChanged), -100, 100);
             lumaSlider.Tag = tag;
 
             var valuesRow = AddRow(wheel);

@@ -669,6 +669,14 @@ namespace PeltaTix.Views
                 {
                     SubPanelBasic.Visibility = Visibility.Visible;
                 }
+                else if (tag == "Hsl" && SubPanelHsl != null)
+                {
+                    SubPanelHsl.Visibility = Visibility.Visible;
+                }
+                else if (tag == "Curves" && SubPanelCurves != null)
+                {
+                    SubPanelCurves.Visibility = Visibility.Visible;
+                }
                 else if (tag == "ColorWheel")
                 {
                     SubPanelColorWheel.Visibility = Visibility.Visible;
