@@ -6,8 +6,8 @@ using NAudio.Wave;
 namespace PeltaTix.Helpers
 {
     /// <summary>
-    /// Plays the program's short UI sounds (Resources\Sound\*.wav) by file name, without waiting
-    /// for them to finish. Several sounds may overlap.
+    /// Plays the program's short UI sounds (Resources\Sound\*.wav) without waiting for them to
+    /// finish. Several sounds may overlap.
     /// </summary>
     public sealed class SoundService : IDisposable
     {
@@ -19,13 +19,10 @@ namespace PeltaTix.Helpers
         private SoundService() { }
 
         /// <summary>
-        /// volume is a gain from 0 to 1. A sound file that cannot be found is skipped silently.
+        /// Plays the sound file at path; volume is a gain from 0 to 1.
         /// </summary>
-        public void Play(string fileName, double volume = 1.0)
+        public void Play(string path, double volume = 1.0)
         {
-            string? path = ResolvePath(fileName);
-            if (path == null) return;
-
             var reader = new AudioFileReader(path) { Volume = (float)Math.Clamp(volume, 0.0, 1.0) };
             var output = new WaveOutEvent();
             output.Init(reader);
@@ -37,17 +34,6 @@ namespace PeltaTix.Helpers
             };
             lock (_lock) _playing.Add(output);
             output.Play();
-        }
-
-        private static string? ResolvePath(string fileName)
-        {
-            if (Path.IsPathRooted(fileName)) return File.Exists(fileName) ? fileName : null;
-            foreach (var dir in new[] { Path.Combine(AppContext.BaseDirectory, "Resources", "Sound"), Path.Combine(AppContext.BaseDirectory, "Sound") })
-            {
-                var candidate = Path.Combine(dir, fileName);
-                if (File.Exists(candidate)) return candidate;
-            }
-            return null;
         }
 
         public void Dispose()

@@ -293,8 +293,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         try
         {
-            // Playback errors are swallowed, so a sound failure never breaks the caller.
-            Helpers.SoundService.Instance.Play(fileName, volume);
+            // Playback errors are swallowed, so a sound failure never breaks the caller. A sound
+            // file that cannot be found is skipped.
+            string? path = ResolveSoundFilePath(fileName);
+            if (path != null) Helpers.SoundService.Instance.Play(path, volume);
         }
         catch (Exception) { }
     }
