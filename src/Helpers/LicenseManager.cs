@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 
 namespace PeltaTix.Helpers
 {
@@ -10,6 +11,7 @@ namespace PeltaTix.Helpers
     {
         private static readonly object _timeLock = new object();
         private static DateTime _latestTimeSeen = DateTime.MinValue;
+        private static readonly Stopwatch _sinceLastReading = Stopwatch.StartNew();
 
         public static bool ValidateLicenseKey(string key, string hardwareId)
         {
@@ -24,13 +26,16 @@ namespace PeltaTix.Helpers
         }
 
         /// <summary>
-        /// Records a reading of the clock and returns the latest time seen so far. A clock that is
-        /// set back therefore never moves the returned time back.
+        /// Records a reading of the clock and returns the latest time seen so far, moved on by the
+        /// time that really passed since (a monotonic clock). A clock that is set back therefore
+        /// never moves the returned time back, nor stops it.
         /// </summary>
         public static DateTime ProtectTime(DateTime now)
         {
             lock (_timeLock)
             {
+                _latestTimeSeen += _sinceLastReading.Elapsed;
+                _sinceLastReading.Restart();
                 if (now > _latestTimeSeen) _latestTimeSeen = now;
                 return _latestTimeSeen;
             }

@@ -266,8 +266,8 @@ namespace PeltaTix.ViewModels
 
         /// <summary>
         /// The trial and licence clock: the system time, but never earlier than the latest time
-        /// seen, in this run (LicenseManager.ProtectTime) or in an earlier one (LastKnownTime), so
-        /// setting the clock back gains nothing.
+        /// seen, in this run or in an earlier one (LastKnownTime), moved on by the time that really
+        /// passed (LicenseManager.ProtectTime), so setting the clock back gains nothing.
         /// </summary>
         public DateTime SafeNow
         {
@@ -280,13 +280,13 @@ namespace PeltaTix.ViewModels
 
         /// <summary>
         /// Run once the settings are loaded: the time saved by the last run becomes the floor of
-        /// this run's clock, and the current safe time is saved in its place.
+        /// this run's clock, from which it goes on counting, and the current safe time is saved in its place.
         /// </summary>
         private Task UpdateSafeTimeAsync()
         {
             if (LastKnownTime.HasValue && LastKnownTime.Value > _latestSafeTime)
             {
-                _latestSafeTime = LastKnownTime.Value;
+                _latestSafeTime = LicenseManager.ProtectTime(LastKnownTime.Value);
             }
             LastKnownTime = SafeNow;
             return Task.CompletedTask;

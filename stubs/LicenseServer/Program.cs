@@ -1,7 +1,8 @@
 // Stand-in for the PX Recorder licence and update server, for development and tests only. It serves
 // the API the app calls under its API base (by default http://127.0.0.1:8000/api/v1/recorder):
-// activate and validate always refuse the licence, ping reports no device ban, update/check offers
-// the version named in server_settings.json and update/download serves the installer file it names.
+// activate and validate always refuse the licence, ping reports the announcement and device ban set in
+// server_settings.json (none by default), update/check offers the version named there and
+// update/download serves the installer file it names.
 // Start: dotnet run --project stubs/LicenseServer [-- prefix [settings file]]
 
 using System;
@@ -23,7 +24,7 @@ namespace PeltaTix.Stubs
         private readonly string _settingsPath;
 
         /// <param name="prefix">Where to listen, e.g. "http://127.0.0.1:8000/".</param>
-        /// <param name="settingsPath">The JSON file with latest_version, installer, release_notes and mandatory.</param>
+        /// <param name="settingsPath">The JSON file with latest_version, installer, release_notes, mandatory, announcement, banned and ban_reason.</param>
         public LicenseServer(string prefix, string settingsPath)
         {
             _prefix = prefix.TrimEnd('/') + "/";
@@ -97,11 +98,15 @@ namespace PeltaTix.Stubs
                         {
                             using var body = ReadBody(request);
                             var update = CheckUpdate(request, GetString(body.RootElement, "app_version"));
+                            using var settings = JsonDocument.Parse(File.ReadAllText(_settingsPath));
+                            bool banned = settings.RootElement.TryGetProperty("banned", out var b) && b.ValueKind == JsonValueKind.True;
                             WriteJson(context, 200, new
                             {
                                 status = "online",
                                 isOnline = true,
-                                isBanned = false,
+                                isBanned = banned,
+                                banReason = banned ? GetString(settings.RootElement, "ban_reason") : null,
+                                announcement = GetString(settings.RootElement, "announcement"),
                                 isPro = false,
                                 licenseStatus = "none",
                                 hasUpdate = update.HasUpdate,

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using PeltaTix.Helpers;
 using PeltaTix.Stubs;
@@ -30,10 +31,10 @@ namespace PeltaTix.Tests
             OnlineLicenseService.ApiBase = Server.ApiBase;
         }
 
-        public void WriteSettings(string latestVersion)
+        public void WriteSettings(string latestVersion, string more = "")
         {
             File.WriteAllText(Path.Combine(Folder, "server_settings.json"),
-                "{ \"latest_version\": \"" + latestVersion + "\", \"installer\": \"PXStudio_Setup.exe\", \"mandatory\": false }");
+                "{ \"latest_version\": \"" + latestVersion + "\", \"installer\": \"PXStudio_Setup.exe\", " + more + "\"mandatory\": false }");
         }
 
         public void Dispose()
@@ -88,6 +89,25 @@ namespace PeltaTix.Tests
             Assert.False(response.IsBanned);
             Assert.Equal("999.0", response.LatestVersion);
             Assert.StartsWith(_server.Server.ApiBase, response.DownloadUrl);
+            Assert.True(string.IsNullOrEmpty(response.Announcement));
+        }
+
+        [Fact]
+        public async Task HeartbeatCarriesTheAnnouncementAndBanSetOnTheServer()
+        {
+            _server.WriteSettings("1.0.0", "\"announcement\": \"Maintenance tonight\", \"banned\": true, \"ban_reason\": \"Refund\", ");
+            try
+            {
+                var response = await OnlineLicenseService.SendHeartbeatAsync(HardwareIdHelper.GetHardwareId(), false, null);
+
+                Assert.Equal("Maintenance tonight", response.Announcement);
+                Assert.True(response.IsBanned);
+                Assert.Equal("Refund", response.BanReason);
+            }
+            finally
+            {
+                _server.WriteSettings("1.0.0");
+            }
         }
 
         [Theory]
@@ -118,12 +138,16 @@ namespace PeltaTix.Tests
         }
 
         [Fact]
-        public void ClockSetBackDoesNotMoveProtectedTimeBack()
+        public void ClockSetBackKeepsProtectedTimeAdvancing()
         {
             var later = new DateTime(2100, 1, 2, 12, 0, 0);
 
             Assert.Equal(later, LicenseManager.ProtectTime(later));
-            Assert.Equal(later, LicenseManager.ProtectTime(later.AddDays(-3)));
+            Thread.Sleep(100);
+            var setBack = LicenseManager.ProtectTime(later.AddYears(-1));
+            Assert.True(setBack >= later.AddMilliseconds(50));
+            Thread.Sleep(100);
+            Assert.True(LicenseManager.ProtectTime(later.AddYears(-1)) >= setBack.AddMilliseconds(50));
             Assert.Equal(later.AddMinutes(1), LicenseManager.ProtectTime(later.AddMinutes(1)));
         }
     }
