@@ -640,6 +640,11 @@ namespace PeltaTix.ViewModels
                 try { _overlayControlsWindow.Close(); } catch { }
                 _overlayControlsWindow = null;
             }
+            if (_webcamWindow != null)
+            {
+                try { _webcamWindow.Close(); } catch { }
+                _webcamWindow = null;
+            }
         }
 
         private void ToggleWebcam()

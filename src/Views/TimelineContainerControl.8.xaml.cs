@@ -211,9 +211,9 @@ namespace PeltaTix.Views
             {
                 if (e.Data.GetData("AnimatedTextTemplate") is AnimatedTextTemplate template)
                 {
-                    // The drop X is in pixels, and dividing by _zoomLevel turns it into seconds,
-                    // floored at 0.
-                    double startSec = Math.Max(0, e.GetPosition(canvas).X / _zoomLevel);
+                    // The drop X is in pixels, and dividing by the zoomed pixels per second turns
+                    // it into seconds, floored at 0.
+                    double startSec = Math.Max(0, e.GetPosition(canvas).X / (_pixelsPerSecond * _zoomLevel));
                     CreateTextClip("Caption", _trackColors[track], startSec, 5.0, template.TransitionIn, "None", template.PreviewText, track);
                 }
                 return;
@@ -223,11 +223,10 @@ namespace PeltaTix.Views
             {
                 if (e.Data.GetData("VideoEditorEffect") is string effect)
                 {
-                    double targetTime = Math.Max(0, e.GetPosition(canvas).X / _zoomLevel);
+                    double targetTime = Math.Max(0, e.GetPosition(canvas).X / (_pixelsPerSecond * _zoomLevel));
                     TimelineClip? targetClip = null;
-                    // A 10-pixel snap distance expressed in seconds. At a zoom of 50 px/s this is
-                    // 0.2 s.
-                    double tolerance = 10.0 / _zoomLevel;
+                    // A 10-pixel snap distance expressed in seconds. At 50 px/s this is 0.2 s.
+                    double tolerance = 10.0 / (_pixelsPerSecond * _zoomLevel);
                     var trackClips = _clips.Where(c => c.Track == track);
                     
                     // A clip counts as under the drop point with 0.01 s of slack at each end. If
@@ -262,9 +261,9 @@ namespace PeltaTix.Views
             {
                 if (e.Data.GetData("VideoEditorFilter") is string filter)
                 {
-                    double targetTime = Math.Max(0, e.GetPosition(canvas).X / _zoomLevel);
+                    double targetTime = Math.Max(0, e.GetPosition(canvas).X / (_pixelsPerSecond * _zoomLevel));
                     TimelineClip? targetClip = null;
-                    double tolerance = 10.0 / _zoomLevel;
+                    double tolerance = 10.0 / (_pixelsPerSecond * _zoomLevel);
                     var trackClips = _clips.Where(c => c.Track == track);
                     
                     var containingClips = trackClips.Where(c => targetTime >= c.StartSeconds - 0.01 && targetTime < c.EndSeconds + 0.01).ToList();
@@ -283,8 +282,9 @@ namespace PeltaTix.Views
                     
                     if (targetClip != null)
                     {
-                        // Filters always take the default start-anchored placement.
-                        ApplyEffectToClip(targetClip, filter);
+                        // A filter-preset card is applied through the properties panel.
+                        RaiseTimelineChanged();
+                        FindParent<VideoEditorView>(this)?.PropertiesPanel?.ApplyFilterPresetByName(targetClip, filter);
                     }
                 }
                 return;
@@ -294,7 +294,7 @@ namespace PeltaTix.Views
             {
                 if (e.Data.GetData("VideoEditorTransition") is string transition)
                 {
-                    double targetTime = Math.Max(0, e.GetPosition(canvas).X / _zoomLevel);
+                    double targetTime = Math.Max(0, e.GetPosition(canvas).X / (_pixelsPerSecond * _zoomLevel));
                     // Called before the track name is parsed, so two video tracks exist even when
                     // this drop ends early.
                     EnsureVideoTrackCount(2);
@@ -349,7 +349,7 @@ namespace PeltaTix.Views
             var files = GetDragFilePaths(e.Data);
             if (files.Count == 0) return;
 
-            double startSeconds = Math.Max(0, e.GetPosition(canvas).X / _zoomLevel);
+            double startSeconds = Math.Max(0, e.GetPosition(canvas).X / (_pixelsPerSecond * _zoomLevel));
             var track3 = _trackCanvases[track];
             e.Handled = true;
 

@@ -638,6 +638,10 @@ public partial class TimelineContainerControl : UserControl, ITimelineAudioConte
             TextShadowOpacity = clip.TextShadowOpacity,
             TextCurve = clip.TextCurve,
             TextCurveAmount = clip.TextCurveAmount,
+            TextLoopAnimation = clip.TextLoopAnimation,
+            TextLoopSpeed = clip.TextLoopSpeed,
+            TextLoopIntensity = clip.TextLoopIntensity,
+            TextAnimationEasing = clip.TextAnimationEasing,
             Keyframes = clip.Keyframes != null 
                 ? clip.Keyframes.Select(k => new ClipKeyframe { TimeOffset = k.TimeOffset, Value = k.Value, Property = k.Property }).ToList() 
                 : new List<ClipKeyframe>(),
@@ -791,6 +795,10 @@ public partial class TimelineContainerControl : UserControl, ITimelineAudioConte
             TextShadowOpacity = data.TextShadowOpacity,
             TextCurve = data.TextCurve,
             TextCurveAmount = data.TextCurveAmount,
+            TextLoopAnimation = data.TextLoopAnimation,
+            TextLoopSpeed = data.TextLoopSpeed,
+            TextLoopIntensity = data.TextLoopIntensity,
+            TextAnimationEasing = data.TextAnimationEasing,
             Keyframes = data.Keyframes != null 
                 ? data.Keyframes.Select(k => new ClipKeyframe { TimeOffset = k.TimeOffset, Value = k.Value, Property = k.Property }).ToList() 
                 : new List<ClipKeyframe>(),

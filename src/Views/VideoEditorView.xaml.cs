@@ -243,12 +243,13 @@ namespace PeltaTix.Views
 
         /// <summary>
         /// Plain letter keys are shortcuts here (S, M, Q and others), so handling is skipped while
-        /// a TextBox has focus to let typing go through.
+        /// a TextBox has focus to let typing go through, and while another page of the main
+        /// window is shown in place of the editor.
         /// </summary>
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            // Ignore shortcut handling if typing text in a TextBox
-            if (Keyboard.FocusedElement is TextBox) return;
+            // Ignore shortcut handling if the editor is hidden or typing text in a TextBox
+            if (!IsVisible || Keyboard.FocusedElement is TextBox) return;
 
             // Tested as bit flags, so Ctrl stays true when Shift or Alt is also held.
             bool isControl = (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control;
