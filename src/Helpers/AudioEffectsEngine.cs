@@ -25,6 +25,7 @@ namespace PeltaTix.Helpers
         /// </summary>
         private static readonly Dictionary<string, Task<string>> _inFlightTasks = new();
         private static readonly object _lock = new();
+        private static int _regionGraphCount;
         private static MediaPlayer? _auditionPlayer;
 
         static AudioEffectsEngine()
@@ -270,12 +271,13 @@ namespace PeltaTix.Helpers
                     if (Math.Abs(semi) > 0.05)
                     {
                         // Pitch is shifted by relabelling the sample rate, then restoring duration
-                        // with atempo, computed against a fixed 44100 base. For +12 semitones:
-                        // speedMul 2.0, asetrate=88200, atempo=0.5, then aresample back to 44100.
+                        // with atempo, computed against a fixed 44100 base that the input is first
+                        // resampled to. For +12 semitones: speedMul 2.0, asetrate=88200,
+                        // atempo=0.5, then aresample back to 44100.
                         double speedMul = Math.Pow(2, semi / 12.0);
                         double tempoInv = 1.0 / speedMul;
                         int sampleRate = (int)(44100 * speedMul);
-                        filters.Add($"asetrate={sampleRate},atempo={tempoInv.ToString("0.####", CultureInfo.InvariantCulture)},aresample=44100");
+                        filters.Add($"aresample=44100,asetrate={sampleRate},atempo={tempoInv.ToString("0.####", CultureInfo.InvariantCulture)},aresample=44100");
                     }
                 }
                 else if (name.Contains("high-pass"))
@@ -325,7 +327,7 @@ namespace PeltaTix.Helpers
                 double speedMul = Math.Pow(2, clip.PitchShiftSemi / 12.0);
                 double tempoInv = 1.0 / speedMul;
                 int sampleRate = (int)(44100 * speedMul);
-                filters.Add($"asetrate={sampleRate},atempo={tempoInv.ToString("0.####", CultureInfo.InvariantCulture)},aresample=44100");
+                filters.Add($"aresample=44100,asetrate={sampleRate},atempo={tempoInv.ToString("0.####", CultureInfo.InvariantCulture)},aresample=44100");
             }
 
             if (clip.NoiseReductionEnabled && clip.NoiseReductionDb > 1.0 && !name.Contains("noise"))
@@ -404,7 +406,7 @@ namespace PeltaTix.Helpers
                                 double speedMul = Math.Pow(2, semi / 12.0);
                                 double tempoInv = 1.0 / speedMul;
                                 int sampleRate = (int)(44100 * speedMul);
-                                filters.Add($"asetrate={sampleRate},atempo={tempoInv.ToString("0.####", CultureInfo.InvariantCulture)},aresample=44100");
+                                filters.Add($"aresample=44100,asetrate={sampleRate},atempo={tempoInv.ToString("0.####", CultureInfo.InvariantCulture)},aresample=44100");
                             }
                         }
                     }
@@ -437,33 +439,18 @@ namespace PeltaTix.Helpers
             // clip.
             double end = clip.AudioEffectDuration > 0 ? (offset + clip.AudioEffectDuration) : clip.DurationSeconds;
 
-            // Filter graph gating: "enable=between(t,offset,end)"
+            // The effects run on a copy of the audio that is muted outside the region, while the
+            // untouched audio is muted inside it, and amix adds both back. This also works for
+            // filters without timeline support (chorus, acompressor, aresample, aecho). Labels are
+            // numbered per graph, so several clips can share one filter_complex. The padded copy
+            // goes first and duration=shortest ends at the untouched audio, so the clip keeps its
+            // length whether the effect lags (atempo) or runs on (echo tail).
             string eStart = offset.ToString("0.###", CultureInfo.InvariantCulture);
             string eEnd = end.ToString("0.###", CultureInfo.InvariantCulture);
-            string enableSuffix = $":enable='between(t,{eStart},{eEnd})'";
-
-            var appliedFilters = new List<string>();
-            foreach (string f in filters)
-            {
-                // Each entry is split on commas to gate every stage on its own. A base filter
-                // string must therefore never hold a comma inside its options, or the split would
-                // cut one stage in two.
-                string[] subFilters = f.Split(',');
-                for (int i = 0; i < subFilters.Length; i++)
-                {
-                    string sf = subFilters[i].Trim();
-                    // Stages starting with aecho, asetrate or atempo are left ungated here.
-                    // RenderProcessedAudioAsync detects these and builds a split dry/processed
-                    // graph instead.
-                    if (!sf.Contains(":enable=") && !sf.StartsWith("aecho") && !sf.StartsWith("asetrate") && !sf.StartsWith("atempo"))
-                    {
-                        subFilters[i] = sf + enableSuffix;
-                    }
-                }
-                appliedFilters.Add(string.Join(",", subFilters));
-            }
-
-            return string.Join(",", appliedFilters);
+            string region = $"between(t,{eStart},{eEnd})";
+            int n = System.Threading.Interlocked.Increment(ref _regionGraphCount);
+            return $"asplit=2[fxdry{n}][fxwet{n}];[fxwet{n}]{string.Join(",", filters)},volume=0:enable='not({region})',apad[fxin{n}];" +
+                   $"[fxdry{n}]volume=0:enable='{region}'[fxout{n}];[fxin{n}][fxout{n}]amix=inputs=2:duration=shortest:dropout_transition=0:normalize=0";
         }
 
         /// <summary>
@@ -540,29 +527,8 @@ namespace PeltaTix.Helpers
                         // so a half-written file never sits under the cache name.
                         string tempOut = Path.Combine(_cacheDir, $"tmp_{Guid.NewGuid():N}.wav");
 
-                        bool isTimeBounded = clip.AudioEffectStartOffset > 0.01 || (clip.AudioEffectDuration > 0.01 && clip.AudioEffectDuration < clip.DurationSeconds - 0.05);
-                        string fullFilterComplex;
-
-                        // The input is split into an unprocessed and a processed branch and mixed
-                        // back with amix. normalize=0 keeps amix from scaling each input down by
-                        // the input count.
-                        if (isTimeBounded && (filtersGraph.Contains("aecho") || filtersGraph.Contains("asetrate") || filtersGraph.Contains("chorus")))
-                        {
-                            double offset = Math.Max(0, clip.AudioEffectStartOffset);
-                            double end = clip.AudioEffectDuration > 0 ? (offset + clip.AudioEffectDuration) : clip.DurationSeconds;
-                            string eStart = offset.ToString("0.###", CultureInfo.InvariantCulture);
-                            string eEnd = end.ToString("0.###", CultureInfo.InvariantCulture);
-
-                            fullFilterComplex = $"[0:a]aformat=channel_layouts=stereo,asplit=2[dry][tofx];" +
-                                                $"[tofx]{filtersGraph}[fxout];" +
-                                                $"[dry]volume=enable='not(between(t,{eStart},{eEnd}))':eval=frame:volume=1[dryg];" +
-                                                $"[fxout]volume=enable='between(t,{eStart},{eEnd})':eval=frame:volume=1[weti];" +
-                                                $"[dryg][weti]amix=inputs=2:dropout_transition=0:normalize=0[out]";
-                        }
-                        else
-                        {
-                            fullFilterComplex = $"[0:a]aformat=channel_layouts=stereo,{filtersGraph}[out]";
-                        }
+                        // A region-scoped graph splits and mixes the audio itself.
+                        string fullFilterComplex = $"[0:a]aformat=channel_layouts=stereo,{filtersGraph}[out]";
 
                         var psi = new ProcessStartInfo
                         {
