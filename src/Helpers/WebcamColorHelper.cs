@@ -1,8 +1,10 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using PeltaTix.Models;
 
 namespace PeltaTix.Helpers
 {
@@ -53,6 +55,30 @@ namespace PeltaTix.Helpers
             using var source = (Bitmap)bitmap.Clone();
             using var g = Graphics.FromImage(bitmap);
             g.DrawImage(source, new Rectangle(0, 0, bitmap.Width, bitmap.Height), 0, 0, bitmap.Width, bitmap.Height, GraphicsUnit.Pixel, attributes);
+        }
+
+        /// <summary>Maps every pixel through the LUT's Sample; an identity LUT leaves the frame as it is.</summary>
+        public static void ApplyLut(Bitmap bitmap, WebcamLutPreset lut)
+        {
+            if (lut.IsIdentity) return;
+            var data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            try
+            {
+                var pixels = new byte[data.Stride * bitmap.Height];
+                Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
+                for (int i = 0; i < pixels.Length; i += 4)
+                {
+                    var (r, g, b) = lut.Sample(pixels[i + 2] / 255f, pixels[i + 1] / 255f, pixels[i] / 255f);
+                    pixels[i] = (byte)Math.Round(b * 255);
+                    pixels[i + 1] = (byte)Math.Round(g * 255);
+                    pixels[i + 2] = (byte)Math.Round(r * 255);
+                }
+                Marshal.Copy(pixels, 0, data.Scan0, pixels.Length);
+            }
+            finally
+            {
+                bitmap.UnlockBits(data);
+            }
         }
 
         /// <summary>A frozen copy of the bitmap, so it can be handed from a capture thread to the UI.</summary>

@@ -295,6 +295,7 @@ namespace PeltaTix.ViewModels
                 // Colour changes go onto a separate copy so the stored raw frame stays unadjusted.
                 using var colorBmp = (Bitmap)rawBmp.Clone();
                 WebcamColorHelper.ApplyColorMatrix(colorBmp, WebcamBrightness, WebcamContrast, WebcamSaturation, WebcamTemperature);
+                WebcamColorHelper.ApplyLut(colorBmp, _webcamLut);
 
                 // The frame is frozen so the UI thread can use a bitmap built on this thread.
                 var frame = WebcamColorHelper.CreateFrozenBitmapSource(colorBmp);

@@ -84,6 +84,7 @@ namespace PeltaTix.ViewModels
                 using var decoded = new Bitmap(stream);
                 using var bitmap = new Bitmap(decoded);
                 WebcamColorHelper.ApplyColorMatrix(bitmap, WebcamBrightness, WebcamContrast, WebcamSaturation, WebcamTemperature);
+                WebcamColorHelper.ApplyLut(bitmap, _webcamLut);
                 frame = WebcamColorHelper.CreateFrozenBitmapSource(bitmap);
             }
             catch
@@ -518,28 +519,30 @@ namespace PeltaTix.ViewModels
         }
 
         /// <summary>
-        /// The presets match the LUTs of the same names in WebcamLutPreset: Cinematic Warm lifts red and
-        /// cuts blue, Analog Glow adds contrast and a little warmth.
+        /// The chosen preset's LUT from WebcamLutPreset colours the camera and phone frames, after the
+        /// brightness, contrast, saturation and temperature sliders.
         /// </summary>
         private void ApplyColorCorrectionPreset(string? preset)
         {
             switch (preset)
             {
                 case "Cinematic Warm":
-                    SetWebcamColorCorrection(103, 100, 100, 20);
+                    _webcamLut = WebcamLutPreset.CreateCinematicWarm();
                     break;
                 case "Analog Glow":
-                    SetWebcamColorCorrection(104, 112, 100, 10);
+                    _webcamLut = WebcamLutPreset.CreateAnalogGlow();
                     break;
                 case "Standard":
-                    ResetColorCorrections();
+                    _webcamLut = WebcamLutPreset.CreateIdentity();
                     break;
             }
+            UpdateWebcamColorCorrection();
         }
 
         private void ResetColorCorrections()
         {
             SetWebcamColorCorrection(100, 100, 100, 0);
+            ApplyColorCorrectionPreset("Standard");
         }
 
         private void SetWebcamColorCorrection(double brightness, double contrast, double saturation, double temperature)
@@ -566,6 +569,7 @@ namespace PeltaTix.ViewModels
             using (raw)
             {
                 WebcamColorHelper.ApplyColorMatrix(raw, WebcamBrightness, WebcamContrast, WebcamSaturation, WebcamTemperature);
+                WebcamColorHelper.ApplyLut(raw, _webcamLut);
                 var frame = WebcamColorHelper.CreateFrozenBitmapSource(raw);
                 StudioWebcamPreview = frame;
                 _webcamWindow?.SetLiveFrame(frame);

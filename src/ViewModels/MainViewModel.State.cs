@@ -201,6 +201,7 @@ namespace PeltaTix.ViewModels
         private WebcamFrameType _selectedFrameType;
         private string? _customFramePath;
         private double _webcamTemperature;
+        private WebcamLutPreset _webcamLut = WebcamLutPreset.CreateIdentity();
         private ImageSource? _studioWebcamPreview;
         private ImageSource? _wifiPairingQrImage;
         private bool _isWifiScannerVisible;

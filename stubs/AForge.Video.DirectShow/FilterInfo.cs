@@ -40,7 +40,7 @@ namespace AForge.Video.DirectShow
         private static List<FilterInfo> Enumerate(Guid category)
         {
             var devices = new List<FilterInfo>();
-            string kind = category == FilterCategory.VideoInputDevice ? "(video)" : category == FilterCategory.AudioInputDevice ? "(audio)" : null;
+            string kind = category == FilterCategory.VideoInputDevice ? "video" : category == FilterCategory.AudioInputDevice ? "audio" : null;
             if (kind == null) return devices;
 
             string output;
@@ -64,8 +64,9 @@ namespace AForge.Video.DirectShow
                 return devices;
             }
 
-            // Each device is a line ending in "(video)" or "(audio)" with its name in quotes,
-            // followed by an "Alternative name" line with its moniker.
+            // Each device is a line with its name in quotes and its media types after it, as
+            // "(video)", "(audio)" or, for capture cards, "(video, audio)", followed by an
+            // "Alternative name" line with its moniker.
             string pendingKind = null;
             foreach (var line in output.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -84,8 +85,7 @@ namespace AForge.Video.DirectShow
                     continue;
                 }
 
-                pendingKind = line.Contains("(video)", StringComparison.OrdinalIgnoreCase) ? "(video)"
-                    : line.Contains("(audio)", StringComparison.OrdinalIgnoreCase) ? "(audio)" : null;
+                pendingKind = line.Substring(end + 1).Contains(kind, StringComparison.OrdinalIgnoreCase) ? kind : null;
                 if (pendingKind == kind)
                 {
                     devices.Add(new FilterInfo(quoted, quoted));
