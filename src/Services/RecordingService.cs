@@ -29,6 +29,8 @@ namespace PeltaTix.Services
         public bool IsRecording { get; private set; }
         public bool IsPaused { get; private set; }
         public AutoZoomEngine? AutoZoomEngine { get; private set; }
+        /// <summary>Bytes recorded so far: the segments written and the one being written.</summary>
+        public long RecordedBytes => _segments.Where(File.Exists).Sum(f => new FileInfo(f).Length);
 
         private RecordingConfig? _config;
         private string _outputPath = string.Empty;
@@ -156,6 +158,20 @@ namespace PeltaTix.Services
             CleanupSegments();
             AutoZoomEngine = null;
             RecordingFinished?.Invoke(this, _outputPath);
+        }
+
+        /// <summary>
+        /// A change of the microphone or system-audio choice while recording ends the segment and
+        /// starts the next one with the new audio; while paused the next resume takes it.
+        /// </summary>
+        public async Task SetAudioAsync(bool microphone, bool systemAudio)
+        {
+            if (!IsRecording || (_config!.RecordMicrophone == microphone && _config.RecordSystemAudio == systemAudio)) return;
+            _config.RecordMicrophone = microphone;
+            _config.RecordSystemAudio = systemAudio;
+            if (IsPaused) return;
+            await PauseRecordingAsync();
+            await ResumeRecordingAsync();
         }
 
         public void SetAutoZoomEnabled(bool enabled)

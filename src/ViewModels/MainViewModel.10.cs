@@ -547,13 +547,11 @@ namespace PeltaTix.ViewModels
             else if (IsFullScreenNoTaskbar)
             {
                 config.Mode = RecordingMode.FullScreenNoTaskbar;
-                // Capture full screen excluding taskbar
-                config.Rect = new Rect(
-                    SystemParameters.WorkArea.Left,
-                    SystemParameters.WorkArea.Top,
-                    SystemParameters.WorkArea.Width,
-                    SystemParameters.WorkArea.Height
-                );
+                // Capture full screen excluding taskbar; WorkArea is in DIPs and is scaled to
+                // physical pixels like the branches above.
+                var mainWindow3 = System.Windows.Application.Current?.MainWindow;
+                var source3 = mainWindow3 != null ? PresentationSource.FromVisual(mainWindow3) : null;
+                config.Rect = Rect.Transform(SystemParameters.WorkArea, source3?.CompositionTarget?.TransformToDevice ?? Matrix.Identity);
             }
 
             // This catches Rect.Empty and a default zero rectangle, for example when no mode flag

@@ -358,6 +358,13 @@ namespace PeltaTix.ViewModels
                             rect = CustomSelectedRect;
                         }
                     }
+                    // In Window mode it covers the recorded window, whose bounds are in physical
+                    // pixels while the overlay is placed in DIPs.
+                    else if (config.Mode == RecordingMode.Window && SelectedWindow.Handle != IntPtr.Zero)
+                    {
+                        var source = Application.Current?.MainWindow != null ? PresentationSource.FromVisual(Application.Current.MainWindow) : null;
+                        rect = Rect.Transform(GetPreviewRect(), source?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity);
+                    }
                     
                     _watermarkOverlay.UpdateConfig(config, rect.X, rect.Y, rect.Width, rect.Height);
                     

@@ -650,6 +650,9 @@ namespace PeltaTix.ViewModels
             }
         }
 
+        /// <summary>What the recording toolbar shows as the size recorded so far.</summary>
+        public long RecordedBytes => _recordingService.RecordedBytes;
+
         private void ShowToolbar(string path)
         {
             System.Windows.Application.Current.Dispatcher.Invoke(() =>

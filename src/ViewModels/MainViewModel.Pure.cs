@@ -47,6 +47,7 @@ namespace PeltaTix.ViewModels
                 {
                     // The toolbar takes a muted flag, which is the inverse of enabled.
                     _toolbarWindow?.SetMicMuted(!value);
+                    _ = _recordingService?.SetAudioAsync(value, IsSystemAudioEnabled);
                 }
             }
         }
@@ -54,7 +55,10 @@ namespace PeltaTix.ViewModels
         public bool IsSystemAudioEnabled
         {
             get => _isSystemAudioEnabled;
-            set => SetProperty(ref _isSystemAudioEnabled, value);
+            set
+            {
+                if (SetProperty(ref _isSystemAudioEnabled, value)) _ = _recordingService?.SetAudioAsync(IsMicEnabled, value);
+            }
         }
 
         public bool StartMinimized

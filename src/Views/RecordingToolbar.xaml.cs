@@ -205,19 +205,19 @@ namespace PeltaTix.Views
         }
 
         /// <summary>
-        /// Runs on the UI thread once a second and does nothing until the recording file exists.
+        /// Runs on the UI thread once a second and shows the size the recording service has
+        /// written so far; the output file itself exists only after stop.
         /// </summary>
         private void SizeTimer_Tick(object? sender, EventArgs e)
         {
-            if (string.IsNullOrEmpty(_currentFilePath) || !System.IO.File.Exists(_currentFilePath)) return;
+            if (string.IsNullOrEmpty(_currentFilePath) || DataContext is not MainViewModel vm) return;
 
-            // The file is still being written, so reading its length can fail. A failed tick keeps
-            // the last shown value.
+            // The segments are still being written, so reading their length can fail. A failed
+            // tick keeps the last shown value.
             try
             {
-                var info = new System.IO.FileInfo(_currentFilePath);
                 // Bytes to MiB: 5,242,880 bytes shows as 5.0.
-                double mb = info.Length / (1024.0 * 1024.0);
+                double mb = vm.RecordedBytes / (1024.0 * 1024.0);
                 SizeText.Text = mb.ToString("F1");
             }
             catch { }
