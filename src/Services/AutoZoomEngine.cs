@@ -333,17 +333,15 @@ namespace PeltaTix.Services
         private static string Piecewise(IReadOnlyList<ZoomKeyframe> k, Func<ZoomKeyframe, double> value)
         {
             static string N(double v) => v.ToString("0.####", CultureInfo.InvariantCulture);
-            var sb = new StringBuilder();
-            sb.Append($"lt(it,{N(k[0].Time)})*{N(value(k[0]))}");
-            for (int i = 0; i < k.Count - 1; i++)
+            // Halved by time into nested ifs: ffmpeg's parser takes only about a hundred terms in
+            // a row, while the nesting stays log2 of the keyframe count.
+            string Span(int lo, int hi)
             {
-                double t0 = k[i].Time, t1 = k[i + 1].Time, v0 = value(k[i]), v1 = value(k[i + 1]);
-                if (t1 <= t0) continue;
-                sb.Append($"+gte(it,{N(t0)})*lt(it,{N(t1)})*({N(v0)}+{N(v1 - v0)}*(it-{N(t0)})/{N(t1 - t0)})");
+                if (hi - lo > 1) return $"if(lt(it,{N(k[(lo + hi) / 2].Time)}),{Span(lo, (lo + hi) / 2)},{Span((lo + hi) / 2, hi)})";
+                double t0 = k[lo].Time, t1 = k[hi].Time, v0 = value(k[lo]), v1 = value(k[hi]);
+                return t1 <= t0 ? N(v1) : $"({N(v0)}+{N(v1 - v0)}*clip((it-{N(t0)})/{N(t1 - t0)},0,1))";
             }
-            var lastKf = k[k.Count - 1];
-            sb.Append($"+gte(it,{N(lastKf.Time)})*{N(value(lastKf))}");
-            return sb.ToString();
+            return k.Count == 1 ? N(value(k[0])) : Span(0, k.Count - 1);
         }
 
         /// <summary>

@@ -44,5 +44,21 @@ namespace PeltaTix.Tests
             Assert.InRange(await FFmpegHelper.GetDurationSecondsAsync(output), 1.8, 2.2);
             Assert.True(await FFmpegHelper.HasAudioAsync(output));
         }
+
+        [Fact]
+        public async Task AutoZoomRendersARecordingWithHundredsOfKeyframes()
+        {
+            // 40 s of following a moving cursor logs a keyframe about every 0.1 s.
+            var engine = new AutoZoomEngine(0, 0, 320, 240, () => 0) { IsEnabled = true };
+            engine.UpdateConfig(2.0, 0.5, 1.0, true, AutoZoomEffect.DirectSwift);
+            Assert.True(engine.Click(160, 120, 0));
+            for (int i = 1; i <= 800; i++) engine.Update(i * 0.05, 160 + 100 * System.Math.Sin(i * 0.1), 120);
+
+            var kfs = engine.Keyframes;
+            Assert.True(kfs.Count > 300);
+            string output = _media.PathFor("zoomed-long.mp4");
+            var result = await AutoZoomEngine.ApplyAsync(_media.Video, output, kfs, 320, 240, 30);
+            Assert.True(result.Success, result.Details);
+        }
     }
 }
