@@ -141,12 +141,13 @@ namespace PeltaTix.ViewModels
 
                             if (!proc.HasExited)
                             {
-                                // Closing stdin asks FFmpeg to finish. It gets only 50 ms before
-                                // Kill(true) ends it along with its child processes.
-                                try { proc.StandardInput.Close(); } catch { }
+                                // 'q' on stdin asks FFmpeg to finish, so the recorded file gets
+                                // its trailer. It gets 10 s before Kill(true) ends it along with
+                                // its child processes.
+                                try { proc.StandardInput.Write('q'); proc.StandardInput.Close(); } catch { }
                                 try
                                 {
-                                    if (!proc.WaitForExit(50))
+                                    if (!proc.WaitForExit(10000))
                                     {
                                         proc.Kill(true);
                                     }
@@ -694,7 +695,7 @@ namespace PeltaTix.ViewModels
                                          $"-b:v {bitrate}k -maxrate {bitrate}k -bufsize {bitrate * 2}k -r {streamFps} -g {streamFps * 2} -keyint_min {streamFps * 2} -sc_threshold 0 " +
                                          $"-c:a aac -b:a {audioBitrate} -ac 2 -ar 44100 -flvflags no_duration_filesize -f flv \"{fullUrl.Replace("\"", "\\\"")}\"";
 
-                string localRecordArgs = "";
+                string localRecordArgs = "", localRecordSplit = "";
                 if (IsRecordStreamToDiskEnabled)
                 {
                     var outputDir = RecordingOutputPath;
@@ -708,12 +709,17 @@ namespace PeltaTix.ViewModels
                     // The timestamped name means each stream start writes a new file.
                     string streamFileName = $"PX_LiveStream_{DateTime.Now:yyyyMMdd_HHmmss}.mp4";
                     string streamOutputPath = Path.Combine(outputDir, streamFileName);
-                    localRecordArgs = $" -map \"[outv]\" -map \"[outa]\" -c:v copy -c:a copy \"{streamOutputPath}\"";
+                    // split/asplit give [outv]/[outa] again for the stream and [recv]/[reca] for
+                    // the file, which is encoded like the stream (filtered output cannot be
+                    // stream-copied). -y: a reconnect replays these arguments, so it writes this
+                    // file anew instead of stopping at FFmpeg's overwrite prompt.
+                    localRecordSplit = ";[outv]split[outv][recv];[outa]asplit[outa][reca]";
+                    localRecordArgs = $" -y -map \"[recv]\" -map \"[reca]\" -c:v {videoCodec} -pix_fmt yuv420p {encoderSpeedArgs}-b:v {bitrate}k -r {streamFps} -c:a aac -b:a {audioBitrate} -ac 2 -ar 44100 \"{streamOutputPath}\"";
                 }
 
-                // The last video label is copied to [outv], so both outputs map the fixed labels
-                // [outv] and [outa] whatever the overlay layout returns.
-                string finalArgs = $"{inputArgs}-filter_complex \"{filterComplex}[{videoOutputTag}]copy[outv]{audioMixFilter}\" -map \"[outv]\" -map \"[outa]\" {videoEncodeArgs}{localRecordArgs}";
+                // The last video label is copied to [outv], so the outputs map fixed labels
+                // whatever the overlay layout returns.
+                string finalArgs = $"{inputArgs}-filter_complex \"{filterComplex}[{videoOutputTag}]copy[outv]{audioMixFilter}{localRecordSplit}\" -map \"[outv]\" -map \"[outa]\" {videoEncodeArgs}{localRecordArgs}";
 
                 try
                 {
