@@ -1301,7 +1301,7 @@ namespace PeltaTix.Helpers
             int? targetHeight = null, string? lutPath = null,
             string transitionType = "Fade", IProgress<double>? progress = null,
             int crf = 14, string preset = "fast", int fps = 60, int audioBitrateKbps = 320,
-            string? extraFiltersA = null, string? extraFiltersB = null)
+            string? extraFiltersA = null, string? extraFiltersB = null, string? lutPathB = null)
         {
             string? ffmpegPath = GetFFmpegPath();
             if (ffmpegPath == null) return FFmpegResult.CreateError("FFmpeg not found.");
@@ -1316,11 +1316,14 @@ namespace PeltaTix.Helpers
                 // The crop after pad pins the size to w x h.
                 string baseFilter = $"scale={w}:{h}:force_original_aspect_ratio=decrease:flags=lanczos,scale=trunc(iw/2)*2:trunc(ih/2)*2,pad={w}:{h}:trunc((ow-iw)/4)*2:trunc((oh-ih)/4)*2:color=black,crop={w}:{h},setsar=1,fps={fps},format=yuv420p";
                 
-                // Extra filters that contain "scale=" replace the base filter entirely, so they
-                // must produce w x h at fps themselves. Any other extra filters run before the
-                // base filter.
-                string vfA = string.IsNullOrEmpty(extraFiltersA) ? baseFilter : (extraFiltersA.Contains("scale=") ? extraFiltersA : extraFiltersA + "," + baseFilter);
-                string vfB = string.IsNullOrEmpty(extraFiltersB) ? baseFilter : (extraFiltersB.Contains("scale=") ? extraFiltersB : extraFiltersB + "," + baseFilter);
+                // Extra filters that contain "scale=" replace the base filter's fitting, so they
+                // must produce w x h themselves, and only the fps and pixel format follow them.
+                // Any other extra filters run before the base filter. Each input's own LUT
+                // (lutPath for A, lutPathB for B) grades it first, as in the other segments.
+                string toExportRate = $",fps={fps},format=yuv420p";
+                string LutFirst(string? lut) => !string.IsNullOrEmpty(lut) && File.Exists(lut) ? $"lut3d='{lut.Replace("\\", "/").Replace(":", "\\:")}'," : "";
+                string vfA = LutFirst(lutPath) + (string.IsNullOrEmpty(extraFiltersA) ? baseFilter : (extraFiltersA.Contains("scale=") ? extraFiltersA + toExportRate : extraFiltersA + "," + baseFilter));
+                string vfB = LutFirst(lutPathB) + (string.IsNullOrEmpty(extraFiltersB) ? baseFilter : (extraFiltersB.Contains("scale=") ? extraFiltersB + toExportRate : extraFiltersB + "," + baseFilter));
 
                 string x264Tunings = crf <= 10
                     ? "-profile:v high -x264-params aq-mode=3:aq-strength=1.1"

@@ -224,11 +224,13 @@ namespace PeltaTix.Views
                             break;
                     }
 
-                    // The same enable clause is appended to every part of the effect so all of
-                    // them switch on and off together.
+                    // The same enable clause is joined to every part of the effect so all of
+                    // them switch on and off together. A filter without options takes it after
+                    // '=' (hflip=enable=...), and format, which has no timeline support, takes none.
                     foreach (var effectFilter in effectFilters)
                     {
-                        filters.Add(effectFilter + enableClause);
+                        filters.Add(enableClause.Length == 0 || effectFilter.StartsWith("format=") ? effectFilter
+                            : effectFilter + (effectFilter.Contains('=') ? enableClause : "=" + enableClause.Substring(1)));
                     }
 
                     // The tint follows the effect filters and obeys the same time window.
@@ -306,7 +308,8 @@ namespace PeltaTix.Views
             // A fully opaque clip with no opacity keyframes gets no opacity filter at all.
             if (hasOpacityKeyframes || baseOpacity < 99.9)
             {
-                string expr = BuildFFmpegKeyframeExpression(clip.Keyframes, opacityProp, baseOpacity, 0.01, timeExpr, opacityProp == "Opacity" ? "TextOpacity" : "Opacity");
+                // The expression only feeds geq, whose time variable is T rather than t.
+                string expr = BuildFFmpegKeyframeExpression(clip.Keyframes, opacityProp, baseOpacity, 0.01, "T", opacityProp == "Opacity" ? "TextOpacity" : "Opacity");
                 if (isOverlay)
                 {
                     if (hasOpacityKeyframes)

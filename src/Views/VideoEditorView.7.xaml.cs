@@ -66,10 +66,12 @@ namespace PeltaTix.Views
             // factor is 2.4.
             double scaleFactor = width / 800.0;
 
+            // WPF's Pbgra32 frames carry premultiplied alpha, so unpremultiply turns them into the
+            // straight alpha that PNG stores.
             var startInfo = new ProcessStartInfo
             {
                 FileName = ffmpegPath,
-                Arguments = $"-hide_banner -y -f rawvideo -pix_fmt bgra -s {width}x{height} -r {fps} -i - -c:v png -pix_fmt rgba \"{outMovPath}\"",
+                Arguments = $"-hide_banner -y -f rawvideo -pix_fmt bgra -s {width}x{height} -r {fps} -i - -vf unpremultiply=inplace=1 -c:v png -pix_fmt rgba \"{outMovPath}\"",
                 CreateNoWindow = true,
                 UseShellExecute = false,
                 RedirectStandardInput = true,
@@ -126,28 +128,63 @@ namespace PeltaTix.Views
             var segmentFiles = new List<string>();
             double lastEnd = 0.0;
             var clonedClips = exportClips.Select(c => c.Clone()).ToList();
-            // Seconds at the start of clip i that were already shown inside the transition
-            // rendered from clip i-1.
+            // Seconds before clip i that the transition rendered from clip i-1 already fills.
             double[] consumedOverlap = new double[clonedClips.Count];
+
+            // Colour grading baked into one LUT file per clip, generated before the clips render
+            // so a transition can grade both of its sides.
+            var lutPaths = new string?[clonedClips.Count];
+            for (int index = 0; index < clonedClips.Count; index++)
+            {
+                var clip = clonedClips[index];
+                string? lutPath = null;
+                try
+                {
+                    // A LUT is generated only when some grading value differs from neutral
+                    // (saturation is neutral at 100). If generation throws, lutPath is reset and
+                    // the clip renders ungraded.
+                    if (clip.HslEnabled || clip.CurvesAllEnabled
+                        || Math.Abs(clip.WheelIntensity) > 0.0001 || Math.Abs(clip.WheelShadowsR) > 0.0001
+                        || Math.Abs(clip.WheelMidR) > 0.0001 || Math.Abs(clip.WheelTintR) > 0.0001
+                        || Math.Abs(clip.Temp) > 0.01 || Math.Abs(clip.Tint) > 0.01 || Math.Abs(clip.Exposure) > 0.01
+                        || Math.Abs(clip.Contrast) > 0.01 || Math.Abs(clip.Saturation - 100.0) > 0.01 || Math.Abs(clip.Vibrance) > 0.01
+                        || Math.Abs(clip.Sharpness) > 0.01 || Math.Abs(clip.Vignette) > 0.01 || Math.Abs(clip.Highlights) > 0.01
+                        || Math.Abs(clip.Shadows) > 0.01 || Math.Abs(clip.Whites) > 0.01 || Math.Abs(clip.Blacks) > 0.01
+                        || Math.Abs(clip.Brilliance) > 0.01 || Math.Abs(clip.Sharpen) > 0.01 || Math.Abs(clip.Clarity) > 0.01
+                        || Math.Abs(clip.Particles) > 0.01 || Math.Abs(clip.Fade) > 0.01)
+                    {
+                        lutPath = Path.Combine(tempDir, $"lut_{index:D3}.cube");
+                        // Each array holds the eight HSL bands in index order 0..7.
+                        double[] hslHues = { clip.HslHue0, clip.HslHue1, clip.HslHue2, clip.HslHue3, clip.HslHue4, clip.HslHue5, clip.HslHue6, clip.HslHue7 };
+                        double[] hslSats = { clip.HslSat0, clip.HslSat1, clip.HslSat2, clip.HslSat3, clip.HslSat4, clip.HslSat5, clip.HslSat6, clip.HslSat7 };
+                        double[] hslBrights = { clip.HslBright0, clip.HslBright1, clip.HslBright2, clip.HslBright3, clip.HslBright4, clip.HslBright5, clip.HslBright6, clip.HslBright7 };
+                        FFmpegHelper.GenerateLutFile(hslHues, hslSats, hslBrights,
+                            clip.CurvesAllEnabled, clip.CurvesLumaEnabled, clip.CurvesRedEnabled,
+                            clip.CurveLumaStart, clip.CurveLumaEnd, clip.CurveRedStart, clip.CurveRedEnd,
+                            clip.WheelIntensity,
+                            clip.WheelShadowsR, clip.WheelShadowsG, clip.WheelShadowsB, clip.WheelShadowsLuma,
+                            clip.WheelMidR, clip.WheelMidG, clip.WheelMidB, clip.WheelMidLuma,
+                            clip.WheelTintR, clip.WheelTintG, clip.WheelTintB, clip.WheelTintLuma,
+                            clip.WheelOffsetR, clip.WheelOffsetG, clip.WheelOffsetB, clip.WheelOffsetLuma,
+                            clip.Temp, clip.Tint, clip.Exposure, clip.Contrast, clip.Saturation, clip.Vibrance,
+                            clip.Highlights, clip.Shadows, clip.Whites, clip.Blacks, clip.Brilliance, clip.Clarity,
+                            clip.Sharpen, clip.Fade, lutPath);
+                    }
+                }
+                catch
+                {
+                    lutPath = null;
+                }
+                lutPaths[index] = lutPath;
+            }
 
             for (int index = 0; index < clonedClips.Count; index++)
             {
                 var clip = clonedClips[index];
+                // Progress callbacks run later on the UI thread, so they read this copy rather
+                // than the loop variable, which has moved on by then.
+                int clipIndex = index;
                 if (!clip.IsEnabled || string.IsNullOrWhiteSpace(clip.FilePath) || clip.DurationSeconds <= 0) continue;
-
-                // Part of this clip was already rendered inside the previous transition
-                if (consumedOverlap[index] > 0.0001)
-                {
-                    double consumed = consumedOverlap[index];
-                    // Timeline seconds become source seconds through the speed. Skipping 0.5 s at
-                    // speed 2 advances the source by 1.0 s. Fades are clamped so they never exceed
-                    // the shortened clip.
-                    clip.SourceStartSeconds += consumed * (clip.Speed > 0 ? clip.Speed : 1.0);
-                    clip.DurationSeconds = Math.Max(0, clip.DurationSeconds - consumed);
-                    clip.FadeInDuration = Math.Min(clip.FadeInDuration, clip.DurationSeconds);
-                    clip.FadeOutDuration = Math.Min(clip.FadeOutDuration, clip.DurationSeconds);
-                    if (clip.DurationSeconds <= 0.001) continue;
-                }
 
                 // Black gap before the clip
                 double gap = clip.StartSeconds - lastEnd;
@@ -159,7 +196,7 @@ namespace PeltaTix.Views
                     string gapPath = Path.Combine(tempDir, $"gap_{index:D3}.mp4");
                     var gapResult = await FFmpegHelper.RenderColorSegmentAsync(gapPath, gap, "black", null, 0.0,
                         selectedWidth ?? 1920, selectedHeight ?? 1080, null, null,
-                        new Progress<double>(pct => progress?.Report((index + pct / 100.0) / Math.Max(1, exportClips.Count) * 100.0)),
+                        new Progress<double>(pct => progress?.Report((clipIndex + pct / 100.0) / Math.Max(1, exportClips.Count) * 100.0)),
                         intermediateCrf, "fast", targetFps, audioBitrate, null, 1.0);
                     if (!gapResult.Success)
                         throw new InvalidOperationException(gapResult.Details);
@@ -167,7 +204,7 @@ namespace PeltaTix.Views
                 }
 
                 string segmentPath = Path.Combine(tempDir, $"segment_{index:D3}.mp4");
-                var clipProgress = new Progress<double>(pct => progress?.Report((index + pct / 100.0) / Math.Max(1, exportClips.Count) * 100.0));
+                var clipProgress = new Progress<double>(pct => progress?.Report((clipIndex + pct / 100.0) / Math.Max(1, exportClips.Count) * 100.0));
                 FFmpegHelper.FFmpegResult? result = null;
                 string inputPath = clip.FilePath;
                 bool isFreeze = clip.IsFreezeFrame;
@@ -215,14 +252,17 @@ namespace PeltaTix.Views
                             string clipFilters = BuildClipFilters(clip, selectedWidth, selectedHeight, 0.0, false, true);
                             string nextFilters = BuildClipFilters(next, selectedWidth, selectedHeight, 0.0, false, true);
                             var transitionResult = await FFmpegHelper.RenderTransitionSegmentAsync(clip.FilePath, next.FilePath, outSourceStart, next.SourceStartSeconds,
-                                transitionOverlap, transitionPath, selectedWidth, selectedHeight, null, transitionType, clipProgress,
-                                intermediateCrf, "fast", targetFps, audioBitrate, clipFilters, nextFilters);
+                                transitionOverlap, transitionPath, selectedWidth, selectedHeight, lutPaths[index], transitionType, clipProgress,
+                                intermediateCrf, "fast", targetFps, audioBitrate, clipFilters, nextFilters, lutPaths[index + 1]);
                             if (transitionResult.Success && File.Exists(transitionPath))
                             {
                                 pendingTransitionPath = transitionPath;
-                                // This clip is shortened and the next one marked as consumed only
-                                // when the transition file exists. Otherwise both clips render in
-                                // full, back to back.
+                                // The transition takes this clip's last overlap seconds, and the
+                                // next clip still renders whole from its own start, so the export
+                                // keeps the timeline's length and clip positions. This clip is
+                                // shortened and the next one marked as consumed only when the
+                                // transition file exists. Otherwise both clips render in full,
+                                // back to back.
                                 consumedOverlap[index + 1] = transitionOverlap;
                                 clip.DurationSeconds -= transitionOverlap;
                                 clip.FadeOutDuration = Math.Min(clip.FadeOutDuration, clip.DurationSeconds);
@@ -236,45 +276,7 @@ namespace PeltaTix.Views
                 string audioFilters = BuildAudioClipFilters(clip, audioContext, true);
                 double speedFactor = clip.Speed > 0 ? clip.Speed : 1.0;
 
-                // Colour grading baked into a LUT file
-                string? lutPath = null;
-                try
-                {
-                    // A LUT is generated only when some grading value differs from neutral
-                    // (saturation is neutral at 100). If generation throws, lutPath is reset and
-                    // the clip renders ungraded.
-                    if (clip.HslEnabled || clip.CurvesAllEnabled
-                        || Math.Abs(clip.WheelIntensity) > 0.0001 || Math.Abs(clip.WheelShadowsR) > 0.0001
-                        || Math.Abs(clip.WheelMidR) > 0.0001 || Math.Abs(clip.WheelTintR) > 0.0001
-                        || Math.Abs(clip.Temp) > 0.01 || Math.Abs(clip.Tint) > 0.01 || Math.Abs(clip.Exposure) > 0.01
-                        || Math.Abs(clip.Contrast) > 0.01 || Math.Abs(clip.Saturation - 100.0) > 0.01 || Math.Abs(clip.Vibrance) > 0.01
-                        || Math.Abs(clip.Sharpness) > 0.01 || Math.Abs(clip.Vignette) > 0.01 || Math.Abs(clip.Highlights) > 0.01
-                        || Math.Abs(clip.Shadows) > 0.01 || Math.Abs(clip.Whites) > 0.01 || Math.Abs(clip.Blacks) > 0.01
-                        || Math.Abs(clip.Brilliance) > 0.01 || Math.Abs(clip.Sharpen) > 0.01 || Math.Abs(clip.Clarity) > 0.01
-                        || Math.Abs(clip.Particles) > 0.01 || Math.Abs(clip.Fade) > 0.01)
-                    {
-                        lutPath = Path.Combine(tempDir, $"lut_{index:D3}.cube");
-                        // Each array holds the eight HSL bands in index order 0..7.
-                        double[] hslHues = { clip.HslHue0, clip.HslHue1, clip.HslHue2, clip.HslHue3, clip.HslHue4, clip.HslHue5, clip.HslHue6, clip.HslHue7 };
-                        double[] hslSats = { clip.HslSat0, clip.HslSat1, clip.HslSat2, clip.HslSat3, clip.HslSat4, clip.HslSat5, clip.HslSat6, clip.HslSat7 };
-                        double[] hslBrights = { clip.HslBright0, clip.HslBright1, clip.HslBright2, clip.HslBright3, clip.HslBright4, clip.HslBright5, clip.HslBright6, clip.HslBright7 };
-                        FFmpegHelper.GenerateLutFile(hslHues, hslSats, hslBrights,
-                            clip.CurvesAllEnabled, clip.CurvesLumaEnabled, clip.CurvesRedEnabled,
-                            clip.CurveLumaStart, clip.CurveLumaEnd, clip.CurveRedStart, clip.CurveRedEnd,
-                            clip.WheelIntensity,
-                            clip.WheelShadowsR, clip.WheelShadowsG, clip.WheelShadowsB, clip.WheelShadowsLuma,
-                            clip.WheelMidR, clip.WheelMidG, clip.WheelMidB, clip.WheelMidLuma,
-                            clip.WheelTintR, clip.WheelTintG, clip.WheelTintB, clip.WheelTintLuma,
-                            clip.WheelOffsetR, clip.WheelOffsetG, clip.WheelOffsetB, clip.WheelOffsetLuma,
-                            clip.Temp, clip.Tint, clip.Exposure, clip.Contrast, clip.Saturation, clip.Vibrance,
-                            clip.Highlights, clip.Shadows, clip.Whites, clip.Blacks, clip.Brilliance, clip.Clarity,
-                            clip.Sharpen, clip.Fade, lutPath);
-                    }
-                }
-                catch
-                {
-                    lutPath = null;
-                }
+                string? lutPath = lutPaths[index];
 
                 // Audio-only clips become black video carrying the clip's sound.
                 if (IsAudioFile(inputPath) || IsAudioFile(clip.FilePath))

@@ -578,13 +578,15 @@ namespace PeltaTix.Views
                                         }
                                         // enable limits drawing to the clip's time window.
                                         // eof_action=pass lets the composite below show through
-                                        // once this overlay's input has ended.
-                                        filterParts.Add($"{vCurrent}{vCurrentInput}overlay={posX}:{posY}:enable='between(t,{startStr},{endStr})':eof_action=pass:format=auto[{oLabel}]");
+                                        // once this overlay's input has ended. format=yuv420
+                                        // blends in the base's own YUV, so frames outside the
+                                        // window keep their colours.
+                                        filterParts.Add($"{vCurrent}{vCurrentInput}overlay={posX}:{posY}:enable='between(t,{startStr},{endStr})':eof_action=pass:format=yuv420[{oLabel}]");
                                         vCurrent = $"[{oLabel}]";
                                     }
                                     else
                                     {
-                                        filterParts.Add($"{vCurrent}{vCurrentInput}overlay={posX}:{posY}:enable='between(t,{startStr},{endStr})':eof_action=pass:format=auto[{oLabel}]");
+                                        filterParts.Add($"{vCurrent}{vCurrentInput}overlay={posX}:{posY}:enable='between(t,{startStr},{endStr})':eof_action=pass:format=yuv420[{oLabel}]");
                                         vCurrent = $"[{oLabel}]";
                                     }
 
