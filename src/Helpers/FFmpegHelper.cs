@@ -1338,14 +1338,15 @@ namespace PeltaTix.Helpers
                 bool hasAudioB = !isImgB && await HasAudioAsync(inputB);
 
                 // offset=0 starts the transition on the first frame. Both inputs are trimmed to
-                // duration, so the whole segment is the transition.
+                // duration, so the whole segment is the transition. xfade stamps its last frame
+                // one frame late, so the frames are renumbered to keep duration × fps of them.
                 string xfadeName = MapToFFmpegTransition(transitionType);
 
                 // Build filter complex
                 // [0:v] and [1:v]
                 string filterComplex = $"[0:v]{vfA}[v0];" +
                                        $"[1:v]{vfB}[v1];" +
-                                       $"[v0][v1]xfade=transition={xfadeName}:duration={duration.ToString(System.Globalization.CultureInfo.InvariantCulture)}:offset=0,format=yuv420p[vout]";
+                                       $"[v0][v1]xfade=transition={xfadeName}:duration={duration.ToString(System.Globalization.CultureInfo.InvariantCulture)}:offset=0,setpts=N/({fps}*TB),format=yuv420p[vout]";
 
                 string audioMap;
                 // Audio follows whichever inputs have sound: a crossfade over duration when both

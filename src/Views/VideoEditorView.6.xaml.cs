@@ -189,7 +189,11 @@ namespace PeltaTix.Views
                             effectFilters.Add("eq=saturation=1.5");
                             break;
                         case EffectKind.EdgeDetect:
-                            effectFilters.Add("edgedetect=low=0.1:high=0.3");
+                            // Canny on the luma plane alone keeps the clip's pixel format, so
+                            // frames outside the enable window keep their colours; hue=s=0
+                            // greys the edges inside it.
+                            effectFilters.Add("edgedetect=low=0.1:high=0.3:mode=canny:planes=y");
+                            effectFilters.Add("hue=s=0");
                             break;
                         case EffectKind.Halftone:
                             effectFilters.Add("noise=alls=25:allf=t");
@@ -201,22 +205,24 @@ namespace PeltaTix.Views
                             break;
                         case EffectKind.Anamorphic:
                             // lenscorrection runs in rgb24, and the format is converted back to
-                            // yuv420p for the rest of the chain.
-                            effectFilters.Add("format=rgb24");
+                            // yuv420p for the rest of the chain. An overlay stays in yuva420p
+                            // throughout, so it keeps its transparent area.
+                            effectFilters.Add(isOverlay ? "format=yuva420p" : "format=rgb24");
                             effectFilters.Add("lenscorrection=cx=0.5:cy=0.5:k1=-0.12:k2=0.04");
-                            effectFilters.Add("format=yuv420p");
+                            effectFilters.Add(isOverlay ? "format=yuva420p" : "format=yuv420p");
                             break;
                         case EffectKind.Fisheye:
-                            effectFilters.Add("format=rgb24");
+                            effectFilters.Add(isOverlay ? "format=yuva420p" : "format=rgb24");
                             effectFilters.Add("lenscorrection=cx=0.5:cy=0.5:k1=0.25:k2=0.1");
-                            effectFilters.Add("format=yuv420p");
+                            effectFilters.Add(isOverlay ? "format=yuva420p" : "format=yuv420p");
                             break;
                         case EffectKind.OilPainting:
                             effectFilters.Add("boxblur=4:1");
                             effectFilters.Add("unsharp=5:5:1.5:5:5:0.0");
                             break;
                         case EffectKind.Sketch:
-                            effectFilters.Add("edgedetect=low=0.1:high=0.3");
+                            effectFilters.Add("edgedetect=low=0.1:high=0.3:mode=canny:planes=y");
+                            effectFilters.Add("hue=s=0");
                             effectFilters.Add("negate");
                             break;
                         case EffectKind.TintOnly:
