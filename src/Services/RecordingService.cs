@@ -42,6 +42,7 @@ namespace PeltaTix.Services
         private readonly Stopwatch _recordedTime = new Stopwatch();
         private string _videoCodec = "libx264";
         private int _x, _y, _width, _height;
+        private (bool Microphone, bool SystemAudio) _segmentAudio;
 
         public RecordingService()
         {
@@ -116,7 +117,21 @@ namespace PeltaTix.Services
                 await StopRecordingAsync();
                 return;
             }
+            if (!IsRecording)
+            {
+                // Stop came while this segment was starting: its capture is ended and not kept.
+                string started = _segments[^1];
+                await StopSegmentAsync();
+                try { File.Delete(started); } catch { }
+                return;
+            }
             IsPaused = false;
+            // An audio change made while this segment was starting is applied now.
+            if (_segmentAudio != (_config!.RecordMicrophone, _config.RecordSystemAudio))
+            {
+                await PauseRecordingAsync();
+                await ResumeRecordingAsync();
+            }
         }
 
         public async Task StopRecordingAsync()
@@ -162,7 +177,8 @@ namespace PeltaTix.Services
 
         /// <summary>
         /// A change of the microphone or system-audio choice while recording ends the segment and
-        /// starts the next one with the new audio; while paused the next resume takes it.
+        /// starts the next one with the new audio; while paused, or while a segment is starting,
+        /// the resume takes it.
         /// </summary>
         public async Task SetAudioAsync(bool microphone, bool systemAudio)
         {
@@ -255,6 +271,7 @@ namespace PeltaTix.Services
             string segmentPath = Path.Combine(_segmentDir, $"seg{_segments.Count}{Path.GetExtension(_outputPath)}");
 
             string? systemAudioInput = null;
+            _segmentAudio = (config.RecordMicrophone, config.RecordSystemAudio);
             if (config.RecordSystemAudio)
             {
                 _systemAudio = LoopbackAudioPipe.TryCreate();

@@ -507,7 +507,7 @@ namespace PeltaTix.ViewModels
                     {
                         blackRes = resParts[0] + "x" + resParts[1];
                     }
-                    inputArgs.Append($"-f lavfi -i color=c=black:s={blackRes} ");
+                    inputArgs.Append($"-re -f lavfi -i color=c=black:s={blackRes} ");
                     // Optimization: skip redundant scaling for black background
                     filterComplex.Append("[0:v]copy[bg];");
                     inputIdx++;
@@ -711,8 +711,7 @@ namespace PeltaTix.ViewModels
                     string streamOutputPath = Path.Combine(outputDir, streamFileName);
                     // split/asplit give [outv]/[outa] again for the stream and [recv]/[reca] for
                     // the file, which is encoded like the stream (filtered output cannot be
-                    // stream-copied). -y: a reconnect replays these arguments, so it writes this
-                    // file anew instead of stopping at FFmpeg's overwrite prompt.
+                    // stream-copied). -y keeps FFmpeg from stopping at its overwrite prompt.
                     localRecordSplit = ";[outv]split[outv][recv];[outa]asplit[outa][reca]";
                     localRecordArgs = $" -y -map \"[recv]\" -map \"[reca]\" -c:v {videoCodec} -pix_fmt yuv420p {encoderSpeedArgs}-b:v {bitrate}k -r {streamFps} -c:a aac -b:a {audioBitrate} -ac 2 -ar 44100 \"{streamOutputPath}\"";
                 }

@@ -87,10 +87,9 @@ namespace PeltaTix.ViewModels
                                 // pending restart.
                                 if (_isStoppingStream) return;
                                 try {
-                                    // This replays the exact arguments and log path saved at the
-                                    // top of the last call, so a reconnect always reuses the
-                                    // previous stream settings.
-                                    StartStreamProcess(_lastStreamArgs, _lastStreamLogPath);
+                                    // The session is built again, so a reconnect reuses the
+                                    // stream settings with fresh audio pipes and a new file.
+                                    _ = StartStreamingSessionAsync(true);
                                 } catch (Exception ex) {
                                     LogService.LogError("Stream reconnection failed on retry " + _streamRetryCount, ex);
                                     // Pinning the count at the limit makes any later Exited take
