@@ -325,9 +325,6 @@ namespace PeltaTix.ViewModels
         private readonly PxTunnelService _tunnelService = new PxTunnelService();
         private string _tunnelStatusMessage = "Local Wi-Fi Only";
 
-        private string _lastStreamArgs = string.Empty;
-        private string _lastStreamLogPath = string.Empty;
-
         /// <summary>
         /// Several actions share a key and differ only in modifiers: F9 and Shift+F9, F12 and
         /// Shift+F12, Ctrl+M and Ctrl+Shift+M. Changing one modifier can make two bindings collide.

@@ -28,11 +28,6 @@ namespace PeltaTix.ViewModels
         {
             try
             {
-                // These are stored before anything can fail, so the reconnect timer can replay the
-                // same command later.
-                _lastStreamArgs = finalArgs;
-                _lastStreamLogPath = logPath;
-
                 if (_ffmpegProcess != null)
                 {
                     try {
