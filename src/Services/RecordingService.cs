@@ -43,6 +43,7 @@ namespace PeltaTix.Services
         private string _videoCodec = "libx264";
         private int _x, _y, _width, _height;
         private (bool Microphone, bool SystemAudio) _segmentAudio;
+        private bool _segmentStarting, _pauseRequested;
 
         public RecordingService()
         {
@@ -101,7 +102,13 @@ namespace PeltaTix.Services
 
         public async Task PauseRecordingAsync()
         {
-            if (!IsRecording || IsPaused) return;
+            if (!IsRecording) return;
+            if (IsPaused)
+            {
+                // A Pause that comes while a segment starts takes effect once it runs.
+                if (_segmentStarting) _pauseRequested = true;
+                return;
+            }
             IsPaused = true;
             _recordedTime.Stop();
             await StopSegmentAsync();
@@ -110,7 +117,17 @@ namespace PeltaTix.Services
         public async Task ResumeRecordingAsync()
         {
             if (!IsRecording || !IsPaused) return;
+            // A Resume made while a segment starts starts no second capture; it withdraws a Pause
+            // made meanwhile.
+            if (_segmentStarting)
+            {
+                _pauseRequested = false;
+                return;
+            }
+            _segmentStarting = true;
             string? error = await StartSegmentAsync();
+            bool pause = _pauseRequested;
+            _segmentStarting = _pauseRequested = false;
             if (error != null)
             {
                 // What was recorded before the pause is still saved.
@@ -126,12 +143,18 @@ namespace PeltaTix.Services
                 return;
             }
             IsPaused = false;
+            if (pause) await PauseRecordingAsync();
             // An audio change made while this segment was starting is applied now.
-            if (_segmentAudio != (_config!.RecordMicrophone, _config.RecordSystemAudio))
-            {
-                await PauseRecordingAsync();
-                await ResumeRecordingAsync();
-            }
+            else if (_segmentAudio != (_config!.RecordMicrophone, _config.RecordSystemAudio)) await RestartSegmentAsync();
+        }
+
+        /// <summary>Ends the segment and starts the next; a Pause made meanwhile waits for it.</summary>
+        private async Task RestartSegmentAsync()
+        {
+            _segmentStarting = true;
+            await PauseRecordingAsync();
+            _segmentStarting = false;
+            await ResumeRecordingAsync();
         }
 
         public async Task StopRecordingAsync()
@@ -186,8 +209,7 @@ namespace PeltaTix.Services
             _config.RecordMicrophone = microphone;
             _config.RecordSystemAudio = systemAudio;
             if (IsPaused) return;
-            await PauseRecordingAsync();
-            await ResumeRecordingAsync();
+            await RestartSegmentAsync();
         }
 
         public void SetAutoZoomEnabled(bool enabled)
