@@ -28,11 +28,6 @@ namespace PeltaTix.Helpers
                 return _cachedPath;
             }
 
-            // 1. Check the hardcoded known good path first
-            string knownGoodPath = @"d:\Users\Jordan Example\Desktop\PX Recoder Pro\PeltaTix\ffmpeg.exe";
-            // Checked before everything else, so a file here wins over any bundled copy.
-            if (File.Exists(knownGoodPath)) return _cachedPath = knownGoodPath;
-
             // 2. Standard application directory (where our installer puts it)
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             string localPath = Path.Combine(baseDir, "ffmpeg.exe");
@@ -105,6 +100,11 @@ namespace PeltaTix.Helpers
             string pathToUse = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PX Recoder", "ffmpeg.exe");
             if (File.Exists(pathToUse)) return _cachedPath = pathToUse;
 
+            // 7. Check the hardcoded known good path last
+            string knownGoodPath = @"d:\Users\Jordan Example\Desktop\PX Recoder Pro\PeltaTix\ffmpeg.exe";
+            // Checked after everything else, so any bundled copy wins over a file here.
+            if (File.Exists(knownGoodPath)) return _cachedPath = knownGoodPath;
+
             return null;
         }
 
@@ -118,10 +118,6 @@ namespace PeltaTix.Helpers
             {
                 return _cachedProbePath;
             }
-
-            // 1. Known good path
-            string knownGoodPath = @"d:\Users\Jordan Example\Desktop\PX Recoder Pro\PeltaTix\ffprobe.exe";
-            if (File.Exists(knownGoodPath)) return _cachedProbePath = knownGoodPath;
 
             // 2. Standard application directory
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
@@ -167,6 +163,10 @@ namespace PeltaTix.Helpers
             {
                 return _cachedProbePath = resolved;
             }
+
+            // 5. Known good path, checked last so any bundled copy wins over a file here
+            string knownGoodPath = @"d:\Users\Jordan Example\Desktop\PX Recoder Pro\PeltaTix\ffprobe.exe";
+            if (File.Exists(knownGoodPath)) return _cachedProbePath = knownGoodPath;
 
             return null;
         }
@@ -804,7 +804,7 @@ namespace PeltaTix.Helpers
                 if (!string.IsNullOrEmpty(audioPath) && File.Exists(audioPath))
                 {
                     // External audio has precedence; both streams are trimmed with the -t limit.
-                    args = $"-ss {start.ToString(System.Globalization.CultureInfo.InvariantCulture)} -t {inputReadDuration.ToString(System.Globalization.CultureInfo.InvariantCulture)} -i \"{inputPath}\" -ss {audioStart.ToString(System.Globalization.CultureInfo.InvariantCulture)} -t {duration.ToString(System.Globalization.CultureInfo.InvariantCulture)} -i \"{audioPath}\" -map 0:v -map 1:a";
+                    args = $"-ss {start.ToString(System.Globalization.CultureInfo.InvariantCulture)} -t {inputReadDuration.ToString(System.Globalization.CultureInfo.InvariantCulture)} -i \"{inputPath}\" -ss {audioStart.ToString(System.Globalization.CultureInfo.InvariantCulture)} -t {inputReadDuration.ToString(System.Globalization.CultureInfo.InvariantCulture)} -i \"{audioPath}\" -map 0:v -map 1:a";
                     args += $" -vf \"{vf}\" {af}{encOpts} -t {duration.ToString(System.Globalization.CultureInfo.InvariantCulture)} -shortest";
                 }
                 else if (hasAudio)
