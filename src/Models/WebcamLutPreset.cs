@@ -250,7 +250,15 @@ public class WebcamLutPreset
             }
 
             // Rows beyond Size³ are dropped. Too few rows fails above.
-            var samples = values.Take(requiredCount).ToArray();
+            // Cube rows run with red fastest; reorder them so red is the outermost index.
+            var samples = new float[requiredCount];
+            for (var row = 0; row < requiredCount / 3; row++)
+            {
+                var target = (((row % size) * size + (row / size) % size) * size + row / (size * size)) * 3;
+                samples[target] = values[row * 3];
+                samples[target + 1] = values[row * 3 + 1];
+                samples[target + 2] = values[row * 3 + 2];
+            }
             preset = new WebcamLutPreset
             {
                 Name = Path.GetFileNameWithoutExtension(path),
