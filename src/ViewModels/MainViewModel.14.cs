@@ -28,8 +28,7 @@ namespace PeltaTix.ViewModels
         public async Task ApplyCaptureModeAsync(RecordingMode? targetMode = null)
         {
             // When no mode is passed, the current mode is applied again. The PickWindow branch
-            // checks the resolved value, but the region branch below reads CaptureMode.Value
-            // directly.
+            // and the region branch below both check the resolved value.
             targetMode = targetMode ?? CaptureMode.Value;
             if (targetMode == RecordingMode.PickWindow)
             {
@@ -106,7 +105,13 @@ namespace PeltaTix.ViewModels
                         mainWindow.Hide();
                     }
                     string logPath = Path.Combine(AppContext.BaseDirectory, "stream_telemetry.log");
-                    File.AppendAllText(logPath, $"[{DateTime.Now:HH:mm:ss.fff}] [Screenshot / Pre-Snap] Main workspace hidden, starting {delay}-second countdown...\n");
+                    try
+                    {
+                        File.AppendAllText(logPath, $"[{DateTime.Now:HH:mm:ss.fff}] [Screenshot / Pre-Snap] Main workspace hidden, starting {delay}-second countdown...\n");
+                    }
+                    catch
+                    {
+                    }
                     SnapshotCountdownWindow countdownWin = null;
                     string path = null;
                     try
@@ -159,9 +164,9 @@ namespace PeltaTix.ViewModels
                                     }
                                 });
                             }
-                            File.AppendAllText(logPath, $"[{DateTime.Now:HH:mm:ss.fff}] [Screenshot / Pre-Snap] Countdown complete, capturing screenshot...\n");
+                            try { File.AppendAllText(logPath, $"[{DateTime.Now:HH:mm:ss.fff}] [Screenshot / Pre-Snap] Countdown complete, capturing screenshot...\n"); } catch { }
                             path = await CaptureScreenshotAsync();
-                            File.AppendAllText(logPath, $"[{DateTime.Now:HH:mm:ss.fff}] [Screenshot / Post-Snap] Screenshot captured to path: {(path ?? "FAILED/NULL")}\n");
+                            try { File.AppendAllText(logPath, $"[{DateTime.Now:HH:mm:ss.fff}] [Screenshot / Post-Snap] Screenshot captured to path: {(path ?? "FAILED/NULL")}\n"); } catch { }
                             if (!string.IsNullOrEmpty(path))
                             {
                                 Application.Current.Dispatcher.Invoke(delegate
@@ -291,7 +296,7 @@ namespace PeltaTix.ViewModels
             }
             // The toolbar below is shown even when the region pick was cancelled. Only the border
             // window depends on a selection.
-            if (CaptureMode.Value == RecordingMode.PickRegion)
+            if (targetMode == RecordingMode.PickRegion)
             {
                 Rect selectedRegion = default(Rect);
                 bool selectionMade = false;
@@ -466,9 +471,9 @@ namespace PeltaTix.ViewModels
                 virtualSource.IsOnline = true;
                 virtualSource.IsActive = true;
             }
-            // Every mobile source gets this frame, so with several phones each mobile tile shows
-            // whichever device sent last.
-            foreach (CameraSourceModel mobile in MultiCameraSources.Where((CameraSourceModel c) => c.Type == CameraSourceType.Mobile))
+            // Only the mobile source that sent this frame gets it, so with several phones each
+            // mobile tile shows its own device.
+            foreach (CameraSourceModel mobile in MultiCameraSources.Where((CameraSourceModel c) => c.Type == CameraSourceType.Mobile && c == source))
             {
                 mobile.LiveFrame = frame;
                 mobile.IsOnline = true;
@@ -499,8 +504,12 @@ namespace PeltaTix.ViewModels
                     });
                 }
             }
-            StudioWebcamPreview = frame;
-            _webcamWindow?.SetLiveFrame(frame);
+            // Another phone's frame does not replace the preview of a primary phone.
+            if (source == PrimaryCamera || PrimaryCamera?.Type != CameraSourceType.Mobile)
+            {
+                StudioWebcamPreview = frame;
+                _webcamWindow?.SetLiveFrame(frame);
+            }
             int connectedPhones = MultiCameraSources.Count((CameraSourceModel c) => c.Type == CameraSourceType.Mobile && c.IsOnline);
             PhoneConnectionStatus = $"Connected: {connectedPhones} phone(s). Active: {SelectedCamera}";
             // HasConnectedPhone is announced by name so bindings re-read it after the flags above
