@@ -631,7 +631,7 @@ float currentPeak = 0f;
                 sample = (short)Math.Clamp((int)(sample * desktopVolume), short.MinValue, short.MaxValue);
                 e.Buffer[i] = (byte)(sample & 0xFF);
                 e.Buffer[i + 1] = (byte)((sample >> 8) & 0xFF);
-                float absVal = Math.Abs(sample) / 32768f;
+                float absVal = Math.Abs((int)sample) / 32768f;
                 if (absVal > currentPeak) currentPeak = absVal;
             }
         }
