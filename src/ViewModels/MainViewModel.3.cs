@@ -163,7 +163,7 @@ namespace PeltaTix.ViewModels
             {
                 // The old camera is unsubscribed before the new one is stored, so only one camera
                 // feeds PrimaryCamera_PropertyChanged. Assigning null only unsubscribes.
-                if (_primaryCamera != null)
+                if (_primaryCamera != null && _primaryCamera != value)
                 {
                     _primaryCamera.PropertyChanged -= PrimaryCamera_PropertyChanged;
                 }
