@@ -12,10 +12,12 @@ namespace PeltaTix.Views.Annotations
     public partial class AnnotationWindow : Window
     {
         /// <summary>
-        /// One undo step. Undo removes whichever of these members are set.
+        /// One undo step. Undo removes whichever of these members are set, or puts back an element
+        /// that the eraser removed.
         /// </summary>
         private class ActionInfo
         {
+            public bool Erased { get; set; }
             public Stroke? Stroke { get; set; }
             public UIElement? Element { get; set; }
             public UIElement? SecondaryElement { get; set; }
@@ -223,7 +225,7 @@ namespace PeltaTix.Views.Annotations
                         if (current is FrameworkElement fe && AnnotationCanvas.Children.Contains(fe))
                         {
                             AnnotationCanvas.Children.Remove(fe);
-                            _history.Push(new ActionInfo { Element = fe });
+                            _history.Push(new ActionInfo { Element = fe, Erased = true });
                             e.Handled = true;
                             break;
                         }
@@ -433,7 +435,12 @@ namespace PeltaTix.Views.Annotations
             if (lastAction.Stroke != null)
                 AnnotationCanvas.Strokes.Remove(lastAction.Stroke);
             if (lastAction.Element != null)
-                AnnotationCanvas.Children.Remove(lastAction.Element);
+            {
+                if (lastAction.Erased)
+                    AnnotationCanvas.Children.Add(lastAction.Element);
+                else
+                    AnnotationCanvas.Children.Remove(lastAction.Element);
+            }
             if (lastAction.SecondaryElement != null)
                 AnnotationCanvas.Children.Remove(lastAction.SecondaryElement);
         }
