@@ -17,6 +17,7 @@ public partial class MouseClickOverlay : Window
     private Color _currentColor = Colors.Yellow;
     private double _currentSize = 30.0;
     private MouseClickStyle _currentStyle;
+    private Action? _stopAnimations;
 
     [DllImport("user32.dll")]
     private static extern int GetWindowLong(IntPtr hWnd, int nIndex);
@@ -33,6 +34,7 @@ public partial class MouseClickOverlay : Window
         InitializeComponent();
         SourceInitialized += MouseClickOverlay_SourceInitialized;
         Loaded += MouseClickOverlay_Loaded;
+        Closed += (s, e) => { _stopAnimations?.Invoke(); _stopAnimations = null; };
         // Builds the marker once with the defaults, so a window shown without any setter still has
         // content. Every setter rebuilds it.
         UpdateStyle();
@@ -129,6 +131,8 @@ public partial class MouseClickOverlay : Window
     private void UpdateStyle()
     {
         // Each rebuild replaces the previous shapes instead of stacking them.
+        _stopAnimations?.Invoke();
+        _stopAnimations = null;
         ContainerGrid.Children.Clear();
         var brush = new SolidColorBrush(_currentColor);
         double size = _currentSize;
@@ -203,6 +207,7 @@ public partial class MouseClickOverlay : Window
                 // This RenderTransform is the RotateTransform set just above, and animating it
                 // spins the wedge around its center.
                 wedge.RenderTransform.BeginAnimation(RotateTransform.AngleProperty, sweepAnim);
+                _stopAnimations = () => wedge.RenderTransform.BeginAnimation(RotateTransform.AngleProperty, null);
                 break;
 
             case MouseClickStyle.GlowingOrb:
@@ -240,6 +245,12 @@ public partial class MouseClickOverlay : Window
                 scaleTrans.BeginAnimation(ScaleTransform.ScaleXProperty, pulseAnim);
                 scaleTrans.BeginAnimation(ScaleTransform.ScaleYProperty, pulseAnim);
                 ripple.BeginAnimation(UIElement.OpacityProperty, fadeAnim);
+                _stopAnimations = () =>
+                {
+                    scaleTrans.BeginAnimation(ScaleTransform.ScaleXProperty, null);
+                    scaleTrans.BeginAnimation(ScaleTransform.ScaleYProperty, null);
+                    ripple.BeginAnimation(UIElement.OpacityProperty, null);
+                };
                 break;
 
             case MouseClickStyle.NeonPulse:
