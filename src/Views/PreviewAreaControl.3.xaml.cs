@@ -387,6 +387,7 @@ namespace PeltaTix.Views
             // The full-screen play state is tracked apart from _isPlaying and reconciled with it
             // when the window closes.
             bool fsPlaying = _isPlaying;
+            if (_isPlaying) PausePlayback();
 
             // Progress timer
             var fsTimer = new DispatcherTimer
