@@ -754,7 +754,7 @@ public partial class PreviewAreaControl : UserControl
             // shader is not applied on top of them.
             EffectKind spKind = EffectEngine.Resolve(effectNameValue).Kind;
             shaderEffectApplied =
-                spKind is EffectKind.Blur or EffectKind.ZoomBlur or EffectKind.MotionBlur or EffectKind.Glow or EffectKind.Pixelate or EffectKind.Posterize or EffectKind.OilPainting;
+                spKind is EffectKind.Blur or EffectKind.ZoomBlur or EffectKind.MotionBlur or EffectKind.Glow or EffectKind.Pixelate or EffectKind.OilPainting;
         }
 
         // A pending transition blur also takes over the player effect.
