@@ -89,10 +89,13 @@ namespace PeltaTix.Views
                 // One line per plugin: Filename|FullPath|PluginType|names joined by commas. A '|'
                 // in any field or a ',' in a parameter name splits differently when read back.
                 var lines = _installedAudioPlugins.Select(p => $"{p.Filename}|{p.FullPath}|{p.PluginType}|{string.Join(",", p.ParameterNames)}");
-                // Write failures are swallowed; the in-memory list stays as it is.
+                // A write failure is reported in the status bar; the in-memory list stays as it is.
                 File.WriteAllLines(logPath, lines);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                SetStatusMessage($"Could not save installed plugin list: {ex.Message}");
+            }
         }
 
         /// <summary>
@@ -491,7 +494,7 @@ namespace PeltaTix.Views
             }
 
             // Automatically open and display the last active or first populated plugin in the Inspector
-            if (_activeEditingSlot == null || _activeEditingSlot.PluginName == "(None)")
+            if (_activeEditingSlot == null || _activeEditingSlot.PluginName == "(None)" || !slots.Contains(_activeEditingSlot))
             {
                 var firstActive = slots.FirstOrDefault(s => s.PluginName != "(None)");
                 if (firstActive != null)
@@ -559,7 +562,7 @@ namespace PeltaTix.Views
                 double minVal = 0;
                 double maxVal = 100;
                 // Ranges are chosen by case-sensitive substring and the first match wins:
-                // "Saturation Punch (%)" lands in -60..0 because "Saturation" is tested first,
+                // percentage names skip the -60..0 range, so "Saturation Punch (%)" keeps 0..100,
                 // "Low Cut Freq (Hz)" gets 20..12000, and a name matching nothing, such as "Phase
                 // Offset (ms)", keeps 0..100.
                 if (paramName.Contains("Gain") || paramName.Contains("Low Band") || paramName.Contains("Mid Band") || paramName.Contains("High Band"))
@@ -567,7 +570,7 @@ namespace PeltaTix.Views
                     minVal = -15;
                     maxVal = 15;
                 }
-                else if (paramName.Contains("Threshold") || paramName.Contains("Ceiling") || paramName.Contains("Saturation"))
+                else if ((paramName.Contains("Threshold") || paramName.Contains("Ceiling") || paramName.Contains("Saturation")) && !paramName.Contains("(%)"))
                 {
                     minVal = -60;
                     maxVal = 0;
@@ -595,8 +598,7 @@ namespace PeltaTix.Views
 
                 // Minimum and Maximum are assigned before Value so the value is coerced against
                 // this row's range, not the control's default one; a value outside the range still
-                // shows clamped, e.g. Stereo Width 120 sits at 100 and Ceiling Output 95 sits at
-                // 0.
+                // shows clamped, e.g. Stereo Width 120 sits at 100.
                 var slParam = new Slider
                 {
                     Minimum = minVal,
@@ -652,10 +654,15 @@ namespace PeltaTix.Views
         {
             if (_activeEditingSlot != null)
             {
-                // Only the native names in CreateDefaultSlot have defaults; any other name gets an
-                // empty parameter set, so for an installed plugin the inspector is left with no
-                // rows.
+                // Native names take the defaults from CreateDefaultSlot; an installed plugin gets
+                // each of its parameter names back at 50, as when it is picked.
                 var def = CreateDefaultSlot(_activeEditingSlot.SlotNumber, _activeEditingSlot.PluginName, _activeEditingSlot.PluginType);
+                var dynPlug = _installedAudioPlugins.FirstOrDefault(v => v.Filename.Equals(_activeEditingSlot.PluginName, StringComparison.OrdinalIgnoreCase));
+                if (dynPlug != null)
+                {
+                    def.Parameters.Clear();
+                    foreach (var pName in dynPlug.ParameterNames) def.Parameters[pName] = 50.0;
+                }
                 _activeEditingSlot.Parameters = def.Parameters;
                 InspectPluginSlot(_activeEditingSlot);
                 ApplyRackSoundChanges();
@@ -717,7 +724,6 @@ namespace PeltaTix.Views
             };
             _installedAudioPlugins.RemoveAll(p => p.FullPath.Equals(plugin.FullPath, StringComparison.OrdinalIgnoreCase));
             _installedAudioPlugins.Add(plugin);
-            SaveInstalledAudioPlugins();
 
             // Like a plug-in chosen from the picker, every parameter starts at 50.
             slot.PluginName = plugin.Filename;
@@ -729,6 +735,8 @@ namespace PeltaTix.Views
             ApplyRackSoundChanges();
             RenderPluginSlotsRack();
             SetStatusMessage($"Loaded {plugin.PluginType} plug-in '{plugin.Filename}' ({parameterNames.Count} parameters) into slot {slot.SlotNumber}.");
+            // Saved after the status line, so a write failure's notice is not overwritten.
+            SaveInstalledAudioPlugins();
         }
 
         /// <summary>
