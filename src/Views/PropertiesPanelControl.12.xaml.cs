@@ -21,6 +21,9 @@ public partial class PropertiesPanelControl : UserControl
 
     // ---- Animated Template Library Methods ----
 
+    // Template most recently clicked or double-clicked by the user.
+    private AnimatedTextTemplate _selectedAnimatedTemplate;
+
     private void RefreshTemplateCards()
     {
         if (TemplateCardsHost == null) return;
@@ -74,6 +77,7 @@ public partial class PropertiesPanelControl : UserControl
 
         if (sender is FrameworkElement fe && fe.DataContext is AnimatedTextTemplate tpl)
         {
+            _selectedAnimatedTemplate = tpl;
             // Preview in Program Monitor before drag
             var editor = FindParent<VideoEditorView>(this);
             editor?.PreviewArea?.ShowTextTemplateDemo(tpl);
@@ -201,6 +205,8 @@ public partial class PropertiesPanelControl : UserControl
 
     private void GraphicsTemplatesList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
+        if (e.OriginalSource is FrameworkElement fe && fe.DataContext is AnimatedTextTemplate tpl)
+            _selectedAnimatedTemplate = tpl;
         InsertSelectedTemplate();
     }
 
@@ -213,9 +219,12 @@ public partial class PropertiesPanelControl : UserControl
     {
         if (_filteredAnimatedTemplates != null && _filteredAnimatedTemplates.Count > 0)
         {
-            // This always inserts the first template in the current filtered list, not a
-            // user-selected item. Nothing happens when the filter matches nothing.
-            InsertAnimatedTemplate(_filteredAnimatedTemplates[0]);
+            // Inserts the user-selected template if it is in the current filtered list, otherwise
+            // the first one. Nothing happens when the filter matches nothing.
+            var tpl = _selectedAnimatedTemplate != null && _filteredAnimatedTemplates.Contains(_selectedAnimatedTemplate)
+                ? _selectedAnimatedTemplate
+                : _filteredAnimatedTemplates[0];
+            InsertAnimatedTemplate(tpl);
         }
     }
 }
