@@ -299,10 +299,11 @@ namespace PeltaTix.Views
             var timeline = editorView?.TimelineTool?.InnerTimelineControl;
             if (timeline == null) return;
 
-            // Only T1 clips with IsAnimatedText are picked up, so captions generated with the
-            // Static style, where IsAnimatedText is false, are not translated.
+            // T1 clips with IsAnimatedText are picked up, as are captions generated with the
+            // Static style, where IsAnimatedText is false; media dropped on T1 has a file path
+            // and is left out.
             var t1Clips = timeline.ClipsList
-                .Where(c => c.Track == "T1" && c.IsAnimatedText)
+                .Where(c => c.Track == "T1" && (c.IsAnimatedText || string.IsNullOrEmpty(c.FilePath)))
                 .OrderBy(c => c.StartSeconds)
                 .ToList();
 
