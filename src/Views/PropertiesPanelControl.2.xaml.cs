@@ -648,7 +648,6 @@ namespace PeltaTix.Views
                     // Only the exact string "Log" selects index 1. Null and any other value select
                     // index 0.
                     WheelModeCombo.SelectedIndex = (clip.WheelMode != null && clip.WheelMode == "Log") ? 1 : 0;
-                    _isUpdatingUI = false;
                 }
 
                 if (WheelIntensitySlider != null)
