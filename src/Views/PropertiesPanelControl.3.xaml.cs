@@ -490,10 +490,10 @@ namespace PeltaTix.Views
                 // inclusive. Otherwise audition starts at offset 0.
                 if (playhead >= _loadedClip.StartSeconds && playhead <= _loadedClip.StartSeconds + _loadedClip.DurationSeconds)
                 {
-                    // Playhead time into the clip, plus the source start, scaled by speed.
+                    // Playhead time into the clip, scaled by speed, plus the source start.
                     // Example: source start 2 s, clip start 10 s, playhead 13 s, speed 2.0 gives
-                    // (2 + 3) · 2 = 10.
-                    clipOffset = (_loadedClip.SourceStartSeconds + (playhead - _loadedClip.StartSeconds)) * _loadedClip.Speed;
+                    // 2 + 3 · 2 = 8.
+                    clipOffset = _loadedClip.SourceStartSeconds + (playhead - _loadedClip.StartSeconds) * _loadedClip.Speed;
                 }
             }
 
