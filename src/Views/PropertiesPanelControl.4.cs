@@ -334,25 +334,26 @@ namespace PeltaTix.Views
             SetStatusMessage($"Activating and rendering '{_loadedClip.AudioEffectName}' on timeline...");
 
             // Render the processed audio in the background
+            var renderClip = _loadedClip;
             try
             {
                 // Handler exceptions in an async void method would otherwise escape to the
                 // dispatcher. The try/catch keeps a render failure down to a status note.
-                string renderedPath = await PeltaTix.Helpers.AudioEffectsEngine.RenderProcessedAudioAsync(_loadedClip, null);
+                string renderedPath = await PeltaTix.Helpers.AudioEffectsEngine.RenderProcessedAudioAsync(renderClip, null);
                 // A null or empty path counts as "no render". Playback then falls back to live
                 // processing instead of reloading a file.
                 if (!string.IsNullOrEmpty(renderedPath))
                 {
                     // Reload the processed audio so playback uses the render
-                    editor?.ReloadProcessedAudio(_loadedClip);
+                    editor?.ReloadProcessedAudio(renderClip);
 
-                    SetStatusMessage($"Effect '{_loadedClip.AudioEffectName}' successfully activated and rendered on timeline!");
+                    SetStatusMessage($"Effect '{renderClip.AudioEffectName}' successfully activated and rendered on timeline!");
                 }
                 else
                 {
                     // Fallback: refresh live playback audio
                     editor?.UpdateLivePlaybackAudio();
-                    SetStatusMessage($"Effect '{_loadedClip.AudioEffectName}' activated on timeline.");
+                    SetStatusMessage($"Effect '{renderClip.AudioEffectName}' activated on timeline.");
                 }
             }
             catch (System.Exception ex)
