@@ -363,7 +363,13 @@ public partial class PropertiesPanelControl
             if (inType != null && outType != null)
             {
                 TxtActiveTransitionInfo.Text = $"In: {inType} ({_loadedClip.TransitionInDuration:F1}s) | Out: {outType} ({_loadedClip.TransitionOutDuration:F1}s)";
-                if (SliderTransitionDuration != null) SliderTransitionDuration.Value = _loadedClip.TransitionInDuration;
+                if (SliderTransitionDuration != null)
+                {
+                    bool wasUpdatingUI = _isUpdatingUI;
+                    _isUpdatingUI = true;
+                    try { SliderTransitionDuration.Value = _loadedClip.TransitionInDuration; }
+                    finally { _isUpdatingUI = wasUpdatingUI; }
+                }
                 if (TxtTransitionDurationValue != null) TxtTransitionDurationValue.Text = $"{_loadedClip.TransitionInDuration:F1}s";
             }
             else if (inType != null)
