@@ -94,9 +94,9 @@ public partial class SelectionWindow : Window
         {
             if (IsWindowPicker)
             {
-                // The fallback runs only while _hoveredWindow has a zero handle. MouseMove never
-                // resets it, so once any window has been hovered, a click picks the last one
-                // hovered.
+                // The fallback runs only while _hoveredWindow has a zero handle. MouseMove resets
+                // it when the cursor is over no window, so a click on an empty area takes the
+                // fallback.
                 if (_hoveredWindow.Handle != IntPtr.Zero)
                 {
                     SelectedWindowHandle = _hoveredWindow.Handle;
@@ -222,6 +222,7 @@ public partial class SelectionWindow : Window
 
             if (!found)
             {
+                _hoveredWindow = default;
                 SelectionBorder.Visibility = Visibility.Collapsed;
                 SizeBadge.Visibility = Visibility.Collapsed;
             }
