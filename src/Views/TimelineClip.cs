@@ -355,9 +355,9 @@ public class TimelineClip
         // MemberwiseClone shares every reference member. The lists below are replaced, but
         // VisualBorder, Background and Accent stay shared with the source clip.
         var clone = (TimelineClip)this.MemberwiseClone();
-        // The preview base map is not carried over. MemberwiseClone would otherwise leave both
-        // clips sharing one dictionary.
-        clone._keyframeBaseValues = null;
+        // The copy gets the rest values back and no preview base map is carried over.
+        // MemberwiseClone would otherwise leave both clips sharing one dictionary.
+        clone.RestoreKeyframeBaseValues();
         if (this.RecordedPeaks != null) clone.RecordedPeaks = new List<AudioPeak>(this.RecordedPeaks);
         if (this.Keyframes != null)
             clone.Keyframes = this.Keyframes.Select(k => new ClipKeyframe { TimeOffset = k.TimeOffset, Value = k.Value, Property = k.Property }).ToList();
