@@ -403,7 +403,7 @@ namespace PeltaTix.Views
                 double stripH = thumbsCanvas.ActualHeight > 0 ? thumbsCanvas.ActualHeight : thumbsCanvas.Height;
                 // Before layout ActualHeight is 0 and Height may be unset (NaN fails the > 0 test
                 // only for ActualHeight), so 36 px is the last fallback.
-                if (stripH <= 0) stripH = 36.0;
+                if (double.IsNaN(stripH) || stripH <= 0) stripH = 36.0;
                 PopulateThumbnailsGrid(combinedStrip, thumbsCanvas, clip, thumbCount, newClipPixelWidth, (int)stripH);
             }
             else
