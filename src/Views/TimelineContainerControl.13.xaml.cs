@@ -173,7 +173,7 @@ namespace PeltaTix.Views
                     }
                     else
                     {
-                        RedrawKeyframeDots(clip, (Grid?)((Border?)clip.VisualBorder)?.Parent, width, height, effectivePPS);
+                        hitPolyline.CaptureMouse();
                         e.Handled = true;
                     }
                 };
@@ -207,6 +207,7 @@ namespace PeltaTix.Views
                     if (isDraggingVolLine)
                     {
                         isDraggingVolLine = false;
+                        hitPolyline.ReleaseMouseCapture();
                         double dragDist = (_dragStartPoint - e.GetPosition(this)).Length;
 
                         // Under 4px of travel counts as a click. The volume may already have
@@ -383,6 +384,7 @@ namespace PeltaTix.Views
                 fadeInHandle.MouseLeftButtonDown += (sender, e) =>
                 {
                     isDraggingFadeIn = true;
+                    fadeInHandle.CaptureMouse();
                     _dragStartPoint = e.GetPosition(this);
                     _origFadeInDur = clip.FadeInDuration;
                     e.Handled = true;
@@ -407,6 +409,7 @@ namespace PeltaTix.Views
                     if (isDraggingFadeIn)
                     {
                         isDraggingFadeIn = false;
+                        fadeInHandle.ReleaseMouseCapture();
                         // During the drag only the duration and tooltip change. The shaded fill
                         // catches up on this full redraw.
                         RedrawKeyframeDots(clip, clipGrid, width, height, effectivePPS);
@@ -461,6 +464,7 @@ namespace PeltaTix.Views
                 fadeOutHandle.MouseLeftButtonDown += (sender, e) =>
                 {
                     isDraggingFadeOut = true;
+                    fadeOutHandle.CaptureMouse();
                     _dragStartPoint = e.GetPosition(this);
                     _origFadeOutDur = clip.FadeOutDuration;
                     e.Handled = true;
@@ -483,6 +487,7 @@ namespace PeltaTix.Views
                     if (isDraggingFadeOut)
                     {
                         isDraggingFadeOut = false;
+                        fadeOutHandle.ReleaseMouseCapture();
                         RedrawKeyframeDots(clip, clipGrid, width, height, effectivePPS);
                         ProjectDirty?.Invoke();
                         e.Handled = true;
@@ -825,6 +830,7 @@ namespace PeltaTix.Views
                         _dragStartPoint = e.GetPosition(this);
                         _origKfTime = kf.TimeOffset;
                         _origKfValue = kf.Value;
+                        dot.CaptureMouse();
                         e.Handled = true;
                     };
                     dot.MouseLeftButtonUp += (s, e) =>
@@ -832,6 +838,7 @@ namespace PeltaTix.Views
                         if (isDraggingKf)
                         {
                             isDraggingKf = false;
+                            dot.ReleaseMouseCapture();
                             double action = (_dragStartPoint - e.GetPosition(this)).Length;
                             if (action < 4.0)
                             {
@@ -917,6 +924,7 @@ namespace PeltaTix.Views
                         isDraggingKf = true;
                         _dragStartPoint = e.GetPosition(this);
                         _origKfTime = kf.TimeOffset;
+                        dot.CaptureMouse();
                         e.Handled = true;
                     };
                     dot.MouseLeftButtonUp += (s, e) =>
@@ -924,6 +932,7 @@ namespace PeltaTix.Views
                         if (isDraggingKf)
                         {
                             isDraggingKf = false;
+                            dot.ReleaseMouseCapture();
                             var action = (_dragStartPoint - e.GetPosition(this)).Length;
                             if (action < 4.0) OnTimelineClipMouseDown(clipGrid, e);
                             else
