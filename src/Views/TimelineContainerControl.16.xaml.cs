@@ -84,7 +84,9 @@ namespace PeltaTix.Views
                 cm.Items.Add(new System.Windows.Controls.MenuItem { Header = "⚌ Group", ToolTip = "Group clips to automatically move and transform together", Command = ApplicationCommands.NotACommand });
 
                 cm.Items.Add(new System.Windows.Controls.MenuItem { Header = "✕ Delete", ToolTip = "Remove the selected clip", Command = ApplicationCommands.Delete });
-                cm.Items.Add(new System.Windows.Controls.MenuItem { Header = "⌫ Ripple Delete", ToolTip = "Remove clip and shift subsequent clips backwards", Command = ApplicationCommands.Cut });
+                var miRipple = new System.Windows.Controls.MenuItem { Header = "⌫ Ripple Delete", ToolTip = "Remove clip and shift subsequent clips backwards" };
+                miRipple.Click += (_, _) => RippleDeleteSelectedClip();
+                cm.Items.Add(miRipple);
 
                 cm.Items.Add(new System.Windows.Controls.Separator());
                 cm.Items.Add(new System.Windows.Controls.MenuItem { Header = "✨ Text Motion", ToolTip = "Preset text animations", FontWeight = System.Windows.FontWeights.Bold });
@@ -124,12 +126,16 @@ namespace PeltaTix.Views
                 cm.Items.Add(new System.Windows.Controls.MenuItem { Header = "⚌ Group", ToolTip = "Group clips to automatically move and transform together", Command = ApplicationCommands.NotACommand });
 
                 cm.Items.Add(new System.Windows.Controls.MenuItem { Header = "✕ Delete", ToolTip = "Remove the selected clip", Command = ApplicationCommands.Delete });
-                cm.Items.Add(new System.Windows.Controls.MenuItem { Header = "⌫ Ripple Delete", ToolTip = "Remove clip and shift subsequent clips backwards", Command = ApplicationCommands.Cut });
+                var miRipple = new System.Windows.Controls.MenuItem { Header = "⌫ Ripple Delete", ToolTip = "Remove clip and shift subsequent clips backwards" };
+                miRipple.Click += (_, _) => RippleDeleteSelectedClip();
+                cm.Items.Add(miRipple);
 
                 cm.Items.Add(new System.Windows.Controls.Separator());
                 cm.Items.Add(new System.Windows.Controls.MenuItem { Header = "🎵 Audio Tools" });
 
-                cm.Items.Add(new System.Windows.Controls.MenuItem { Header = "✂ Extract Audio...", ToolTip = "Extract audio from clip to separate track", Command = ApplicationCommands.Cut });
+                var miExtract = new System.Windows.Controls.MenuItem { Header = "✂ Extract Audio...", ToolTip = "Extract audio from clip to separate track" };
+                miExtract.Click += (_, _) => ExtractAudioFromClip(clip);
+                cm.Items.Add(miExtract);
                 cm.Items.Add(new System.Windows.Controls.MenuItem { Header = "🔊 Volume...", ToolTip = "Open audio adjustments popup", Command = ApplicationCommands.Properties });
                 var itemPreset100 = new System.Windows.Controls.MenuItem { Header = "🔊 Set 100%", ToolTip = "Reset volume to 100%" };
                 itemPreset100.Click += (_, _) => SetClipVolume(clip, 100.0);
@@ -225,7 +231,7 @@ namespace PeltaTix.Views
                 itemEnhance.Click += (_, _) => ApplyAudioEffectPreset(clip, "Vocal Clarity", 0, 0);
                 cm.Items.Add(itemEnhance);
                 var itemDenoise = new System.Windows.Controls.MenuItem { Header = "🔊 Noise Suppression", ToolTip = "Low-pass filter + downward expander to remove background hiss/rumble" };
-                itemDenoise.Click += (_, _) => ApplyAudioEffectPreset(clip, "Noise Suppression", RulerHeight, 0);
+                itemDenoise.Click += (_, _) => ApplyAudioEffectPreset(clip, "Noise Suppression", 0, 0);
                 cm.Items.Add(itemDenoise);
                 var itemComp = new System.Windows.Controls.MenuItem { Header = "🔊 Compressor & Limiter", ToolTip = "Apply dynamic range compression and soft limiting" };
                 itemComp.Click += (_, _) => ApplyAudioEffectPreset(clip, "Compressor & Limiter", 0, 0);
