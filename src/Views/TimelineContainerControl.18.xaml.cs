@@ -174,6 +174,37 @@ public partial class TimelineContainerControl : UserControl, ITimelineAudioConte
                 e3.Handled = true;
             }
         };
+
+        rightHandle.MouseMove += (s3, e3) =>
+        {
+            if (isDraggingRight && e3.LeftButton == MouseButtonState.Pressed)
+            {
+                var pos = e3.GetPosition(clipBody ?? kfsCanvas);
+                double delta = (pos.X - rightDragStart.X) / effectivePPS;
+                double newDur = Math.Max(0.2, Math.Min(clip.DurationSeconds - clip.AudioEffectStartOffset, origRightDur + delta));
+                clip.AudioEffectDuration = newDur;
+                effBar.Width = Math.Max(32, newDur * effectivePPS);
+                e3.Handled = true;
+            }
+        };
+
+        rightHandle.MouseLeftButtonUp += (s3, e3) =>
+        {
+            if (isDraggingRight)
+            {
+                isDraggingRight = false;
+                rightHandle.ReleaseMouseCapture();
+                var view = FindParent<VideoEditorView>(this);
+                AudioEffectsEngine.RenderProcessedAudioAsync(clip, p =>
+                {
+                    Dispatcher.Invoke(() => { view?.ReloadProcessedAudio(clip); });
+                });
+                view?.FlushUndoState();
+                RedrawClips();
+                RaiseTimelineChanged();
+                e3.Handled = true;
+            }
+        };
     }
 
     /// <summary>
