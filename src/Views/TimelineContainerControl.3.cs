@@ -442,7 +442,7 @@ namespace PeltaTix.Views
         {
             if (target == null) return;
 
-            if (target.Clips.Count > 0)
+            if ((target == _activeTimeline ? _clips.Count : target.Clips.Count) > 0)
             {
                 var result = PXMessageBox.Show($"Are you sure you want to delete '{target.Name}'?", "Confirm Delete", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 if (result != MessageBoxResult.Yes) return;
