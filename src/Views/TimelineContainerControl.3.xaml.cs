@@ -328,14 +328,18 @@ namespace PeltaTix.Views
                         int peakIndex = 0;
                         float currentMax = 0f;
                         int sampleCount = 0;
+                        int leftover = 0;
                         while (true)
                         {
-                            int bytesRead = output.Read(byteBuffer, 0, byteBuffer.Length);
+                            int bytesRead = output.Read(byteBuffer, leftover, byteBuffer.Length - leftover);
                             if (bytesRead <= 0) break;
+                            bytesRead += leftover;
                             int samplesRead = bytesRead / 4;
                             // f32le bytes are copied straight into floats, which matches the
                             // in-memory float layout on little-endian machines.
                             Buffer.BlockCopy(byteBuffer, 0, sampleBuffer, 0, samplesRead * 4);
+                            leftover = bytesRead % 4;
+                            if (leftover > 0) Buffer.BlockCopy(byteBuffer, samplesRead * 4, byteBuffer, 0, leftover);
                             for (int i = 0; i < samplesRead; i++)
                             {
                                 float sample = Math.Abs(sampleBuffer[i]);
