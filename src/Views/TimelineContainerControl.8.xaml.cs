@@ -478,7 +478,7 @@ namespace PeltaTix.Views
 
             // Find the gap containing desiredStart
             var fit = gaps.FirstOrDefault(g => desiredStart >= g.Start - 0.5 && desiredStart <= g.End + 0.5);
-            if (fit.End < double.MaxValue)
+            if (gaps.Contains(fit) && fit.End < double.MaxValue)
             {
                 double gapWidth = Math.Max(0, fit.End - fit.Start);
                 // A clip up to 0.25 s longer than the gap is still squeezed in without shifting
@@ -494,16 +494,18 @@ namespace PeltaTix.Views
                 else
                 {
                     double shiftRight = duration - gapWidth;
+                    var moved = new System.Collections.Generic.HashSet<TimelineClip>();
                     foreach (var c in trackClips)
                     {
                         if (c.StartSeconds >= fit.End - 0.05)
                         {
-                            c.StartSeconds += shiftRight;
+                            if (moved.Add(c))
+                                c.StartSeconds += shiftRight;
                             if (!string.IsNullOrEmpty(c.GroupId))
                             {
                                 foreach (var other in _clips)
                                 {
-                                    if (other != c && other.GroupId == c.GroupId)
+                                    if (other != c && other.GroupId == c.GroupId && moved.Add(other))
                                         other.StartSeconds += shiftRight;
                                 }
                             }
