@@ -278,9 +278,9 @@ public partial class TimelineContainerControl : System.Windows.Controls.UserCont
             // so the volume becomes about 178%.
             double linearTarget = Math.Pow(10.0, targetDb / 20.0);
             double gainFactor = linearTarget / peak;
-            // The gain scales the current volume rather than 100%, so normalising again starts
-            // from whatever the last result was. The result is kept between 10% and 350%.
-            newVol = Math.Clamp(clip.Volume * gainFactor, 10.0, 350.0);
+            // The gain scales 100% rather than the current volume, so normalising again gives the
+            // same result. The result is kept between 10% and 350%.
+            newVol = Math.Clamp(100.0 * gainFactor, 10.0, 350.0);
         }
         else
         {
