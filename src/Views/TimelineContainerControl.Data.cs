@@ -102,7 +102,8 @@ namespace PeltaTix.Views
                             // visual row distance between same-type tracks.
                             siblingIndices.Sort((a, b) => a.GridRow.CompareTo(b.GridRow));
 
-                            int draggedIdx = siblingIndices.FindIndex(x => x.Name == clip.Track);
+                            string primaryStartTrack = _dragStartClipTracks.TryGetValue(clip, out var pst) ? pst : clip.Track;
+                            int draggedIdx = siblingIndices.FindIndex(x => x.Name == primaryStartTrack);
                             int targetIdx = siblingIndices.FindIndex(x => x.Name == targetTrack);
                             // The shift counts rows among same-type tracks only. For example,
                             // dragging from index 1 to index 3 gives a shift of 2, so a selected
