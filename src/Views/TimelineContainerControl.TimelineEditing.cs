@@ -370,7 +370,7 @@ public partial class TimelineContainerControl : UserControl, ITimelineAudioConte
             double leftDur = freezeTime - clipStart;
             double rightDur = oldClipEnd - freezeTime;
             
-            double oldSourceOffset = (freezeTime - clipStart) * targetClip.Speed;
+            double oldSourceOffset = targetClip.SourceStartSeconds + (freezeTime - clipStart) * targetClip.Speed;
             // A clip that is already a freeze frame passes on its held frame, so freezing it again
             // holds the same image.
             double exactFreezeTime = targetClip.IsFreezeFrame ? targetClip.FreezeFrameTime : oldSourceOffset;
