@@ -407,7 +407,7 @@ else
                         // compete for the mouse.
                         _isDraggingScrubber = false;
                         _isRazorDrawing = true;
-                        _razorDrawTrackY = Canvas.GetTop(clipBody);
+                        _razorDrawTrackY = p.Y - e.GetPosition(clipBody).Y;
                         _razorDrawStartX = p.X;
                         _razorDrawCurrentX = p.X;
                         if (clipBody != null)
@@ -422,7 +422,7 @@ else
                         if (timelineCan != null)
                         {
                             Canvas.SetLeft(_razorLassoRect, p.X);
-                            Canvas.SetTop(_razorLassoRect, Canvas.GetTop(clipBody));
+                            Canvas.SetTop(_razorLassoRect, _razorDrawTrackY);
                         }
                         e.Handled = true;
                     }
