@@ -484,16 +484,19 @@ namespace PeltaTix.Views
             InitializeClipGestures();
             Loaded += OnLoaded;
             Unloaded += OnUnloaded;
+            var weakSelf = new WeakReference<TimelineContainerControl>(this);
             PeltaTix.ViewModels.MainViewModel.ThemeChanged += theme =>
             {
+                if (!weakSelf.TryGetTarget(out var self)) return;
                 // Queued on this control's dispatcher, so the ruler is redrawn on its UI thread
                 // whichever thread raised the event.
-                Dispatcher.InvokeAsync(() =>
+                self.Dispatcher.InvokeAsync(() =>
                 {
                     // Marked dirty before drawing so the ruler is treated as needing a rebuild for
                     // the new theme.
-                    _rulerVisualDirty = true;
-                    DrawRuler();
+                    self._rulerVisualDirty = true;
+                    if (self.IsLoaded)
+                        self.DrawRuler();
                 });
             };
         }
