@@ -121,7 +121,7 @@ namespace PeltaTix.Views
             if (c.Contains("wipe right")) return _byName.TryGetValue("Wipe Right", out var wr) ? wr : null;
             if (c.Contains("wipe up")) return _byName.TryGetValue("Wipe Up", out var wu) ? wu : null;
             if (c.Contains("wipe down")) return _byName.TryGetValue("Wipe Down", out var wd) ? wd : null;
-            if (c.Contains("clock") || c.Contains("radial")) return _byName.TryGetValue("Radial Clock", out var rc) ? rc : null;
+            if ((c.Contains("clock") && !c.Contains("spin") && !c.Contains("counter")) || c.Contains("radial")) return _byName.TryGetValue("Radial Clock", out var rc) ? rc : null;
             if (c.Contains("blinds")) return _byName.TryGetValue("Blinds Horiz", out var bl) ? bl : null;
             // Must stay above the iris/circle rule below, which would send "iris close" to Circle
             // Open.

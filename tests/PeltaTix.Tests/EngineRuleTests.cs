@@ -21,6 +21,8 @@ namespace PeltaTix.Tests
             Assert.Equal("slideleft", slide.XfadeName);
 
             Assert.Equal(-360, TransitionEngine.Resolve("counter spin xyz").Rotation);
+            Assert.Equal(-360, TransitionEngine.Resolve("counter clockwise spin").Rotation);
+            Assert.Equal(360, TransitionEngine.Resolve("clockwise spin").Rotation);
             Assert.True(TransitionEngine.Resolve("qqq").IsFallback);
         }
 
