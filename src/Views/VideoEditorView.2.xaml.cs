@@ -92,7 +92,9 @@ namespace PeltaTix.Views
                 // MakeRelativeUri percent-escapes the result. With base "C:\Proj" and path
                 // "C:\Proj\media\a b.mp4", it gives "media/a%20b.mp4", and unescaping plus the
                 // separator swap below turns that into "media\a b.mp4".
-                string relPath = Uri.UnescapeDataString(baseUri.MakeRelativeUri(fileUri).ToString());
+                Uri relUri = baseUri.MakeRelativeUri(fileUri);
+                if (relUri.IsAbsoluteUri) return path;
+                string relPath = Uri.UnescapeDataString(relUri.ToString());
                 relPath = relPath.Replace(System.IO.Path.AltDirectorySeparatorChar, System.IO.Path.DirectorySeparatorChar);
                 // An empty relative result falls back to the bare file name, so a stored path is
                 // never empty.
