@@ -399,8 +399,12 @@ namespace PeltaTix.Views
             if (clip.Track.StartsWith("A") && _audioPlayerPool.TryGetValue(clip.Track, out var player))
             {
                 // Muting needs a timeline; without one, the clip is not muted on this path.
-                bool muted = innerTimelineCheck != null && (innerTimelineCheck.IsTrackMuted(clip.Track) || !clip.IsEnabled);
-                double volume = (clip.Volume / 100.0);
+                bool muted = innerTimelineCheck != null && (innerTimelineCheck.MasterMuted || innerTimelineCheck.IsTrackMuted(clip.Track) || !clip.IsEnabled || clip.IsMuted || (innerTimelineCheck.HasAnySoloTrack() && !innerTimelineCheck.IsTrackSolo(clip.Track)));
+                double volume = ((clip.Keyframes != null && clip.Keyframes.Any(k => k.Property == "Volume")
+                        ? clip.GetInterpolatedValue(currentSec - clip.StartSeconds, "Volume", clip.Volume)
+                        : clip.Volume) / 100.0)
+                    * (innerTimelineCheck != null ? Math.Pow(10.0, innerTimelineCheck.GetTrackVolume(clip.Track) / 20.0) * Math.Pow(10.0, innerTimelineCheck.MasterVolumeDb / 20.0) : 1.0)
+                    * (PreviewArea?.MasterVolumeFactor ?? 1.0);
                 double fadeFactor = 1.0;
                 double localTime = currentSec - clip.StartSeconds;
                 double remainingTime = (clip.StartSeconds + clip.DurationSeconds) - currentSec;
@@ -410,14 +414,19 @@ namespace PeltaTix.Views
                 if (clip.FadeOutDuration > 0 && remainingTime < clip.FadeOutDuration)
                     fadeFactor *= Math.Max(0.0, Math.Min(1.0, remainingTime / clip.FadeOutDuration));
                     
-                player.Volume = muted ? 0.0 : volume * fadeFactor;
+                player.Volume = muted ? 0.0 : Math.Clamp(volume * fadeFactor, 0.0, 1.0);
                 player.SpeedRatio = clip.Speed;
             }
             // Mute volume & muted clips on video portions of MediaElement
             else if (clip.Track.StartsWith("V") && PreviewArea != null)
             {
-                bool muted = innerTimelineCheck != null && (innerTimelineCheck.IsTrackMuted(clip.Track) || !clip.IsEnabled);
-                double volume = (clip.Volume / 100.0);
+                bool muted = (innerTimelineCheck != null && (innerTimelineCheck.MasterMuted || innerTimelineCheck.IsTrackMuted(clip.Track) || !clip.IsEnabled || (innerTimelineCheck.HasAnySoloTrack() && !innerTimelineCheck.IsTrackSolo(clip.Track))))
+                    || (Helpers.AudioEffectsEngine.HasActiveAudioEffects(clip) && File.Exists(Helpers.AudioEffectsEngine.GetProcessedAudioPath(clip)));
+                double volume = ((clip.Keyframes != null && clip.Keyframes.Any(k => k.Property == "Volume")
+                        ? clip.GetInterpolatedValue(currentSec - clip.StartSeconds, "Volume", clip.Volume)
+                        : clip.Volume) / 100.0)
+                    * (innerTimelineCheck != null ? Math.Pow(10.0, innerTimelineCheck.GetTrackVolume(clip.Track) / 20.0) * Math.Pow(10.0, innerTimelineCheck.MasterVolumeDb / 20.0) : 1.0)
+                    * PreviewArea.MasterVolumeFactor;
                 double fadeFactor = 1.0;
                 double localTime = currentSec - clip.StartSeconds;
                 double remainingTime = (clip.StartSeconds + clip.DurationSeconds) - currentSec;
@@ -431,13 +440,13 @@ namespace PeltaTix.Views
                 var trackMedia = PreviewArea.GetTrackPlayer(clip.Track);
                 if (trackMedia != null)
                 {
-                    trackMedia.Volume = muted ? 0.0 : volume * fadeFactor;
+                    trackMedia.Volume = muted ? 0.0 : Math.Clamp(volume * fadeFactor, 0.0, 1.0);
                 }
                 
                 // Also adjust the main preview player
                 if (PreviewArea.Player != null)
                 {
-                    PreviewArea.Player.Volume = muted ? 0.0 : volume * fadeFactor;
+                    PreviewArea.Player.Volume = muted ? 0.0 : Math.Clamp(volume * fadeFactor, 0.0, 1.0);
                 }
 
                 // Apply video speed to matching MediaElements
