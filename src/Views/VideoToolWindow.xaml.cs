@@ -140,6 +140,7 @@ public partial class VideoToolWindow : Window
                 onDone?.Invoke();
             }
         };
+        Closed += (s, e) => timer.Stop();
         timer.Start();
     }
 
