@@ -1181,9 +1181,9 @@ public partial class WatermarkOverlay : Window
                 }
                 else if (lowerPart == "[/SIZE]")
                 {
-                    // This resets to the configured size itself, not to the 20 fallback used at
-                    // the start.
-                    currentFontSize = config.TickerFontSize;
+                    // This resets to the configured size, with the same 20 fallback used at the
+                    // start.
+                    currentFontSize = config.TickerFontSize > 0 ? config.TickerFontSize : 20;
                     continue;
                 }
                 else if (lowerPart.StartsWith("[FONT:"))
