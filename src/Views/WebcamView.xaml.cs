@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.ComponentModel;
 using PeltaTix.ViewModels;
 
 namespace PeltaTix.Views
@@ -8,6 +9,7 @@ namespace PeltaTix.Views
     public partial class WebcamView : System.Windows.Controls.UserControl
     {
         private Action<string>? _themeChangedHandler;
+        private PropertyChangedEventHandler? _vmPropertyChangedHandler;
 
         public WebcamView()
         {
@@ -30,13 +32,31 @@ namespace PeltaTix.Views
             Unloaded += (s, e) =>
             {
                 if (_themeChangedHandler != null) MainViewModel.ThemeChanged -= _themeChangedHandler;
+                if (DataContext is MainViewModel vm) vm.PropertyChanged -= _vmPropertyChangedHandler;
+            };
+
+            // Subscribe again when the view is loaded after an unload
+            Loaded += (s, e) =>
+            {
+                if (_themeChangedHandler != null)
+                {
+                    MainViewModel.ThemeChanged -= _themeChangedHandler;
+                    MainViewModel.ThemeChanged += _themeChangedHandler;
+                }
+                if (DataContext is MainViewModel vm)
+                {
+                    vm.PropertyChanged -= _vmPropertyChangedHandler;
+                    vm.PropertyChanged += _vmPropertyChangedHandler;
+                }
             };
             
             DataContextChanged += (s, e) =>
             {
+                if (e.OldValue is MainViewModel oldVm) oldVm.PropertyChanged -= _vmPropertyChangedHandler;
                 if (DataContext is MainViewModel vm)
                 {
-                    vm.PropertyChanged += (sender, args) =>
+                    vm.PropertyChanged -= _vmPropertyChangedHandler;
+                    vm.PropertyChanged += _vmPropertyChangedHandler ??= (sender, args) =>
                     {
                         if (args.PropertyName == nameof(MainViewModel.SelectedFrameType) || 
                             args.PropertyName == nameof(MainViewModel.CustomFramePath) ||
