@@ -151,22 +151,23 @@ namespace PeltaTix.Views
             ClipPropertyChanged?.Invoke(this, _loadedClip);
             SetStatusMessage($"Processing '{_loadedClip.AudioEffectName}' audio effect for '{_loadedClip.Name}'...");
 
+            var renderClip = _loadedClip;
             try
             {
                 // An empty or null path means no processed file. Live playback is refreshed
                 // instead.
-                string processedPath = await AudioEffectsEngine.RenderProcessedAudioAsync(_loadedClip, null);
+                string processedPath = await AudioEffectsEngine.RenderProcessedAudioAsync(renderClip, null);
                 if (!string.IsNullOrEmpty(processedPath))
                 {
                     // Immediately reload processed audio cache to active player
-                    view?.ReloadProcessedAudio(_loadedClip);
-                    SetStatusMessage($"Applied '{_loadedClip.AudioEffectName}' to '{_loadedClip.Name}'. Sound is ready in player!");
+                    view?.ReloadProcessedAudio(renderClip);
+                    SetStatusMessage($"Applied '{renderClip.AudioEffectName}' to '{renderClip.Name}'. Sound is ready in player!");
                 }
                 else
                 {
                     // No processed file was produced; refresh live playback instead
                     view?.UpdateLivePlaybackAudio();
-                    SetStatusMessage($"Applied '{_loadedClip.AudioEffectName}' to '{_loadedClip.Name}'.");
+                    SetStatusMessage($"Applied '{renderClip.AudioEffectName}' to '{renderClip.Name}'.");
                 }
             }
             catch (Exception ex)
@@ -189,10 +190,11 @@ namespace PeltaTix.Views
             SyncEffectParamsToClip(_loadedClip);
             SetStatusMessage("Auditioning '" + _loadedClip.AudioEffectName + "' effect...");
 
+            var auditionClip = _loadedClip;
             try
             {
-                await AudioEffectsEngine.AuditionClipAsync(_loadedClip, 0d, null);
-                SetStatusMessage("Playing audition snippet for '" + _loadedClip.AudioEffectName + "'...");
+                await AudioEffectsEngine.AuditionClipAsync(auditionClip, 0d, null);
+                SetStatusMessage("Playing audition snippet for '" + auditionClip.AudioEffectName + "'...");
             }
             catch (Exception ex)
             {
