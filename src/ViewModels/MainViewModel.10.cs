@@ -555,11 +555,13 @@ namespace PeltaTix.ViewModels
             }
 
             // This catches Rect.Empty and a default zero rectangle, for example when no mode flag
-            // matched. It falls back to the primary screen size in DIPs. A rectangle with only one
+            // matched. It falls back to the primary screen size in pixels. A rectangle with only one
             // non-positive side is passed on as it is.
             if (config.Rect.IsEmpty || (config.Rect.Width <= 0 && config.Rect.Height <= 0))
             {
-                config.Rect = new Rect(0, 0, SystemParameters.PrimaryScreenWidth, SystemParameters.PrimaryScreenHeight);
+                config.Rect = new Rect(0, 0,
+                    System.Windows.Forms.Screen.PrimaryScreen?.Bounds.Width ?? (int)SystemParameters.PrimaryScreenWidth,
+                    System.Windows.Forms.Screen.PrimaryScreen?.Bounds.Height ?? (int)SystemParameters.PrimaryScreenHeight);
             }
 
             return config;
