@@ -14,14 +14,14 @@ namespace PeltaTix.Views
 {
     public partial class TimelineContainerControl : UserControl, ITimelineAudioContext
     {
-        // P6 Fix: Semáforo para limitar la extracción a máximo 2 archivos simultáneos (evitar picos de RAM)
+        // Semáforo para limitar la extracción a máximo 2 archivos simultáneos (evitar picos de RAM)
         private static readonly SemaphoreSlim _peakExtractionSemaphore = new SemaphoreSlim(2, 2);
 
-        // P6 Fix: Estáticos compartidos entre TODAS las instancias de Timeline para evitar re-extracción de waveforms
+        // Estáticos compartidos entre TODAS las instancias de Timeline para evitar re-extracción de waveforms
         private static readonly ConcurrentDictionary<string, List<AudioPeak>> _audioPeaksCache = new ConcurrentDictionary<string, List<AudioPeak>>();
         private static readonly ConcurrentDictionary<string, Task<List<AudioPeak>>> _extractingPeaksTasks = new ConcurrentDictionary<string, Task<List<AudioPeak>>>();
 
-        // P6 Fix: Brushes congelados estáticamente (creados una sola vez)
+        // Brushes congelados estáticamente (creados una sola vez)
         private static readonly SolidColorBrush WaveformBarBrush = CreateFrozenSolidBrush(Color.FromArgb(250, 255, 255, 255));
         private static readonly SolidColorBrush WaveformFillBrush = CreateFrozenSolidBrush(Color.FromArgb(46, 255, 255, 255));
         private static readonly SolidColorBrush WaveformBaselineBrush = CreateFrozenSolidBrush(Color.FromArgb(56, 255, 255, 255));
