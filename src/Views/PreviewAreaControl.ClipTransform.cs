@@ -782,12 +782,12 @@ namespace PeltaTix.Views
 
                 var timeline = editorView.TimelineTool?.InnerTimelineControl;
                 // Without a timeline the overlay is rendered at the clip's start time.
-                double plpos = timeline?.PlayheadSeconds ?? _selectedClipForTransform.StartSeconds;
+                double playheadSeconds = timeline?.PlayheadSeconds ?? _selectedClipForTransform.StartSeconds;
 
                 if (_selectedClipForTransform.Track.StartsWith("T") || _selectedClipForTransform.IsAnimatedText)
                 {
                     // Reposition live WPF UIElement texts directly in real-time!
-                    SetTextOverlay(_selectedClipForTransform, plpos);
+                    SetTextOverlay(_selectedClipForTransform, playheadSeconds);
 
                     // Properties slider panels
                     editorView.PropertiesPanel?.SyncTextPosition(_selectedClipForTransform.TextPositionX, _selectedClipForTransform.TextPositionY);
@@ -796,7 +796,7 @@ namespace PeltaTix.Views
                 else
                 {
                     // Ensure the underlying player/image filters and sizes are updated
-                    ApplyClipFilters(_selectedClipForTransform, plpos);
+                    ApplyClipFilters(_selectedClipForTransform, playheadSeconds);
                     string track = _selectedClipForTransform.Track;
                     bool isImage = PeltaTix.Helpers.SupportedVideoFormats.IsImageFile(_selectedClipForTransform.FilePath);
 

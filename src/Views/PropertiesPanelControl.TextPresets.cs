@@ -78,9 +78,9 @@ namespace PeltaTix.Views
                 // Only the light theme needs a pass here. In dark mode the card brushes are used
                 // as they were built above. Doing it now means the first display already matches
                 // the theme without waiting for RefreshTextPresets.
-                foreach (var dna in _allTextPresets)
+                foreach (var preset in _allTextPresets)
                 {
-                    dna.UpdateTheme(true);
+                    preset.UpdateTheme(true);
                 }
             }
 
@@ -108,13 +108,13 @@ namespace PeltaTix.Views
 
             // The theme is read once, so every card in one pass gets the same theme.
             bool isLight = IsLightModeGlobal();
-            foreach (var dna in _allTextPresets)
+            foreach (var preset in _allTextPresets)
             {
                 // This is also called with false, so switching from light back to dark depends on
                 // UpdateTheme restoring the dark values, not only applying light ones. The
                 // existing items are updated in place, and the host's ItemsSource is not
                 // reassigned.
-                dna.UpdateTheme(isLight);
+                preset.UpdateTheme(isLight);
             }
         }
 

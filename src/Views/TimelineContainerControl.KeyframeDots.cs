@@ -29,9 +29,9 @@ namespace PeltaTix.Views
             {
                 // Reuse depends on this exact Tag string. If it changes here or at creation, every
                 // redraw adds a new canvas on top of the old ones.
-                if (clipGrid.Children[i] is Canvas cnvs && cnvs.Tag as string == "KeyframesCanvas")
+                if (clipGrid.Children[i] is Canvas canvas && canvas.Tag as string == "KeyframesCanvas")
                 {
-                    kfsCanvas = cnvs;
+                    kfsCanvas = canvas;
                     break;
                 }
             }
@@ -768,8 +768,8 @@ namespace PeltaTix.Views
                 double x = kf.TimeOffset * effectivePPS;
                 // Values above 200 draw at chartTop and negatives at chartBottom. The stored value
                 // itself is not changed.
-                double valPha = Math.Clamp(kf.Value / 200.0, 0, 1);
-                double yPos = chartBottom - (valPha * availH);
+                double normalizedValue = Math.Clamp(kf.Value / 200.0, 0, 1);
+                double yPos = chartBottom - (normalizedValue * availH);
 
                 // Keyframes outside the visible width get no marker but stay in clip.Keyframes.
                 if (x >= 0 && x <= width)

@@ -100,7 +100,7 @@ namespace PeltaTix.Views
                     // Columns at or below 0.002 are dropped, leaving only the baseline there.
                     if (columnPeak > 0.002f)
                     {
-                        double volatMultiplier = volumeRatio;
+                        double volumeMultiplier = volumeRatio;
                         if (clip != null)
                         {
                             // Keyframes and fades run on clip time, so x / pps is used without the
@@ -108,16 +108,16 @@ namespace PeltaTix.Views
                             double clipTimeSec = x / pps;
                             // Volume keyframes replace the clip's volume ratio entirely. Fades
                             // multiply on top of whichever value applies.
-                            if (clip.Keyframes != null && clip.Keyframes.Any(k => k.Property == "Volume")) volatMultiplier = Math.Max(0, clip.GetInterpolatedValue(clipTimeSec, "Volume", clip.Volume) / 100.0);
+                            if (clip.Keyframes != null && clip.Keyframes.Any(k => k.Property == "Volume")) volumeMultiplier = Math.Max(0, clip.GetInterpolatedValue(clipTimeSec, "Volume", clip.Volume) / 100.0);
                             // Linear ramp, and fades of 0.01 s or less are ignored. Example: a 2 s
                             // fade-in at 0.5 s scales by 0.25.
-                            if (clip.FadeInDuration > 0.01 && clipTimeSec < clip.FadeInDuration) volatMultiplier *= Math.Clamp(clipTimeSec / clip.FadeInDuration, 0.0, 1.0);
+                            if (clip.FadeInDuration > 0.01 && clipTimeSec < clip.FadeInDuration) volumeMultiplier *= Math.Clamp(clipTimeSec / clip.FadeInDuration, 0.0, 1.0);
                             double timeRemaining = clip.DurationSeconds - clipTimeSec;
-                            if (clip.FadeOutDuration > 0.01 && timeRemaining < clip.FadeOutDuration) volatMultiplier *= Math.Clamp(timeRemaining / clip.FadeOutDuration, 0.0, 1.0);
+                            if (clip.FadeOutDuration > 0.01 && timeRemaining < clip.FadeOutDuration) volumeMultiplier *= Math.Clamp(timeRemaining / clip.FadeOutDuration, 0.0, 1.0);
                         }
                         // Scaled against the loudest peak in the whole list, not just the visible
                         // part, so bar heights don't change while scrolling.
-                        double amplitude = (columnPeak / maxPeakValue) * (height * 0.90 * volatMultiplier);
+                        double amplitude = (columnPeak / maxPeakValue) * (height * 0.90 * volumeMultiplier);
                         if (amplitude >= 0.8)
                         {
                             barDrawData.Add((x, centerY - amplitude, centerY + amplitude));
@@ -143,16 +143,16 @@ namespace PeltaTix.Views
                     // the first peak past the range. There is 2 px of tolerance on each side.
                     if (xPos < drawMinX - 2.0) continue;
                     if (xPos > drawMaxX + 2.0) break;
-                    double volatMultiplier = volumeRatio;
+                    double volumeMultiplier = volumeRatio;
                     if (clip != null)
                     {
                         double clipTimeSec = timeInClip;
-                        if (clip.Keyframes != null && clip.Keyframes.Any(k => k.Property == "Volume")) volatMultiplier = Math.Max(0, clip.GetInterpolatedValue(clipTimeSec, "Volume", clip.Volume) / 100.0);
-                        if (clip.FadeInDuration > 0.01 && clipTimeSec < clip.FadeInDuration) volatMultiplier *= Math.Clamp(clipTimeSec / clip.FadeInDuration, 0.0, 1.0);
+                        if (clip.Keyframes != null && clip.Keyframes.Any(k => k.Property == "Volume")) volumeMultiplier = Math.Max(0, clip.GetInterpolatedValue(clipTimeSec, "Volume", clip.Volume) / 100.0);
+                        if (clip.FadeInDuration > 0.01 && clipTimeSec < clip.FadeInDuration) volumeMultiplier *= Math.Clamp(clipTimeSec / clip.FadeInDuration, 0.0, 1.0);
                         double timeRemaining = clip.DurationSeconds - clipTimeSec;
-                        if (clip.FadeOutDuration > 0.01 && timeRemaining < clip.FadeOutDuration) volatMultiplier *= Math.Clamp(timeRemaining / clip.FadeOutDuration, 0.0, 1.0);
+                        if (clip.FadeOutDuration > 0.01 && timeRemaining < clip.FadeOutDuration) volumeMultiplier *= Math.Clamp(timeRemaining / clip.FadeOutDuration, 0.0, 1.0);
                     }
-                    double scaledAmp = (p.Value / maxPeakValue) * (height * 0.90 * volatMultiplier);
+                    double scaledAmp = (p.Value / maxPeakValue) * (height * 0.90 * volumeMultiplier);
                     // Unlike column mode, quiet peaks are kept as 0.5 px stubs, so every peak
                     // still leaves a mark.
                     if (p.Value <= 0.002f || scaledAmp < 0.8) scaledAmp = 0.5;
