@@ -275,7 +275,7 @@ namespace PeltaTix.Views
             // For example, a 1000px viewport, 100s of content and 50 px/s at 1x give a zoom of
             // 0.2. The result is clamped to the range from the minimum zoom to 8.
             double requiredZoom = viewportW / (maxSec * _pixelsPerSecond);
-            requiredZoom = Math.Max(GetMinimumZoomLevel(), Math.Min(8.0, requiredZoom));
+            requiredZoom = Math.Max(GetMinimumZoomLevel(), Math.Min(MaxZoomLevel, requiredZoom));
 
             SetZoomLevel(requiredZoom, 0, 0);
             MainScrollViewer.ScrollToHorizontalOffset(0);
@@ -704,7 +704,7 @@ namespace PeltaTix.Views
 
         public void SetZoomLevel(double requestedZoom, double? anchorSeconds = null, double? anchorViewportPixel = null)
         {
-            double coercedZoom = Math.Max(GetMinimumZoomLevel(), Math.Min(8.0, requestedZoom));
+            double coercedZoom = Math.Max(GetMinimumZoomLevel(), Math.Min(MaxZoomLevel, requestedZoom));
             double previousZoom = _zoomLevel;
             // When the zoom is effectively unchanged, the slider bounds are still refreshed,
             // because the minimum zoom may have moved.
@@ -770,12 +770,12 @@ namespace PeltaTix.Views
             // assignments can raise the slider's ValueChanged.
             _isUpdatingZoomSlider = true;
             Zoom.Minimum = minZoom;
-            Zoom.Maximum = 8.0;
+            Zoom.Maximum = MaxZoomLevel;
             if (coerceCurrentZoom && _zoomLevel < minZoom)
             {
                 _zoomLevel = minZoom;
             }
-            Zoom.Value = Math.Max(minZoom, Math.Min(8.0, _zoomLevel));
+            Zoom.Value = Math.Max(minZoom, Math.Min(MaxZoomLevel, _zoomLevel));
             _isUpdatingZoomSlider = false;
         }
 
