@@ -443,8 +443,8 @@ namespace PeltaTix.Views
                         var bi = new BitmapImage();
                         bi.BeginInit();
                         bi.UriSource = new Uri(clip.FilePath);
-                        // The image is decoded at track height, but never below RulerHeight.
-                        bi.DecodePixelHeight = (int)Math.Max(RulerHeight, height);
+                        // The image is decoded at track height, but never below 20 px.
+                        bi.DecodePixelHeight = (int)Math.Max(20, height);
                         bi.CreateOptions = BitmapCreateOptions.PreservePixelFormat;
                         // OnLoad reads the whole file during EndInit, so the file is not held
                         // open. Freeze makes the bitmap immutable so one instance can be shared by

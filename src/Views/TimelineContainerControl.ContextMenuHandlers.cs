@@ -182,7 +182,7 @@ namespace PeltaTix.Views
                     // back to 100, not to the level it had before muting. The clip is also enabled
                     // again, so unmuting resumes a paused clip. Any higher volume drops straight
                     // to 0 and leaves IsEnabled as it is.
-                    if (clip.Volume <= AbsoluteMinZoomLevel)
+                    if (clip.Volume <= 0.001)
                     {
                         SetClipVolume(clip, 100.0);
                         clip.IsEnabled = true;

@@ -534,7 +534,7 @@ namespace PeltaTix.Views
                     // Visual resize grips
                     var leftHandle = new Border
                     {
-                        Background = new SolidColorBrush(Color.FromArgb((byte)VideoThumbFrameWidth, 255, 255, 255)),
+                        Background = new SolidColorBrush(Color.FromArgb(120, 255, 255, 255)),
                         Cursor = Cursors.SizeWE,
                         CornerRadius = new CornerRadius(2, 0, 0, 2),
                         ToolTip = "Drag to adjust Effect Start Offset"
@@ -562,7 +562,7 @@ namespace PeltaTix.Views
 
                     var rightHandle = new Border
                     {
-                        Background = new SolidColorBrush(Color.FromArgb((byte)VideoThumbFrameWidth, 255, 255, 255)),
+                        Background = new SolidColorBrush(Color.FromArgb(120, 255, 255, 255)),
                         Cursor = Cursors.SizeWE,
                         CornerRadius = new CornerRadius(0, 2, 2, 0),
                         ToolTip = "Drag to adjust Effect Duration"

@@ -53,7 +53,7 @@ namespace PeltaTix.Views
         internal static string FormatDecibels(double volumePct)
         {
             // Values at or below this threshold print as -∞ dB and never reach Log10.
-            if (volumePct <= AbsoluteMinZoomLevel) return "-∞ dB";
+            if (volumePct <= 0.001) return "-∞ dB";
             // Example: 50% gives 20 × log10(0.5) ≈ -6.0 dB, 100% gives 0.0 dB and 200% gives +6.0
             // dB.
             double db = 20.0 * Math.Log10(volumePct / 100.0);

@@ -38,7 +38,7 @@ namespace PeltaTix.Views
             double pps = _pixelsPerSecond * _zoomLevel;
             // Later steps divide by speed, so a speed at or below this floor is reset to 1.0 to
             // keep the arithmetic finite.
-            if (speed <= AbsoluteMinZoomLevel) speed = 1.0;
+            if (speed <= 0.001) speed = 1.0;
 
             // Viewport virtualization: only draw the region currently visible in the main scroll viewer
             double scrollOffset = MainScrollViewer?.HorizontalOffset ?? 0.0;
