@@ -208,7 +208,7 @@ namespace PeltaTix.ViewModels
                                             // "2.50 MB". Smaller files are shown in KB with one
                                             // decimal, for example 512,000 bytes becomes "500.0
                                             // KB".
-                                            h.FileSize = ((fi.Length >= 1048576L) ? string.Format("{0:F2} MB", (double)fi.Length / 1048576.0) : string.Format("{0:F1} KB", (double)fi.Length / 1024.0));
+                                            h.FileSize = ((fi.Length >= 1048576L) ? string.Format("{0:F2} MB", fi.Length / 1048576.0) : string.Format("{0:F1} KB", fi.Length / 1024.0));
                                             h.Duration = "Picture";
                                             try
                                             {

@@ -249,7 +249,7 @@ namespace PeltaTix.Views
                 };
                 var parent = VisualTreeHelper.GetParent((DependencyObject)sender) as UIElement;
                 while (parent != null && !(parent is ScrollViewer))
-                    parent = VisualTreeHelper.GetParent((DependencyObject)parent) as UIElement;
+                    parent = VisualTreeHelper.GetParent(parent) as UIElement;
                 
                 parent?.RaiseEvent(eventArg);
             }
@@ -397,7 +397,7 @@ namespace PeltaTix.Views
                     timeline.SelectedClip = selected.LinkedClip;
                     timeline.RedrawClips();
                     LoadClipProperties(selected.LinkedClip);
-                    SetStatusMessage((string)$"Jumped to caption at {FormatSecondsToTimecode(selected.LinkedClip.StartSeconds)}.");
+                    SetStatusMessage($"Jumped to caption at {FormatSecondsToTimecode(selected.LinkedClip.StartSeconds)}.");
                 }
             }
         }
@@ -449,7 +449,7 @@ namespace PeltaTix.Views
 
         private void CaptionSizeSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            if (StatusText != null) SetStatusMessage((string)$"Caption Font Size updated to {e.NewValue:F0} pt.");
+            if (StatusText != null) SetStatusMessage($"Caption Font Size updated to {e.NewValue:F0} pt.");
             
             var timeline = FindParent<VideoEditorView>(this)?.TimelineTool?.InnerTimelineControl;
             if (timeline != null)
@@ -485,7 +485,7 @@ namespace PeltaTix.Views
 
         private void CaptionBgOpacitySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            if (StatusText != null) SetStatusMessage((string)$"Caption Background Opacity updated to {e.NewValue:F0}%.");
+            if (StatusText != null) SetStatusMessage($"Caption Background Opacity updated to {e.NewValue:F0}%.");
         }
 
         private void BtnResetCaptionStyle_Click(object sender, RoutedEventArgs e)
@@ -619,7 +619,7 @@ namespace PeltaTix.Views
 
                 if (_loadedClip != null)
                 {
-                    if (TxtSelectedClipAudioName != null) TxtSelectedClipAudioName.Text = (string)$"{_loadedClip.Name} ({_loadedClip.Track})";
+                    if (TxtSelectedClipAudioName != null) TxtSelectedClipAudioName.Text = $"{_loadedClip.Name} ({_loadedClip.Track})";
                     if (SliderClipVolume != null) SliderClipVolume.Value = _loadedClip.Volume;
                     if (TxtClipVolume != null) TxtClipVolume.Text = $"{(int)_loadedClip.Volume}%";
                     if (SliderClipPan != null) SliderClipPan.Value = _loadedClip.AudioPan;

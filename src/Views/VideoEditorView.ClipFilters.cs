@@ -723,7 +723,7 @@ namespace PeltaTix.Views
                 {
                     var bg = new System.Windows.Controls.Border
                     {
-                        Background = clip.TextBackgroundColor != null ? (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(clip.TextBackgroundColor!)) : System.Windows.Media.Brushes.Transparent,
+                        Background = clip.TextBackgroundColor != null ? new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(clip.TextBackgroundColor!)) : System.Windows.Media.Brushes.Transparent,
                         CornerRadius = new System.Windows.CornerRadius(8),
                         Padding = new System.Windows.Thickness(15, 10, 15, 10),
                         Opacity = clip.TextOpacity / 100.0,
@@ -737,13 +737,13 @@ namespace PeltaTix.Views
                         Text = clip.Name,
                         FontFamily = new System.Windows.Media.FontFamily(clip.TextFontFamily),
                         FontSize = clip.TextFontSize,
-                        Foreground = GetBrushFromColorName(clip.TextColor, (System.Windows.Media.Brush)System.Windows.Media.Brushes.White),
+                        Foreground = GetBrushFromColorName(clip.TextColor, System.Windows.Media.Brushes.White),
                         HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                         VerticalAlignment = System.Windows.VerticalAlignment.Center,
                         TextAlignment = System.Windows.TextAlignment.Center
                     };
 
-                    ((System.Windows.Controls.Border)bg).Child = (System.Windows.UIElement)textBlock;
+                    bg.Child = textBlock;
                     outerBorder = bg;
                 }
                 else
@@ -753,18 +753,18 @@ namespace PeltaTix.Views
                         Text = clip.Name,
                         FontFamily = new System.Windows.Media.FontFamily(clip.TextFontFamily),
                         FontSize = clip.TextFontSize,
-                        Foreground = GetBrushFromColorName(clip.TextColor, (System.Windows.Media.Brush)System.Windows.Media.Brushes.White),
+                        Foreground = GetBrushFromColorName(clip.TextColor, System.Windows.Media.Brushes.White),
                         HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                         VerticalAlignment = System.Windows.VerticalAlignment.Center,
                         TextAlignment = System.Windows.TextAlignment.Center,
                         IsTyping = true
                     };
 
-                    textBlock = (System.Windows.Controls.TextBlock)typeText;
+                    textBlock = typeText;
 
                     var bg = new System.Windows.Controls.Border
                     {
-                        Background = clip.TextBackgroundColor != null ? (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(clip.TextBackgroundColor!)) : System.Windows.Media.Brushes.Transparent,
+                        Background = clip.TextBackgroundColor != null ? new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(clip.TextBackgroundColor!)) : System.Windows.Media.Brushes.Transparent,
                         CornerRadius = new System.Windows.CornerRadius(8),
                         Padding = new System.Windows.Thickness(15, 10, 15, 10),
                         Opacity = clip.TextOpacity / 100.0,
@@ -773,7 +773,7 @@ namespace PeltaTix.Views
                         Tag = "PreviewTextOverlay"
                     };
 
-                    bg.Child = (System.Windows.UIElement)typeText;
+                    bg.Child = typeText;
                     outerBorder = bg;
                 }
 
@@ -803,7 +803,7 @@ namespace PeltaTix.Views
 
                 outerBorder.Width = textWidth;
                 outerBorder.Height = textHeight;
-                ((System.Windows.Controls.Canvas)canvas).Children.Add((System.Windows.UIElement)outerBorder);
+                canvas.Children.Add(outerBorder);
 
                 // Explicit Measure and Arrange place the border at left/top directly, without
                 // Canvas attached properties.
