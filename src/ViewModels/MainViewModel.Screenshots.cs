@@ -151,8 +151,7 @@ namespace PeltaTix.ViewModels
 
             if (config == null) return;
 
-            bool captureMouseCursor = CaptureMouseCursor;
-            config.CaptureMouseCursor = captureMouseCursor;
+            config.CaptureMouseCursor = CaptureMouseCursor;
 
             string folder = RecordingOutputPath;
             if (string.IsNullOrWhiteSpace(folder))
