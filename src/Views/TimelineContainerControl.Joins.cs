@@ -47,7 +47,7 @@ namespace PeltaTix.Views
             public void UpdateWaveform() => _owner.RedrawClips();
         }
         private TimelineNotifier? _notifier;
-        private TimelineNotifier _playbackService => _notifier ??= new TimelineNotifier(this);
+        private TimelineNotifier _statusNotifier => _notifier ??= new TimelineNotifier(this);
 
         // ── Clip drag state used by DrawClipVisual ──
         private readonly Dictionary<TimelineClip, double> _dragOffsetStarts = new();

@@ -606,14 +606,14 @@ else
                                         
                                         if (Math.Abs(minDelta) <= 0.01)
                                         {
-                                            _playbackService?.ShowToast($"Clip '{localClipToCheck.Name}' conflicts with '{(others.FirstOrDefault(o => o.Track == localClipToCheck.Track && o.StartSeconds >= _dragOffsetStarts[localClipToCheck] + localClipToCheck.DurationSeconds - 0.01)?.Name ?? "next clip")}'.", "", 3000);
+                                            _statusNotifier?.ShowToast($"Clip '{localClipToCheck.Name}' conflicts with '{(others.FirstOrDefault(o => o.Track == localClipToCheck.Track && o.StartSeconds >= _dragOffsetStarts[localClipToCheck] + localClipToCheck.DurationSeconds - 0.01)?.Name ?? "next clip")}'.", "", 3000);
                                         }
                                     }
                                     else
                                     {
                                         collidedTarget = conflictTargetStart;
                                         System.Diagnostics.Debug.WriteLine($"  >> Collision detected! Gap is large ({minDelta:F2}s). Preventing drop without pushing.");
-                                        _playbackService?.ShowToast($"No space available. Clip '{localClipToCheck.Name}' requires at least {localClipToCheck.DurationSeconds:F2}s space.", "", 3000);
+                                        _statusNotifier?.ShowToast($"No space available. Clip '{localClipToCheck.Name}' requires at least {localClipToCheck.DurationSeconds:F2}s space.", "", 3000);
                                     }
                                 }
                                 else if (requestedDelta <= 0.2)
@@ -628,7 +628,7 @@ else
                                         double orig = _dragOffsetStarts[localClipToCheck];
                                         double end = orig + localClipToCheck.DurationSeconds;
                                         var blocker = others.Where(o => o.Track == localClipToCheck.Track && o.StartSeconds >= end - 0.01).OrderBy(o => o.StartSeconds).FirstOrDefault();
-                                        _playbackService?.ShowToast($"Clip '{localClipToCheck.Name}' was snap-pushed about '{blocker?.Name ?? "next clip"}'.", "", 3000);
+                                        _statusNotifier?.ShowToast($"Clip '{localClipToCheck.Name}' was snap-pushed about '{blocker?.Name ?? "next clip"}'.", "", 3000);
                                     }
                                 }
                                 else
@@ -686,7 +686,7 @@ else
                                     {
                                         collidedTarget = blockerTargetEnd;
                                         System.Diagnostics.Debug.WriteLine($"  >> Leftward collision detected! Gap is large ({Math.Abs(maxDelta):F2}s). Clamping to blocker end {blockerTargetEnd:F2}s.");
-                                        _playbackService?.ShowToast($"No space available. Clip '{localClipToCheck.Name}' requires at least {localClipToCheck.DurationSeconds:F2}s space.", "", 3000);
+                                        _statusNotifier?.ShowToast($"No space available. Clip '{localClipToCheck.Name}' requires at least {localClipToCheck.DurationSeconds:F2}s space.", "", 3000);
                                     }
                                 }
                                 else
@@ -793,14 +793,14 @@ else
                             // here are then replaced, so nothing after this point should rely on
                             // them.
                             RefreshTimelineClips();
-                            _playbackService?.UpdateWaveform();
+                            _statusNotifier?.UpdateWaveform();
                             e.Handled = true;
                             return;
                         }
                         else
                         {
                             RefreshTimelineClips();
-                            _playbackService?.UpdateWaveform();
+                            _statusNotifier?.UpdateWaveform();
                             e.Handled = true;
                             return;
                         }
