@@ -471,14 +471,8 @@ namespace PeltaTix.ViewModels
                 virtualSource.IsOnline = true;
                 virtualSource.IsActive = true;
             }
-            // Only the mobile source that sent this frame gets it, so with several phones each
-            // mobile tile shows its own device.
-            foreach (CameraSourceModel mobile in MultiCameraSources.Where((CameraSourceModel c) => c.Type == CameraSourceType.Mobile && c == source))
-            {
-                mobile.LiveFrame = frame;
-                mobile.IsOnline = true;
-                mobile.IsStreamEnabled = true;
-            }
+            // Only the mobile source that sent this frame gets it (set above), so with several
+            // phones each mobile tile shows its own device.
             // This is captured before the flag is set, so it is true only for the first frame
             // since IsPhoneConnected was last false.
             bool firstConnection = !IsPhoneConnected;
