@@ -559,13 +559,19 @@ namespace PeltaTix.ViewModels
             // non-positive side is passed on as it is.
             if (config.Rect.IsEmpty || (config.Rect.Width <= 0 && config.Rect.Height <= 0))
             {
-                config.Rect = new Rect(0, 0,
-                    System.Windows.Forms.Screen.PrimaryScreen?.Bounds.Width ?? (int)SystemParameters.PrimaryScreenWidth,
-                    System.Windows.Forms.Screen.PrimaryScreen?.Bounds.Height ?? (int)SystemParameters.PrimaryScreenHeight);
+                config.Rect = PrimaryScreenPixelRect();
             }
 
             return config;
         }
+
+        /// <summary>
+        /// The primary screen's size in device pixels at origin 0,0, with WPF's primary-screen
+        /// size when no primary screen is reported.
+        /// </summary>
+        private static Rect PrimaryScreenPixelRect() => new Rect(0, 0,
+            System.Windows.Forms.Screen.PrimaryScreen?.Bounds.Width ?? (int)SystemParameters.PrimaryScreenWidth,
+            System.Windows.Forms.Screen.PrimaryScreen?.Bounds.Height ?? (int)SystemParameters.PrimaryScreenHeight);
 
 
         private async Task CaptureScreenshot()

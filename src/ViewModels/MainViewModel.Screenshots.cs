@@ -50,9 +50,7 @@ namespace PeltaTix.ViewModels
                     config = new RecordingConfig
                     {
                         Mode = RecordingMode.FullScreen,
-                        Rect = new Rect(0, 0,
-                            System.Windows.Forms.Screen.PrimaryScreen?.Bounds.Width ?? (int)SystemParameters.PrimaryScreenWidth,
-                            System.Windows.Forms.Screen.PrimaryScreen?.Bounds.Height ?? (int)SystemParameters.PrimaryScreenHeight)
+                        Rect = PrimaryScreenPixelRect()
                     };
                 }
             }
