@@ -393,6 +393,13 @@ namespace PeltaTix.Views
             // Enforce real-time Mute toggling and volume on audio player
             var innerTimelineCheck = TimelineTool?.InnerTimelineControl;
             double currentSec = innerTimelineCheck?.PlayheadSeconds ?? 0.0;
+            // The clip's level as playback sets it: its volume or Volume keyframe, the track and
+            // master faders, and the preview's output gain.
+            double volume = ((clip.Keyframes != null && clip.Keyframes.Any(k => k.Property == "Volume")
+                    ? clip.GetInterpolatedValue(currentSec - clip.StartSeconds, "Volume", clip.Volume)
+                    : clip.Volume) / 100.0)
+                * (innerTimelineCheck != null ? Math.Pow(10.0, innerTimelineCheck.GetTrackVolume(clip.Track) / 20.0) * Math.Pow(10.0, innerTimelineCheck.MasterVolumeDb / 20.0) : 1.0)
+                * (PreviewArea?.MasterVolumeFactor ?? 1.0);
             
             // Only an audio track that already has a pooled player is updated; no player is
             // created here.
@@ -400,11 +407,6 @@ namespace PeltaTix.Views
             {
                 // Muting needs a timeline; without one, the clip is not muted on this path.
                 bool muted = innerTimelineCheck != null && (innerTimelineCheck.MasterMuted || innerTimelineCheck.IsTrackMuted(clip.Track) || !clip.IsEnabled || clip.IsMuted || (innerTimelineCheck.HasAnySoloTrack() && !innerTimelineCheck.IsTrackSolo(clip.Track)));
-                double volume = ((clip.Keyframes != null && clip.Keyframes.Any(k => k.Property == "Volume")
-                        ? clip.GetInterpolatedValue(currentSec - clip.StartSeconds, "Volume", clip.Volume)
-                        : clip.Volume) / 100.0)
-                    * (innerTimelineCheck != null ? Math.Pow(10.0, innerTimelineCheck.GetTrackVolume(clip.Track) / 20.0) * Math.Pow(10.0, innerTimelineCheck.MasterVolumeDb / 20.0) : 1.0)
-                    * (PreviewArea?.MasterVolumeFactor ?? 1.0);
                 double fadeFactor = 1.0;
                 double localTime = currentSec - clip.StartSeconds;
                 double remainingTime = (clip.StartSeconds + clip.DurationSeconds) - currentSec;
@@ -422,11 +424,6 @@ namespace PeltaTix.Views
             {
                 bool muted = (innerTimelineCheck != null && (innerTimelineCheck.MasterMuted || innerTimelineCheck.IsTrackMuted(clip.Track) || !clip.IsEnabled || (innerTimelineCheck.HasAnySoloTrack() && !innerTimelineCheck.IsTrackSolo(clip.Track))))
                     || (Helpers.AudioEffectsEngine.HasActiveAudioEffects(clip) && File.Exists(Helpers.AudioEffectsEngine.GetProcessedAudioPath(clip)));
-                double volume = ((clip.Keyframes != null && clip.Keyframes.Any(k => k.Property == "Volume")
-                        ? clip.GetInterpolatedValue(currentSec - clip.StartSeconds, "Volume", clip.Volume)
-                        : clip.Volume) / 100.0)
-                    * (innerTimelineCheck != null ? Math.Pow(10.0, innerTimelineCheck.GetTrackVolume(clip.Track) / 20.0) * Math.Pow(10.0, innerTimelineCheck.MasterVolumeDb / 20.0) : 1.0)
-                    * PreviewArea.MasterVolumeFactor;
                 double fadeFactor = 1.0;
                 double localTime = currentSec - clip.StartSeconds;
                 double remainingTime = (clip.StartSeconds + clip.DurationSeconds) - currentSec;
