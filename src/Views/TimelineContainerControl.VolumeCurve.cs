@@ -114,9 +114,20 @@ public partial class TimelineContainerControl : UserControl, ITimelineAudioConte
             }
         };
 
-        // The completion callback goes through Dispatcher.Invoke so that ReloadProcessedAudio runs
-        // on the UI thread. The undo flush and redraw below happen right away and do not wait for
-        // the render.
+        // Ends a region edit. The completion callback goes through Dispatcher.Invoke so that
+        // ReloadProcessedAudio runs on the UI thread. The undo flush and redraw happen right away
+        // and do not wait for the render.
+        void CommitRegionEdit(VideoEditorView? view)
+        {
+            AudioEffectsEngine.RenderProcessedAudioAsync(clip, p =>
+            {
+                Dispatcher.Invoke(() => { view?.ReloadProcessedAudio(clip); });
+            });
+            view?.FlushUndoState();
+            RedrawClips();
+            RaiseTimelineChanged();
+        }
+
         effBar.MouseLeftButtonUp += (s3, e3) =>
         {
             if (isDraggingEffBar)
@@ -125,13 +136,7 @@ public partial class TimelineContainerControl : UserControl, ITimelineAudioConte
                 effBar.ReleaseMouseCapture();
                 var view = FindParent<VideoEditorView>(this);
                 view?.PropertiesPanel?.RefreshKeyframedControlValues();
-                AudioEffectsEngine.RenderProcessedAudioAsync(clip, p =>
-                {
-                    Dispatcher.Invoke(() => { view?.ReloadProcessedAudio(clip); });
-                });
-                view?.FlushUndoState();
-                RedrawClips();
-                RaiseTimelineChanged();
+                CommitRegionEdit(view);
                 e3.Handled = true;
             }
         };
@@ -163,14 +168,7 @@ public partial class TimelineContainerControl : UserControl, ITimelineAudioConte
             {
                 isDraggingLeft = false;
                 leftHandle.ReleaseMouseCapture();
-                var view = FindParent<VideoEditorView>(this);
-                AudioEffectsEngine.RenderProcessedAudioAsync(clip, p =>
-                {
-                    Dispatcher.Invoke(() => { view?.ReloadProcessedAudio(clip); });
-                });
-                view?.FlushUndoState();
-                RedrawClips();
-                RaiseTimelineChanged();
+                CommitRegionEdit(FindParent<VideoEditorView>(this));
                 e3.Handled = true;
             }
         };
@@ -194,14 +192,7 @@ public partial class TimelineContainerControl : UserControl, ITimelineAudioConte
             {
                 isDraggingRight = false;
                 rightHandle.ReleaseMouseCapture();
-                var view = FindParent<VideoEditorView>(this);
-                AudioEffectsEngine.RenderProcessedAudioAsync(clip, p =>
-                {
-                    Dispatcher.Invoke(() => { view?.ReloadProcessedAudio(clip); });
-                });
-                view?.FlushUndoState();
-                RedrawClips();
-                RaiseTimelineChanged();
+                CommitRegionEdit(FindParent<VideoEditorView>(this));
                 e3.Handled = true;
             }
         };
