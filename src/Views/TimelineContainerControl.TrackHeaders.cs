@@ -601,8 +601,8 @@ namespace PeltaTix.Views
         }
 
         /// <summary>
-        /// Opens a modal dialog. OK with an empty or unchanged name does nothing and leaves the
-        /// dialog open, and closing the window cancels.
+        /// Opens a modal dialog. OK with an empty, unchanged or already used name does nothing and
+        /// leaves the dialog open, and closing the window cancels.
         /// </summary>
         public void PromptRenameTrack(string trackName)
         {
@@ -631,10 +631,8 @@ namespace PeltaTix.Views
 
             okBtn.Click += (s, e) =>
             {
-                // A new name already used by another track replaces that track's entries in every
-                // dictionary, because the indexer overwrites existing keys.
                 var newTrackName = txt.Text.Trim();
-                if (!string.IsNullOrEmpty(newTrackName) && newTrackName != trackName)
+                if (!string.IsNullOrEmpty(newTrackName) && newTrackName != trackName && !_trackCanvases.ContainsKey(newTrackName))
                 {
                     RaiseTimelineChanged();
 
