@@ -73,18 +73,19 @@ namespace PeltaTix.Views
                         var menu = new ContextMenu();
                         menu.Style = TryFindResource("ModernContextMenuStyle") as Style;
 
-                        // Each menu's lambdas capture the key as it was when the menu was built.
+                        // Each menu's lambdas look up the header's current key, so they still
+                        // reach the track after a rename.
                         string tn = key;
                         var renameItem = new MenuItem { Header = "Rename Track (" + tn + ")..." };
-                        renameItem.Click += (s, ev) => PromptRenameTrack(tn);
+                        renameItem.Click += (s, ev) => PromptRenameTrack(CurrentTrackKey(b, tn));
                         menu.Items.Add(renameItem);
 
                         var moveUpItem = new MenuItem { Header = "Move Track Up" };
-                        moveUpItem.Click += (s, ev) => MoveTrack(tn, true);
+                        moveUpItem.Click += (s, ev) => MoveTrack(CurrentTrackKey(b, tn), true);
                         menu.Items.Add(moveUpItem);
 
                         var moveDownItem = new MenuItem { Header = "Move Track Down" };
-                        moveDownItem.Click += (s, ev) => MoveTrack(tn, false);
+                        moveDownItem.Click += (s, ev) => MoveTrack(CurrentTrackKey(b, tn), false);
                         menu.Items.Add(moveDownItem);
 
                         b.ContextMenu = menu;
@@ -700,6 +701,9 @@ namespace PeltaTix.Views
                     {
                         _headerBorders.Remove(trackName);
                         _headerBorders[newTrackName] = headerBorder;
+                        // The header's buttons carry the key in their Tag.
+                        while (FindVisualChild<FrameworkElement>(headerBorder, t => t.Tag as string == trackName) is { } tagged)
+                            tagged.Tag = newTrackName;
                     }
 
                     // Clips are re-pointed by key, so they keep drawing on the renamed canvas.
@@ -724,6 +728,10 @@ namespace PeltaTix.Views
             win.Content = stack;
             win.ShowDialog();
         }
+
+        /// <summary>The key the header is filed under now; the given key when it is not filed.</summary>
+        private string CurrentTrackKey(FrameworkElement header, string key) =>
+            _headerBorders.FirstOrDefault(p => p.Value == header).Key ?? key;
 
         /// <summary>
         /// Picture tracks count as video, so the two share one group. An empty name gives '\0',

@@ -431,8 +431,8 @@ namespace PeltaTix.Views
             trackIcon.SetResourceReference(TextBlock.ForegroundProperty, trackIconResource);
             headerText.Children.Add(trackIcon);
 
-            // The header shows the display name, while the lambdas and Tags below keep the key
-            // captured at creation.
+            // The header shows the display name, while the lambdas and Tags below use the key,
+            // which a rename updates.
             var nameTextBlock = new TextBlock
             {
                 Text = GetTrackDisplayName(trackName),
@@ -475,8 +475,8 @@ namespace PeltaTix.Views
                 },
                 ToolTip = "Delete Track"
             };
-            // Captures the key, so deleting still targets this track after a rename.
-            deleteTrackBtn.Click += (s, e) => DeleteTrack(trackName);
+            // Looks up the header's current key, so deleting still targets this track after a rename.
+            deleteTrackBtn.Click += (s, e) => DeleteTrack(CurrentTrackKey(headerBorder, trackName));
             Grid.SetColumn(deleteTrackBtn, 3);
             headerGrid.Children.Add(deleteTrackBtn);
 
@@ -488,11 +488,11 @@ namespace PeltaTix.Views
             // Track right-click context menu
             var trackMenu = new ContextMenu { Style = TryFindResource("ModernContextMenuStyle") as Style };
             var renameBtn = new MenuItem { Header = "Rename Track (" + trackName + ")..." };
-            renameBtn.Click += (s, e) => PromptRenameTrack(trackName);
+            renameBtn.Click += (s, e) => PromptRenameTrack(CurrentTrackKey(headerBorder, trackName));
             var moveUpBtn = new MenuItem { Header = "Move Track Up" };
-            moveUpBtn.Click += (s, e) => MoveTrack(trackName, true);
+            moveUpBtn.Click += (s, e) => MoveTrack(CurrentTrackKey(headerBorder, trackName), true);
             var moveDownBtn = new MenuItem { Header = "Move Track Down" };
-            moveDownBtn.Click += (s, e) => MoveTrack(trackName, false);
+            moveDownBtn.Click += (s, e) => MoveTrack(CurrentTrackKey(headerBorder, trackName), false);
             
             trackMenu.Items.Add(renameBtn);
             trackMenu.Items.Add(moveUpBtn);
