@@ -197,9 +197,10 @@ namespace PeltaTix.Views
                 // of the thumb still starts a normal thumb drag.
                 DependencyObject current = scrollBar.InputHitTest(e.GetPosition(scrollBar)) as DependencyObject;
                 // Also let normal behavior act if the click originated on any child of the thumb (like a grip drawing)
+                // or on an arrow button, a RepeatButton outside the track.
                 while (current != null)
                 {
-                    if (current is Thumb)
+                    if (current is Thumb || (current is RepeatButton && track?.IsAncestorOf(current) != true))
                     {
                         return;
                     }
