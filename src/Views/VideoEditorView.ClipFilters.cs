@@ -693,15 +693,15 @@ namespace PeltaTix.Views
             string pngPath = System.IO.Path.Combine(tempDir, $"text_overlay_{index:D3}.png");
             this.Dispatcher.Invoke(() =>
             {
-                // The bitmap is 800×450 at 96 DPI with premultiplied BGRA, so untouched pixels
-                // stay transparent.
-                var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap(800, 450, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+                // The bitmap has the output size at 96 DPI with premultiplied BGRA, so untouched
+                // pixels stay transparent.
+                var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap(width, height, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
 
                 // Draw completely transparent background for each clip overlay
                 var canvas = new System.Windows.Controls.Canvas
                 {
-                    Width = 800,
-                    Height = 450,
+                    Width = width,
+                    Height = height,
                     Background = System.Windows.Media.Brushes.Transparent
                 };
 
