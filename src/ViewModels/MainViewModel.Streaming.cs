@@ -580,8 +580,9 @@ namespace PeltaTix.ViewModels
                 string videoOutputTag = "bg";
 
                 // ─────────── Camera Overlay ───────────
-                // Always ensure at least one camera source is available for overlay if enabled
-                if (StreamCamera && streamingCameras.Count == 0 && preferredCamera != null)
+                // Always ensure at least one camera source is available for overlay if enabled,
+                // unless a camera already is the base video.
+                if (StreamCamera && streamingCameras.Count == 0 && preferredCamera != null && (StreamScreen || IsStreamVideoSource && StreamVideoPlaylist.Count > 0))
                 {
                     streamingCameras.Add(preferredCamera);
                 }
