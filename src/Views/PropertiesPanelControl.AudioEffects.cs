@@ -524,11 +524,10 @@ namespace PeltaTix.Views
             if (string.IsNullOrWhiteSpace(trackId)) return null;
             foreach (var kvp in _trackPluginChains)
             {
-                // The id is matched as a case-insensitive substring of each channel key, not as an
-                // exact key, and the first hit in dictionary order wins. A blank id or no hit
-                // returns null. The list returned is the stored one, so changes to it change the
-                // cached chain.
-                if (kvp.Key.Contains(trackId, StringComparison.OrdinalIgnoreCase))
+                // The id must equal a channel key, ignoring case. A blank id or no hit returns
+                // null. The list returned is the stored one, so changes to it change the cached
+                // chain.
+                if (string.Equals(kvp.Key, trackId, StringComparison.OrdinalIgnoreCase))
                 {
                     return kvp.Value;
                 }
